@@ -1,0 +1,27 @@
+namespace FenraTor.DAL.Migrations
+{
+    using System.CodeDom.Compiler;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Resources;
+    
+    [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
+    public sealed partial class AddTransponderAssignmentCascadeAction : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(AddTransponderAssignmentCascadeAction));
+        
+        string IMigrationMetadata.Id
+        {
+            get { return "201610060943308_AddTransponderAssignmentCascadeAction"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}

@@ -1,0 +1,23 @@
+namespace FenraTor.DAL.Migrations {
+    using System.CodeDom.Compiler;
+    using System.Data.Entity.Migrations;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Resources;
+    
+    [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
+    public sealed partial class AddedEventShortNameIndex : IMigrationMetadata {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(AddedEventShortNameIndex));
+        
+        string IMigrationMetadata.Id {
+            get { return "201605091029179_AddedEventShortNameIndex"; }
+        }
+        
+        string IMigrationMetadata.Source {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target {
+            get { return this.Resources.GetString("Target"); }
+        }
+    }
+}

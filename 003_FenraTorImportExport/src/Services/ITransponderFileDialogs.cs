@@ -1,0 +1,11 @@
+namespace FenraTor.ImportExport.Services;
+
+public interface ITransponderFileDialogs
+{
+    /// <summary>
+    /// Returns the chosen workbook path, or null when the user cancels.
+    /// </summary>
+    string? Open();
+
+    string? Save();
+}

@@ -1,0 +1,35 @@
+namespace FenraTor.ImportExport.Services;
+
+internal enum OpticalCell
+{
+    /// <summary>
+    /// Default value when no cell is identified.
+    /// </summary>
+    Unknown,
+    Inner,
+    Outer,
+}
+
+internal enum TimingPair
+{
+    OpticalTransponder,
+    OpticalPhotoFinish,
+    TransponderPhotoFinish,
+    OpticalCompetition,
+    TransponderCompetition,
+    PhotoFinishCompetition,
+}
+
+/// <summary>
+/// Problems found while checking an imported transponder inventory workbook.
+/// </summary>
+public enum TransponderWorkbookErrorKind
+{
+    MissingHeader,
+    DuplicateHeader,
+    EmptyInventory,
+    InvalidId,
+    InvalidCode,
+    DuplicateId,
+    DuplicateCode,
+}

@@ -1,0 +1,14 @@
+using FenraTor.Port.Abstract;
+
+namespace FenraTor.Port.Concrete.Protocols.Scg
+{
+    /// <summary>
+    /// Phase of the running time: at start, while running, and at finish.
+    /// </summary>
+    public enum ScgRunningTimeStatus
+    {
+        Start,
+        Running,
+        Finish
+    }
+}

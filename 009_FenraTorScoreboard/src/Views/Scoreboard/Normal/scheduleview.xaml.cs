@@ -1,0 +1,20 @@
+using System.Windows.Controls;
+using FenraTor.Scoreboard.Services;
+using FenraTor.Scoreboard.ViewModels.Scoreboard;
+
+namespace FenraTor.Scoreboard.Views.Scoreboard.Normal {
+    public partial class ScheduleView : UserControl {
+        public ScheduleView() {
+            InitializeComponent();
+            FontFamily = ScoreboardAppContext.UbuntuCondensedUri;
+        }
+
+        /// <summary>
+        /// The parameterless constructor runs first, so the font is set before the view model is
+        /// attached.
+        /// </summary>
+        public ScheduleView(ScheduleViewModel viewModel) : this() {
+            DataContext = viewModel;
+        }
+    }
+}

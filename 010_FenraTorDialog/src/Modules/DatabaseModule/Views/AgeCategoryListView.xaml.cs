@@ -1,0 +1,18 @@
+using FenraTor.Dialog.Abstract;
+using FenraTor.Dialog.Modules.DatabaseModule.ViewModels;
+using System.Windows.Controls;
+
+namespace FenraTor.Dialog.Modules.DatabaseModule.Views;
+
+public class AgeCategoryListView : EntityListView<AgeCategoryEditView>
+{
+    public AgeCategoryListView(AgeCategoryListViewModel listViewModel) : base(listViewModel, false)
+    {
+        // The false passed to the base constructor is shared with the event list, while the person
+        // lists pass true.
+        AddColumn("Code", Width: 50);
+        AddColumn("Name");
+        AddColumn("MinAge", Width: 50);
+        AddColumn("MaxAge", Width: 50);
+    }
+}

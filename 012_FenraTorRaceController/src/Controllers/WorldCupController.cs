@@ -1,0 +1,12 @@
+namespace FenraTor.RaceController.Controllers
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    internal class WorldCupController
+    {
+        public WorldCupController()
+        {
+        }
+    }
+}

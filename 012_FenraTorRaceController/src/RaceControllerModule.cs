@@ -1,0 +1,29 @@
+using Prism.Ioc;
+using Prism.Modularity;
+using FenraTor.RaceController.Services;
+using System.Windows;
+using Unity;
+
+namespace FenraTor.RaceController
+{
+
+  public partial class RaceControllerModule : IModule
+  {
+    public RaceControllerModule(IUnityContainer container)
+    {
+      _container = container;
+    }
+    public void OnInitialized(IContainerProvider containerProvider)
+    {
+      // Resolved here rather than in the constructor, so the view manager is only built once every
+      // module's types are registered.
+      IRaceViewManager _rvMan = containerProvider.Resolve<IRaceViewManager>();
+      _rvMan.SetupRaceView();
+    }
+    /// <summary>
+    /// Kept from the constructor, but no member shown here reads it.
+    /// </summary>
+    private readonly IUnityContainer _container;
+
+  }
+}
