@@ -13,11 +13,11 @@ public sealed class LoggingBootstrap : IDisposable
     public LoggingBootstrap(
         string application,
         string logFileName,
-        bool useConsole,
+        bool useConsole = false,
         string? logDirectory = null)
     {
         string? logFilePath = null;
-        ILogger? serilogLogger = null;
+        Serilog.ILogger? serilogLogger = null;
 
         try
         {
@@ -74,7 +74,7 @@ public sealed class LoggingBootstrap : IDisposable
     /// Builds the file log pipeline: day-scoped files, rolled by size,
     /// pruned by file count and age.
     /// </summary>
-    private ILogger CreateFileLogger(string application, string logFilePath) => new LoggerConfiguration()
+    private Serilog.ILogger CreateFileLogger(string application, string logFilePath) => new LoggerConfiguration()
         .MinimumLevel.Is(DefaultMinimumLevel == LogLevel.Debug ?
             Serilog.Events.LogEventLevel.Debug : Serilog.Events.LogEventLevel.Information)
         .Enrich.WithProperty("Application", application)

@@ -4,22 +4,6 @@ using System.Data.Entity.ModelConfiguration;
 
 namespace FenraTor.DAL.Entities;
 
-/// <summary>
-/// Stored as its integer value, so members may only be appended; reordering changes what existing
-/// rows mean.
-/// </summary>
-public enum ClockRaceStatus
-{
-    Unknown,
-    Restart,
-    Reset,
-    Finish,
-    Start,
-    NotifyRestart,
-    RestartShortlap,
-    RestartTiming
-}
-
 public class ClockRaceState : TimeStampedEntity
 {
     public int ClockRaceStateId { get; set; }

@@ -5,7 +5,6 @@ namespace FenraTor.DAL.Migrations
     using System.Data.Entity.Migrations.Infrastructure;
     using System.Resources;
     
-    [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
     public sealed partial class Initialize : IMigrationMetadata
     {
         private readonly ResourceManager Resources = new ResourceManager(typeof(Initialize));

@@ -80,12 +80,12 @@ public sealed class ResultUploadService
 		// this.
 		foreach (T result in deletes)
 			await Task.Run(() =>
-				_api.ResultDetailEndPoint<T>(isuId, scheduleNumber, result.Identifier, default, Method.Delete));
+				_api.ResultDetailEndPoint<T>(isuId, scheduleNumber, result.Identifier, default, Method.DELETE));
 
 		// An empty list skips the request entirely, so a competition with no local results only
 		// issues deletes.
-		if (updates.Any()) await _api.ResultListEndPointAsync(isuId, scheduleNumber, updates, Method.Put);
-		if (creates.Any()) await _api.ResultListEndPointAsync(isuId, scheduleNumber, creates, Method.Post);
+		if (updates.Any()) await _api.ResultListEndPointAsync(isuId, scheduleNumber, updates, Method.PUT);
+		if (creates.Any()) await _api.ResultListEndPointAsync(isuId, scheduleNumber, creates, Method.POST);
 
 		// Each result is counted once in its category. With 5 local results, 3 of them already on
 		// the server and 2 server results missing locally, the count is 3 + 2 + 2 = 7.

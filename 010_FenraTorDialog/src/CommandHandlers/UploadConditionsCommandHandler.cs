@@ -48,7 +48,7 @@ public class UploadConditionsCommandHandler : IAppAsyncCommandHandler<UploadCond
 
         // The same endpoint, called with PUT, writes back the fetched details with only the
         // conditions changed.
-        await _apiClient.CompetitionDetailEndPointAsync(command.IsuId, command.ScheduleNumber, competitionDetail, Method.Put);
+        await _apiClient.CompetitionDetailEndPointAsync(command.IsuId, command.ScheduleNumber, competitionDetail, Method.PUT);
 
         return 0;
     }

@@ -27,11 +27,11 @@ public interface IResultApiClient
 	/// <summary>
 	/// With the default Get this lists events; another method sends newEvent.
 	/// </summary>
-	ApiGenericPaginatedList<ApiEvent> EventListEndPoint(ApiEvent newEvent = null, Method method = Method.Get, string isuId = null);
+	ApiGenericPaginatedList<ApiEvent> EventListEndPoint(ApiEvent newEvent = null, Method method = Method.GET, string isuId = null);
 
-	Task<ApiGenericPaginatedList<ApiEvent>> EventListEndPointAsync(ApiEvent newEvent = null, Method method = Method.Get, string isuId = null);
+	Task<ApiGenericPaginatedList<ApiEvent>> EventListEndPointAsync(ApiEvent newEvent = null, Method method = Method.GET, string isuId = null);
 
-	ApiEvent EventDetailEndPoint(ApiEvent _event = null, Method method = Method.Get, string isuId = null);
+	ApiEvent EventDetailEndPoint(ApiEvent _event = null, Method method = Method.GET, string isuId = null);
 
 	ApiEvent CreateEvent(ApiEvent newEvent);
 
@@ -40,28 +40,28 @@ public interface IResultApiClient
 	/// <summary>
 	/// Reads a track by id, or sends _track when method is not Get.
 	/// </summary>
-	ApiTrack TrackDetailEndPoint(int id, ApiTrack _track = null, Method method = Method.Get);
+	ApiTrack TrackDetailEndPoint(int id, ApiTrack _track = null, Method method = Method.GET);
 
-	Task<ApiTrack> TrackDetailEndPointAsync(int id, ApiTrack _track = null, Method method = Method.Get);
+	Task<ApiTrack> TrackDetailEndPointAsync(int id, ApiTrack _track = null, Method method = Method.GET);
 
 	List<ApiIndividualCompetitor> CompetitorListEndPoint(string isuId,
-		List<ApiIndividualCompetitor> competitors = null, Method method = Method.Get);
+		List<ApiIndividualCompetitor> competitors = null, Method method = Method.GET);
 
 	Task<List<ApiIndividualCompetitor>> CompetitorListEndPointAsync(string isuId,
-		List<ApiIndividualCompetitor> competitors = null, Method method = Method.Get);
+		List<ApiIndividualCompetitor> competitors = null, Method method = Method.GET);
 
 	List<ApiIndividualCompetitor> CompetitorSkaterListEndPoint(string isuId);
 
 	Task<List<ApiIndividualCompetitor>> CompetitorSkaterListEndPointAsync(string isuId);
 
 	List<ApiTeamCompetitor> TeamListEndPoint(string isuId, List<ApiTeamCompetitor> teams = null,
-		Method method = Method.Get);
+		Method method = Method.GET);
 
 	Task<List<ApiTeamCompetitor>> TeamListEndPointAsync(string isuId, List<ApiTeamCompetitor> teams = null,
-		Method method = Method.Get);
+		Method method = Method.GET);
 
 	ApiTeamCompetitor TeamDetailEndPoint(string isuId, string identifier, ApiTeamCompetitor team = null, 
-		Method method = Method.Get);
+		Method method = Method.GET);
 
 	List<ApiOfficial> OfficialListEndPoint(ApiPersonFilter filter = null);
 
@@ -72,40 +72,40 @@ public interface IResultApiClient
 	ApiOfficial CreateOfficial(ApiOfficial official);
 
 	ApiIndividualCompetitor CompetitorDetailEndPoint(string isuId, string identifier,
-		ApiIndividualCompetitor competitor = null, Method method = Method.Get);
+		ApiIndividualCompetitor competitor = null, Method method = Method.GET);
 
 	/// <summary>
 	/// A competition is addressed by event isuId plus its schedule number.
 	/// </summary>
 	List<ApiCompetition> CompetitionListEndPoint(string isuId, ApiCompetition newCompetition = null,
-		Method method = Method.Get);
+		Method method = Method.GET);
 
 	Task<List<ApiCompetition>> CompetitionListEndPointAsync(string isuId, ApiCompetition newCompetition = null,
-		Method method = Method.Get);
+		Method method = Method.GET);
 
 	/*
 	 * Gets competition by isuId and competition schedule number
 	 */
 	ApiCompetition CompetitionDetailEndPoint(string isuId, int scheduleNumber, ApiCompetition competition = null,
-		Method method = Method.Get);
+		Method method = Method.GET);
 
 	Task<ApiCompetition> CompetitionDetailEndPointAsync(string isuId, int scheduleNumber, ApiCompetition competition = null,
-		Method method = Method.Get);
+		Method method = Method.GET);
 
 	/// <summary>
 	/// T chooses which result shape is read or sent for the competition.
 	/// </summary>
 	List<T> ResultListEndPoint<T>(string isuId, int scheduleNumber, List<T> results = null,
-		Method method = Method.Get) where T : ApiResult, new();
+		Method method = Method.GET) where T : ApiResult, new();
 
 	Task<List<T>> ResultListEndPointAsync<T>(string isuId, int scheduleNumber,
-		List<T> results = null, Method method = Method.Get) where T : ApiResult, new();
+		List<T> results = null, Method method = Method.GET) where T : ApiResult, new();
 
 	ApiIndividualResult IndividualResultDetailEndPoint(string isuId, int scheduleNumber, string competitor,
-		ApiIndividualResult result = null, Method method = Method.Get);
+		ApiIndividualResult result = null, Method method = Method.GET);
 
 	T ResultDetailEndPoint<T>(string isuId, int scheduleNumber, string competitor, T result = null,
-		Method method = Method.Get) where T : ApiResult, new();
+		Method method = Method.GET) where T : ApiResult, new();
 
 	ApiGenericPaginatedList<ApiRecord> RecordListEndPoint(ApiRecordFilter filter);
 
@@ -119,7 +119,7 @@ public interface IResultApiClient
 
 	ApiRecord CreateRecordEndPoint(ApiRecord record);
 
-	ApiRecord RecordDetailEndPoint(ApiRecord record, Method method = Method.Get);
+	ApiRecord RecordDetailEndPoint(ApiRecord record, Method method = Method.GET);
 
 	ApiGenericPaginatedList<ApiSkater> SkaterListEndPoint(ApiSkaterFilter filter = null);
 
@@ -127,9 +127,9 @@ public interface IResultApiClient
 
 	Task<string> SkaterPhotoEndPoint(string iocCode);
 
-	ApiSkater SkaterDetailEndPoint(int SkaterId, ApiSkater skater = null, Method method = Method.Get);
+	ApiSkater SkaterDetailEndPoint(int SkaterId, ApiSkater skater = null, Method method = Method.GET);
 
-	Task<ApiSkater> SkaterDetailEndPointAsync(int SkaterId, ApiSkater skater = null, Method method = Method.Get);
+	Task<ApiSkater> SkaterDetailEndPointAsync(int SkaterId, ApiSkater skater = null, Method method = Method.GET);
 
 	ApiSkater CreateSkater(ApiSkater skater);
 
@@ -145,5 +145,5 @@ public interface IResultApiClient
 	/// Reads or writes one schedule item of an event.
 	/// </summary>
 	ApiScheduleItem ScheduleItemDetailEndPoint(string isuId, int schduleItemId, ApiScheduleItem scheduleItem = null,
-		Method method = Method.Get);
+		Method method = Method.GET);
 }

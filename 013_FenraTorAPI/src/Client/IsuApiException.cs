@@ -34,4 +34,10 @@ public class IsuApiException : Exception
     {
         StatusCode = statusCode;
     }
+
+    public IsuApiException(HttpStatusCode statusCode, string message, Dictionary<string, List<string>> errorDictionary,
+        Exception exception) : this(statusCode, message, exception)
+    {
+        ErrorDictionary = errorDictionary;
+    }
 }

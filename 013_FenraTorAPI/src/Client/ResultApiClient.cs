@@ -492,7 +492,7 @@ namespace FenraTor.API.Client
             request.AddUrlSegment("distance", record.Distance);
             // The date is sent as a four-digit year, then two-digit month and day, separated by
             // dashes.
-            request.AddUrlSegment("date", record.Date.ToString("yyyy-MM-dd"));
+            request.AddUrlSegment("date", record.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             return this.Execute<ApiRecord>(request, record);
         }
 

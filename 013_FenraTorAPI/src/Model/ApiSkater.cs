@@ -18,6 +18,7 @@ namespace FenraTor.API.Model
         /// <summary>
         /// Instance field, so each skater object builds its own regex.
         /// </summary>
+        [JsonIgnore]
         public readonly Regex IocCodeRegex = new Regex(@"(SS)(\w{3})(1|2)([012][0-9]|3[01])(0[1-9]|1[012])(19\d{2}|20\d{2})(\d{2})");
     }
 }

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
+using RestSharp;
 using RestSharp.Deserializers;
 using RestSharp.Serializers;
 

@@ -109,7 +109,7 @@ internal static class JuniorWorldCup202627Points
         return awards.Values;
     }
 
-    private static bool IsClassified(MassStartResult result) => result.Status is ResultStatus.Finished or ResultStatus.DidNotFinish or ResultStatus.WithoutTime;
+    private static bool IsClassified(MassStartResult result) => result.Status is ResultStatus.Finished or ResultStatus.DidNotFinish or ResultStatus.Eliminated;
 
     private static (int SprintPoints, decimal SemifinalTime, decimal HigherLap, decimal HigherLapTime, int Rank) SemifinalOrder(MassStartResult result)
     {

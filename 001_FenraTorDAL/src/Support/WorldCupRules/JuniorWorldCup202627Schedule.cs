@@ -1,7 +1,6 @@
 using System.Data.Entity;
 using System.Linq.Expressions;
 using FenraTor.DAL.Abstract;
-using FenraTor.DAL.Collections;
 using FenraTor.DAL.Entities;
 
 namespace FenraTor.DAL.Support.WorldCupRules;

@@ -94,7 +94,7 @@ namespace FenraTor.DAL.Support.WorldCupRules
                                 table = TableB2;
                                 break;
                             case "ID_5000":
-                                table = competition.Category == CompetitionCategories.Category_I ? TableB2 : TableB3;
+                                table = competition.Category == Categories.Women ? TableB2 : TableB3;
                                 break;
                             case "ID_10000":
                                 table = TableB3;

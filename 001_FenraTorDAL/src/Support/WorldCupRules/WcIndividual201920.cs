@@ -34,7 +34,7 @@ namespace FenraTor.DAL.Support.WorldCupRules
                     {
                         "ID_500" or "ID_1000" or "ID_1500" or "MS_16LAPS" => TableB1,
                         "ID_3000" => TableB2,
-                        "ID_5000" => comp.Category == ApplyingDivisions.Ladies ? TableB2 : TableB3,
+                        "ID_5000" => comp.Category == Categories.Women ? TableB2 : TableB3,
                         "ID_10000" => TableB3,
                         _ => throw new ArgumentOutOfRangeException()
                     },

@@ -47,9 +47,9 @@ namespace FenraTor.DAL.Support.WorldCupRules
                                 table = TableB2;
                                 break;
                             case "ID_5000":
-                                // In Division B the 5000 m takes the 3000 m table for junior races
+                                // In Division B the 5000 m takes the 3000 m table for women's races
                                 // and the 10000 m table otherwise.
-                                table = competition.Category == CompetitionCategory.Junior ? TableB2 : TableB3;
+                                table = competition.Category == Categories.Women ? TableB2 : TableB3;
                                 break;
                             case "ID_10000":
                                 table = TableB3;

@@ -4,7 +4,6 @@ using System.Data.Entity;
 using System.Linq;
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
-using FenraTor.DAL.Support.TeamPersuit;
 
 namespace FenraTor.DAL.Support.WorldCupRules
 {

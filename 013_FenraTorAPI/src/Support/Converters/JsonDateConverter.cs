@@ -14,8 +14,8 @@ namespace FenraTor.API.Support.Converters
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var date = (DateTime)value;
-            // Uses the current culture's calendar; the time of day is always dropped.
-            writer.WriteValue(date.ToString(_dateFormatString));
+            // Always the Gregorian calendar, whatever the current culture; the time of day is dropped.
+            writer.WriteValue(date.ToString(_dateFormatString, CultureInfo.InvariantCulture));
         }
 
         public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
