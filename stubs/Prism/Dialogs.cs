@@ -127,8 +127,14 @@ namespace Prism.Services.Dialogs
             if (window is Window host && BindingOperations.GetBindingExpression(host, Window.TitleProperty) == null)
                 host.SetBinding(Window.TitleProperty, new Binding(nameof(IDialogAware.Title)));
 
-            Action<IDialogResult> requestClose = result =>
+            Action<IDialogResult> requestClose = null;
+            requestClose = result =>
             {
+                if (window is System.Windows.Threading.DispatcherObject ui && !ui.CheckAccess())
+                {
+                    ui.Dispatcher.Invoke(() => requestClose(result));
+                    return;
+                }
                 if (!viewModel.CanCloseDialog()) return;
                 window.Result = result;
                 window.Close();
