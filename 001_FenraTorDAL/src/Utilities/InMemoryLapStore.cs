@@ -17,8 +17,8 @@ namespace FenraTor.DAL.Utilities
     {
         /// <summary>
         /// Keys are lap numbers and values are Dictionary&lt;int, decimal&gt; keyed by CNR.
-        /// Hashtable compares boxed keys, so an int key and a decimal key of the same number are
-        /// separate entries.
+        /// Hashtable compares boxed keys, so every lap number, the final lap included, is stored as
+        /// a decimal like the callers' lap numbers.
         /// </summary>
         private readonly Hashtable _lapsTable = new Hashtable();
         /// <summary>
@@ -59,7 +59,7 @@ namespace FenraTor.DAL.Utilities
         /// <summary>
         /// 0 when no competition is set. Final times are stored under this lap number.
         /// </summary>
-        internal int FinalLap => _competition?.Distance.Laps ?? 0;
+        internal decimal FinalLap => _competition?.Distance.Laps ?? 0;
 
         public void Reload()
         {
