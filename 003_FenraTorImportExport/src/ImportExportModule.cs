@@ -9,6 +9,10 @@ namespace FenraTor.ImportExport
     using Views;
     using Infrastructure;
     using Infrastructure.Interfaces;
+    using DAL.Abstract;
+    using DAL.Services;
+    using Services;
+    using ViewModels;
 
     /// <summary>
     /// The module for the ImportExport project.
@@ -37,6 +41,30 @@ namespace FenraTor.ImportExport
             // The license is set before any view or view model of this module can build a
             // spreadsheet, since the module is constructed first.
             SpreadsheetInfo.SetLicense(appContext.GemboxSpreadsheetLicense);
+        }
+
+        /// <summary>
+        /// Registers the services the menus use and every dialog they open, under the names the
+        /// view models pass to the dialog service.
+        /// </summary>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            this._container.RegisterFactory<IResultApiClient>(this.CreateResultApiClient);
+            containerRegistry.Register<ITransponderInventoryStore, TransponderInventoryStore>();
+            containerRegistry.Register<ITransponderFileDialogs, TransponderFileDialogs>();
+            containerRegistry.RegisterSingleton<ITransponderTransferService, TransponderTransferService>();
+
+            containerRegistry.RegisterDialog<ImportSkatersView, ImportSkatersViewModel>(nameof(ImportSkatersViewModel));
+            containerRegistry.RegisterDialog<ImportCompetitorsView, ImportCompetitorsViewModel>(nameof(ImportCompetitorsViewModel));
+            containerRegistry.RegisterDialog<ImportAgeCategoryView, ImportAgeCategoriesViewModel>(nameof(ImportAgeCategoriesViewModel));
+            containerRegistry.RegisterDialog<ImportApiView, ImportApiViewModel>(nameof(ImportApiViewModel));
+            containerRegistry.RegisterDialog<ImportScgView, ImportScgViewModel>(nameof(ImportScgViewModel));
+            containerRegistry.RegisterDialog<ImportVitesseEventView, ImportVitesseEventViewModel>(nameof(ImportVitesseEventViewModel));
+            containerRegistry.RegisterDialog<ImportVitesseStartListView, ImportVitesseStartListViewModel>(nameof(ImportVitesseStartListViewModel));
+            containerRegistry.RegisterDialog<ExportSkatersView, ExportSkatersViewModel>(nameof(ExportSkatersViewModel));
+            containerRegistry.RegisterDialog<ExportPulseLogView, ExportPulseLogViewModel>(nameof(ExportPulseLogViewModel));
+            containerRegistry.RegisterDialog<ExportFinishLynxView, ExportFinishLynxViewModel>(nameof(ExportFinishLynxViewModel));
+            containerRegistry.RegisterDialog<ExportTimingReportView, ExportTimingReportViewModel>(nameof(ExportTimingReportViewModel));
         }
 
         /// <summary>

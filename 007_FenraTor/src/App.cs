@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Prism.Unity;
 using Prism.Services.Dialogs;
 using Prism.Modularity;
+using FenraTor.DAL;
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.Dialog.Modules.CompetitionModule;
@@ -32,6 +33,7 @@ using Sentry;
 using Prism.Ioc;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Services;
+using FenraTor.Infrastructure.Controls;
 using FenraTor.Infrastructure.Support;
 using AppContext = FenraTor.Infrastructure.Services.AppContext;
 using MessageBoxImage = FenraTor.Infrastructure.Controls.MessageBox.MessageBoxImage;
@@ -138,6 +140,42 @@ namespace FenraTor
             }
         }
 
+        /// <summary>
+        /// Registers what the App and the modules resolve. The database and the application context
+        /// are built on the connection string stored where DbConnectionView saves it, so they are
+        /// registered only when one is set; without it no module is loaded (ConfigureModuleCatalog).
+        /// </summary>
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterInstance<ILoggerFactory>(_logging.LoggerFactory);
+            containerRegistry.Register(typeof(ILogger<>), typeof(Logger<>));
+            containerRegistry.RegisterInstance<IMapper>(RegisterMapperProfiles().CreateMapper());
+            containerRegistry.RegisterInstance(UpdateConfiguration.Create());
+            containerRegistry.RegisterSingleton<IApplicationUpdateClient, VelopackUpdateClient>();
+            containerRegistry.RegisterSingleton<IApplicationUpdateUserInterface, ApplicationUpdateUserInterface>();
+            containerRegistry.RegisterSingleton<IApplicationUpdateService, ApplicationUpdateService>();
+            containerRegistry.RegisterDialogWindow<FluentDialogWindow>();
+            containerRegistry.RegisterInfrastructureDialogs();
+            containerRegistry.RegisterSingleton<Shell>();
+
+            if (!CSInitializer.HasValidConnectionString(AppContext.ConfigFilePath))
+            {
+                return;
+            }
+
+            var dbContextFactory = new DbContextFactory(CSInitializer.Load(AppContext.ConfigFilePath), _logging.LoggerFactory);
+            var dbContext = dbContextFactory.GetDbContext();
+            containerRegistry.RegisterInstance<IDbContextFactory>(dbContextFactory);
+            containerRegistry.RegisterInstance(dbContext);
+
+            var appContext = new FenraTorContext(dbContext, _logging.LoggerFactory);
+            containerRegistry.RegisterInstance<IFenraTorContext>(appContext);
+            containerRegistry.RegisterInstance<ITimingAppContext>(appContext);
+            containerRegistry.RegisterInstance<IAppContext>(appContext);
+            ApplyTheme(appContext.Theme);
+            appContext.PropertyChanged += OnAppContextPropertyChanged;
+        }
+
         private void ApplyTheme(ApplicationTheme theme)
         {
             Resources["FenraTor.Icons.UseDarkVariants"] = theme == ApplicationTheme.Dark;
@@ -179,7 +217,7 @@ namespace FenraTor
                 cfg.AddMaps(
                     typeof(RaceControllerModule),
                     typeof(DatabaseMenuModule));
-            }, NullLoggerFactory.Instance);
+            });
 
             return configuration;
         }
@@ -190,7 +228,7 @@ namespace FenraTor
         /// </summary>
         protected override Window CreateShell()
         {
-            if (!_licenseHelper.IsValid(showWindow: true))
+            if (!_licenseHelper.IsValid())
             {
                 MainWindow = new LicenseWindow(new LicenseViewModel(_licenseHelper));
                 MainWindow.Show();
@@ -221,7 +259,7 @@ namespace FenraTor
         /// </summary>
         protected override void ConfigureModuleCatalog(IModuleCatalog moduleCatalog)
         {
-            if (!_licenseHelper.IsValid(showWindow: true))
+            if (!_licenseHelper.IsValid())
             {
                 return;
             }

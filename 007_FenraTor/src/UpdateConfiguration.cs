@@ -12,10 +12,10 @@ namespace FenraTor
         public static ApplicationUpdateOptions Create()
         {
             return new ApplicationUpdateOptions(
-                applicationName: "FenraTor",
-                packageId: "BelbeNix.FenraTor",
-                serverRoot: new Uri("https://deploy.example/FenraTor/velopack"),
-                initialDelay: TimeSpan.FromSeconds(5));
+                ApplicationName: "FenraTor",
+                PackageId: "BelbeNix.FenraTor",
+                FeedUri: new Uri("https://deploy.example/FenraTor/velopack"),
+                AutomaticCheckDelay: TimeSpan.FromSeconds(5));
         }
     }
 }

@@ -9,7 +9,7 @@ using FenraTor.Infrastructure.Services.Updates;
 using FenraTor.Infrastructure.Support;
 using FenraTor.Logging;
 using FenraTor.Options.Support;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 using FenraTor.Scoreboard.Interfaces;
 using System;
 using System.ComponentModel;

@@ -21,7 +21,7 @@ namespace FenraTor.RaceController
       _rvMan.SetupRaceView();
     }
     /// <summary>
-    /// Kept from the constructor, but no member shown here reads it.
+    /// The Unity container behind Prism, for the factory registrations in RegisterTypes.
     /// </summary>
     private readonly IUnityContainer _container;
 

@@ -21,6 +21,13 @@ namespace FenraTor.Toolbar
             _container = container;
         }
 
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            // Registered under the names ToolbarViewModel opens them by.
+            containerRegistry.RegisterDialog<OpenEventView, ViewModels.OpenEventViewModel>("OpenEventViewModel");
+            containerRegistry.RegisterDialog<OptionsView, ViewModels.OptionsViewModel>("OptionsViewModel");
+        }
+
         public void OnInitialized(IContainerProvider containerProvider)
         {
             // Resolved once, so the toolbar region always gets this same view instance.

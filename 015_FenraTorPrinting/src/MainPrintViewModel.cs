@@ -52,6 +52,7 @@ namespace FenraTor.Printing
          // Unlike the other dependencies, this one is not null-checked, yet
          // CheckAndStoreDocumentVersion calls it for draw, result and lap-time documents.
          _documentVersionService = documentVersionService;
+         EventPath = printService.EventPath;
 
          using (IDbContext context = appContext.GetDbContext())
          {
@@ -182,9 +183,9 @@ namespace FenraTor.Printing
       {
          get
          {
-            // A missing event falls back to EventTypes.Test, so only selected events of a World
+            // A missing event falls back to EventTypes.AllRound, so only selected events of a World
             // Cup type reach the database query.
-            if (!Event.WorldCupTypes.Contains((_appContext.SelectedEvent?.Type) ?? EventTypes.Test))
+            if (!Event.WorldCupTypes.Contains((_appContext.SelectedEvent?.Type) ?? EventTypes.AllRound))
                return false;
             using (IDbContext context = _appContext.GetDbContext())
             {
@@ -195,7 +196,7 @@ namespace FenraTor.Printing
          }
       }
 
-      public bool IsWorldCupEvent => Event.WorldCupTypes.Contains((_appContext.SelectedEvent?.Type) ?? EventTypes.Test);
+      public bool IsWorldCupEvent => Event.WorldCupTypes.Contains((_appContext.SelectedEvent?.Type) ?? EventTypes.AllRound);
 
       public DelegateCommand SelectLiveCommand { get; }
       public DelegateCommand OpenPrintoutFolderCommand { get; }
@@ -296,12 +297,13 @@ namespace FenraTor.Printing
       {
          if (obj is not Competition c) return false;
          // Only World Cup events filter by division: a competition appears only under its own
-         // division, and one with no division (null or 0) appears only when SelectedDivision is 0.
-         if (Event.WorldCupTypes.Contains(_appContext.SelectedEvent?.Type ?? EventTypes.Test))
+         // division, and one with no division (null) appears only when SelectedDivision is 0 (Division_A).
+         if (Event.WorldCupTypes.Contains(_appContext.SelectedEvent?.Type ?? EventTypes.AllRound))
          {
-            if (c.Division == Divisions.Men && SelectedDivision != Divisions.Men) return false;
-            if (c.Division == Divisions.Ladies && SelectedDivision != Divisions.Ladies) return false;
-            if (c.Division == Divisions.Dance && SelectedDivision != Divisions.Dance) return false;
+            if (c.Division == Divisions.Division_A && SelectedDivision != Divisions.Division_A) return false;
+            if (c.Division == Divisions.Division_B && SelectedDivision != Divisions.Division_B) return false;
+            if (c.Division == Divisions.Junior && SelectedDivision != Divisions.Junior) return false;
+            if (c.Division == Divisions.NeoSenior && SelectedDivision != Divisions.NeoSenior) return false;
             if (c.Division is null or 0 && SelectedDivision != 0) return false;
          }
          if (c.Category == SelectedCategory) return true;
@@ -319,8 +321,8 @@ namespace FenraTor.Printing
          catch (InvalidOperationException e)
          {
             FenraTorEventSource.Log.Warning("Could not generate document: " + e.Message);
-            _dialogService.ShowNotification(Rm.GetString("ErrorGeneratingDocument_Title"),
-               string.Format(Rm.GetString("ErrorGeneratingDocument_Message"), e.Message),
+            _dialogService.ShowNotification(string.Format(Rm.GetString("ErrorGeneratingDocument_Message"), e.Message),
+               Rm.GetString("ErrorGeneratingDocument_Title"),
                MessageBoxImage.Error, null);
             // On failure, the previous Document, FileName and OutputPath stay as they were.
             return;
@@ -370,7 +372,7 @@ namespace FenraTor.Printing
          if (genType == typeof(DrawDocumentGenerator))
             documentType = DocumentTypes.Draw;
          if (genType == typeof(LapTimeDocumentGenerator))
-            documentType = DocumentTypes.Laptimes;
+            documentType = DocumentTypes.LapTime;
          if (documentType.HasValue)
          {
             DocumentVersion documentVersion = _documentVersionService.GetDocumentVersion(this.SelectedCompetition, documentType.Value);

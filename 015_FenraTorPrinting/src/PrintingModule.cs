@@ -23,6 +23,15 @@ namespace FenraTor.Printing
             GemBox.Document.ComponentInfo.SetLicense(appContext.GemboxDocumentLicense);
         }
 
+        /// <summary>
+        /// The print dialog and the window it opens in, under the names PrintingMenuViewModel passes.
+        /// </summary>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterDialog<MainPrintView>();
+            containerRegistry.RegisterDialogWindow<PrintingDialogWindow>(nameof(PrintingDialogWindow));
+        }
+
         public void OnInitialized(IContainerProvider containerProvider)
         {
             // The menu view is resolved lazily, only when the main menu region is created.

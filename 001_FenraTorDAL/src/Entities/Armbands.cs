@@ -12,6 +12,11 @@ namespace FenraTor.DAL.Entities
         Yellow,
         Blue,
         Purple,
-        Green
+        Green,
+
+        // Appended for the race controller (012): no armband (mass start) and the 100 m warm-up lane.
+        None,
+        BlueGirl,
+        RedBoy
     }
 }

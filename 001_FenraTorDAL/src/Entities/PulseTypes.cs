@@ -14,6 +14,12 @@ namespace FenraTor.DAL.Entities
 
         // Manual inputs
         ManualStart,
-        ManualPassing
+        ManualPassing,
+
+        // Appended for the race controller (012): no device pulse of this version has them.
+        Unknown,
+        StartAndFinish,
+        DistanceFinish,
+        Heartbeat
     }
 }

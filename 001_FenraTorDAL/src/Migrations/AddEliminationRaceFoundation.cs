@@ -47,12 +47,13 @@ namespace FenraTor.DAL.Migrations
                 c => new
                     {
                         CompetitionId = c.Int(nullable: false),
-                        DefaultStartingSkaterCount = c.Int(),
-                        SelectedStartingSkaterCount = c.Int(nullable: false),
-                        SkaterCount = c.Int(nullable: false),
-                        EliminationPolicy = c.Int(nullable: false),
+                        SourceEliminationSetId = c.Int(),
+                        SourceEliminationSetVariantId = c.Int(),
+                        StartingSkaterCount = c.Int(nullable: false),
+                        TotalLaps = c.Int(nullable: false),
                         Created = c.DateTime(nullable: false),
                         Modified = c.DateTime(nullable: false),
+                        FinalistCount = c.Int(nullable: false),
                     })
                 .PrimaryKey(t => t.CompetitionId)
                 .ForeignKey("dbo.Competition", t => t.CompetitionId, cascadeDelete: true)
@@ -121,7 +122,7 @@ namespace FenraTor.DAL.Migrations
                 .Index(t => new { t.EliminationSetVariantId, t.Sequence }, unique: true, name: "IX_EliminationSetRound_VariantId_Sequence")
                 .Index(t => new { t.EliminationSetVariantId, t.EliminationLap }, unique: true, name: "IX_EliminationSetRound_VariantId_EliminationLap");
 
-            AddColumn("dbo.Pulse", "Loop", c => c.String(nullable: false, maxLength: 3));
+            AddColumn("dbo.Pulse", "Loop", c => c.String(maxLength: 3));
 
             Sql(@"
 DECLARE @now datetime = GETDATE();

@@ -34,11 +34,11 @@ namespace FenraTor.DAL.Migrations
 					{
 						ClockRaceSegmentId = c.Int(nullable: false, identity: true),
 						ClockRaceStateId = c.Int(nullable: false),
-						StartPulseId = c.Int(nullable: false),
-						StartTime = c.Decimal(nullable: false, precision: 12, scale: 3),
-						BaseTime = c.Int(),
-						CreatedDate = c.DateTime(nullable: false),
-						ModifiedDate = c.DateTime(nullable: false),
+						StartPulseId = c.Int(),
+						RestartLap = c.Int(nullable: false),
+						Offset = c.Decimal(nullable: false, precision: 12, scale: 3),
+						Created = c.DateTime(nullable: false),
+						Modified = c.DateTime(nullable: false),
 					})
 				.PrimaryKey(t => t.ClockRaceSegmentId)
 				.ForeignKey("dbo.ClockRaceState", t => t.ClockRaceStateId, cascadeDelete: true)
@@ -54,9 +54,9 @@ namespace FenraTor.DAL.Migrations
 						CompetitionId = c.Int(nullable: false),
 						ClockId = c.Int(nullable: false),
 						State = c.Int(nullable: false),
-						CurrentTime = c.Long(nullable: false),
-						CreatedDate = c.DateTime(nullable: false),
-						ModifiedDate = c.DateTime(nullable: false),
+						Revision = c.Long(nullable: false),
+						Created = c.DateTime(nullable: false),
+						Modified = c.DateTime(nullable: false),
 					})
 				.PrimaryKey(t => t.ClockRaceStateId)
 				.ForeignKey("dbo.Clock", t => t.ClockId, cascadeDelete: true)

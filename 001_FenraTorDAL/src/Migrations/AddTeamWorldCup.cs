@@ -15,7 +15,8 @@ namespace FenraTor.DAL.Migrations {
                         StandingId = t.Int(nullable: false),
                         StageId = t.Int(nullable: false),
                         Points = t.Int(nullable: false),
-                        Penalty = t.Int(nullable: false),
+                        Created = t.DateTime(nullable: false),
+                        Modified = t.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.WorldCupPointId)
                 .ForeignKey("dbo.Result", t => t.ResultId)
@@ -24,21 +25,21 @@ namespace FenraTor.DAL.Migrations {
                 .Index(t => t.ResultId)
                 .Index(t => new { t.StandingId, t.StageId }, name: "IX_TeamStanding_StageId", unique: true);
             
-            // A team name is unique within a world cup and category. AgeCategory is not part of
-            // that key, so the same name can't appear twice in one category even with different
-            // age categories.
+            // A team name is unique within a world cup and category.
             CreateTable(
                 "dbo.WorldCupTeamStanding",
                 c => new {
                         WorldCupStandingId = c.Int(nullable: false, identity: true),
                         WorldCupId = c.Int(nullable: false),
-                        WorldCupName = c.DateTime(nullable: false, precision: 0),
-                        StartingDate = c.DateTime(nullable: false),
-                        EndDate = c.DateTime(nullable: false),
+                        Rank = c.Int(),
+                        Status = c.Int(),
+                        TotalPoints = c.Int(nullable: false),
                         TeamName = c.String(nullable: false, maxLength: 64),
-                        Category = c.String(nullable: false, maxLength: 1, unicode: false, fixedLength: true),
-                        AgeCategory = c.String(nullable: false, maxLength: 3, unicode: false, fixedLength: true),
-                        Points = c.Int(nullable: false),
+                        Category = c.String(nullable: false, maxLength: 1, fixedLength: true),
+                        PrizeMoney = c.Decimal(precision: 12, scale: 2),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
+                        Country = c.String(nullable: false, maxLength: 3, fixedLength: true),
                     })
                 .PrimaryKey(t => t.WorldCupStandingId)
                 .ForeignKey("dbo.WorldCup", t => t.WorldCupId, cascadeDelete: true)

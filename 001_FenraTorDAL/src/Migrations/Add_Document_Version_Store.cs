@@ -7,18 +7,17 @@ namespace FenraTor.DAL.Migrations
     {
         public override void Up()
         {
-            // Deleting a Competition deletes its document versions. UserId has no foreign key
-            // here.
+            // Deleting a Competition deletes its document versions.
             CreateTable(
                 "dbo.DocumentVersion",
                 c => new
                     {
                         DocumentVersionId = c.Int(nullable: false, identity: true),
                         CompetitionId = c.Int(nullable: false),
-                        Version = c.String(),
-                        UserId = c.Int(nullable: false),
-                        DateUploaded = c.DateTime(nullable: false),
-                        DateDocModified = c.DateTime(nullable: false),
+                        Version = c.Int(nullable: false),
+                        DocumentType = c.String(),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.DocumentVersionId)
                 .ForeignKey("dbo.Competition", t => t.CompetitionId, cascadeDelete: true)

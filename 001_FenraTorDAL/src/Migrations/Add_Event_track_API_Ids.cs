@@ -29,7 +29,7 @@ namespace FenraTor.DAL.Migrations
         public override void Up()
         {
             AddColumn("dbo.Event", "IsuId", c => c.String(maxLength: 16));
-            AddColumn("dbo.Track", "ApiId", c => c.Int(nullable: false));
+            AddColumn("dbo.Track", "ApiId", c => c.Int());
         }
         
         public override void Down()

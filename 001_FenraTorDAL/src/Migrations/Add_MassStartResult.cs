@@ -6,11 +6,10 @@ namespace FenraTor.DAL.Migrations
     {
         public override void Up()
         {
-            // Non-nullable columns on existing rows are filled with 0, so older results read as
-            // cap 0 with no sprint points.
-            AddColumn("dbo.Result", "CapNumber", c => c.Int(nullable: false));
-            AddColumn("dbo.Result", "SprintPoints", c => c.Int(nullable: false));
-            AddColumn("dbo.Lap", "SprintPoints", c => c.Int(nullable: false));
+            // Nullable, so older results have no cap number and no sprint points.
+            AddColumn("dbo.Result", "CapNumber", c => c.Int());
+            AddColumn("dbo.Result", "SprintPoints", c => c.Int());
+            AddColumn("dbo.Lap", "SprintPoints", c => c.Int());
         }
         
         public override void Down()

@@ -15,9 +15,9 @@ namespace FenraTor.DAL.Migrations
                 c => new
                     {
                         FinishPhotoId = c.Int(nullable: false),
-                        Image = c.Binary(),
-                        DateUploaded = c.DateTime(nullable: false),
-                        DateModified = c.DateTime(nullable: false),
+                        Photo = c.Binary(),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.FinishPhotoId)
                 .ForeignKey("dbo.ClockResult", t => t.FinishPhotoId)

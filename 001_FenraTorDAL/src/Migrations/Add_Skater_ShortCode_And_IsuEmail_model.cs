@@ -33,10 +33,9 @@ namespace FenraTor.DAL.Migrations
                 c => new
                     {
                         IsuEmailId = c.Int(nullable: false, identity: true),
-                        SkaterId = c.Int(nullable: false),
-                        SourceAddress = c.String(nullable: false, maxLength: 50),
-                        DestinationAddress = c.String(nullable: false, maxLength: 50),
-                        DestinationUserName = c.String(nullable: false, maxLength: 50),
+                        Address = c.String(nullable: false, maxLength: 50),
+                        FirstName = c.String(nullable: false, maxLength: 50),
+                        LastName = c.String(nullable: false, maxLength: 50),
                     })
                 .PrimaryKey(t => t.IsuEmailId);
             

@@ -22,18 +22,18 @@ namespace FenraTor.DAL.Migrations
             DropIndex("dbo.Record", new[] { "TrackId" });
             DropIndex("dbo.Lap", new[] { "PulseId" });
             //ClockResult Table
-            var clockResultTable = CreateTable("dbo.ClockResult", c => new { ClockResultId = c.Int(false, true), ClockId = c.Int(false), ResultId = c.Int(false), LastLapNr = c.Int(), LastLapTime = c.Decimal(precision: 12, scale: 3), TotalTime = c.Decimal(precision: 12, scale: 3), VerifierReferenceNr = c.Int(), Created = c.DateTime(false), Modified = c.DateTime(false) }).PrimaryKey(t => t.ClockResultId).ForeignKey("dbo.Clock", t => t.ClockId, true).ForeignKey("dbo.Result", t => t.ResultId, true);
+            var clockResultTable = CreateTable("dbo.ClockResult", c => new { ClockResultId = c.Int(false, true), ClockId = c.Int(false), ResultId = c.Int(false), Rank = c.Int(), Time = c.Decimal(precision: 12, scale: 3), TimeBehind = c.Decimal(precision: 12, scale: 3), Status = c.Int(), Created = c.DateTime(false), Modified = c.DateTime(false) }).PrimaryKey(t => t.ClockResultId).ForeignKey("dbo.Clock", t => t.ClockId, true).ForeignKey("dbo.Result", t => t.ResultId, true);
             var clockResultIndexedTable = clockResultTable.Index(t => new {t.ClockResultId, t.ResultId}, name: "IX_ClockResult_ClockId_ResultId", unique:true);
 
             // A separate single-column index backs the ClockId foreign key.
             clockResultIndexedTable.Index(t => t.ClockId);
             //WorldCupStage Table
-            var worldCupStageTable = CreateTable("dbo.WorldCupStage", c => new { WorldCupStageId = c.Int(false, true), WorldCupId = c.Int(false), Name = c.String(maxLength: 25), Number = c.Int(false), IsAccumulative = c.Boolean(false), Created = c.DateTime(false), Modified = c.DateTime(false) }).PrimaryKey(t => t.WorldCupStageId).ForeignKey("dbo.WorldCup", t => t.WorldCupId, true);
+            var worldCupStageTable = CreateTable("dbo.WorldCupStage", c => new { WorldCupStageId = c.Int(false, true), WorldCupId = c.Int(false), Name = c.String(maxLength: 25), Number = c.Int(false), IsFinal = c.Boolean(false), Created = c.DateTime(false), Modified = c.DateTime(false) }).PrimaryKey(t => t.WorldCupStageId).ForeignKey("dbo.WorldCup", t => t.WorldCupId, true);
             // A stage Number can appear only once per world cup.
             worldCupStageTable.Index(t => new { t.WorldCupId, t.Number}, unique: true);
 
             //WorldCup Table
-            var worldCupTable = CreateTable("dbo.WorldCup", c => new { WorldCupId = c.Int(false, true), SeasonId = c.Int(false), Name = c.String(nullable: false, maxLength: 50), IsLocked = c.String(nullable: false, maxLength: 1, fixedLength: true), ShortName = c.String(maxLength: 50), Description = c.String(nullable: false, maxLength: 100), IsActive = c.String(nullable: false, maxLength: 1, fixedLength: true), Created = c.DateTime(false), Modified = c.DateTime(false) }).PrimaryKey(t => t.WorldCupId).ForeignKey("dbo.Season", t => t.SeasonId);
+            var worldCupTable = CreateTable("dbo.WorldCup", c => new { WorldCupId = c.Int(false, true), SeasonId = c.Int(false), Name = c.String(nullable: false, maxLength: 50), Category = c.String(nullable: false, maxLength: 1, fixedLength: true), Sponsor = c.String(maxLength: 50), Rule = c.String(nullable: false, maxLength: 100), Type = c.String(nullable: false, maxLength: 1), Created = c.DateTime(false), Modified = c.DateTime(false) }).PrimaryKey(t => t.WorldCupId).ForeignKey("dbo.Season", t => t.SeasonId);
             worldCupTable.Index(t => t.SeasonId);
 
             //TvCaption Table
@@ -51,9 +51,8 @@ namespace FenraTor.DAL.Migrations
             worldCupPointTable.Index(t => new {t.StandingId, t.StageId}, unique: true);
 
             //WorldCupIndividualStanding Table
-            var worldCupStandingTable = CreateTable("dbo.WorldCupIndividualStanding", c => new { WorldCupStandingId = c.Int(false, true), WorldCupId = c.Int(), SkaterId = c.Int(), Position = c.Int(false), Points = c.Decimal(precision: 12, scale: 2), Created = c.DateTime(false), Modified = c.DateTime(false), Standing = c.Int(false), ReferenceNr = c.Int(false) }).PrimaryKey(t => t.WorldCupStandingId).ForeignKey("dbo.Skater", t => t.SkaterId).ForeignKey("dbo.WorldCup", t => t.WorldCupId, true);
-            // WorldCupId and SkaterId are both nullable, so under SQL Server's unique index rule
-            // at most one row can share a given null combination.
+            var worldCupStandingTable = CreateTable("dbo.WorldCupIndividualStanding", c => new { WorldCupStandingId = c.Int(false, true), WorldCupId = c.Int(false), SkaterId = c.Int(false), Rank = c.Int(), PrizeMoney = c.Decimal(precision: 12, scale: 2), Created = c.DateTime(false), Modified = c.DateTime(false), TotalPoints = c.Int(false), Status = c.Int() }).PrimaryKey(t => t.WorldCupStandingId).ForeignKey("dbo.Skater", t => t.SkaterId).ForeignKey("dbo.WorldCup", t => t.WorldCupId, true);
+            // One standing per skater per world cup.
             worldCupStandingTable.Index(t => new {t.WorldCupId, t.SkaterId}, unique:true);
 
             // Nullable, so existing results stay valid without a clock result.

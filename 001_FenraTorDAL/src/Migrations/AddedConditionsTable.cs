@@ -14,13 +14,13 @@ namespace FenraTor.DAL.Migrations
                     {
                         ConditionId = c.Int(nullable: false, identity: true),
                         CompetitionId = c.Int(nullable: false),
-                        Factor = c.String(maxLength: 12),
+                        Occasion = c.String(maxLength: 12),
                         TimeStamp = c.DateTime(nullable: false),
-                        Humidity = c.Decimal(precision: 3, scale: 1),
-                        Temperature = c.Decimal(precision: 3, scale: 1),
-                        IceTemperature = c.Decimal(precision: 4, scale: 1),
-                        CollectedStart = c.DateTime(nullable: false),
-                        CollectedEnd = c.DateTime(nullable: false),
+                        Humidity = c.Decimal(precision: 4, scale: 1),
+                        AirTemperature = c.Decimal(precision: 3, scale: 1),
+                        IceTemperature = c.Decimal(precision: 3, scale: 1),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.ConditionId)
                 .ForeignKey("dbo.Competition", t => t.CompetitionId, cascadeDelete: true)

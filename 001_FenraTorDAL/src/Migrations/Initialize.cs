@@ -15,14 +15,13 @@ namespace FenraTor.DAL.Migrations
                 c => new
                     {
                         ClockId = c.Int(nullable: false, identity: true),
-                        SerialNumber = c.Int(nullable: false),
-                        Model = c.String(nullable: false, maxLength: 1),
-                        Revision = c.Int(nullable: false),
-                        Description = c.String(nullable: false, maxLength: 64),
-                        Place = c.String(),
-                        Pos = c.Int(nullable: false),
-                        UpdateDate = c.DateTime(nullable: false),
-                        EditDate = c.DateTime(nullable: false),
+                        Type = c.String(nullable: false, maxLength: 1),
+                        Priority = c.Int(nullable: false),
+                        Name = c.String(nullable: false, maxLength: 64),
+                        TimingDevice = c.String(),
+                        ClockType = c.Int(nullable: false),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.ClockId);
             
@@ -34,22 +33,19 @@ namespace FenraTor.DAL.Migrations
                         ClockId = c.Int(nullable: false),
                         PulseId = c.Int(nullable: false),
                         ResultId = c.Int(),
-                        Timestamp = c.Int(nullable: false),
-                        Latitude = c.Decimal(nullable: false, precision: 9, scale: 7),
-                        Longitude = c.Decimal(nullable: false, precision: 9, scale: 7),
-                        Signal = c.Decimal(nullable: false, precision: 12, scale: 3),
-                        Status = c.Int(),
-                        Clock_ClockId = c.Int(),
+                        Number = c.Decimal(nullable: false, precision: 9, scale: 7),
+                        Time = c.Decimal(nullable: false, precision: 6, scale: 2),
+                        PassageTime = c.Decimal(nullable: false, precision: 12, scale: 3),
                         Pulse_PulseId = c.Int(),
                     })
                 .PrimaryKey(t => t.ClockLapId)
-                .ForeignKey("dbo.Clock", t => t.Clock_ClockId)
+                .ForeignKey("dbo.Clock", t => t.ClockId)
                 .ForeignKey("dbo.Pulse", t => t.Pulse_PulseId)
                 .ForeignKey("dbo.Pulse", t => t.PulseId)
                 .ForeignKey("dbo.Result", t => t.ResultId)
                 .Index(t => t.PulseId)
                 .Index(t => t.ResultId)
-                .Index(t => t.Clock_ClockId)
+                .Index(t => t.ClockId)
                 .Index(t => t.Pulse_PulseId);
             
             CreateTable(
@@ -58,16 +54,14 @@ namespace FenraTor.DAL.Migrations
                     {
                         PulseId = c.Int(nullable: false, identity: true),
                         ClockId = c.Int(nullable: false),
-                        CompetitionId = c.Int(),
+                        CompetitionId = c.Int(nullable: false),
                         CompetitorId = c.Int(),
-                        CorrectionTime = c.Time(precision: 2),
-                        Timestamp = c.Int(nullable: false),
-                        Latitude = c.Decimal(nullable: false, precision: 10, scale: 7),
-                        Longitude = c.Decimal(nullable: false, precision: 10, scale: 7),
-                        Code = c.String(nullable: false, maxLength: 512),
-                        Notes = c.String(),
-                        UpdateDate = c.DateTime(nullable: false),
-                        EditDate = c.DateTime(nullable: false),
+                        RaceNumber = c.Int(nullable: false),
+                        Type = c.Int(nullable: false),
+                        RawTime = c.Decimal(nullable: false, precision: 18, scale: 4),
+                        RawData = c.String(maxLength: 512),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.PulseId)
                 .ForeignKey("dbo.Clock", t => t.ClockId)
@@ -82,28 +76,23 @@ namespace FenraTor.DAL.Migrations
                 c => new
                     {
                         CompetitionId = c.Int(nullable: false, identity: true),
-                        EventId = c.Int(),
+                        EventId = c.Int(nullable: false),
                         DistanceId = c.Int(),
                         StarterId = c.Int(),
                         RefereeId = c.Int(),
-                        Status = c.Int(nullable: false),
-                        Priority = c.Int(nullable: false),
-                        Elite = c.Boolean(nullable: false),
-                        Gender = c.String(nullable: false, maxLength: 1, fixedLength: true),
-                        Amount = c.Decimal(nullable: false, precision: 4, scale: 1),
-                        Bonus = c.Decimal(nullable: false, precision: 4, scale: 1),
-                        Relay = c.Boolean(nullable: false),
-                        Heat = c.Int(),
-                        ParentCompetitionId = c.Int(),
-                        TeamSource = c.Int(),
-                        TrackStart = c.Decimal(nullable: false, precision: 18, scale: 4),
-                        NumberStart = c.Int(),
-                        Laps = c.Int(nullable: false),
-                        Privacy = c.Int(),
-                        StatusLap = c.Int(),
-                        Place = c.Int(),
-                        UpdateDate = c.DateTime(nullable: false),
-                        ModifyDate = c.DateTime(nullable: false),
+                        ScheduleNumber = c.Int(nullable: false),
+                        Humidity = c.Decimal(precision: 4, scale: 1),
+                        ScheduleTime = c.DateTime(nullable: false),
+                        Category = c.String(nullable: false, maxLength: 1, fixedLength: true),
+                        Division = c.String(maxLength: 1, fixedLength: true),
+                        IsOfficial = c.Boolean(nullable: false),
+                        DistanceNumber = c.Int(),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
+                        IceTemperature = c.Decimal(precision: 4, scale: 1),
+                        AirTemperature = c.Decimal(precision: 4, scale: 1),
+                        End = c.DateTime(),
+                        Start = c.DateTime(),
                     })
                 .PrimaryKey(t => t.CompetitionId)
                 .ForeignKey("dbo.Event", t => t.EventId)
@@ -138,12 +127,11 @@ namespace FenraTor.DAL.Migrations
                         CompetitorId = c.Int(nullable: false, identity: true),
                         EventId = c.Int(nullable: false),
                         TeamId = c.Int(nullable: false),
-                        SkaterId = c.Int(nullable: false),
-                        UpdateDate = c.DateTime(nullable: false),
-                        EditDate = c.DateTime(nullable: false),
-                        EditorId = c.Int(),
-                        CreatorId = c.Int(),
-                        Bib = c.String(nullable: false, maxLength: 128),
+                        SkaterId = c.Int(),
+                        CNR = c.Int(nullable: false),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
+                        Discriminator = c.String(nullable: false, maxLength: 128),
                     })
                 .PrimaryKey(t => t.CompetitorId)
                 .ForeignKey("dbo.Event", t => t.EventId)
@@ -161,14 +149,12 @@ namespace FenraTor.DAL.Migrations
                         SeasonId = c.Int(nullable: false),
                         TrackId = c.Int(nullable: false),
                         Name = c.String(nullable: false, maxLength: 256),
-                        Date = c.DateTime(nullable: false, storeType: "date"),
-                        EndDate = c.DateTime(nullable: false, storeType: "date"),
-                        Code = c.String(nullable: false, maxLength: 16),
-                        Type = c.Int(nullable: false),
-                        Status = c.Int(nullable: false),
-                        Note = c.String(nullable: false, maxLength: 64),
-                        UpdateDate = c.DateTime(nullable: false),
-                        EditDate = c.DateTime(nullable: false),
+                        Start = c.DateTime(nullable: false, storeType: "date"),
+                        End = c.DateTime(nullable: false, storeType: "date"),
+                        FolderName = c.String(nullable: false, maxLength: 64),
+                        Type = c.String(nullable: false, maxLength: 16),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.EventId)
                 .ForeignKey("dbo.Season", t => t.SeasonId)
@@ -184,8 +170,7 @@ namespace FenraTor.DAL.Migrations
                         Name = c.String(nullable: false, maxLength: 50),
                         EventId = c.Int(),
                         SeasonId = c.Int(),
-                        Laps = c.Int(nullable: false),
-                        Status = c.String(nullable: false, maxLength: 25),
+                        ChampionshipRule = c.String(nullable: false, maxLength: 25),
                     })
                 .PrimaryKey(t => t.ChampionshipId)
                 .ForeignKey("dbo.Event", t => t.EventId)
@@ -198,12 +183,12 @@ namespace FenraTor.DAL.Migrations
                 c => new
                     {
                         StandingId = c.Int(nullable: false, identity: true),
-                        Points = c.Decimal(nullable: false, precision: 8, scale: 2),
-                        LeagueId = c.Int(),
+                        TotalPoints = c.Decimal(precision: 8, scale: 2),
+                        LeagueId = c.Int(nullable: false),
                         SkaterId = c.Int(),
-                        Rank = c.Int(nullable: false),
+                        Rank = c.Int(),
                         TeamId = c.Int(),
-                        Nbc = c.Int(),
+                        Discriminator = c.String(nullable: false, maxLength: 128),
                     })
                 .PrimaryKey(t => t.StandingId)
                 .ForeignKey("dbo.Championship", t => t.LeagueId)
@@ -219,9 +204,8 @@ namespace FenraTor.DAL.Migrations
                     {
                         PointId = c.Int(nullable: false, identity: true),
                         Points = c.Decimal(nullable: false, precision: 6, scale: 2),
-                        ResultId = c.Int(nullable: false),
+                        ResultId = c.Int(),
                         RankingId = c.Int(nullable: false),
-                        Status = c.Int(),
                     })
                 .PrimaryKey(t => t.PointId)
                 .ForeignKey("dbo.Result", t => t.ResultId)
@@ -236,16 +220,16 @@ namespace FenraTor.DAL.Migrations
                         ResultId = c.Int(nullable: false, identity: true),
                         CompetitionId = c.Int(nullable: false),
                         CompetitorId = c.Int(nullable: false),
-                        StandingPre = c.Int(),
-                        Place = c.Int(nullable: false),
-                        Value = c.Decimal(nullable: false, precision: 12, scale: 3),
-                        ValueRel = c.Decimal(nullable: false, precision: 12, scale: 3),
-                        Heat = c.Int(),
-                        CreateDate = c.DateTime(nullable: false),
-                        UpdateDate = c.DateTime(nullable: false),
-                        CreatorId = c.Int(),
-                        EditorId = c.Int(),
-                        Code = c.String(nullable: false, maxLength: 128),
+                        StartNumber = c.Int(nullable: false),
+                        StartLane = c.String(maxLength: 1, unicode: false),
+                        StartLocation = c.String(maxLength: 8),
+                        Rank = c.Int(),
+                        Time = c.Decimal(precision: 12, scale: 3),
+                        TimeBehind = c.Decimal(precision: 12, scale: 3),
+                        Status = c.Int(),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
+                        Discriminator = c.String(nullable: false, maxLength: 128),
                     })
                 .PrimaryKey(t => t.ResultId)
                 .ForeignKey("dbo.Competition", t => t.CompetitionId)
@@ -260,8 +244,7 @@ namespace FenraTor.DAL.Migrations
                         TeamMemberId = c.Int(nullable: false, identity: true),
                         CompetitorId = c.Int(nullable: false),
                         TeamCompetitorId = c.Int(nullable: false),
-                        IsCoach = c.Int(nullable: false),
-                        IsServer = c.Int(nullable: false),
+                        Number = c.Int(nullable: false),
                     })
                 .PrimaryKey(t => t.TeamMemberId)
                 .ForeignKey("dbo.Competitor", t => t.CompetitorId)
@@ -275,8 +258,8 @@ namespace FenraTor.DAL.Migrations
                     {
                         TeamId = c.Int(nullable: false, identity: true),
                         Name = c.String(nullable: false, maxLength: 64),
-                        Code = c.String(nullable: false, maxLength: 1, fixedLength: true),
-                        Color = c.String(nullable: false, maxLength: 3, fixedLength: true),
+                        Category = c.String(nullable: false, maxLength: 1, fixedLength: true, unicode: false),
+                        Country = c.String(nullable: false, maxLength: 3, fixedLength: true, unicode: false),
                     })
                 .PrimaryKey(t => t.TeamId);
             
@@ -287,19 +270,13 @@ namespace FenraTor.DAL.Migrations
                         RecordId = c.Int(nullable: false, identity: true),
                         DistanceId = c.Int(nullable: false),
                         TrackId = c.Int(nullable: false),
-                        SkaterId = c.Int(nullable: false),
+                        SkaterId = c.Int(),
                         TeamId = c.Int(),
-                        Discipline = c.String(nullable: false, maxLength: 2, fixedLength: true),
-                        Time = c.DateTime(nullable: false, storeType: "date"),
-                        EditorId = c.Int(),
-                        CreatorId = c.Int(),
-                        UpdateTime = c.Decimal(nullable: false, precision: 12, scale: 3),
-                        EditDate = c.DateTime(nullable: false),
-                        CreateDate = c.DateTime(nullable: false),
-                        Year = c.Int(nullable: false),
-                        Status = c.Int(),
-                        Month = c.Int(nullable: false),
-                        IceType = c.String(nullable: false, maxLength: 128),
+                        Type = c.String(nullable: false, maxLength: 2, fixedLength: true),
+                        Time = c.Decimal(nullable: false, precision: 12, scale: 3),
+                        EventName = c.String(maxLength: 128),
+                        Date = c.DateTime(nullable: false, storeType: "date"),
+                        Discriminator = c.String(nullable: false, maxLength: 128),
                     })
                 .PrimaryKey(t => t.RecordId)
                 .ForeignKey("dbo.Distance", t => t.DistanceId)
@@ -328,10 +305,9 @@ namespace FenraTor.DAL.Migrations
                     {
                         RecordLapId = c.Int(nullable: false, identity: true),
                         RecordId = c.Int(nullable: false),
-                        Position = c.Int(nullable: false),
-                        LapTime = c.Decimal(nullable: false, precision: 6, scale: 2),
-                        TotalTime = c.Decimal(nullable: false, precision: 12, scale: 3),
-                        Mode = c.Int(nullable: false),
+                        Number = c.Int(nullable: false),
+                        Time = c.Decimal(nullable: false, precision: 6, scale: 2),
+                        PassageTime = c.Decimal(nullable: false, precision: 12, scale: 3),
                     })
                 .PrimaryKey(t => t.RecordLapId)
                 .ForeignKey("dbo.Record", t => t.RecordId)
@@ -343,12 +319,12 @@ namespace FenraTor.DAL.Migrations
                     {
                         TrackId = c.Int(nullable: false, identity: true),
                         Name = c.String(nullable: false, maxLength: 128),
-                        City = c.String(nullable: false, maxLength: 64),
-                        Indoor = c.Boolean(nullable: false),
-                        Status = c.Int(),
+                        Place = c.String(nullable: false, maxLength: 64),
+                        IsOutdoor = c.Boolean(nullable: false),
+                        Altitude = c.Int(),
                         Country = c.String(nullable: false, maxLength: 3, fixedLength: true),
-                        UpdateDate = c.DateTime(nullable: false),
-                        EditDate = c.DateTime(nullable: false),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.TrackId);
             
@@ -357,15 +333,15 @@ namespace FenraTor.DAL.Migrations
                 c => new
                     {
                         PersonId = c.Int(nullable: false, identity: true),
-                        UserId = c.String(maxLength: 20),
+                        ISUID = c.String(maxLength: 20),
                         FirstName = c.String(nullable: false, maxLength: 64),
                         LastName = c.String(nullable: false, maxLength: 64),
                         Gender = c.String(nullable: false, maxLength: 1, fixedLength: true),
-                        Birthdate = c.DateTime(storeType: "date"),
-                        Deletedate = c.DateTime(storeType: "date"),
+                        BirthDate = c.DateTime(storeType: "date"),
+                        DeathDate = c.DateTime(storeType: "date"),
                         Country = c.String(nullable: false, maxLength: 3, fixedLength: true),
-                        UpdateDate = c.DateTime(nullable: false),
-                        EditDate = c.DateTime(nullable: false),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.PersonId);
             
@@ -376,9 +352,7 @@ namespace FenraTor.DAL.Migrations
                         TeamRecordMemberId = c.Int(nullable: false, identity: true),
                         SkaterId = c.Int(nullable: false),
                         TeamRecordId = c.Int(nullable: false),
-                        ClubRecordMemberDistance = c.Int(nullable: false),
-                        ClubRecordMemberTime = c.Int(nullable: false),
-                        ClubRecordMemberScore = c.Int(nullable: false),
+                        Number = c.Int(nullable: false),
                     })
                 .PrimaryKey(t => t.TeamRecordMemberId)
                 .ForeignKey("dbo.Skater", t => t.SkaterId)
@@ -392,13 +366,12 @@ namespace FenraTor.DAL.Migrations
                     {
                         LapId = c.Int(nullable: false, identity: true),
                         PulseId = c.Int(nullable: false),
-                        ResultId = c.Int(),
-                        LapTime = c.Decimal(nullable: false, precision: 6, scale: 2),
-                        TotalTime = c.Decimal(nullable: false, precision: 12, scale: 3),
-                        Status = c.Int(nullable: false),
-                        Mode = c.Int(),
-                        CreateDate = c.DateTime(nullable: false),
-                        UpdateDate = c.DateTime(nullable: false),
+                        ResultId = c.Int(nullable: false),
+                        Number = c.Int(nullable: false),
+                        Time = c.Decimal(nullable: false, precision: 6, scale: 2),
+                        PassageTime = c.Decimal(nullable: false, precision: 12, scale: 3),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.LapId)
                 .ForeignKey("dbo.Pulse", t => t.PulseId)
@@ -412,10 +385,10 @@ namespace FenraTor.DAL.Migrations
                     {
                         SeasonId = c.Int(nullable: false, identity: true),
                         Name = c.String(nullable: false, maxLength: 32),
-                        StartDate = c.DateTime(nullable: false, storeType: "date"),
-                        EndDate = c.DateTime(nullable: false, storeType: "date"),
-                        DateStarted = c.DateTime(nullable: false),
-                        DateEnded = c.DateTime(nullable: false),
+                        Start = c.DateTime(nullable: false, storeType: "date"),
+                        End = c.DateTime(nullable: false, storeType: "date"),
+                        Created = c.DateTime(nullable: false),
+                        Modified = c.DateTime(nullable: false),
                     })
                 .PrimaryKey(t => t.SeasonId);
             
@@ -457,11 +430,10 @@ namespace FenraTor.DAL.Migrations
                 c => new
                     {
                         PersonId = c.Int(nullable: false),
-                        HideResult = c.Boolean(nullable: false),
-                        Email = c.String(maxLength: 64),
-                        Phone = c.String(maxLength: 64),
-                        Nationality = c.String(maxLength: 64),
-                        Nbc = c.String(maxLength: 64),
+                        IsActive = c.Boolean(nullable: false),
+                        Club = c.String(maxLength: 64),
+                        TeamSponsor = c.String(maxLength: 64),
+                        City = c.String(maxLength: 64),
                     })
                 .PrimaryKey(t => t.PersonId)
                 .ForeignKey("dbo.Person", t => t.PersonId)

@@ -17,8 +17,8 @@ namespace FenraTor.DAL.Migrations
                     {
                         Code = c.String(nullable: false, maxLength: 4),
                         Name = c.String(),
-                        Minimum = c.Int(nullable: false),
-                        Maximum = c.Int(nullable: false)
+                        MinAge = c.Int(),
+                        MaxAge = c.Int(),
                     })
                 .PrimaryKey(t => t.Code);
             

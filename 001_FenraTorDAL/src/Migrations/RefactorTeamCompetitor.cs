@@ -16,7 +16,7 @@ namespace FenraTor.DAL.Migrations
             DropIndex("dbo.Competitor", new[] { "TeamId" });
             DropIndex("dbo.Record", new[] { "TeamId" });
             AddColumn("dbo.Competitor", "Name", c => c.String(maxLength: 64));
-            AddColumn("dbo.Competitor", "Category", c => c.String(maxLength: 1, unicode: false));
+            AddColumn("dbo.Competitor", "Category", c => c.String(maxLength: 1, fixedLength: true));
             AddColumn("dbo.Competitor", "Country", c => c.String(maxLength: 3, fixedLength: true, unicode: false));
             AddColumn("dbo.Record", "Name", c => c.String());
             AddColumn("dbo.Record", "CategoryDbValue", c => c.String());

@@ -35,9 +35,9 @@ namespace FenraTor.DAL.Migrations
                     {
                         ChampionshipStageId = c.Int(nullable: false, identity: true),
                         ChampionshipId = c.Int(nullable: false),
-                        Status = c.String(nullable: false, maxLength: 16),
+                        Number = c.Int(nullable: false),
                         CompetitionId = c.Int(nullable: false),
-                        StageNumber = c.Int(nullable: false),
+                        Name = c.String(nullable: false, maxLength: 16),
                     })
                 .PrimaryKey(t => t.ChampionshipStageId)
                 .ForeignKey("dbo.Championship", t => t.ChampionshipId, cascadeDelete: true)

@@ -34,6 +34,7 @@ namespace FenraTor.DAL.Migrations
         public override void Down()
         {
             AddColumn("dbo.Result", "StartLocation", c => c.String(maxLength: 8));
+            Sql(@"DROP INDEX [UIX_Result(CompetitionId_StartNumber_Armband)] ON [dbo].[Result]");
             DropColumn("dbo.Result", "Armband");
             AddColumn("dbo.Result", "StartLane", c => c.String(maxLength: 1, unicode: false));
         }

@@ -6,7 +6,6 @@ using FenraTor.API.Model.Abstract;
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.ImportExport.Commands;
-using FenraTor.ImportExport.Exceptions;
 using FenraTor.Infrastructure.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -43,8 +42,7 @@ namespace FenraTor.ImportExport.CommandHandlers
         /// Saves API team records.
         /// </summary>
         /// <param name="command">Command.</param>
-        /// <param name="cancellationToken">Cancellation token instance.</param>
-        public async Task<int> Handle(SaveApiTeamRecordListCommand command, CancellationToken cancellationToken)
+        public async Task<int> HandleAsync(SaveApiTeamRecordListCommand command)
         {
             // An empty batch returns before a context or transaction is opened, so nothing is read
             // or written.
@@ -97,13 +95,13 @@ namespace FenraTor.ImportExport.CommandHandlers
                     "TR_7_LAPS" => "TR_7LAPS",
                     _ => throw new InvalidOperationException($"Unknown distance for API team record {apiRecord.Id}.")
                 };
-                // "F" maps to Categories.W and "X" to the mixed category. An unknown gender aborts
+                // "F" maps to Categories.Women and "X" to the mixed category. An unknown gender aborts
                 // the batch like an unknown distance.
                 var category = apiRecord.Gender switch
                 {
-                    "M" => Categories.M,
-                    "F" => Categories.W,
-                    "X" => Categories.MenAndWomen,
+                    "M" => Categories.Men,
+                    "F" => Categories.Women,
+                    "X" => Categories.Mixed,
                     _ => throw new InvalidOperationException($"Unknown category for API team record {apiRecord.Id}.")
                 };
                 var recordType = this.GetRecordType(apiRecord.Type);
@@ -195,6 +193,7 @@ namespace FenraTor.ImportExport.CommandHandlers
             return count;
         }
 
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
         /// <summary>
         /// Saves API individual results.
         /// </summary>
@@ -306,5 +305,6 @@ namespace FenraTor.ImportExport.CommandHandlers
 
             return await context.SaveChangesAsync();
         }
+#endif
     }
 }

@@ -40,6 +40,7 @@ namespace FenraTor.ImportExport.CommandHandlers
         IAppAsyncCommandHandler<SaveApiMassStartResultsCommand>,
         IAppAsyncCommandHandler<SaveFinishPhotoListCommand>
     {
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
         /// <summary>
         /// Handles synchronising data fetched using API with database for team records.
         /// </summary>
@@ -98,6 +99,7 @@ namespace FenraTor.ImportExport.CommandHandlers
 
             return await context.SaveChangesAsync();
         }
+#endif
 
         /// <summary>
         /// Builds the lap list for a whole-team record from the source laps. Only whole lap numbers
@@ -211,6 +213,7 @@ namespace FenraTor.ImportExport.CommandHandlers
             };
         }
 
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
         /// <summary>
         /// Handles synchronising data fetched using API with database for team start list.
         /// </summary>
@@ -282,7 +285,9 @@ namespace FenraTor.ImportExport.CommandHandlers
 
             return await context.SaveChangesAsync();
         }
+#endif
 
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
         /// <summary>
         /// Handles synchronising data fetched using API with database for individual results.
         /// </summary>
@@ -389,10 +394,11 @@ namespace FenraTor.ImportExport.CommandHandlers
             // This is reached for any timing type the switch does not handle.
             throw new InvalidCastException("Invalid TimingType specified");
         }
+#endif
 
         /// <summary>
-        /// Inserts or updates one clock result per source result. The match uses clock type, ISU
-        /// card and competition. It saves straight away, so the rows added here exist before the
+        /// Inserts or updates one clock result per source result. The match uses the clock,
+        /// competitor number and competition. It saves straight away, so the rows added here exist before the
         /// caller's final SaveChanges.
         /// </summary>
         private async Task<int> UpdateClockResult(IDbContext context, int competitionId, Clock clock, IApiResult[] results)
@@ -400,19 +406,19 @@ namespace FenraTor.ImportExport.CommandHandlers
             foreach (var apiResult in results)
             {
                 var resultSummary = await context.Set<ClockResult>().FirstOrDefaultAsync(x =>
-                    x.Clock.ClockTypeDbValue == clock.ClockTypeDbValue && x.Result.Competitor.ISUCard == apiResult.IsuCard &&
+                    x.ClockId == clock.ClockId && x.Result.Competitor.CNR == apiResult.Cnr &&
                     x.Result.CompetitionId == competitionId);
                 if (resultSummary is null)
                 {
                     resultSummary = new ClockResult
                     {
                         Clock = clock,
-                        Result = context.Set<CompetitorResult>().FirstOrDefault(x =>
-                            x.Competitor.ISUCard == apiResult.IsuCard && x.CompetitionId == competitionId)
+                        Result = context.Set<Result>().FirstOrDefault(x =>
+                            x.Competitor.CNR == apiResult.Cnr && x.CompetitionId == competitionId)
                     };
                     context.Set<ClockResult>().Add(resultSummary);
                 }
-                resultSummary.Time = apiResult.FinishTime;
+                resultSummary.Time = apiResult.Time;
                 resultSummary.Rank = apiResult.Rank;
             }
 
@@ -456,7 +462,7 @@ namespace FenraTor.ImportExport.CommandHandlers
             return recordType.ToUpper() switch
             {
                 "PB" => RecordTypes.Personal,
-                "TR" => RecordTypes.Training,
+                "TR" => RecordTypes.Track,
                 "NR" => RecordTypes.National,
                 "ER" => RecordTypes.European,
                 "WR" => RecordTypes.World,
@@ -516,6 +522,7 @@ namespace FenraTor.ImportExport.CommandHandlers
             return await context.SaveChangesAsync();
         }
 
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
         /// <summary>
         /// Handles synchronising data fetched using API with database for masstart start list.
         /// </summary>
@@ -640,6 +647,7 @@ namespace FenraTor.ImportExport.CommandHandlers
 
             return await context.SaveChangesAsync();
         }
+#endif
 
         /// <summary>
         /// Handles synchronising data fetched using API with database for finish photo list.
@@ -659,13 +667,13 @@ namespace FenraTor.ImportExport.CommandHandlers
             // own result type, so a result of another type throws InvalidCastException.
             switch (competition.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                     return await SaveIndividualFinishPhotoList(context, competition, command);
                 case DistanceType.MassStart:
                     return await SaveMassStartFinishPhotoList(context, competition, command);
-                case DistanceType.Pursuit:
+                case DistanceType.TeamPursuit:
                 case DistanceType.TeamSprint:
-                case DistanceType.Relay:
+                case DistanceType.TeamRelay:
                     return await SaveTeamFinishPhotoList(context, competition, command);
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -674,7 +682,7 @@ namespace FenraTor.ImportExport.CommandHandlers
 
         private async Task<int> SaveTeamFinishPhotoList(IDbContext context, Competition competition, SaveFinishPhotoListCommand command)
         {
-            var photoFinishClock = DbEnum.GetDbValue(ClockTypes.PhotoFinish);
+            var photoFinishClock = DbEnum.GetDbValue(ClockTypes.Photofinish);
 
             // Only results that have a photo URL are processed. A result without a stored
             // photo-finish clock result is skipped, and no clock row is created.
@@ -704,7 +712,7 @@ namespace FenraTor.ImportExport.CommandHandlers
         }
         private async Task<int> SaveMassStartFinishPhotoList(IDbContext context, Competition competition, SaveFinishPhotoListCommand command)
         {
-            var photoFinishClock = DbEnum.GetDbValue(ClockTypes.PhotoFinish);
+            var photoFinishClock = DbEnum.GetDbValue(ClockTypes.Photofinish);
 
             var apiResults = command.Results.Where(x => !string.IsNullOrEmpty(x.FinishPhoto)).Cast<ApiMassStartResult>().ToArray();
             var dbResults = await context.Set<ClockResult>()
@@ -731,7 +739,7 @@ namespace FenraTor.ImportExport.CommandHandlers
 
         private async Task<int> SaveIndividualFinishPhotoList(IDbContext context, Competition competition, SaveFinishPhotoListCommand command)
         {
-            var photoFinishClock = DbEnum.GetDbValue(ClockTypes.PhotoFinish);
+            var photoFinishClock = DbEnum.GetDbValue(ClockTypes.Photofinish);
 
             var apiResults = command.Results.Where(x => !string.IsNullOrEmpty(x.FinishPhoto)).Cast<ApiIndividualResult>().ToArray();
             var dbResults = await context.Set<ClockResult>()

@@ -2,9 +2,7 @@ using Newtonsoft.Json.Linq;
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.ImportExport.Commands;
-using FenraTor.ImportExport.Exceptions;
 using FenraTor.ImportExport.Models;
-using FenraTor.Infrastructure.Common;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -89,6 +87,7 @@ namespace FenraTor.ImportExport.CommandHandlers {
                 return await db.SaveChangesAsync();
             }
         }
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
         /// <summary>
         /// Team version of the start list sync. Here, a team missing from the stored results gets a
         /// new Team with all its members as well as a TeamResult.
@@ -185,5 +184,6 @@ namespace FenraTor.ImportExport.CommandHandlers {
                 return await db.SaveChangesAsync();
             }
         }
+#endif
     }
 }

@@ -34,7 +34,7 @@ namespace FenraTor.ImportExport.CommandHandlers
         /// kept results, that are absent from the command are deleted. Returns the row count from
         /// both save steps.
         /// </summary>
-        public async Task<int> Handle(SaveApiIndividualResultsCommand command)
+        public async Task<int> HandleAsync(SaveApiIndividualResultsCommand command)
         {
             var affectedRows = 0;
             using (var db = _db.GetDbContext())
@@ -69,7 +69,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                     clock = new Clock
                     {
                         Name = "API-IMPORT-CLOCK",
-                        ClockType = ClockTypes.API,
+                        ClockType = ClockTypes.Manual,
                         Priority = 1
                     };
                     db.Set<Clock>().Add(clock);

@@ -3,7 +3,6 @@ using FenraTor.ImportExport.Commands;
 using System.Linq;
 using System.Threading.Tasks;
 using FenraTor.DAL.Entities;
-using FenraTor.ImportExport.Models.Downloads;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Interfaces;
 using System;
@@ -109,6 +108,7 @@ namespace FenraTor.ImportExport.CommandHandlers
 			}
 		}
 
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
 		public async Task<int> HandleAsync(SaveApiMassStartResultsCommand command)
 		{
 			using (var db = _db.GetDbContext())
@@ -168,5 +168,6 @@ namespace FenraTor.ImportExport.CommandHandlers
 				return await db.SaveChangesAsync();
 			}
 		}
+#endif
 	}
 }

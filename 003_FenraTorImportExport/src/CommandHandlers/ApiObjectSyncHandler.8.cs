@@ -2,17 +2,11 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
-using FenraTor.API.Apis;
-using FenraTor.API.Containers;
 using FenraTor.API.Model;
 using FenraTor.API.Model.Abstract;
-using FenraTor.API.Strategies;
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
-using FenraTor.DAL.Enumerations;
-using FenraTor.Infrastructure.Events;
 using FenraTor.Infrastructure.Interfaces;
-using FenraTor.Infrastructure.Managers;
 using FenraTor.ImportExport.Commands;
 
 namespace FenraTor.ImportExport.CommandHandlers
@@ -39,7 +33,7 @@ namespace FenraTor.ImportExport.CommandHandlers
 		/// Mass-start import: adds, updates or deletes results and laps for one competition so they
 		/// match the command.
 		/// </summary>
-		public async Task<int> Handle(SaveApiMassStartResultsCommand command)
+		public async Task<int> HandleAsync(SaveApiMassStartResultsCommand command)
 		{
 			var updated = 0;
 			using var db = _db.GetDbContext();
@@ -71,7 +65,7 @@ namespace FenraTor.ImportExport.CommandHandlers
 				clock = new Clock
 				{
 					Name = "API-IMPORT-CLOCK",
-					ClockType = ClockTypes.Direct,
+					ClockType = ClockTypes.Manual,
 					Priority = 1
 				};
 				db.Set<Clock>().Add(clock);
@@ -140,6 +134,7 @@ namespace FenraTor.ImportExport.CommandHandlers
 			return updated;
 		}
 
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
 		/// <summary>
 		/// Record import for one track; an unknown track returns 0 and changes nothing.
 		/// </summary>
@@ -202,5 +197,6 @@ namespace FenraTor.ImportExport.CommandHandlers
 
 			return updated;
 		}
+#endif
 	}
 }

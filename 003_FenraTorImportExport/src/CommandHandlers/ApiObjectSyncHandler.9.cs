@@ -105,6 +105,7 @@ namespace FenraTor.ImportExport.CommandHandlers
             return await context.SaveChangesAsync();
         }
 
+#if OTHER_API_VERSION // another version's handler: reads members the commands/entities lack
         /// <summary>
         /// Saves team records, then one individual record for each team member, inside one
         /// transaction so that a failure leaves no partial import.
@@ -243,6 +244,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                 throw;
             }
         }
+#endif
 
         #endregion
     }

@@ -72,16 +72,16 @@ public partial class ApiObjectSyncHandler :
         switch (command.Competition.Division)
         {
             case "A":
-                competition.Division = Divisions.A;
+                competition.Division = Divisions.Division_A;
                 break;
             case "B":
-                competition.Division = Divisions.B;
+                competition.Division = Divisions.Division_B;
                 break;
             case "J":
                 competition.Division = Divisions.Junior;
                 break;
             case "N":
-                competition.Division = Divisions.Novice;
+                competition.Division = Divisions.NeoSenior;
                 break;
         }
         // Officials must be imported beforehand; if the id is not found the referee is set to

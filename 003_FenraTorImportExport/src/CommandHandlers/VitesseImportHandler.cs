@@ -1,6 +1,8 @@
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
+using FenraTor.ImportExport.Commands;
 using FenraTor.ImportExport.Commands.Vitesse;
+using FenraTor.ImportExport.Support;
 using FenraTor.ImportExport.Models.Vitesse;
 using FenraTor.Infrastructure.Interfaces;
 using System.Data.Entity;
@@ -9,14 +11,16 @@ using System.Data.Entity;
 namespace FenraTor.ImportExport.CommandHandlers
 {
     /// <summary>
-    /// Handles the four import commands for the external timing system. Competitors must be
+    /// Handles the import commands for the external timing system. Competitors must be
     /// imported before races, and competitions before either race import, because the race handlers
     /// look both up with First() and throw when they are missing.
     /// </summary>
     public class VitesseImportHandler : IAppAsyncCommandHandler<SaveVitesseCompetitorsCommand>,
         IAppAsyncCommandHandler<SaveVitesseCompetitionsCommand>,
         IAppAsyncCommandHandler<SaveVitesseIndividualRacesCommand>,
-        IAppAsyncCommandHandler<SaveVitesseTeamRacesCommand>
+        IAppAsyncCommandHandler<SaveVitesseTeamRacesCommand>,
+        IAppAsyncCommandHandler<SaveVitesseMassStartRacesCommand>,
+        IAppAsyncCommandHandler<SaveVitesseEventFileCommand>
     {
         private readonly IDbContextFactory _db;
 
@@ -49,7 +53,7 @@ namespace FenraTor.ImportExport.CommandHandlers
             if (competition == null)
             {
                 var distances = Distance.All()
-                    .Where(x => x.DistanceType == DistanceType.Sprint || x.DistanceType == DistanceType.Team)
+                    .Where(x => x.DistanceType == DistanceType.TeamSprint || x.DistanceType == DistanceType.TeamPursuit)
                     .ToList();
                 competition = new Competition
                 {
@@ -82,7 +86,7 @@ namespace FenraTor.ImportExport.CommandHandlers
             if (competition == null)
             {
                 var distances = Distance.All()
-                    .Where(x => x.DistanceType == DistanceType.LongDistance)
+                    .Where(x => x.DistanceType == DistanceType.MassStart)
                     .ToList();
                 competition = new Competition
                 {
@@ -91,7 +95,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                     Name = massStartCompetition.Name,
                     ScheduleTime = massStartCompetition.Date,
                     Category = GetCategory(massStartCompetition.Gender),
-                    Distance = distances.FirstOrDefault(x => x.Laps == massStartCompetition.Distance) ?? new Distance("TP_8LAPS")
+                    Distance = distances.FirstOrDefault(x => x.Laps == massStartCompetition.Distance) ?? new Distance(Distance.MS_16LAPS)
                 };
                 context.Set<Competition>().Add(competition);
             }
@@ -122,9 +126,10 @@ namespace FenraTor.ImportExport.CommandHandlers
 
         /// <summary>
         /// Replaces the timing system's race numbers with consecutive start numbers in race order.
-        /// Ordering uses the incoming race number, then the armband's stored value. An Outer that
-        /// follows a Skate shares its number, because both skate in the same pair. A lone Outer, or
-        /// an Outer after another Outer, takes the next number. Quad armbands always share the
+        /// Ordering uses the incoming race number, then the armband's stored value. An outer (red)
+        /// that follows an inner (white) shares its number, because both skate in the same pair. A
+        /// lone outer, or an outer after another outer, takes the next number. Quad armbands
+        /// (yellow, blue) always share the
         /// previous number. For example, race 1 with inner and outer, then race 2 with only an
         /// outer, gives 1, 1, 2.
         /// </summary>
@@ -145,16 +150,16 @@ namespace FenraTor.ImportExport.CommandHandlers
 
                 switch (item.Armband)
                 {
-                    case Armbands.Skate:
+                    case Armbands.White:
                         item.StartNumber = previousResult.StartNumber + 1;
                         break;
-                    case Armbands.Outer:
-                        if (previousResult.Armband == Armbands.Skate)
+                    case Armbands.Red:
+                        if (previousResult.Armband == Armbands.White)
                             {item.StartNumber = previousResult.StartNumber;}
                         else { item.StartNumber = previousResult.StartNumber + 1; }
                         break;
-                    case Armbands.QuadrupleSkate:
-                    case Armbands.QuadrupleOuter:
+                    case Armbands.Yellow:
+                    case Armbands.Blue:
                         item.StartNumber = previousResult.StartNumber;
                         break;
                 }
@@ -174,7 +179,7 @@ namespace FenraTor.ImportExport.CommandHandlers
             switch (individualCompetitionGender.ToLower())
             {
                 case "ladies":
-                    return Categories.Ladies;
+                    return Categories.Women;
                 case "men":
                     return Categories.Men;
                 case "mixed":
@@ -320,7 +325,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                         {
                             CompetitionId = competition.CompetitionId,
                             CompetitorId = competitors.First(x => x.CNR == race.Inner.Number).CompetitorId,
-                            Armband = race.Quad == 2 ? Armbands.QuadrupleSkate : Armbands.Skate,
+                            Armband = race.Quad == 2 ? Armbands.Yellow : Armbands.White,
                             StartNumber = race.Number,
                         });
                     }
@@ -331,7 +336,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                         {
                             CompetitionId = competition.CompetitionId,
                             CompetitorId = competitors.First(x => x.CNR == race.Outer.Number).CompetitorId,
-                            Armband = race.Quad == 2 ? Armbands.QuadrupleOuter : Armbands.Outer,
+                            Armband = race.Quad == 2 ? Armbands.Blue : Armbands.Red,
                             StartNumber = race.Number
                         });
                     }
@@ -496,10 +501,10 @@ namespace FenraTor.ImportExport.CommandHandlers
                         }
 
                         // Both teams of a race share the race number. The crossing team gets the
-                        // Skate armband and the finishing team gets the Outer armband. Team races
+                        // inner (white) armband and the finishing team gets the outer (red) one. Team races
                         // are not renumbered.
                         result.StartNumber = vRace.Number;
-                        result.Armband = Armbands.Skate;
+                        result.Armband = Armbands.White;
                     }
 
                     if (vRace.Finishing != null)
@@ -519,7 +524,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                         }
 
                         result.StartNumber = vRace.Number;
-                        result.Armband = Armbands.Outer;
+                        result.Armband = Armbands.Red;
                     }
                 }
 
@@ -528,6 +533,70 @@ namespace FenraTor.ImportExport.CommandHandlers
             }
         }
 
+
+        #endregion
+
+        #region SaveVitesseMassStartRacesCommand
+
+        /// <summary>
+        /// Makes the competition's mass start results match the start list: each skater (an event
+        /// competitor with that CNR) gets the race number as start number and the helmet as cap
+        /// number; results of competitors no longer listed are deleted.
+        /// </summary>
+        public async Task<int> HandleAsync(SaveVitesseMassStartRacesCommand command)
+        {
+            using var context = _db.GetDbContext();
+            var competition = context.Set<Competition>().First(x => x.EventId == command.EventId && x.ScheduleNumber == command.ScheduleNr);
+            var competitors = await context.Set<IndividualCompetitor>().Where(x => x.EventId == competition.EventId).ToListAsync();
+            var results = await context.Set<MassStartResult>().Where(x => x.CompetitionId == competition.CompetitionId).ToListAsync();
+
+            var competitorIds = new List<int>();
+            foreach (var race in command.Races.Where(x => x.Skater != null))
+            {
+                var competitorId = competitors.First(x => x.CNR == race.Skater.Number).CompetitorId;
+                competitorIds.Add(competitorId);
+                var result = results.FirstOrDefault(x => x.CompetitorId == competitorId);
+                if (result == null)
+                {
+                    result = new MassStartResult { CompetitionId = competition.CompetitionId, CompetitorId = competitorId };
+                    results.Add(result);
+                    context.Set<MassStartResult>().Add(result);
+                }
+
+                result.StartNumber = race.Number;
+                result.CapNumber = race.Helmet;
+            }
+
+            context.Set<MassStartResult>().RemoveRange(results.Where(x => !competitorIds.Contains(x.CompetitorId)));
+            return await context.SaveChangesAsync();
+        }
+
+        #endregion
+
+        #region SaveVitesseEventFileCommand
+
+        /// <summary>
+        /// Imports a whole event file: competitors, then competitions, then each race's start list.
+        /// Returns the sum of the rows written by these steps.
+        /// </summary>
+        public async Task<int> HandleAsync(SaveVitesseEventFileCommand command)
+        {
+            var eventFile = await VitesseReader.ReadEventFileAsync(command.EventFilePath);
+            var count = await HandleAsync(new SaveVitesseCompetitorsCommand(command.EventId, eventFile.Skaters.ToArray()));
+            count += await HandleAsync(new SaveVitesseCompetitionsCommand(command.EventId, eventFile.Races.ToArray()));
+            foreach (var race in eventFile.Races)
+            {
+                count += race switch
+                {
+                    IndividualVitesseCompetition individual => await HandleAsync(new SaveVitesseIndividualRacesCommand(command.EventId, individual.Id, individual.StartList.ToArray())),
+                    TeamVitesseCompetition team => await HandleAsync(new SaveVitesseTeamRacesCommand(command.EventId, team.Id, team.StartList.ToArray())),
+                    MassStartVitesseCompetition massStart => await HandleAsync(new SaveVitesseMassStartRacesCommand(command.EventId, massStart.Id, massStart.StartList.ToArray())),
+                    _ => 0
+                };
+            }
+
+            return count;
+        }
 
         #endregion
     }

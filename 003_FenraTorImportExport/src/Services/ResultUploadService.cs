@@ -39,19 +39,19 @@ public sealed class ResultUploadService
 			.SingleOrDefaultAsync(x => x.Event.IsuId == isuId && x.ScheduleNumber == scheduleNumber);
 		if (competition is null) throw new InvalidOperationException($"Local competition not found: {isuId}, {scheduleNumber}.");
 
-		// Team, mixed dual team and relay team distances all share the team result format and
+		// Team pursuit, team sprint and relay distances all share the team result format and
 		// comparer.
 		switch (competition.Distance.DistanceType)
 		{
-			case DistanceType.Individual:
+			case DistanceType.IndividualDistance:
 				List<ApiIndividualResult> individualResults = await ReadIndividualResults(context, competition);
 				return await SynchronizeAsync(isuId, scheduleNumber, individualResults, new ApiIndividualResultComparer());
 			case DistanceType.MassStart:
 				List<ApiMassStartResult> massStartResults = await ReadMassStartResults(context, competition);
 				return await SynchronizeAsync(isuId, scheduleNumber, massStartResults, new ApiMassStartResultComparer());
-			case DistanceType.Team:
-			case DistanceType.MixedDualTeam:
-			case DistanceType.RelayTeam:
+			case DistanceType.TeamPursuit:
+			case DistanceType.TeamSprint:
+			case DistanceType.TeamRelay:
 				List<ApiTeamResult> teamResults = await ReadTeamResults(context, competition);
 				return await SynchronizeAsync(isuId, scheduleNumber, teamResults, new ApiTeamResultComparer());
 			default:
@@ -63,7 +63,7 @@ public sealed class ResultUploadService
 	/// Reconciles the server's collection with the local results: results present on both sides are updated,
 	/// new ones created, and ones missing locally deleted.
 	/// </summary>
-	private async Task<int> SynchronizeAsync<T>(
+	internal async Task<int> SynchronizeAsync<T>(
 		string isuId, int scheduleNumber, List<T> results, IEqualityComparer<T> comparer) where T : ApiResult, new()
 	{
 		List<T> serverResults = await _api.ResultListEndPointAsync<T>(isuId, scheduleNumber);

@@ -92,7 +92,7 @@ internal static class TimingReportLoader
         // DistinctBy in Create and the final-lap lookup keep the first match, so the most recently
         // modified time wins.
         var finishes = await clockResults
-            .Where(x => x.Time > 0 && x.Status == ResultStatus.Pending)
+            .Where(x => x.Time > 0 && x.Status == ResultStatus.Finished)
             .OrderByDescending(x => x.Modified).ThenByDescending(x => x.ClockResultId)
             .Select(x => new { x.ResultId, x.ClockId, Time = x.Time!.Value })
             .ToListAsync()
@@ -147,7 +147,7 @@ internal static class TimingReportLoader
 
         TimingPoint ToLap(Result entrant, int clockId, decimal lap, bool finish, decimal seconds, PulseTypes? pulseType) =>
             new(entrant.CompetitionId, entrant.CompetitorId, clockId, lap, finish, seconds,
-                clockTypes[clockId] == ClockTypes.CompetitionClock && pulseType != PulseTypes.Transponder2
+                clockTypes[clockId] == ClockTypes.Optical && pulseType != PulseTypes.ManualPassing
                     ? GetOpticalCell(entrant, competitionInfo[entrant.CompetitionId].Competition.Distance, lap)
                     : OpticalCell.Unknown);
 
@@ -163,7 +163,7 @@ internal static class TimingReportLoader
 
             // A mass start's finish is dropped when its crossings never reach the final lap,
             // unless it was taken on the manual clock.
-            if (entrant is MassStartResult && clockTypes[finish.ClockId] != ClockTypes.ManualClock
+            if (entrant is MassStartResult && clockTypes[finish.ClockId] != ClockTypes.Manual
                 && crossings.Any() && file is null)
             {
                 continue;
@@ -231,7 +231,7 @@ internal static class TimingReportLoader
         result.StartNumber,
         result switch
         {
-            IndividualResult x => x.StartLane == Lanes.Inside ? "IN" : "OUT",
+            IndividualResult x => x.StartLane == Lanes.Inner ? "IN" : "OUT",
             TeamResult x => x.StartLocationDisplay,
             _ => null
         },
@@ -239,17 +239,17 @@ internal static class TimingReportLoader
         result is MassStartResult m && m.CapNumber > 0 ? m.CapNumber : null,
         identity.Name,
         identity.Country,
-        result.Status == ResultStatus.Pending ? "FIN" : result.StatusShortCode,
-        result.Status is null or ResultStatus.Pending && result.Time > 0 ? result.Time : null);
+        result.Status == ResultStatus.Finished ? "FIN" : result.StatusShortCode,
+        result.Status is null or ResultStatus.Finished && result.Time > 0 ? result.Time : null);
 
     private static OpticalCell GetOpticalCell(Result entrant, Distance? distance, decimal lap) => (entrant, distance?.TotalDistance) switch
     {
         (IndividualResult x, { } total) when lap > 0 && lap == decimal.Truncate(lap)
-            => IndividualResult.GetLane(x.StartLane, (int) lap, total) != Lanes.Inside
+            => IndividualResult.GetLane(x.StartLane, (int) lap, total) != Lanes.Inner
                 ? OpticalCell.Outer
                 : OpticalCell.Inner,
         // For a team, start locations alternate; odd is the outer location.
-        (TeamResult x, _) when lap > 0 && distance?.DistanceType is DistanceType.Relay or DistanceType.TeamPursuit
+        (TeamResult x, _) when lap > 0 && distance?.DistanceType is DistanceType.TeamRelay or DistanceType.TeamPursuit
             => (int) (((int) x.StartLocation + lap * 2) % 2) != 0 ? OpticalCell.Outer : OpticalCell.Inner,
         _ => OpticalCell.Unknown
     };

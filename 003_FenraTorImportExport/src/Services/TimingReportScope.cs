@@ -11,15 +11,20 @@ internal sealed class TimingReportScope
 
     public static IReadOnlyList<ClockTypes> ClockTypesInReport { get; } =
     [
-        ClockTypes.EpsonDll,
-        ClockTypes.OmigaXml,
-        ClockTypes.AlgeXml,
+        ClockTypes.Optical,
+        ClockTypes.Transponder,
+        ClockTypes.Photofinish,
+        ClockTypes.Competition,
     ];
 
     public static IReadOnlyList<(TimingPair Pair, ClockTypes Reference, ClockTypes Candidate)> Pairs { get; } =
     [
-        (TimingPair.AlgeEpson, ClockTypes.AlgeXml, ClockTypes.EpsonDll),
-        (TimingPair.EpsonOmega, ClockTypes.EpsonDll, ClockTypes.OmigaXml),
+        (TimingPair.OpticalTransponder, ClockTypes.Optical, ClockTypes.Transponder),
+        (TimingPair.OpticalPhotoFinish, ClockTypes.Optical, ClockTypes.Photofinish),
+        (TimingPair.TransponderPhotoFinish, ClockTypes.Transponder, ClockTypes.Photofinish),
+        (TimingPair.OpticalCompetition, ClockTypes.Optical, ClockTypes.Competition),
+        (TimingPair.TransponderCompetition, ClockTypes.Transponder, ClockTypes.Competition),
+        (TimingPair.PhotoFinishCompetition, ClockTypes.Photofinish, ClockTypes.Competition),
     ];
 
     public TimingReportScope(IEnumerable<TimingClock> clocks, IEnumerable<TimingPoint> points)

@@ -2,7 +2,6 @@ using GemBox.Spreadsheet;
 using FenraTor.DAL.Entities;
 using System.Globalization;
 using static GemBox.Spreadsheet.SpreadsheetColor;
-using static GemBox.Spreadsheet.UnderlineStyle;
 
 namespace FenraTor.ImportExport.Services;
 
@@ -204,8 +203,8 @@ internal static class TimingReportWorkbook
                 Stats(sheet, 11 + row, first, scope.Statistics(pair, optical[row]));
             // Transponder and PhotoFinish comparisons against the same right-hand clock fill rows
             // 14 and 15 of that block; the optical rows use 11-13.
-            foreach (var other in Pairs.Where(x => x.Left != ClockTypes.OpticBarrierBoth && x.Right == right))
-                Stats(sheet, other.Left == ClockTypes.TransponderBox ? 14 : 15, first, scope.Statistics(other.Pair));
+            foreach (var other in Pairs.Where(x => x.Left != ClockTypes.Optical && x.Right == right))
+                Stats(sheet, other.Left == ClockTypes.Transponder ? 14 : 15, first, scope.Statistics(other.Pair));
         }
 
         Band(sheet, 16, 0, DetailGroupRow, Method, Stripe, Ink);
@@ -360,7 +359,7 @@ internal static class TimingReportWorkbook
         cell.Hyperlink.Location = "'" + tab.Replace("'", "''") + "'!A1";
         cell.Hyperlink.IsExternal = false;
         cell.Style.Font.Color = Teal;
-        cell.Style.Font.UnderlineStyle = Single;
+        cell.Style.Font.UnderlineStyle = UnderlineStyle.Single;
     }
 
     private static string CompetitionName(TimingCompetition competition, ISet<string> used)
@@ -385,19 +384,19 @@ internal static class TimingReportWorkbook
     }
 
     private static string PairLabel(ClockTypes left, ClockTypes right) =>
-        (left == ClockTypes.OpticBarrierBoth ? "Optical BOTH" : ClockLabel(left)) + " vs " + ClockLabel(right);
+        (left == ClockTypes.Optical ? "Optical BOTH" : ClockLabel(left)) + " vs " + ClockLabel(right);
 
     private static string ClockLabel(ClockTypes type) => type switch
     {
-        ClockTypes.PhotoFinish => "PhotoFinish",
-        ClockTypes.CompetitionClock => "Competition clock",
+        ClockTypes.Photofinish => "PhotoFinish",
+        ClockTypes.Competition => "Competition clock",
         _ => type.ToString()
     };
 
     private static readonly string[] Metrics = ["N", "Mean (s)", "Mode (s)", "P95 (s)"];
     private static readonly IReadOnlyList<(TimingPair Pair, ClockTypes Left, ClockTypes Right)> Pairs = TimingReportScope.Pairs;
     private static readonly (TimingPair Pair, ClockTypes Left, ClockTypes Right)[] OpticalPairs =
-        Pairs.Where(x => x.Left == ClockTypes.OpticBarrierBoth).ToArray();
+        Pairs.Where(x => x.Left == ClockTypes.Optical).ToArray();
     private static readonly SpreadsheetColor Navy = FromArgb(22, 43, 67);
     private static readonly SpreadsheetColor Teal = FromArgb(18, 100, 103);
     private static readonly SpreadsheetColor Pale = FromArgb(231, 241, 246);

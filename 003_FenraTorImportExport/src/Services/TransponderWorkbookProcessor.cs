@@ -19,17 +19,3 @@ internal enum TimingPair
     TransponderCompetition,
     PhotoFinishCompetition,
 }
-
-/// <summary>
-/// Problems found while checking an imported transponder inventory workbook.
-/// </summary>
-public enum TransponderWorkbookErrorKind
-{
-    MissingHeader,
-    DuplicateHeader,
-    EmptyInventory,
-    InvalidId,
-    InvalidCode,
-    DuplicateId,
-    DuplicateCode,
-}

@@ -101,7 +101,7 @@ namespace FenraTor.ImportExport.ViewModels
                 {
                     // A mass start is one heat, so it gets a single line with heat number 1
                     // whatever its results hold.
-                    if (competition.Distance.DistanceType == DistanceType.MS)
+                    if (competition.Distance.DistanceType == DistanceType.MassStart)
                     {
                         content.AppendLine($"{competition.ScheduleNumber}, 1, 1");
                     }
@@ -147,7 +147,7 @@ namespace FenraTor.ImportExport.ViewModels
                     {
                         // Cast assumes every result of a single-track distance is an
                         // IndividualResult; any other type throws InvalidCastException.
-                        case DistanceType.ST:
+                        case DistanceType.IndividualDistance:
                         {
                                 // ReSharper disable once PossibleMultipleEnumeration
                             foreach (var result in competition.Results.Cast<IndividualResult>()
@@ -156,7 +156,7 @@ namespace FenraTor.ImportExport.ViewModels
                                 var skater = result.Competitor as IndividualCompetitor;
                                 // Integer division pairs lanes: armbands 0 and 1 give 1, 2 and 3
                                 // give 2.
-                                var placementPerDistance = result.Armband / 2 + 1;
+                                var placementPerDistance = result.ArmbandDbValue / 2 + 1;
                                 // Results are ordered by start number, so the header line is
                                 // written once before the first skater of each pair.
                                 if (current != result.StartNumber)
@@ -168,12 +168,12 @@ namespace FenraTor.ImportExport.ViewModels
                                 // Armband is shifted by one so the lane is 1-based, e.g. armband 0
                                 // writes lane 1.
                                 content.AppendLine(
-                                    $",{result.Competitor.CNR}, {result.Armband + 1}, {skater?.Skater.LastName} ({skater?.Skater.Country.Code}), {skater?.Skater.FirstName}, {placementPerDistance}");
+                                    $",{result.Competitor.CNR}, {result.ArmbandDbValue + 1}, {skater?.Skater.LastName} ({skater?.Skater.Country.Code}), {skater?.Skater.FirstName}, {placementPerDistance}");
                             }
 
                             break;
                         }
-                        case DistanceType.MS:
+                        case DistanceType.MassStart:
                             {
                                 // A mass start has one header with heat 1 and no grouping by start
                                 // number; skaters are listed by start number, then cap.
@@ -192,9 +192,9 @@ namespace FenraTor.ImportExport.ViewModels
                             }
                         // Team distances write "TEAM" where a first name would go, matching the
                         // people file.
-                        case DistanceType.Tripple:
-                        case DistanceType.Double:
-                        case DistanceType.Relay:
+                        case DistanceType.TeamPursuit:
+                        case DistanceType.TeamSprint:
+                        case DistanceType.TeamRelay:
                             {
                                 // ReSharper disable once PossibleMultipleEnumeration
                                 foreach (var result in competition.Results.Cast<TeamResult>().OrderBy(x => x.StartNumber)
@@ -208,7 +208,7 @@ namespace FenraTor.ImportExport.ViewModels
                                     }
 
                                     content.AppendLine(
-                                        $",{result.Competitor.CNR}, {result.Armband + 1}, {team?.Name}, {"TEAM"}, {team?.Country.Code}");
+                                        $",{result.Competitor.CNR}, {result.ArmbandDbValue + 1}, {team?.Name}, {"TEAM"}, {team?.Country.Code}");
                                 }
 
                                 break;

@@ -132,8 +132,8 @@ namespace FenraTor.ImportExport.ViewModels
 
             // Loads the competitors into the same context so the lap's Result.Competitor can
             // resolve to the concrete individual or team type used for column 8.
-            if (competition.Distance.DistanceType == DistanceType.Individual_500 ||
-                competition.Distance.DistanceType == DistanceType.Individual_1000)
+            if (competition.Distance.DistanceType == DistanceType.IndividualDistance ||
+                competition.Distance.DistanceType == DistanceType.MassStart)
             {
                 context.Set<IndividualCompetitor>().Include(x => x.Skater).Where(x => x.EventId == competition.EventId)
                     .Load();
@@ -161,7 +161,7 @@ namespace FenraTor.ImportExport.ViewModels
             worksheet.Columns[5].Style.NumberFormat = "0.0000";
             worksheet.Cells[1, 6].Value = "RawData";
             worksheet.Cells[1, 7].Value = "Created";
-            worksheet.Cells[1, 8].Value = competition.Distance.DistanceType == DistanceType.Individual_1000 || competition.Distance.DistanceType == DistanceType.Individual_500 ? "Skater" : "Team";
+            worksheet.Cells[1, 8].Value = competition.Distance.DistanceType == DistanceType.MassStart || competition.Distance.DistanceType == DistanceType.IndividualDistance ? "Skater" : "Team";
             worksheet.Cells[1, 9].Value = "Lap";
             worksheet.Cells[1, 10].Value = "SplitTime";
             // Text format keeps the display-time string from being reinterpreted as a number or a
@@ -183,8 +183,8 @@ namespace FenraTor.ImportExport.ViewModels
                 var clockLap = clockLaps.FirstOrDefault(x => x.PulseId == pulse.PulseId);
                 if (clockLap != null)
                 {
-                    if (competition.Distance.DistanceType == DistanceType.Individual_500 ||
-                        competition.Distance.DistanceType == DistanceType.Individual_1000)
+                    if (competition.Distance.DistanceType == DistanceType.IndividualDistance ||
+                        competition.Distance.DistanceType == DistanceType.MassStart)
                     {
                         // Null when the competitor is not an IndividualCompetitor, which leaves
                         // the cell empty.

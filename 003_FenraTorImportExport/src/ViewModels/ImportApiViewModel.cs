@@ -145,7 +145,7 @@ namespace FenraTor.ImportExport.ViewModels
             UploadResultsCommand.RaiseCanExecuteChanged();
             try
             {
-                var service = new ResultUploadService(_resultApiClient);
+                var service = new ResultUploadService(_appContext.GetDbContext, _resultApiClient);
                 await Execute(() => service.UploadAsync(SelectedEvent.IsuId, competition.ScheduleNumber),
                     $"Upload Results {competition.ScheduleNumber}");
             }
@@ -162,13 +162,13 @@ namespace FenraTor.ImportExport.ViewModels
             List<IApiResult> finishPhotos;
             switch (competition)
             {
-                case ApiCompetitionType.IndividualDistance:
+                case ApiCompetitionType.Individual:
                     var individualResults = await _resultApiClient.ResultListEndPointAsync<ApiIndividualResult>(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber);
                     finishPhotos = individualResults.Cast<IApiResult>().ToList();
                     break;
                 case ApiCompetitionType.TeamPursuit:
                 case ApiCompetitionType.TeamSprint:
-                case ApiCompetitionType.RelayDistance:
+                case ApiCompetitionType.TeamRelay:
                     var teamResults = await _resultApiClient.ResultListEndPointAsync<ApiTeamResult>(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber);
                     finishPhotos = teamResults.Cast<IApiResult>().ToList();
                     break;
@@ -497,7 +497,7 @@ namespace FenraTor.ImportExport.ViewModels
                     var apiCompetitors = await _resultApiClient.CompetitorListEndPointAsync(SelectedEvent.IsuId);
                     skaterIds = apiCompetitors.Select(x => x.Skater.Id).ToList();
                     break;
-                case ApiCompetitionType.IndividualDistance:
+                case ApiCompetitionType.Individual:
                     var competitors = await _resultApiClient.CompetitorListEndPointAsync(SelectedEvent.IsuId);
                     var results = await _resultApiClient.ResultListEndPointAsync<ApiIndividualResult>(SelectedEvent.IsuId, competition.ScheduleNumber);
                     skaterIds = competitors.Where(x => results.Select(y => y.Identifier).Contains(x.Identifier)).Select(x => x.Skater.Id).ToList();
@@ -800,7 +800,7 @@ namespace FenraTor.ImportExport.ViewModels
         {
             switch (SelectedCompetition.CompetitionType())
             {
-                case ApiCompetitionType.IndividualDistance:
+                case ApiCompetitionType.Individual:
                     var startListItem = (await _resultApiClient.ResultListEndPointAsync<ApiIndividualResult>(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber)).Select(x => new StartListItem
                     {
                         Armband = (Armbands)x.ArmbandToInt,
@@ -826,7 +826,7 @@ namespace FenraTor.ImportExport.ViewModels
                         SelectedCompetition.ScheduleNumber, massStart));
                 case ApiCompetitionType.TeamPursuit:
                 case ApiCompetitionType.TeamSprint:
-                case ApiCompetitionType.RelayDistance:
+                case ApiCompetitionType.TeamRelay:
                     var teamStartlistItem = (await _resultApiClient.ResultListEndPointAsync<ApiTeamResult>(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber)).Select(x => new StartListItem
                     {
                         Armband = (Armbands)x.ArmbandToInt,
@@ -849,7 +849,7 @@ namespace FenraTor.ImportExport.ViewModels
         {
             switch (SelectedCompetition.CompetitionType())
             {
-                case ApiCompetitionType.IndividualDistance:
+                case ApiCompetitionType.Individual:
                     var individualResults = await _resultApiClient.ResultListEndPointAsync<ApiIndividualResult>(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber);
                     var saveIndividual = new SaveApiIndividualResultsCommand(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber, individualResults.ToArray());
                     return await _handler.HandleAsync(saveIndividual);
@@ -859,7 +859,7 @@ namespace FenraTor.ImportExport.ViewModels
                     return await _handler.HandleAsync(saveMassStart);
                 case ApiCompetitionType.TeamPursuit:
                 case ApiCompetitionType.TeamSprint:
-                case ApiCompetitionType.RelayDistance:
+                case ApiCompetitionType.TeamRelay:
                 default:
                     return 0;
             }

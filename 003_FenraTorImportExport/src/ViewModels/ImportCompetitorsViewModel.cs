@@ -48,7 +48,7 @@ namespace FenraTor.ImportExport.ViewModels
         public static DataTable GetDataTable()
         {
             var dataTable = new DataTable(@"competitorData");
-            dataTable.Columns.AddRange(
+            dataTable.Columns.AddRange(new[] {
                 new DataColumn(@"cnr"),
                 new DataColumn(@"firstname"),
                 new DataColumn(@"lastname"),
@@ -59,7 +59,7 @@ namespace FenraTor.ImportExport.ViewModels
                 new DataColumn(@"isuid"),
                 new DataColumn(@"club"),
                 new DataColumn(@"teamsponsor"),
-                new DataColumn(@"city"));
+                new DataColumn(@"city") });
 
             return dataTable;
         }
@@ -86,8 +86,8 @@ namespace FenraTor.ImportExport.ViewModels
             // unchanged.
             switch (((string)row[@"gender"]).ToUpper())
             {
-                case "F": skater.Gender = Genders.F; break;
-                case "M": skater.Gender = Genders.M; break;
+                case "F": skater.Gender = Genders.Female; break;
+                case "M": skater.Gender = Genders.Male; break;
             }
             skater.Country = new Country((string)row[@"country"]);
             // Parsed with the current culture, matching how ReadData formats spreadsheet dates.
@@ -112,8 +112,7 @@ namespace FenraTor.ImportExport.ViewModels
 
             if (competitor == null)
             {
-                // EventId is not set here on the new competitor.
-                competitor = new IndividualCompetitor { CNR = cnr };
+                competitor = new IndividualCompetitor { CNR = cnr, EventId = AppContext.SelectedEvent.EventId };
                 context.Set<IndividualCompetitor>().Add(competitor);
             }
             competitor.Skater = skater;

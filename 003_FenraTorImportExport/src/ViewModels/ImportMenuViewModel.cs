@@ -11,14 +11,12 @@ using FenraTor.ImportExport.Resources.I18N;
 using Prism.Services.Dialogs;
 using FenraTor.DAL.Abstract;
 using FenraTor.Infrastructure;
-using Vitesse.Import.ViewModels;
 using ViewModel = FenraTor.Infrastructure.ViewModel;
 using Prism.Commands;
 using FenraTor.Infrastructure.Interfaces;
 
 using FenraTor.Infrastructure.Services;
 using FenraTor.Infrastructure.Controls.MessageBox;
-using FenraTor.DAL.Entities.API;
 using Newtonsoft.Json;
 
 namespace FenraTor.ImportExport.ViewModels
@@ -161,6 +159,10 @@ namespace FenraTor.ImportExport.ViewModels
 
         private void ExecuteScgImport()
         {
+            _dialogService.ShowDialog(nameof(ImportScgViewModel), new DialogParameters
+            {
+                { "title", _resourceManager.GetString("ImportScgWindow_Title") }
+            }, null);
         }
 
         private void ExecuteApiImport()
@@ -188,7 +190,7 @@ namespace FenraTor.ImportExport.ViewModels
         }
 
 
-        private bool ReadFile(DataTable dataTable, string file)
+        internal bool ReadFile(DataTable dataTable, string file)
         {
             // Only the active worksheet is read; other sheets in the file are ignored.
             var sheet = ExcelFile.Load(file).Worksheets.ActiveWorksheet;

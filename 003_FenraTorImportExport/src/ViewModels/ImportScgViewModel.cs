@@ -131,7 +131,7 @@ namespace FenraTor.ImportExport.ViewModels
 
             var competitionMapper = MapBuilder<Competition>.MapNoProperties();
             // Category 1 in the timing database means female. Any other value is treated as male.
-            competitionMapper.Map(x => x.Category).WithFunc(record => Convert.ToInt32(record["Category"]) == 1 ? Categories.Female : Categories.Male);
+            competitionMapper.Map(x => x.Category).WithFunc(record => Convert.ToInt32(record["Category"]) == 1 ? Categories.Women : Categories.Men);
             competitionMapper.Map(x => x.Distance).WithFunc(record => new Distance(_distanceDictionary[Convert.ToInt32(record["DistanceMeters"])]));
             competitionMapper.Map(x => x.Division).WithFunc(record =>
             {
@@ -140,7 +140,7 @@ namespace FenraTor.ImportExport.ViewModels
                 if(scgEvent.ScgId >= 10) 
                     return default(Divisions?);
 
-                return Convert.ToInt32(record["groep"]) == 1 ? Divisions.A : Divisions.B;
+                return Convert.ToInt32(record["groep"]) == 1 ? Divisions.Division_A : Divisions.Division_B;
             });
             // The race is attached to the event selected in this application, not to the timing
             // database's event id.
@@ -279,7 +279,7 @@ namespace FenraTor.ImportExport.ViewModels
                         {
                             CompetitionId = _competitionId,
                             CompetitorId = innerComp.CompetitorId,
-                            Armband = Armbands.Inner,
+                            Armband = Armbands.White,
                             StartNumber = Convert.ToInt32(reader["DrawNr"])
                         };
                         results.Add(innerResult);
@@ -293,7 +293,7 @@ namespace FenraTor.ImportExport.ViewModels
                         {
                             CompetitionId = _competitionId,
                             CompetitorId = outerComp.CompetitorId,
-                            Armband = Armbands.Outer,
+                            Armband = Armbands.Red,
                             StartNumber = Convert.ToInt32(reader["DrawNr"])
                         };
 
@@ -406,7 +406,7 @@ namespace FenraTor.ImportExport.ViewModels
         private List<IndividualRecord> GetPersonalBest(List<Skater> skaters)
         {
             var pbMapper = MapBuilder<IndividualRecord>.MapNoProperties()
-                .Map(x => x.RecordType).WithFunc(row => RecordTypes.PersonalBest)
+                .Map(x => x.RecordType).WithFunc(row => RecordTypes.Personal)
                 .Map(x => x.Distance).WithFunc(row => new Distance($"ID_{row["Distance"]}"))
                 .Map(x => x.Date).ToColumn("Date")
                 .Map(x => x.EventName).ToColumn("Location")
@@ -516,10 +516,10 @@ namespace FenraTor.ImportExport.ViewModels
                 var resultContext = dbContext.Set<IndividualResult>();
                 foreach (var competition in competitions)
                 {
-                    // Existing results are wiped only if at least one is not official. A race
-                    // whose results are all official keeps them, and the draw is merged in by
+                    // Existing results are wiped only while the local competition is not official. An
+                    // official competition keeps its results, and the draw is merged in by
                     // competition and competitor.
-                    if (resultContext.Any(x => x.CompetitionId == competition.CompetitionId && x.Status != ResultStatus.Official))
+                    if (resultContext.Any(x => x.CompetitionId == competition.CompetitionId && !x.Competition.IsOfficial))
                     {
                         resultContext.RemoveRange(resultContext.Where(x => x.CompetitionId == competition.CompetitionId).ToArray());
                         dbContext.SaveChanges();

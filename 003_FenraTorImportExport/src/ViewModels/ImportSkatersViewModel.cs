@@ -26,7 +26,7 @@ namespace FenraTor.ImportExport.ViewModels
         public static DataTable GetDataTable()
         {
             var dataTable = new DataTable(@"skaterData");
-            dataTable.Columns.AddRange(
+            dataTable.Columns.AddRange(new[] {
                 new DataColumn(@"isuid") { AllowDBNull = true, Unique = true },
                 new DataColumn(@"firstname"),
                 new DataColumn(@"lastname"),
@@ -37,7 +37,7 @@ namespace FenraTor.ImportExport.ViewModels
                 new DataColumn(@"category") { AllowDBNull = true },
                 new DataColumn(@"club"),
                 new DataColumn(@"teamsponsor"),
-                new DataColumn(@"city"));
+                new DataColumn(@"city") });
 
             return dataTable;
         }
@@ -75,12 +75,12 @@ namespace FenraTor.ImportExport.ViewModels
 
             switch (((string)row[@"gender"]).ToUpper())
             {
-                case "F": skater.Gender = Genders.F; break;
+                case "F": skater.Gender = Genders.Female; break;
                 // Cyrillic letters are accepted here as well as Latin "F" and "M", and they must
                 // match the choices in ValidateValue.
-                case "Ж": skater.Gender = Genders.F; break;
-                case "М": skater.Gender = Genders.M; break;
-                case "M": skater.Gender = Genders.M; break;
+                case "Ж": skater.Gender = Genders.Female; break;
+                case "М": skater.Gender = Genders.Male; break;
+                case "M": skater.Gender = Genders.Male; break;
             }
 
             // Stored as given; ValidateCategory checks it against existing category codes, and the

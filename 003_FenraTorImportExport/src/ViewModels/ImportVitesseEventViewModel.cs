@@ -10,6 +10,7 @@ using FenraTor.Infrastructure.Interfaces;
 using FenraTor.ImportExport.Commands.Vitesse;
 using FenraTor.ImportExport.CommandHandlers;
 using FenraTor.ImportExport.Support;
+using FenraTor.ImportExport.Models.Vitesse;
 using System.Resources;
 using FenraTor.ImportExport.Resources.I18N;
 
@@ -114,8 +115,7 @@ namespace FenraTor.ImportExport.ViewModels
                 foreach (var race in eventFile.Races)
                 {
                     ImportProgressMessage = string.Format(_resourceManager.GetString("SavingStartListProgress"), race.Id);
-                    // Races that are neither individual nor team are skipped without a start-list
-                    // save.
+                    // Each race kind saves its own start list.
                     switch (race)
                     {
                         case IndividualVitesseCompetition individualCompetition:
@@ -125,6 +125,10 @@ namespace FenraTor.ImportExport.ViewModels
                         case TeamVitesseCompetition teamCompetition:
                             competitorsCount += await _handler.HandleAsync(
                                 new SaveVitesseTeamRacesCommand(eventId, teamCompetition.Id, teamCompetition.StartList.ToArray()));
+                            break;
+                        case MassStartVitesseCompetition massStartCompetition:
+                            competitorsCount += await _handler.HandleAsync(
+                                new SaveVitesseMassStartRacesCommand(eventId, massStartCompetition.Id, massStartCompetition.StartList.ToArray()));
                             break;
                     }
                 }

@@ -10,6 +10,7 @@ using FenraTor.Infrastructure.Interfaces;
 using FenraTor.ImportExport.Commands.Vitesse;
 using FenraTor.ImportExport.CommandHandlers;
 using FenraTor.ImportExport.Support;
+using FenraTor.ImportExport.Models.Vitesse;
 using System.Resources;
 using FenraTor.ImportExport.Resources.I18N;
 
@@ -89,9 +90,9 @@ namespace FenraTor.ImportExport.ViewModels
                 ImportProgressVisibility = true;
                 ImportProgressMessage = _resourceManager.GetString("ReadingStartListFileProgress");
                 var eventId = _appContext.SelectedEvent.EventId;
-                // The start-list file is parsed with the event-file reader, so it must have the
-                // event-file layout.
-                var startListFile = await VitesseReader.ReadEventFileAsync(ImportFilePath);
+                // A start-list file without races imports nothing.
+                var startListFile = await VitesseReader.ReadStartListFileAsync(ImportFilePath);
+                startListFile.Races ??= new List<VitesseCompetition>();
                 var competitorsCount = 0;
                 // Competitors are derived from the start lists themselves, de-duplicated by skater
                 // number.
@@ -114,8 +115,7 @@ namespace FenraTor.ImportExport.ViewModels
                 foreach (var race in startListFile.Races)
                 {
                     ImportProgressMessage = string.Format(_resourceManager.GetString("SavingStartListProgress"), race.Id);
-                    // Only individual and team races save start lists; other race kinds are
-                    // skipped.
+                    // Each race kind saves its own start list.
                     switch (race)
                     {
                         case IndividualVitesseCompetition individualCompetition:
@@ -126,6 +126,10 @@ namespace FenraTor.ImportExport.ViewModels
                         case TeamVitesseCompetition teamCompetition:
                             competitorsCount += await _handler.HandleAsync(
                                 new SaveVitesseTeamRacesCommand(eventId, teamCompetition.Id, teamCompetition.StartList.ToArray()));
+                            break;
+                        case MassStartVitesseCompetition massStartCompetition:
+                            competitorsCount += await _handler.HandleAsync(
+                                new SaveVitesseMassStartRacesCommand(eventId, massStartCompetition.Id, massStartCompetition.StartList.ToArray()));
                             break;
                     }
                 }

@@ -5,7 +5,7 @@ namespace FenraTor.Statusbar.ViewModels
     using Infrastructure;
     using Infrastructure.Interfaces;
     using Port.Abstract;
-    using Port.Annotations;
+    using JetBrains.Annotations;
     using Port.Concrete.IO;
 
     public class StatusbarViewModel : ViewModel
@@ -32,7 +32,7 @@ namespace FenraTor.Statusbar.ViewModels
         public bool HasClock => _appContext.TimingDevice != null;
 
         public bool ClockIsConnected => 
-            HasClock && _appContext.TimingDevice.Status == ClockStatus.Connected;
+            HasClock && _appContext.TimingDevice.Status == ClockStatus.Running;
 
         public bool HasApplicationClock => _appContext.ApplicationClock != null;
 
@@ -56,7 +56,7 @@ namespace FenraTor.Statusbar.ViewModels
 
         public bool ApplicationClockIsConnected => 
             HasApplicationClock &&
-            _appContext.ApplicationClock.Status == ClockStatus.Connected;
+            _appContext.ApplicationClock.Status == ClockStatus.Running;
 
         public string ApplicationClockTitle
         {

@@ -93,7 +93,7 @@ public sealed class CompetitionInformationLoader : ICompetitionInformationLoader
         decimal? wrTime = null;
         decimal? trTime = null;
 
-        if (distanceType != DistanceType.Time)
+        // Every distance of this version is raced over a set distance, so records always apply.
         {
             // World records for the distance are kept regardless of track. Track records are kept
             // only for this event's track; the cast lets the comparison work against the nullable
@@ -106,7 +106,7 @@ public sealed class CompetitionInformationLoader : ICompetitionInformationLoader
             // Both branches project into the named RecordRow type so a single IQueryable variable
             // can hold either one. Anonymous types from separate lambdas would not share a type.
             IQueryable<RecordRow> recordRows;
-            if (distanceType == DistanceType.Individual)
+            if (distanceType == DistanceType.IndividualDistance)
             {
                 // Individual records are matched by the skater's gender against the competition's
                 // category value. A mixed competition therefore only finds records whose skater

@@ -31,6 +31,7 @@ namespace FenraTor.Infrastructure.Interfaces
         VantagePhoto,
         StOlympicOptical,
         StOlympicTransponder,
-        StOlympicPhotoFinish
+        StOlympicPhotoFinish,
+        FenraTorCompetitionClock
     }
 }

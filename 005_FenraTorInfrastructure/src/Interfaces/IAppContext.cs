@@ -50,5 +50,10 @@ namespace FenraTor.Infrastructure.Interfaces
         /// Opens the application data folder in windows explorer.
         /// </summary>
         void OpenAppDataFolderInExplorer();
+
+        /// <summary>
+        /// Writes settings that are waiting to be saved at once (e.g. before the application restarts).
+        /// </summary>
+        void FlushPendingSettings();
     }
 }

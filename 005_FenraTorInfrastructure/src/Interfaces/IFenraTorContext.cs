@@ -15,6 +15,11 @@ namespace FenraTor.Infrastructure.Interfaces
         /// Holds the last used start numer. Get's updated when a transponder has been detected by a timing device.  
         /// </summary>
         int? LastStartNumber { get; set; }
+
+        /// <summary>
+        /// Gets or sets the visual theme of the application.
+        /// </summary>
+        ApplicationTheme Theme { get; set; }
         
         /// <summary>
         /// Gets or sets the application clock. This clock is used to sync all operational time between the workstations on the network.

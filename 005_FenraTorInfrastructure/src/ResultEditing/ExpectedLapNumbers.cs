@@ -24,8 +24,7 @@ public static class ExpectedLapNumbers
         var distance = new Distance(distanceId);
         // Pursuit distances record a passage every half lap, so 3 laps give 0.5, 1, 1.5, up to 3;
         // others give 1, 2, 3.
-        var increment = distance.DistanceType is DistanceType.Pursuit
-                            or DistanceType.TeamPursuit
+        var increment = distance.DistanceType is DistanceType.TeamPursuit
             ? 0.5m
             : 1m;
 

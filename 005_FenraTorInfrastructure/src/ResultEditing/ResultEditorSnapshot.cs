@@ -19,12 +19,12 @@ public sealed class EditorClock
     public int ClockId { get; init; }
     public int Priority { get; init; }
     public string Name { get; init; } = null!;
-    public ClockTypes ClockType { get; init; } = ClockTypes.Unknown;
+    public ClockTypes ClockType { get; init; } = ClockTypes.Unkown;
     /// <summary>
     /// ClockId 0 shows the plain Name; any other id shows type and id, e.g. ClockId 3 with an
     /// Unknown type gives "Unknown - ID: 3".
     /// </summary>
-    public string SourceLabel => ClockId == 0 ? Name : $"{(ClockType == ClockTypes.Unknown ? "Unknown" : ClockType.ToString())} - ID: {ClockId}";
+    public string SourceLabel => ClockId == 0 ? Name : $"{(ClockType == ClockTypes.Unkown ? "Unknown" : ClockType.ToString())} - ID: {ClockId}";
 }
 
 public sealed class EditorEliminationRound

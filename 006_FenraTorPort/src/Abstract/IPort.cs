@@ -22,6 +22,11 @@ namespace FenraTor.Port.Abstract
         bool IsOpen { get; }
 
         /// <summary>
+        /// Full type name, saved so the loader can choose the class.
+        /// </summary>
+        string PortType { get; }
+
+        /// <summary>
         /// Returns false on failure instead of throwing; call it before Open.
         /// </summary>
         bool Initialize();

@@ -12,6 +12,7 @@ namespace FenraTor.Port.Abstract
         PhotoFinish,
         Competition,
         Application,
+        Skiatron,
     }
 
     public enum ClockStatus

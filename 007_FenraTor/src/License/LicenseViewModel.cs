@@ -103,7 +103,7 @@ namespace FenraTor.License
                     // _isValid comes from the last CanExecute check.
                     if (_isValid)
                     {
-                        return string.Format(_rm.GetString("ValidLicenseMessage"), license.Customer.Name,
+                        return string.Format(_rm.GetString("ValidLicenseMessage"), license.Customer?.Name,
                             license.Expires);
                     }
 

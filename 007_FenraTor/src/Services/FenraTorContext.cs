@@ -8,10 +8,8 @@ using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Infrastructure.Services;
 using FenraTor.License;
-using FenraTor.Logging.Extensions;
 using FenraTor.Port;
 using FenraTor.Port.Abstract;
-using FenraTor.ViewModel.Toolbar;
 
 namespace FenraTor.Services
 {
@@ -255,12 +253,11 @@ namespace FenraTor.Services
             _scgConnectionString = (string?)settings[nameof(ScgConnectionString)];
             _apiKey = (string?)settings[nameof(ApiKey)];
             _apiServerHost = (string?)settings[nameof(ApiServerHost)];
-            // Missing keys load as false for the sound cues and 300 for the timeout, not as the
-            // field initializer values.
-            _passingSoundEffect = (bool?)settings[nameof(PassingSoundEffect)] ?? false;
-            _startSoundEffect = (bool?)settings[nameof(StartSoundEffect)] ?? false;
-            _finalLapSoundEffect = (bool?)settings[nameof(FinalLapSoundEffect)] ?? false;
-            _transponderIndicatorTimeOut = (int?)settings[nameof(TransponderIndicatorTimeOut)] ?? 300;
+            // Missing keys load the field initializer values: sound cues on, a 60 second timeout.
+            _passingSoundEffect = (bool?)settings[nameof(PassingSoundEffect)] ?? true;
+            _startSoundEffect = (bool?)settings[nameof(StartSoundEffect)] ?? true;
+            _finalLapSoundEffect = (bool?)settings[nameof(FinalLapSoundEffect)] ?? true;
+            _transponderIndicatorTimeOut = (int?)settings[nameof(TransponderIndicatorTimeOut)] ?? 60;
 
             // A null or non-object token passes null and leaves the current clock unchanged.
             LoadApplicationClock(settings[nameof(ApplicationClock)] as JObject);
@@ -275,15 +272,18 @@ namespace FenraTor.Services
             {
                 // Configure the scope, for example by adding extra context
                 var customer = LicenseValidatorHelper.Instance.License.Customer;
-                scope.User = new SentryUser
+                if (customer != null)
                 {
-                    Id = Convert.ToString(customer.Id),
-                    Username = customer.Name,
-                    Other = new Dictionary<string, string>
+                    scope.User = new SentryUser
                     {
-                        {"Customer", customer.CompanyName}
-                    }
-                };
+                        Id = Convert.ToString(customer.Id),
+                        Username = customer.Name,
+                        Other = new Dictionary<string, string>
+                        {
+                            {"Customer", customer.CompanyName}
+                        }
+                    };
+                }
                 scope.SetExtra(nameof(IsMasterClock), IsMasterClock);
                 scope.SetExtra(nameof(ApplicationClock), ApplicationClock?.ToString());
                 scope.SetExtra(nameof(TimingDevice), TimingDevice?.Serialize());

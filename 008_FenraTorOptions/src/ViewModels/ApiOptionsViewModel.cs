@@ -4,7 +4,7 @@ using System.Resources;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Options.Resources.I18N;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 
 
 public class ApiOptionsViewModel : ViewModel ,ITabViewModel

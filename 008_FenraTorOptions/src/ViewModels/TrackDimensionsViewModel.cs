@@ -66,18 +66,20 @@ public class TrackDimensionsViewModel : ViewModel, IDialogAware
 
 	private void CalculateLoops()
 	{
+		// F1 is the 500 m finish, F2 the 1000 m finish, F3 the 1000 m start on the crossing straight
+		// (as AmbNetwork names them); L1-L5 are the curve loops in track order.
 		// This order sets which new loop gets which id: the first missing location gets 101, the
 		// next 102, and so on.
 		foreach (LoopLocation location in new List<LoopLocation>
 		{
-			LoopLocation.OneThousandStart,
-			LoopLocation.RightCurveCenter,
-			LoopLocation.RightCurveEnd,
-			LoopLocation.OneThousandMeter,
-			LoopLocation.LeftCurveStart,
-			LoopLocation.LeftCurveCenter,
-			LoopLocation.LeftCurveEnd,
-			LoopLocation.FourhundredFinish
+			LoopLocation.F1,
+			LoopLocation.L1,
+			LoopLocation.L2,
+			LoopLocation.F3,
+			LoopLocation.L3,
+			LoopLocation.L4,
+			LoopLocation.L5,
+			LoopLocation.F2
 		})
 		{
 			// Existing loops are updated in place. Only the first loop per location is touched,
@@ -96,13 +98,13 @@ public class TrackDimensionsViewModel : ViewModel, IDialogAware
 
 			switch (location)
 			{
-				case LoopLocation.OneThousandStart:
+				case LoopLocation.F1:
 					loop.Name = "500F";
 					loop.Position = 0;
 					loop.InnerLaneCorrection = 0;
 					loop.OuterLaneCorrection = 0;
 					break;
-				case LoopLocation.RightCurveCenter:
+				case LoopLocation.L1:
 					loop.Name = "RCM";
 					// Example: radius 25.5, width 4, straight 112 gives (12 + 43.98) / 400 ≈
 					// 0.140. The inner correction is 3.14 / 400 ≈ 0.00785.
@@ -112,31 +114,31 @@ public class TrackDimensionsViewModel : ViewModel, IDialogAware
 					// opposite sign.
 					loop.OuterLaneCorrection = (decimal)(CurveTravelDiff / 2.0 * -1.0) / (decimal)_trackLength;
 					break;
-				case LoopLocation.RightCurveEnd:
+				case LoopLocation.L2:
 					loop.Name = "RCX";
 					loop.Position = (decimal)(FinishToRightCorner + AverageCurveLength) / (decimal)_trackLength;
 					loop.InnerLaneCorrection = (decimal)CurveTravelDiff / (decimal)_trackLength;
 					loop.OuterLaneCorrection = (decimal)(CurveTravelDiff * -1.0) / (decimal)_trackLength;
 					break;
-				case LoopLocation.OneThousandMeter:
+				case LoopLocation.F3:
 					loop.Name = "1000S";
 					loop.Position = (decimal)(FinishToRightCorner + AverageCurveLength + CrossingLength / 2.0) / (decimal)_trackLength;
 					loop.InnerLaneCorrection = (decimal)CurveTravelDiff / (decimal)_trackLength;
 					loop.OuterLaneCorrection = (decimal)(CurveTravelDiff * -1.0) / (decimal)_trackLength;
 					break;
-				case LoopLocation.LeftCurveStart:
+				case LoopLocation.L3:
 					loop.Name = "LCI";
 					loop.Position = (decimal)(FinishToRightCorner + AverageCurveLength + CrossingLength) / (decimal)_trackLength;
 					loop.InnerLaneCorrection = (decimal)CurveTravelDiff / (decimal)_trackLength;
 					loop.OuterLaneCorrection = (decimal)(CurveTravelDiff * -1.0) / (decimal)_trackLength;
 					break;
-				case LoopLocation.LeftCurveCenter:
+				case LoopLocation.L4:
 					loop.Name = "LCM";
 					loop.Position = (decimal)(FinishToRightCorner + AverageCurveLength + CrossingLength + AverageCurveLength / 2.0) / (decimal)_trackLength;
 					loop.InnerLaneCorrection = (decimal)(CurveTravelDiff / 2.0) / (decimal)_trackLength;
 					loop.OuterLaneCorrection = (decimal)(CurveTravelDiff / 2.0 * -1.0) / (decimal)_trackLength;
 					break;
-				case LoopLocation.LeftCurveEnd:
+				case LoopLocation.L5:
 					loop.Name = "LCX";
 					loop.Position = (decimal)(FinishToRightCorner + AverageCurveLength + CrossingLength + AverageCurveLength) / (decimal)_trackLength;
 					// The inner correction climbs to CurveTravelDiff through the right curve,
@@ -144,7 +146,7 @@ public class TrackDimensionsViewModel : ViewModel, IDialogAware
 					loop.InnerLaneCorrection = 0;
 					loop.OuterLaneCorrection = 0;
 					break;
-				case LoopLocation.FourhundredFinish:
+				case LoopLocation.F2:
 					loop.Name = "1000F";
 					loop.Position = (decimal)(FinishToRightCorner + AverageCurveLength + CrossingLength + AverageCurveLength + StraightLength / 2.0) / (decimal)_trackLength;
 					loop.InnerLaneCorrection = 0;
@@ -219,7 +221,13 @@ public class TrackDimensionsViewModel : ViewModel, IDialogAware
 	/// </summary>
 	public double CalculatedLength => InnerLaneCurveLength + CrossingLength + OuterLaneCurveLength + StraightLength;
 
-	public string Title { get; private set; }
+	private string _title;
+
+	public string Title
+	{
+		get => _title;
+		private set => SetProperty(ref _title, value);
+	}
 
 	public bool CanCloseDialog()
 	{

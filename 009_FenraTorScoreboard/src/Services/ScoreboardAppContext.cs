@@ -12,6 +12,7 @@ using FenraTor.Port.Abstract;
 using FenraTor.Scoreboard.Interfaces;
 using FenraTor.Scoreboard.Models;
 using FenraTor.Scoreboard.ViewModels.Scoreboard;
+using AppContext = FenraTor.Infrastructure.Services.AppContext;
 
 namespace FenraTor.Scoreboard.Services;
 

@@ -93,7 +93,8 @@ namespace FenraTor.Dialog.Abstract
                 InformationInvalidation?.Persisted(Entity);
                 // The dialog closes only after a successful save; after an error it stays open so
                 // the user can correct the input.
-                RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
+                // The saved entity goes back to the caller, which may add it to its own list.
+                RequestClose?.Invoke(new DialogResult(ButtonResult.OK, new DialogParameters { { "entity", Entity } }));
             }
             catch (DbEntityValidationException ex)
             {
@@ -195,6 +196,13 @@ namespace FenraTor.Dialog.Abstract
             Title = parameters.GetValue<string>("title");
             var entityId = parameters.GetValue<object>("entityId");
             LoadEntity(entityId);
+            // Lists open the editor with an empty title, which then names the entity as the view does.
+            if (string.IsNullOrEmpty(Title))
+                Title = string.Format(ResourceManager.GetString(IsNewEntity ? "NewEntityTemplate" : "EditEntityTemplate") ?? "{0}",
+                    ResourceManager.GetString(EntityName) ?? EntityName);
+            // The views bound the choice lists before they were made in LoadEntity; an empty name
+            // refreshes every binding.
+            RaisePropertyChanged(string.Empty);
         }
 
         public string Title { get => _title; set => SetProperty(ref _title, value); }

@@ -129,6 +129,8 @@ public abstract class EntityListViewModel<TEntity, TEditViewModel> : BindableBas
         // Wrapping DbSet.Local lets later loads and removals show without rebuilding the view.
         Entities = new ListCollectionView(DbSet.Local);
         Entities.CurrentChanged += SelectedItemChanged;
+        // The view bound Entities before the dialog opened, so it is told the list now exists.
+        RaisePropertyChanged(nameof(Entities));
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Linq;
 using FenraTor.Dialog.Commands;
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
-using FenraTor.Infrastructure.Commands;
 using FenraTor.Infrastructure.Interfaces;
 
 namespace FenraTor.Dialog.CommandHandlers
@@ -29,7 +28,7 @@ namespace FenraTor.Dialog.CommandHandlers
                 throw new ArgumentException($"{command.CompetitionId} does not exist in the database");
             }
 
-            if (competition.Distance.DistanceType != DistanceType.Individual)
+            if (competition.Distance.DistanceType != DistanceType.IndividualDistance)
             {
                 throw new ArgumentException($"{command
                     .CompetitionId} does not belong to a distance set to an individual distance");
@@ -101,10 +100,10 @@ namespace FenraTor.Dialog.CommandHandlers
                 throw new ArgumentException($"{command.CompetitionId} does not exist in the database");
             }
 
-            // Team, relay and mixed relay distances all store their start list as TeamResult rows.
-            if (competition.Distance.DistanceType != DistanceType.Team &&
-                competition.Distance.DistanceType != DistanceType.Relay &&
-                competition.Distance.DistanceType != DistanceType.MixedRelay)
+            // Team pursuit, relay and sprint distances all store their start list as TeamResult rows.
+            if (competition.Distance.DistanceType != DistanceType.TeamPursuit &&
+                competition.Distance.DistanceType != DistanceType.TeamRelay &&
+                competition.Distance.DistanceType != DistanceType.TeamSprint)
             {
                 // The message text is shared with the individual handler, though this check is for
                 // team and relay distances.

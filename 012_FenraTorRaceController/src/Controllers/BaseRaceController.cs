@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure;

@@ -14,7 +14,7 @@ using FenraTor.RaceController.Controllers.Models;
 using FenraTor.RaceController.DTOs;
 using FenraTor.RaceController.Interfaces;
 using FenraTor.RaceController.Support;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 using Prism.Mvvm;
 
 namespace FenraTor.RaceController.Controllers
@@ -74,10 +74,6 @@ namespace FenraTor.RaceController.Controllers
         else {
           current.ClockLaps.Remove(lap);
           current.ClockLaps.Add(e.Lap);
-        }
-        // In timed distances the running time is shown after every lap, not only at the finish.
-        if (_appContext.SelectedCompetition?.Distance?.DistanceType == DistanceType.Time) {
-          current.Time = e.Race.Time;
         }
         if (e.Race.State == RaceStates.Finished) {
           current.Time = e.Race.Time;
@@ -231,7 +227,7 @@ namespace FenraTor.RaceController.Controllers
       // Choosing the current status again toggles it off: back to Time if a time exists, otherwise
       // no status. Returns null in that case.
       if (current.Status == status) {
-        SetStatus(current, current.Time.HasValue ? ResultStatus.Time : null);
+        SetStatus(current, current.Time.HasValue ? ResultStatus.Finished : null);
         return null;
       }
       SetStatus(current, status);
@@ -278,14 +274,14 @@ namespace FenraTor.RaceController.Controllers
       // statuses leave it unchanged.
       switch (result.Status) {
         case null:
-        case ResultStatus.Time:
+        case ResultStatus.Finished:
           race.Pause(false);
           break;
-        case ResultStatus.False:
-        case ResultStatus.Oftf:
+        case ResultStatus.Eliminated:
+        case ResultStatus.DidNotFinish:
         case ResultStatus.Disqualified:
         case ResultStatus.Withdrawn:
-        case ResultStatus.Excused:
+        case ResultStatus.DidNotStart:
           race.Pause(true);
           break;
       }
@@ -297,7 +293,7 @@ namespace FenraTor.RaceController.Controllers
       try {
         if (Competition?.Distance?.DistanceId == "MS_ELIM") {
           // Time is a plain result, not an operator decision, so it clears the operator status.
-          result.OperatorStatus = status == ResultStatus.Time ? null : status;
+          result.OperatorStatus = status == ResultStatus.Finished ? null : status;
         }
         result.Status = status;
       } finally {

@@ -139,7 +139,7 @@ public sealed class EliminationRaceController : MassStartRaceController, IElimin
 
     /// <summary>
     /// Start pulses are never assigned individually here; a start only comes through
-    /// ProcessStartPulse while the clock is Ready.
+    /// ProcessStartPulse while the clock is awaiting its start.
     /// </summary>
     public override bool AssignStartPulse(RawPulse pulse, bool safeMode = false) => false;
 
@@ -177,16 +177,16 @@ public sealed class EliminationRaceController : MassStartRaceController, IElimin
         // offset.
         var time = Races.OfType<MassStartRace>().SelectMany(x => x.RaceLaps)
             .Where(x => x.Number >= _segment.RestartLap).Select(x => x.PassageTime).DefaultIfEmpty(_segment.Offset).Max();
-        RestoreControllerState(_segment.StartPulse?.RawTime, RestartStatus == ClockRaceStatus.Stopped ? RaceStates.Pause : started ? RaceStates.Started : RaceStates.NotStarted, lap, time);
+        RestoreControllerState(_segment.StartPulse?.RawTime, RestartStatus == ClockRaceStatus.Stopped ? RaceStates.Pause : started ? RaceStates.Racing : RaceStates.Starting, lap, time);
     }
 
     protected override async Task ProcessStartPulse(RawPulse pulse)
     {
         // The status is checked again after the start is stored, because a stop during that await
-        // leaves the clock not Ready and the start must then not be applied.
-        if (RestartStatus != ClockRaceStatus.Ready) return;
+        // leaves the clock not awaiting its start and the start must then not be applied.
+        if (RestartStatus != ClockRaceStatus.AwaitingStart) return;
         _segment = await _restartStore.StartAsync(pulse);
-        if (RestartStatus != ClockRaceStatus.Ready) return;
+        if (RestartStatus != ClockRaceStatus.AwaitingStart) return;
         _restart.Start();
         await base.ProcessStartPulse(pulse);
         RestoreClockRaces();

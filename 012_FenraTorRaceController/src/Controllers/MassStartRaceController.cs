@@ -8,13 +8,12 @@ namespace FenraTor.RaceController.Controllers
     using FenraTor.Infrastructure.Annotations;
     using Infrastructure.Interfaces;
     using Interfaces;
-    using Models;
+    using FenraTor.RaceController.Models;
     using Port.Concrete.Protocols;
     using PulseRouters;
     using Services;
     using Support;
     using Port.Concrete.Protocols.Scg;
-    using DAL.Entities.Distance;
 
     /// <summary>
     /// Mass-start race: every skater starts on one shared start pulse, and passings are ranked
@@ -312,7 +311,7 @@ namespace FenraTor.RaceController.Controllers
             }
 
             RaceTime = GetRunningTime(e.Time);
-            SendRunningTime(ScgRunningTimeStatus.LivingTime);
+            SendRunningTime(ScgRunningTimeStatus.Running);
         }
 
         protected virtual decimal GetRunningTime(decimal rawTime) => rawTime - StartTime.GetValueOrDefault();
@@ -368,9 +367,9 @@ namespace FenraTor.RaceController.Controllers
             if (RaceStates == RaceStates.Racing)
                 return;
 
-            // Outside racing the displays get result time once finished, and start time in every
+            // Outside racing the displays get the finish status once finished, and start in every
             // other state.
-            SendRunningTime(RaceStates == RaceStates.Finished ? ScgRunningTimeStatus.ResultTime : ScgRunningTimeStatus.StartTime);
+            SendRunningTime(RaceStates == RaceStates.Finished ? ScgRunningTimeStatus.Finish : ScgRunningTimeStatus.Start);
         }
 
         public override void ResetRaces()

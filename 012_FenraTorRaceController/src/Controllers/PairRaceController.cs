@@ -35,12 +35,12 @@ namespace FenraTor.RaceController.Controllers
         }
 
         /// <summary>
-        /// In save mode only races still NotStarted take the pulse, so a repeated start signal
+        /// In safe mode only races still Starting take the pulse, so a repeated start signal
         /// cannot restart a heat already under way. Otherwise Finished races are skipped, and in
         /// the paired branch Paused races are skipped too. The result is true only when the paired
         /// branch reached a race; ProcessStartPulse writes a start event only in that case.
         /// </summary>
-        public override bool AssignStartPulse(RawPulse pulse, bool saveMode = false)
+        public override bool AssignStartPulse(RawPulse pulse, bool safeMode = false)
         {
             var res = false;
             var isTeamPursuit = Competition?.Distance.DistanceId == "ID_100";
@@ -54,10 +54,10 @@ namespace FenraTor.RaceController.Controllers
                 foreach (var race in Races
                              .Where(x => x.StartNumber == pulse.RaceNumber))
                 {
-                    switch ((saveMode, race.State))
+                    switch ((safeMode, race.State))
                     {
                         case (false, RaceStates.Finished):
-                        case (true, not RaceStates.NotStarted):
+                        case (true, not RaceStates.Starting):
                             continue;
                         default:
                             race.ProcessStartPulse(pulse);
@@ -75,11 +75,11 @@ namespace FenraTor.RaceController.Controllers
                          .OrderBy(x => x.StartNumber)
                          .ThenBy(x => x.Armband))
             {
-                switch ((saveMode, race.State))
+                switch ((safeMode, race.State))
                 {
                     case (false, RaceStates.Finished):
                     case (false, RaceStates.Pause):
-                    case (true, not RaceStates.NotStarted):
+                    case (true, not RaceStates.Starting):
                         continue;
                     default:
                         // Under this flag every eligible race in the heat takes the same pulse,
@@ -92,8 +92,8 @@ namespace FenraTor.RaceController.Controllers
                             continue;
                         }
 
-                        // Only the first race and its armband partner (Blue→White, Red→Yellow,
-                        // Green→Black) take the pulse. Once the armband is White, Yellow or Black,
+                        // Only the first race and its armband partner (White→Red, Yellow→Blue,
+                        // Purple→Green) take the pulse. Once the armband is Red, Blue or Green,
                         // no case matches, so later races in the heat get nothing.
                         switch (lastArmband)
                         {
@@ -101,24 +101,24 @@ namespace FenraTor.RaceController.Controllers
                                 race.ProcessStartPulse(pulse);
                                 lastArmband = race.Armband;
                                 break;
-                            case Armbands.Blue:
-                                if (race.Armband == Armbands.White)
+                            case Armbands.White:
+                                if (race.Armband == Armbands.Red)
                                 {
                                     race.ProcessStartPulse(pulse);
                                     lastArmband = race.Armband;
                                 }
 
                                 break;
-                            case Armbands.Red:
-                                if (race.Armband == Armbands.Yellow)
+                            case Armbands.Yellow:
+                                if (race.Armband == Armbands.Blue)
                                 {
                                     race.ProcessStartPulse(pulse);
                                     lastArmband = race.Armband;
                                 }
 
                                 break;
-                            case Armbands.Green:
-                                if (race.Armband == Armbands.Black)
+                            case Armbands.Purple:
+                                if (race.Armband == Armbands.Green)
                                 {
                                     race.ProcessStartPulse(pulse);
                                     lastArmband = race.Armband;
@@ -168,12 +168,12 @@ namespace FenraTor.RaceController.Controllers
         protected override void OnRunningTimeUpdate(object sender, RunningTimeUpdateEventArgs e)
         {
             // Only racing heats get running-time updates, sent in start-number order with status
-            // Started.
+            // Running.
             foreach (var race in Races.Where(x => x.State == RaceStates.Racing)
                          .OrderBy(x => x.StartNumber))
             {
                 race.ProcessRunningTime(e);
-                SendRunningTime(race, ScgRunningTimeStatus.Started);
+                SendRunningTime(race, ScgRunningTimeStatus.Running);
             }
         }
 
@@ -181,16 +181,16 @@ namespace FenraTor.RaceController.Controllers
         {
             if (AssignStartPulse(pulse, true))
                 await _logTimingEventService.WriteStartEventAsync(pulse.RaceNumber.GetValueOrDefault());
-            RaisePulseProcessed(pulse);
+            RaisePulseProcessed(pulse, null, null);
         }
 
         internal static RaceLap ProcessIndividualPassing(IndividualRace race, RawPulse pulse, bool ignoreStartTime,
             TimingDeviceType deviceType)
         {
-            // With a Skiatron device on "ID_1000", the race is told to ignore its first passing.
+            // With an optical device on "ID_1000", the race is told to ignore its first passing.
             // Other devices and distances pass every passing through.
             var ignoreFirstPassing =
-                deviceType == TimingDeviceType.Skiatron && race.Distance.DistanceId == "ID_1000";
+                deviceType == TimingDeviceType.Optical && race.Distance.DistanceId == "ID_1000";
             return race.ProcessPassing(pulse, ignoreStartTime, ignoreFirstPassing);
         }
 
@@ -205,13 +205,13 @@ namespace FenraTor.RaceController.Controllers
 
             switch (Competition?.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                     if (race is IndividualRace individualRace)
                         lap = ProcessIndividualPassing(individualRace, pulse, ignoreStartTime,
                             AppContext.TimingDevice.DeviceType);
                     break;
-                case DistanceType.Marathon:
-                case DistanceType.Mixed:
+                case DistanceType.TeamSprint:
+                case DistanceType.TeamRelay:
                 case DistanceType.TeamPursuit:
                     switch (race)
                     {
@@ -297,7 +297,7 @@ namespace FenraTor.RaceController.Controllers
 
             switch (AppContext.SelectedCompetition?.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                     // Without a start lane, "I" is sent in place of a lane computed from the lap
                     // number and total distance.
                     if (race is IndividualRace ir)
@@ -306,8 +306,8 @@ namespace FenraTor.RaceController.Controllers
                                     Distance.TotalDistance.GetValueOrDefault()).GetDbValue()
                             : "I";
                     break;
-                case DistanceType.Marathon:
-                case DistanceType.Mixed:
+                case DistanceType.TeamSprint:
+                case DistanceType.TeamRelay:
                     if (race is TeamRace tr)
                         pos = tr.StartLocation.GetDbValue();
                     break;
@@ -326,6 +326,12 @@ namespace FenraTor.RaceController.Controllers
                 LapTime = lap.LapTime.GetValueOrDefault(),
                 Armband = (int) race.Armband
             });
+        }
+
+        public override void ResetRaces()
+        {
+            foreach (var race in Races)
+                race.Reset();
         }
 
         protected override async Task CheckStatus()
@@ -347,13 +353,13 @@ namespace FenraTor.RaceController.Controllers
                     }
             }
 
-            // Races not running still get a display update: Ready before the start and Finished
+            // Races not running still get a display update: Start before the start and Finish
             // afterwards.
-            foreach (var race in Races.Where(x => x.State == RaceStates.NotStarted ||
+            foreach (var race in Races.Where(x => x.State == RaceStates.Starting ||
                                                   x.State == RaceStates.Finished))
             {
                 SendRunningTime(race,
-                    race.State == RaceStates.NotStarted ? ScgRunningTimeStatus.Ready : ScgRunningTimeStatus.Finished);
+                    race.State == RaceStates.Starting ? ScgRunningTimeStatus.Start : ScgRunningTimeStatus.Finish);
             }
         }
     }

@@ -5,7 +5,7 @@ using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Infrastructure.ResultEditing;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 using FenraTor.RaceController.Controllers.Models;
 using FenraTor.RaceController.DTOs;
 using FenraTor.RaceController.Interfaces;
@@ -251,6 +251,9 @@ public class ResultsController : BindableBase, IResultsController
         }
     }
 
+    public Task CalculateSprintPoints() =>
+        Competition == null ? Task.CompletedTask : _resultStore.CalculateSprintPoints(Competition.CompetitionId);
+
     public async Task<bool> SetManualTimingAsync(int resultId) =>
         await _resultStore.ToggleManualTimingAsync(resultId);
 
@@ -333,7 +336,7 @@ public class ResultsController : BindableBase, IResultsController
 
             int competitionId = _competition.CompetitionId;
             DateTime? lastClockResult = await _resultStore
-                .GetLastClockResultTime(competitionId);
+                .GetLastClockResultAsync(competitionId, sessionToken);
 
             if (lastClockResult == null)
             {
@@ -360,10 +363,19 @@ public class ResultsController : BindableBase, IResultsController
                 }
             }
 
+            // Lap times of clock laps changed since the last pass (all of them while a
+            // recalculation is pending); mass starts also get their sprint points here.
             List<Lap> laps =
-                await _resultStore.GetNotCalculatedLaps(competitionId);
-            List<CalculatedResult> messages =
-                await _resultStore.GetLastClockResults(competitionId);
+                await _resultStore.CalculateLapTimes(competitionId,
+                    _lastClockLap == DateTime.MinValue || _recalculationCompleted != _recalculationRequested
+                        ? null
+                        : _lastClockLap);
+            _lastClockLap = laps.Where(x => x.ClockLap != null).Select(x => x.ClockLap.Modified)
+                .DefaultIfEmpty(_lastClockLap).Max();
+            // Selects each result's clock result, ranks the field and returns every result.
+            List<CalculatedResult> messages = IsMassStart
+                ? await _resultStore.CalculateMassStartStateAsync(competitionId, null, null, false, _sessionLifetime)
+                : await _resultStore.CalculateResultsAsync(competitionId, null);
 
             // With no new laps or clock messages there is nothing to apply. The timestamp is still
             // advanced so the next tick compares against it.
@@ -376,13 +388,6 @@ public class ResultsController : BindableBase, IResultsController
             }
 
             _lastClockResult = lastClockResult.Value;
-
-            // A pending request re-reads the messages, so the pass applies the latest clock
-            // results.
-            if (_recalculationCompleted != _recalculationRequested)
-            {
-                messages = await _resultStore.GetLastClockResults(competitionId);
-            }
 
             foreach (CalculatedResult calculatedResult in messages)
             {
@@ -397,22 +402,10 @@ public class ResultsController : BindableBase, IResultsController
 
                 ResultViewModel? result = Results.FirstOrDefault(r =>
                     r.ResultId == calculatedResult.ResultId);
-                result?.SetCalculatedResult(calculatedResult);
-            }
-
-            // Mass starts always re-rank from the messages. Other distances re-rank only when
-            // uncalculated laps exist.
-            switch (IsMassStart, laps.Count)
-            {
-                case (true, _):
-                    await _resultStore
-                        .CalculateMassStartSkatersPositionsAsync(messages);
-                    break;
-
-                case (false, > 0):
-                    await _resultStore
-                        .CalculateSkatersPositionsAsync(laps);
-                    break;
+                if (result != null)
+                {
+                    _mapper.Map(calculatedResult, result);
+                }
             }
 
             // Runs only while the session is alive. A false result means the session ended, so

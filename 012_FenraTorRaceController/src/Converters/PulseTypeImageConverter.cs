@@ -16,7 +16,7 @@ namespace FenraTor.RaceController.Converters
 
             switch (pulseType)
             {
-                case PulseTypes.Passage:
+                case PulseTypes.Passing:
                     pulseImageName = "passage";
                     break;
                 case PulseTypes.Start:
@@ -25,11 +25,11 @@ namespace FenraTor.RaceController.Converters
                 case PulseTypes.Intermediate:
                     pulseImageName = "intermediate";
                     break;
-                // Both Manaul and Manual have their own icon file, named after the member.
-                case PulseTypes.Manaul:
+                // Manual starts and manual passings have their own icon files.
+                case PulseTypes.ManualStart:
                     pulseImageName = "manaul";
                     break;
-                case PulseTypes.Manual:
+                case PulseTypes.ManualPassing:
                     pulseImageName = "manual";
                     break;
                 default:

@@ -9,6 +9,7 @@ namespace FenraTor.RaceController.DTOs
     public class CalculatedResult
     {
         public int ResultId { get; set; }
+        public int CompetitionId { get; set; }
         public int? Rank { get; set; }
 
         public decimal? Time { get; set; }

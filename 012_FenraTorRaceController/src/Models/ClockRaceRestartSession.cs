@@ -32,13 +32,13 @@ public sealed class ClockRaceRestartSession
     }
 
     /// <summary>
-    /// Returns -1 while stopped, and while prepared for any pulse other than Clock, so only a clock
+    /// Returns -1 while stopped, and while prepared for any pulse other than Start, so only a start
     /// pulse can open a race; Accepts always turns -1 away.
     /// </summary>
     public long Capture(PulseTypes type)
     {
         lock (_sync)
-            return _status == ClockRaceStatus.Unset || (_status == ClockRaceStatus.Set && type != PulseTypes.Clock)
+            return _status == ClockRaceStatus.Stopped || (_status == ClockRaceStatus.AwaitingStart && type != PulseTypes.Start)
                 ? -1
                 : _generation;
     }
@@ -46,12 +46,12 @@ public sealed class ClockRaceRestartSession
     public bool Accepts(long generation)
     {
         lock (_sync)
-            return generation >= 0 && generation == _generation && _status != ClockRaceStatus.Unset;
+            return generation >= 0 && generation == _generation && _status != ClockRaceStatus.Stopped;
     }
 
-    public void Stop() => Set(ClockRaceStatus.Unset);
-    public void Prepare() => Set(ClockRaceStatus.Set);
-    public void Start() => Set(ClockRaceStatus.Start);
+    public void Stop() => Set(ClockRaceStatus.Stopped);
+    public void Prepare() => Set(ClockRaceStatus.AwaitingStart);
+    public void Start() => Set(ClockRaceStatus.Running);
 
     /// <summary>
     /// Every change of state, even to the same state, bumps the generation, so tokens taken before

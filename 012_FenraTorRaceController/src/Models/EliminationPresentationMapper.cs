@@ -61,7 +61,7 @@ namespace FenraTor.RaceController.Models
                 .ThenBy(x => x.CapNumber ?? int.MaxValue)
                 .ThenBy(x => x.CNR)
                 .ThenBy(x => x.ResultId)
-                .ToLookup(x => x.Status == ResultStatus.None, x => x.ResultId);
+                .ToLookup(x => x.Status == null, x => x.ResultId);
             // Inactive results with status None (no outcome recorded) are listed ahead of the
             // running order, and those with a recorded outcome go after it, each group by rank
             // with missing ranks last.
@@ -99,10 +99,9 @@ namespace FenraTor.RaceController.Models
                     .OrderByDescending(x => x.Sequence)
                     .Select(round => new EliminationRoundDisplay
                     {
-                        Title = $"Eliminazione {round.Sequence}",
                         Sequence = round.Sequence,
                         EliminationLap = round.EliminationLap,
-                        Eliminations = round.EliminatedResultIds
+                        Participants = round.EliminatedResultIds
                             .Select(id => participants[id])
                             .ToArray()
                     })

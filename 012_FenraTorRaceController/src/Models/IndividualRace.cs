@@ -356,18 +356,18 @@ namespace FenraTor.RaceController.Models
                 return;
             }
 
-            // Pair numbers other than 2 and 3 use the pair 1 colours; the inner lane gets red and
-            // the outer blue.
+            // Pair numbers other than 2 and 3 use the pair 1 colours; the inner lane gets the first
+            // colour of the pair (white, yellow, purple) and the outer the second (red, blue, green).
             switch (pairNumber)
             {
                 case 2:
-                    Armband = StartLane == Lanes.Inner ? Armbands._2Red : Armbands._2Blue;
+                    Armband = StartLane == Lanes.Inner ? Armbands.Yellow : Armbands.Blue;
                     break;
                 case 3:
-                    Armband = StartLane == Lanes.Inner ? Armbands._3Red : Armbands._3Blue;
+                    Armband = StartLane == Lanes.Inner ? Armbands.Purple : Armbands.Green;
                     break;
                 default:
-                    Armband = StartLane == Lanes.Inner ? Armbands._1Red : Armbands._1Blue;
+                    Armband = StartLane == Lanes.Inner ? Armbands.White : Armbands.Red;
                     break;
             }
         }

@@ -71,7 +71,7 @@ namespace FenraTor.RaceController.Services
                     ResultId = x.ResultId,
                     SelectedStatus = x.OperatorStatus,
                     SelectedClockTime = x.OperatorStatus == null ? x.Time : x.ClockLaps.Where(l => l.IsLap).OrderByDescending(l => l.Number).Select(l => (decimal?)l.PassageTime).FirstOrDefault(),
-                    HasCompletedClockResult = x.Status == ResultStatus.Classified,
+                    HasCompletedClockResult = x.Status == ResultStatus.Finished,
                     Laps = x.ClockLaps.Where(l => l.IsLap).Select(l => new EliminationOfficialLapInput { ClockLapId = l.ClockLapId, Number = (int)l.Number, PassageTime = l.PassageTime }).ToArray()
                 }).ToArray()
             });

@@ -100,7 +100,7 @@ namespace FenraTor.RaceController.Services
                     // flagged so later rounds exclude them.
                     if (!candidate.State.IsExceptional)
                     {
-                        candidate.State.Status = ResultStatus.EliminationPending;
+                        candidate.State.Status = ResultStatus.Eliminated;
                         candidate.State.Time = candidate.Lap.PassageTime;
                         candidate.State.TerminalLapNumber = candidate.Lap.Number;
                         candidate.State.TerminalClockLapId = candidate.Lap.ClockLapId;
@@ -150,10 +150,10 @@ namespace FenraTor.RaceController.Services
                 return state;
             }
 
-            // Any other selected status, such as Completed, is ignored. The state starts with no
+            // Any other selected status, such as Finished, is ignored. The state starts with no
             // status and is decided by the rounds.
-            if (participant.SelectedStatus != ResultStatus.EliminationPending &&
-                participant.SelectedStatus != ResultStatus.NotClassified &&
+            if (participant.SelectedStatus != ResultStatus.Eliminated &&
+                participant.SelectedStatus != ResultStatus.Withdrawn &&
                 participant.SelectedStatus != ResultStatus.Disqualified)
             {
                 return state;
@@ -217,7 +217,7 @@ namespace FenraTor.RaceController.Services
             int totalLaps,
             System.Collections.Generic.IEnumerable<ParticipantState> states)
         {
-            // A finalist is marked Completed only with a final-lap passage and a completed clock
+            // A finalist is marked Finished only with a final-lap passage and a completed clock
             // result. Otherwise its status stays null.
             foreach (var state in states.Where(x => !x.IsAutomaticallyEliminated && !x.IsExceptional))
             {
@@ -228,7 +228,7 @@ namespace FenraTor.RaceController.Services
 
                 if (terminal != null && state.Input.HasCompletedClockResult)
                 {
-                    state.Status = ResultStatus.Completed;
+                    state.Status = ResultStatus.Finished;
                     state.Time = state.Input.SelectedClockTime;
                     state.TerminalLapNumber = terminal.Number;
                     state.TerminalClockLapId = terminal.ClockLapId;
@@ -250,14 +250,14 @@ namespace FenraTor.RaceController.Services
             public int? TerminalLapNumber { get; set; }
             public int? TerminalClockLapId { get; set; }
             /// <summary>
-            /// EliminationPending is included, so skaters cut in this projection also count as
+            /// Eliminated is included, so skaters cut in this projection also count as
             /// exceptional in CompleteFinalists.
             /// </summary>
             public bool IsExceptional =>
-                Status == ResultStatus.EliminationPending ||
+                Status == ResultStatus.Eliminated ||
                 Status == ResultStatus.DidNotFinish ||
                 Status == ResultStatus.DidNotStart ||
-                Status == ResultStatus.NotClassified ||
+                Status == ResultStatus.Withdrawn ||
                 Status == ResultStatus.Disqualified;
         }
 

@@ -396,7 +396,7 @@ namespace FenraTor.RaceController.Services
                 bool retainTerminalEvidence =
                     (IsExceptional(projected.Status)
                      && !eliminatedResultIds.Contains(projected.ResultId))
-                    || (projected.Status == ResultStatus.Ok
+                    || (projected.Status == ResultStatus.Finished
                         && projected.TerminalLapNumber == totalLaps);
                 result.ClockResultId = retainTerminalEvidence
                     ? selectedResult?.ClockResultId
@@ -446,7 +446,7 @@ namespace FenraTor.RaceController.Services
             ProjectedEliminationParticipant participant, int lapNumber)
         {
             if (participant.Status == ResultStatus.Disqualified
-                || participant.Status == ResultStatus.NotParticipating)
+                || participant.Status == ResultStatus.DidNotStart)
             {
                 return false;
             }
@@ -473,7 +473,7 @@ namespace FenraTor.RaceController.Services
                    || status == ResultStatus.DidNotStart
                    || status == ResultStatus.DidNotFinish
                    || status == ResultStatus.Disqualified
-                   || status == ResultStatus.NotParticipating;
+                   || status == ResultStatus.DidNotStart;
         }
 
         private static void ClearProjectedResult(MassStartResult result)

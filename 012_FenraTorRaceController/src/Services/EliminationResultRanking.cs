@@ -11,10 +11,10 @@ namespace FenraTor.RaceController.Services
     ///
     /// Skaters who reached the finish line are ranked first according to their finish time.
     /// Skaters without a status are still in contention and occupy the places after them.
-    /// Eliminated skaters (Dnf or Unclassified) follow: the highest terminal lap is better,
+    /// Eliminated skaters (DidNotFinish or Eliminated) follow: the highest terminal lap is better,
     /// then the lower elapsed time at that lap, then the lower elapsed time at the previous lap.
-    /// If unclassified skaters tie with Dnf skaters at the same terminal lap and time while
-    /// those Dnf skaters differ at the previous lap, the unclassified skaters stay unranked;
+    /// If eliminated skaters tie with DidNotFinish skaters at the same terminal lap and time while
+    /// those DidNotFinish skaters differ at the previous lap, the eliminated skaters stay unranked;
     /// otherwise the previous lap is ignored for that tie. All remaining statuses are ranked
     /// last, ordered by status.
     ///
@@ -32,7 +32,7 @@ namespace FenraTor.RaceController.Services
                 throw new ArgumentNullException(nameof(results));
 
             // Every result is cleared first, so statuses that end up unranked (in contention or
-            // Interrupted) never keep a stale rank or gap.
+            // DidNotStart) never keep a stale rank or gap.
             foreach (MassStartResult result in results)
             {
                 result.Rank = null;
@@ -44,37 +44,37 @@ namespace FenraTor.RaceController.Services
             // skater rank 8.
             int inContentionCount = results.Count(x => !x.Status.HasValue);
 
-            // Interrupted results and results with no status are excluded from ranking and keep
+            // DidNotStart results and results with no status are excluded from ranking and keep
             // Rank null.
             var ranked = results
-                .Where(x => x.Status.HasValue && x.Status != ResultStatus.Interrupted)
+                .Where(x => x.Status.HasValue && x.Status != ResultStatus.DidNotStart)
                 .Select(x => new RankedResult(x))
                 .ToList();
 
         // Eliminated skaters are grouped by terminal lap and time; a group is only adjusted when
-        // it contains an Unclassified skater.
+        // it contains an Eliminated skater.
         foreach (var tieGroup in ranked
             .Where(x => x.Group == RankingGroup.Disqualified)
             .GroupBy(x => new { x.TerminalLap, x.RankingTime }))
         {
             if (!tieGroup.Any(x => x.Result.Status
-                == ResultStatus.Unclassified))
+                == ResultStatus.Eliminated))
                 continue;
 
             int distinctPreviousSplits = tieGroup
                 .Where(x => x.Result.Status
-                    == ResultStatus.Dnf)
+                    == ResultStatus.DidNotFinish)
                 .Select(x => x.PreviousSplit)
                 .Distinct()
                 .Count();
 
-            // If Dnf skaters in the group differ at the previous lap, the Unclassified skaters
+            // If DidNotFinish skaters in the group differ at the previous lap, the Eliminated skaters
             // cannot be placed among them and are marked to stay unranked.
             if (distinctPreviousSplits > 1)
             {
                 foreach (RankedResult result in tieGroup
                     .Where(x => x.Result.Status
-                        == ResultStatus.Unclassified))
+                        == ResultStatus.Eliminated))
                     result.UnresolvedMixedTie = true;
             }
             else
@@ -146,10 +146,10 @@ namespace FenraTor.RaceController.Services
             public RankedResult(MassStartResult result)
             {
                 Result = result;
-                Group = result.Status == ResultStatus.Ok
+                Group = result.Status == ResultStatus.Finished
                     ? RankingGroup.Finished
-                    : result.Status == ResultStatus.Unclassified
-                    || result.Status == ResultStatus.Dnf
+                    : result.Status == ResultStatus.Eliminated
+                    || result.Status == ResultStatus.DidNotFinish
                     ? RankingGroup.Disqualified
                     : RankingGroup.Ineligible;
 
@@ -171,8 +171,8 @@ namespace FenraTor.RaceController.Services
                 TerminalLap = terminal?.Number;
                 RankingTime = terminal?.PassageTime;
 
-                // Only Dnf skaters get a previous split; Unclassified skaters keep null here.
-                if (result.Status != ResultStatus.Dnf || terminal == null)
+                // Only DidNotFinish skaters get a previous split; Eliminated skaters keep null here.
+                if (result.Status != ResultStatus.DidNotFinish || terminal == null)
                     return;
 
                 PreviousSplit = result.Laps

@@ -48,8 +48,8 @@ namespace FenraTor.RaceController.Services
                         (x.pulse.Created == x.boundary.Created && x.pulse.PulseId < x.boundary.PulseId))
                     .Select(x => x.pulse);
             }
-            // Fetches one row beyond Limit so FromCandidates can tell whether another page exists.
-            var page = filtered.OrderByDescending(x => x.Created).ThenByDescending(x => x.PulseId).Take(PulseHistoryPage.Limit + 1);
+            // Fetches one row beyond PageSize so FromCandidates can tell whether another page exists.
+            var page = filtered.OrderByDescending(x => x.Created).ThenByDescending(x => x.PulseId).Take(PulseHistoryPage.PageSize + 1);
             return page.Select(x => new PulseRowViewModel
             {
                 PulseId = x.PulseId,

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Threading.Tasks;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 using FenraTor.DAL;
 using FenraTor.DAL.Entities;
 using FenraTor.DAL.Abstract;
@@ -65,10 +65,10 @@ namespace FenraTor.RaceController.Support
             {
                 //Try find clock race segment
                 if (!lap.ClockRaceSegmentId.HasValue
-                    && pulse.Type == PulseTypes.Line
+                    && pulse.Type == PulseTypes.Passing
                      && _appContext.SelectedCompetition?.Distance?.DistanceId == "MS_ELIM")
                 {
-                    // Only new laps without a segment, from line pulses in an MS_ELIM distance,
+                    // Only new laps without a segment, from passing pulses in an MS_ELIM distance,
                     // are attached to the latest segment of this competition and clock, and only
                     // once the lap number has reached that segment's RestartLap.
                     var remoteRaceSegments = await dbContext.Set<ClockRaceSegment>().Where(
@@ -117,9 +117,9 @@ namespace FenraTor.RaceController.Support
                 lap.Time = raceLap.LapTime.Value;
             }
 
-            if (pulse.Type == PulseTypes.Line)
+            if (pulse.Type == PulseTypes.Passing)
             {
-                // A line pulse may arrive after later laps are already stored; the next stored lap
+                // A passing pulse may arrive after later laps are already stored; the next stored lap
                 // (lowest Number above this one, laps only when this is a lap) has its time
                 // recomputed against this passage.
                 var prevLoop = await dbContext.Set<ClockLap>().Include(x => x.ClockRaceSegment)

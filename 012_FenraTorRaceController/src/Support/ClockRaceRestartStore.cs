@@ -26,7 +26,7 @@ namespace FenraTor.RaceController.Support
         public ClockRaceStatus LoadStatus()
         {
             using (IDbContext db = ((IDbContextFactory)_context).GetDbContext())
-                return db.Set<ClockRaceState>().Where(x => x.CompetitionId == _competitionId && x.ClockId == _clockId).Select(x => (ClockRaceStatus?)x.State).SingleOrDefault() ?? ClockRaceStatus.Awaiting;
+                return db.Set<ClockRaceState>().Where(x => x.CompetitionId == _competitionId && x.ClockId == _clockId).Select(x => (ClockRaceStatus?)x.State).SingleOrDefault() ?? ClockRaceStatus.AwaitingStart;
         }
         public ClockRaceSegment LoadSegment()
         {
@@ -50,7 +50,7 @@ namespace FenraTor.RaceController.Support
             {
                 ClockRaceState state = db.Set<ClockRaceState>().SingleOrDefault(x => x.CompetitionId == _competitionId && x.ClockId == _clockId);
                 if (state == null) { state = new ClockRaceState { CompetitionId = _competitionId, ClockId = _clockId }; db.Set<ClockRaceState>().Add(state); }
-                state.State = ClockRaceStatus.Awaiting;
+                state.State = ClockRaceStatus.AwaitingStart;
                 var segment = new ClockRaceSegment { RaceState = state, RestartLap = 1, Offset = 0 };
                 db.Set<ClockRaceSegment>().Add(segment);
                 // Reset always adds a segment, so zero saved rows means the save did nothing and
@@ -81,7 +81,7 @@ namespace FenraTor.RaceController.Support
                 foreach (Lap lap in await db.Set<Lap>().Where(x => ids.Contains(x.ClockLapId ?? 0)).ToListAsync()) { lap.ClockLapId = null; lap.ClockLap = null; }
                 db.Set<ClockLap>().RemoveRange(rollback.DiscardedLaps);
                 var segment = new ClockRaceSegment { RaceState = state, RestartLap = restartLap, Offset = rollback.Offset };
-                db.Set<ClockRaceSegment>().Add(segment); state.State = ClockRaceStatus.Awaiting; state.Revision++;
+                db.Set<ClockRaceSegment>().Add(segment); state.State = ClockRaceStatus.AwaitingStart; state.Revision++;
                 await db.SaveChangesAsync(); transaction.Commit(); return segment;
             }
         }
@@ -89,13 +89,13 @@ namespace FenraTor.RaceController.Support
         {
             // The shot is checked before any database work, so a pulse from another clock, another
             // competition or of another type never changes this clock's state.
-            if (pulse.ClockId != _clockId || pulse.CompetitionId != _competitionId || pulse.Type != PulseTypes.Clock)
+            if (pulse.ClockId != _clockId || pulse.CompetitionId != _competitionId || pulse.Type != PulseTypes.Start)
                 throw new InvalidOperationException("The start shot does not belong to the loaded clock and competition.");
             using (IDbContext db = ((IDbContextFactory)_context).GetDbContext())
             using (var transaction = db.Database.BeginTransaction(IsolationLevel.Serializable))
             {
                 ClockRaceState state = await GetState(db);
-                if (state.State != ClockRaceStatus.Awaiting) throw new InvalidOperationException("This clock is not awaiting a start shot.");
+                if (state.State != ClockRaceStatus.AwaitingStart) throw new InvalidOperationException("This clock is not awaiting a start shot.");
                 // The newest segment is the one with the highest id. Reset and PrepareAsync each
                 // add a new segment, so the start shot attaches to the most recent reset or
                 // restart.
@@ -104,7 +104,7 @@ namespace FenraTor.RaceController.Support
                 if (segment == null) { segment = new ClockRaceSegment { RaceState = state, RestartLap = 1, Offset = 0 }; db.Set<ClockRaceSegment>().Add(segment); }
                 // A missing race number is stored as 0.
                 segment.StartPulse = new Pulse { ClockId = _clockId, CompetitionId = _competitionId, Type = pulse.Type, RawTime = pulse.RawTime, RawData = pulse.RawData, Loop = pulse.Loop, RaceNumber = pulse.RaceNumber ?? 0 };
-                state.State = ClockRaceStatus.Active; state.Revision++;
+                state.State = ClockRaceStatus.Running; state.Revision++;
                 await db.SaveChangesAsync(); transaction.Commit();
                 return segment;
             }

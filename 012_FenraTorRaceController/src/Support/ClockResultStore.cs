@@ -5,7 +5,7 @@ namespace FenraTor.RaceController.Support
 
   using FenraTor.DAL.Entities;
   using FenraTor.Infrastructure.Interfaces;
-  using FenraTor.Port.Annotations;
+  using FenraTor.Infrastructure.Annotations;
   using System;
   using System.Collections.Generic;
   using System.Data.Entity;
@@ -113,15 +113,15 @@ namespace FenraTor.RaceController.Support
         List<Result> results = null;
         switch (distanceType)
         {
-          case DistanceType.ITT:
+          case DistanceType.IndividualDistance:
             results = GetIndividualResults(context, competitionId, clockId);
             break;
-          case DistanceType.Relay:
-          case DistanceType.TTT:
-          case DistanceType.PUR:
+          case DistanceType.TeamRelay:
+          case DistanceType.TeamSprint:
+          case DistanceType.TeamPursuit:
             results = GetTeamResults(context, competitionId, clockId);
             break;
-          case DistanceType.MS:
+          case DistanceType.MassStart:
             results = GetMassStartResults(context, competitionId, clockId);
             break;
           default:

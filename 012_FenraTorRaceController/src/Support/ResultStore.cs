@@ -1,8 +1,7 @@
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
-using FenraTor.DAL.Entities.Distance;
 using FenraTor.Infrastructure.Interfaces;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -121,12 +120,12 @@ namespace FenraTor.RaceController.Support
             {
                 switch (distanceType)
                 {
-                    case DistanceType.Individual:
+                    case DistanceType.IndividualDistance:
                         return GetIndividualResults(context, competitionId).ToList();
                     case DistanceType.MassStart:
                         return GetMassStartResults(context, competitionId).ToList();
-                    case DistanceType.MultiSkate:
-                    case DistanceType.Relay:
+                    case DistanceType.TeamPursuit:
+                    case DistanceType.TeamRelay:
                     case DistanceType.TeamSprint:
                         return GetTeamResults(context, competitionId).ToList();
                     default:

@@ -64,7 +64,7 @@ public sealed class CompetitionInformationViewModel : ViewModel, IDisposable
     /// <summary>
     /// Records are hidden when there is no snapshot and for relay distances.
     /// </summary>
-    public bool ShowRecords => _snapshot is not null && _snapshot.DistanceType != DistanceType.Relay;
+    public bool ShowRecords => _snapshot is not null && _snapshot.DistanceType != DistanceType.TeamRelay;
     public DelegateCommand EditConditionsCommand { get; }
     public string CompetitionLabel => Label("Competition");
     public string ConditionsLabel => Label("Conditions");

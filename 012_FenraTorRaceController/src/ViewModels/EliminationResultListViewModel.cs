@@ -54,7 +54,7 @@ public sealed class EliminationResultListViewModel : ViewModel, IDisposable
             ExecuteEliminate,
             () => CanSetParticipantStatus(SelectedParticipant));
         DisqualifyCommand = new DelegateCommand(
-            () => SetParticipantStatus(SelectedParticipant, ResultStatus.DQ),
+            () => SetParticipantStatus(SelectedParticipant, ResultStatus.Disqualified),
             () => CanSetParticipantStatus(SelectedParticipant));
         EliminateMissingParticipantCommand = new DelegateCommand<EliminationParticipantDisplay>(
             ExecuteEliminateMissingParticipant,
@@ -158,7 +158,7 @@ public sealed class EliminationResultListViewModel : ViewModel, IDisposable
 
     private void ExecuteEliminate()
     {
-        SetParticipantStatus(SelectedParticipant, ResultStatus.ELM);
+        SetParticipantStatus(SelectedParticipant, ResultStatus.Eliminated);
     }
 
     private bool CanEliminateMissingParticipant(EliminationParticipantDisplay? participant)
@@ -167,13 +167,13 @@ public sealed class EliminationResultListViewModel : ViewModel, IDisposable
         // eliminated from that list.
         return CanSetParticipantStatus(participant)
             && Presentation.MissingEvidence.Any(x => x.ResultId == participant!.ResultId)
-            && FindLocalResult(participant).Status != ResultStatus.ELM;
+            && FindLocalResult(participant).Status != ResultStatus.Eliminated;
     }
 
     private void ExecuteEliminateMissingParticipant(EliminationParticipantDisplay? participant)
     {
         if (!CanEliminateMissingParticipant(participant)) return;
-        SetParticipantStatus(participant, ResultStatus.ELM);
+        SetParticipantStatus(participant, ResultStatus.Eliminated);
     }
 
     private void RaiseParticipantCanExecuteChanged()

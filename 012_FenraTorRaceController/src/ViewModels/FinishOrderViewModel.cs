@@ -33,9 +33,9 @@ public class FinishOrderViewModel : ViewModel, IDisposable
         InnerlaneRaces.SortDescriptions.Add(new SortDescription(nameof(IndividualRace.RelativeNextPassing), ListSortDirection.Ascending));
         OuterlaneRaces.SortDescriptions.Add(new SortDescription(nameof(IndividualRace.RelativeNextPassing), ListSortDirection.Ascending));
 
-        InnerlaneRaces.Filter = race => ((IndividualRace)race).Lane == Lanes.InnerLane;
+        InnerlaneRaces.Filter = race => ((IndividualRace)race).Lane == Lanes.Inner;
 
-        OuterlaneRaces.Filter = race => ((IndividualRace)race).Lane == Lanes.OuterLane;
+        OuterlaneRaces.Filter = race => ((IndividualRace)race).Lane == Lanes.Outer;
 
         // Live sorting and filtering keep each lane view ordered as passings or lanes change
         // during the race, without a manual Refresh.
@@ -124,7 +124,7 @@ public class FinishOrderViewModel : ViewModel, IDisposable
 
     private IndividualRace[] GetRacingLaneOrder(IndividualRace race)
     {
-        var list = race.Lane == Lanes.InnerLane ? InnerlaneRaces : OuterlaneRaces;
+        var list = race.Lane == Lanes.Inner ? InnerlaneRaces : OuterlaneRaces;
         // Only racing skaters in the same lane count as neighbours. Finished or waiting skaters
         // keep their place and are never moved past.
         return list.Cast<IndividualRace>()
@@ -249,9 +249,9 @@ public class FinishOrderViewModel : ViewModel, IDisposable
     {
         if (lane.ToLower() == "innerlane")
         {
-            if (race.Lane != Lanes.InnerLane)
+            if (race.Lane != Lanes.Inner)
                 return;
-            AdjustRace(race, raceToReplace, Lanes.InnerLane);
+            AdjustRace(race, raceToReplace, Lanes.Inner);
         }
         else
         {
@@ -259,7 +259,7 @@ public class FinishOrderViewModel : ViewModel, IDisposable
             // text other than "innerlane", in any casing, is treated as the outer lane.
             if (!OuterlaneRaces.Contains(race))
                 return;
-            AdjustRace(race, raceToReplace, Lanes.OuterLane);
+            AdjustRace(race, raceToReplace, Lanes.Outer);
         }
     }
 }

@@ -11,7 +11,7 @@ using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Extensions;
 using FenraTor.Infrastructure.Interfaces;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 using FenraTor.RaceController.Interfaces;
 using FenraTor.RaceController.Models;
 using FenraTor.RaceController.PulseRouters;
@@ -157,12 +157,12 @@ namespace FenraTor.RaceController.ViewModels
             if(e.ProposedValue.GetType() != typeof(decimal)) return;
             var time = (decimal)e.ProposedValue;
             var cnr = int.Parse(e.Column.ColumnName);
-            // Each row is one lap, except in Pursuit and Handicap, where each row is a half lap.
+            // Each row is one lap, except in team pursuit and relay, where each row is a half lap.
             // So the row index plus one is halved there: the fourth row (index 3) becomes lap 2.
             var lapNumber = (decimal)(PassingTable.Rows.IndexOf(e.Row) + 1);
 
-            if (_raceController.Distance.DistanceType == DistanceType.Pursuit ||
-                _raceController.Distance.DistanceType == DistanceType.Handicap)
+            if (_raceController.Distance.DistanceType == DistanceType.TeamPursuit ||
+                _raceController.Distance.DistanceType == DistanceType.TeamRelay)
             {
                 lapNumber /= 2;
             }
@@ -215,7 +215,7 @@ namespace FenraTor.RaceController.ViewModels
                 CompetitionId = _appContext.SelectedCompetition.CompetitionId,
                 CompetitorId = race.CompetitorId,
                 RaceNumber = race.StartNumber,
-                Type = PulseTypes.LapUpdateManual,
+                Type = PulseTypes.ManualPassing,
                 RawTime = time
             };
 
@@ -290,8 +290,8 @@ namespace FenraTor.RaceController.ViewModels
         {
             switch (_raceController.Distance.DistanceType)
             {
-                case DistanceType.Time:
-                case DistanceType.Unknown:
+                case DistanceType.IndividualDistance:
+                case DistanceType.TeamSprint:
                 {
                     // There is one row per whole lap, 1..Laps. If Laps is zero or less, no rows
                     // are produced.
@@ -329,8 +329,8 @@ namespace FenraTor.RaceController.ViewModels
                     break;
                 }
 
-                case DistanceType.Handicap:
-                case DistanceType.Pursuit:
+                case DistanceType.TeamRelay:
+                case DistanceType.TeamPursuit:
                 {
                     // Steps run in half laps from 0.5 up to and including Laps. A distance of 4
                     // laps gives 8 rows: 0.5, 1.0, ..., 4.0.
@@ -387,8 +387,8 @@ namespace FenraTor.RaceController.ViewModels
             var rowNumber = 0;
             switch (_raceController.Competition?.Distance.DistanceType)
             {
-                case DistanceType.Handicap:
-                case DistanceType.Pursuit:
+                case DistanceType.TeamRelay:
+                case DistanceType.TeamPursuit:
                     // This is the inverse of the mapping in LapTableOnColumnChanged. Half lap
                     // numbers map to row index number*2-1, so lap 2.5 goes to row 4. The int cast
                     // truncates any finer fraction.

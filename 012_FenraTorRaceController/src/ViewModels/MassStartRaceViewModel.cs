@@ -77,7 +77,7 @@ namespace FenraTor.RaceController.ViewModels {
 					Races.Count > 0);
 			StopCommand = new DelegateCommand(StopRace,
 				() => ShowRestartControls && !_isResetting &&
-					_restartController!.RestartStatus == ClockRaceStatus.Racing);
+					_restartController!.RestartStatus == ClockRaceStatus.Running);
 			PrepareRestartCommand = new DelegateCommand(PrepareRestart,
 				() => ShowRestartControls && !_isResetting &&
 					_restartController!.RestartStatus == ClockRaceStatus.Stopped);
@@ -88,6 +88,7 @@ namespace FenraTor.RaceController.ViewModels {
 			_clockResultsController.Results.CollectionChanged += ClockResultsOnCollectionChanged;
 			_resultsController.EliminationProjectionChanged += EliminationProjectionOnChanged;
 			ObserveClockResults();
+			(raceController as EliminationRaceController)?.AttachClockResults(clockResultsController as ClockResultsController);
 			LoadRaces();
 			RefreshSkaterCounts();
 		}
@@ -120,7 +121,7 @@ namespace FenraTor.RaceController.ViewModels {
 			get {
 				// The restart status replaces the normal race state text only while an elimination
 				// race is stopped or waiting to restart.
-				if (!ShowRestartControls || _restartController!.RestartStatus == ClockRaceStatus.Racing)
+				if (!ShowRestartControls || _restartController!.RestartStatus == ClockRaceStatus.Running)
 					return _rm.GetString("MassStartState" + State) ?? State.ToString();
 				return _rm.GetString(_restartController.RestartStatus == ClockRaceStatus.Stopped
 					? "ClockRaceStopped"
@@ -138,7 +139,7 @@ namespace FenraTor.RaceController.ViewModels {
 			: Math.Max(0, Math.Max(0, _raceController.LapCount) - (Math.Max(1, _raceController.Lap) - 1));
 
 		public string StartTimeDisplay => _raceController.StartTime.HasValue
-			? TimeSpan.FromSeconds(_raceController.StartTime.Value).ToString(@"hh\:mm\:ss\.ff", CultureInfo.InvariantCulture)
+			? TimeSpan.FromSeconds((double)_raceController.StartTime.Value).ToString(@"hh\:mm\:ss\.ff", CultureInfo.InvariantCulture)
 			: "—";
 
 		public int SkatersInRace {
@@ -213,7 +214,7 @@ namespace FenraTor.RaceController.ViewModels {
 		/// Finished.
 		/// </summary>
 		private bool IsLocallyInRace(ClockResultViewModel result) {
-			if (result.Status is { } status && status != ResultStatus.OK)
+			if (result.Status is { } status && status != ResultStatus.Finished)
 				return false;
 			if (!_observedRaces.TryGetValue(result.ClockResultId, out var race))
 				return result.Status == null;

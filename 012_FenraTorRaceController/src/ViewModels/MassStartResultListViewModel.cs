@@ -403,7 +403,7 @@ namespace FenraTor.RaceController.ViewModels
                 CompetitionId = _appContext.SelectedCompetition.CompetitionId,
                 CompetitorId = race.CompetitorId,
                 RaceNumber = race.StartNumber,
-                Type = DAL.Entities.PulseTypes.BTN_CHANNEL_TIMING,
+                Type = DAL.Entities.PulseTypes.ManualPassing,
                 RawTime = time
             };
 

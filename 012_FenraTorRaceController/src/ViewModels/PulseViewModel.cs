@@ -11,7 +11,7 @@ using AutoMapper;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Interfaces;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 using FenraTor.RaceController.Interfaces;
 using FenraTor.RaceController.Models;
 using FenraTor.RaceController.PulseRouters;

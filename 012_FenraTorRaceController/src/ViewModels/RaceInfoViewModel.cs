@@ -62,7 +62,7 @@ namespace FenraTor.RaceController.ViewModels
             // panel stays empty.
             switch (_appContext.SelectedCompetition?.Distance.DistanceType)
             {
-                case DistanceType.IndividualTimeTrial:
+                case DistanceType.IndividualDistance:
                     // A transponder device shows transponder information; any other device shows
                     // the finish order.
                     if (_appContext.TimingDevice.DeviceType == Port.Abstract.TimingDeviceType.Transponder)
@@ -80,9 +80,9 @@ namespace FenraTor.RaceController.ViewModels
                 case DistanceType.MassStart:
                     break;
 
-                case DistanceType.ShortTrack:
-                case DistanceType.OpenDistance:
-                case DistanceType.Marathon:
+                case DistanceType.TeamPursuit:
+                case DistanceType.TeamRelay:
+                case DistanceType.TeamSprint:
                     ContentViewModel = new TransponderInfoViewModel(_appContext, _raceController, _resultsController);
                     break;
             }

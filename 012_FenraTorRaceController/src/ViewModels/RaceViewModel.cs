@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows;
 using System.Windows.Data;
 using Prism.Commands;
@@ -10,7 +11,6 @@ using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Interfaces;
-using FenraTor.Infrastructure.Utils;
 using FenraTor.RaceController.Interfaces;
 using FenraTor.RaceController.Models;
 using System.Collections.Specialized;
@@ -209,12 +209,12 @@ namespace FenraTor.RaceController.ViewModels
         public bool AutoSwitchIsCountingDown => _autoSwitchCountDown > 0;
 
         /// <summary>
-        /// Interval and relay distances count laps in halves, so one step is 0.5; all others step
+        /// Team pursuit and relay distances count laps in halves, so one step is 0.5; all others step
         /// by whole laps.
         /// </summary>
         public decimal LapIncrement =>
-            _raceController.Competition?.Distance.DistanceType == DistanceType.Interval ||
-            _raceController.Competition?.Distance.DistanceType == DistanceType.Relay ? .5m : 1;
+            _raceController.Competition?.Distance.DistanceType == DistanceType.TeamPursuit ||
+            _raceController.Competition?.Distance.DistanceType == DistanceType.TeamRelay ? .5m : 1;
         #endregion
 
         #region Methods
@@ -262,16 +262,16 @@ namespace FenraTor.RaceController.ViewModels
                 IRace race = null;
                 switch (_raceController.Competition.Distance.DistanceType)
                 {
-                    case DistanceType.Individual:
+                    case DistanceType.IndividualDistance:
                         race = new IndividualRace(r, _appContext.LapTimePrecision);
                         break;
-                    case DistanceType.Interval:
-                    case DistanceType.Relay:
-                    case DistanceType.Elimination:
+                    case DistanceType.TeamPursuit:
+                    case DistanceType.TeamRelay:
+                    case DistanceType.TeamSprint:
                         race = new TeamRace(r, _appContext.LapTimePrecision);
                         break;
-                    // Final distances produce no race, so a start number may yield an empty set.
-                    case DistanceType.Final:
+                    // Mass start distances produce no race, so a start number may yield an empty set.
+                    case DistanceType.MassStart:
                         break;
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -347,7 +347,7 @@ namespace FenraTor.RaceController.ViewModels
 
         /// <summary>
         /// Appends the races of the next start number to the shown ones instead of replacing them.
-        /// Elimination distances get no races here, unlike GotoStartNumber.
+        /// Team sprint distances get no races here, unlike GotoStartNumber.
         /// </summary>
         private void AddRace()
         {
@@ -357,20 +357,20 @@ namespace FenraTor.RaceController.ViewModels
             var races = new List<IRace>();
             switch (_raceController.Competition.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                     foreach (var r in results)
                     {
                         races.Add(new IndividualRace(r, _appContext.LapTimePrecision));
                     }
                     break;
-                case DistanceType.Interval:
-                case DistanceType.Relay:
+                case DistanceType.TeamPursuit:
+                case DistanceType.TeamRelay:
                     foreach (var r in results)
                     {
                         races.Add(new TeamRace(r, _appContext.LapTimePrecision));
                     }
                     break;
-                case DistanceType.Final:
+                case DistanceType.MassStart:
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();

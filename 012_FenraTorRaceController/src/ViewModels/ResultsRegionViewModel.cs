@@ -73,15 +73,14 @@ namespace FenraTor.RaceController.ViewModels
                 if (massStartFormatPolicy.IsElimination)
                 {
                     // Gets the shared authority and the race controller so it can follow the
-                    // master-clock role and the race in progress; lane columns are always shown in
-                    // this region.
+                    // master-clock role and the race in progress.
                     _eliminationResultListViewModel = new EliminationResultListViewModel(
                         resultsController,
                         clockResultsController,
                         eliminationSession,
                         dialogService,
                         _authority,
-                        showLaneColumns: true,
+                        isEliminationRace: true,
                         raceController: raceController);
                 }
             }

@@ -105,17 +105,17 @@ namespace FenraTor.RaceController.ViewModels
             {
                 case FinishLocation.FinishNormal:
                     // A Normal distance with no TotalDistance shows no normal finish.
-                    return Distance.DistanceType == DistanceType.Normal && Distance.TotalDistance.HasValue &&
+                    return Distance.DistanceType == DistanceType.IndividualDistance && Distance.TotalDistance.HasValue &&
                            Distance.TotalDistance.Value != 1000;
                 case FinishLocation.Finish1000:
                     // Team formats use the 1000 m finish together with the team finish, whatever
                     // their total distance.
                     return (Distance.TotalDistance.HasValue && Distance.TotalDistance.Value == 1000)
-                           || Distance.DistanceType == DistanceType.TeamSprintWithLaps
+                           || Distance.DistanceType == DistanceType.TeamSprint
                            || Distance.DistanceType == DistanceType.TeamPursuit;
                 case FinishLocation.FinishTeam:
                     // Decided by distance type only; TotalDistance is ignored.
-                    return Distance.DistanceType == DistanceType.TeamSprintWithLaps ||
+                    return Distance.DistanceType == DistanceType.TeamSprint ||
                            Distance.DistanceType == DistanceType.TeamPursuit;
 
                 default:

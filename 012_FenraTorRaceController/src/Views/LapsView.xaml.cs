@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using FenraTor.Infrastructure.Converters;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 using FenraTor.RaceController.ViewModels;
 
 namespace FenraTor.RaceController.Views
@@ -34,7 +34,7 @@ namespace FenraTor.RaceController.Views
         /// </summary>
         private void ViewModelOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
-            if (propertyChangedEventArgs.PropertyName == nameof(LapsViewModel.InitializePassingTable))
+            if (propertyChangedEventArgs.PropertyName == nameof(LapsViewModel.PassingTable))
             {
                 using (LapGrid.Items.DeferRefresh())
                 {
@@ -65,7 +65,7 @@ namespace FenraTor.RaceController.Views
             if (e.PropertyType == typeof(decimal))
                 ((e.Column as DataGridTextColumn)!.Binding as Binding).Converter = new RaceTimeConverter
                 {
-                    Scale = ViewModel.TableMode == LapsTableMode.PassingTimesMode ? 3 : viewModel?.LapTimePrecision ?? 1
+                    Scale = ViewModel.TableMode == TableMode.Passings ? 3 : viewModel?.LapTimePrecision ?? 1
                 };
         }
 

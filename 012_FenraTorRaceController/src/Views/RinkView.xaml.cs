@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using Point = System.Windows.Point;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure.Converters;
 using FenraTor.RaceController.Interfaces;
@@ -225,12 +226,12 @@ internal class RinkSkater : UserControl
         PathGeometry path;
         switch (_race.Distance.DistanceType)
         {
-            case DistanceType.Individual:
+            case DistanceType.IndividualDistance:
                 finishGirl = decimal.One;
                 path = this.GetIndividualDistancePath((IndividualRace)_race);
                 break;
 
-            case DistanceType.Team:
+            case DistanceType.TeamSprint:
             case DistanceType.TeamPursuit:
                 // 0.5, the lap value compared below for team distances; individual and relay use
                 // 1.
@@ -238,7 +239,7 @@ internal class RinkSkater : UserControl
                 path = this.GetTeamPath();
                 break;
 
-            case DistanceType.Relay:
+            case DistanceType.TeamRelay:
                 finishGirl = decimal.One;
                 path = this.GetRelayPath((TeamRace)_race);
                 break;
@@ -341,12 +342,12 @@ internal class RinkSkater : UserControl
         {
             switch (startLocation.Value)
             {
-                case StartLocations.Home:
-                    // Lap % 1 == 0.5 marks a half lap. From Home a half lap uses the crossing path
-                    // and a whole lap the straight path; Away is the reverse.
+                case StartLocations.Finish1000M:
+                    // Lap % 1 == 0.5 marks a half lap. From the finish straight a half lap uses the
+                    // crossing path and a whole lap the straight path; the 1000 m start is the reverse.
                     pathName = (this._race.Lap % decimal.One) == new decimal(5, 0, 0, false, 1) ? crossingPath : startPath;
                     break;
-                case StartLocations.Away:
+                case StartLocations.Start1000M:
                     pathName = (this._race.Lap % decimal.One) == new decimal(5, 0, 0, false, 1) ? startPath : crossingPath;
                     break;
             }

@@ -3,7 +3,6 @@ using FenraTor.DAL;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure.Extensions;
 using FenraTor.Infrastructure.Interfaces;
-using FenraTor.Printing.Resources.Constants;
 using FenraTor.Printing.Support;
 using FenraTor.Printing.ViewModels.Abstract;
 

@@ -6,6 +6,7 @@ using FenraTor.Infrastructure.Support;
 using FenraTor.Printing.Support;
 using FenraTor.Printing.ViewModels.Abstract;
 using System.Data.Entity;
+using System.IO;
 using System.Linq.Expressions;
 using System.Resources;
 
@@ -49,7 +50,7 @@ public sealed class CompetitorDocumentGenerator : BaseDocumentGenerator<Individu
             case Categories.Men:
                 queryable = queryable.Where(x => x.Skater.GenderDbValue == "M");
                 break;
-            case Categories.Ladies:
+            case Categories.Women:
                 queryable = queryable.Where(x => x.Skater.GenderDbValue == "F");
                 break;
         }
@@ -85,7 +86,7 @@ public sealed class CompetitorDocumentGenerator : BaseDocumentGenerator<Individu
         string categoryText = SelectedCategory switch
         {
             Categories.Men => ResourceManager.GetString("Print_Men")!,
-            Categories.Ladies => ResourceManager.GetString("Print_Ladies")!,
+            Categories.Women => ResourceManager.GetString("Print_Ladies")!,
             _ => ""
         };
 

@@ -41,7 +41,7 @@ namespace FenraTor.Printing.ViewModels
                 var distance = "";
                 switch (SelectedCompetition.Distance.DistanceType)
                 {
-                    case DistanceType.Individual:
+                    case DistanceType.IndividualDistance:
                         distance = "_" + SelectedCompetition.Distance.TotalDistance;
                         break;
                     case DistanceType.MassStart:
@@ -53,7 +53,7 @@ namespace FenraTor.Printing.ViewModels
                     case DistanceType.TeamSprint:
                         distance = "TeamSprint";
                         break;
-                    case DistanceType.Relay:
+                    case DistanceType.TeamRelay:
                         distance = "Relay";
                         break;
                 }
@@ -89,7 +89,7 @@ namespace FenraTor.Printing.ViewModels
                     case DistanceType.TeamPursuit:
                     case DistanceType.TeamSprint:
                         return $"competition_team_draw.docx";
-                    case DistanceType.Relay:
+                    case DistanceType.TeamRelay:
                         return $"competition_relay_draw.docx";
                     default:
                         return GroupByCategory ? $"competition_individual_draw_by_age_category.docx" : $"competition_individual_draw.docx";
@@ -108,7 +108,7 @@ namespace FenraTor.Printing.ViewModels
 
             switch (SelectedCompetition?.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                     var queryable = context.Set<IndividualResult>().Where(x => x.CompetitionId == SelectedCompetition.CompetitionId);
                     var competitorIds = queryable.Select(x => x.CompetitorId);
                     // Loads these competitors with their skaters into the same context, so the
@@ -126,7 +126,7 @@ namespace FenraTor.Printing.ViewModels
 
                 case DistanceType.TeamPursuit:
                 case DistanceType.TeamSprint:
-                case DistanceType.Relay:
+                case DistanceType.TeamRelay:
                     var teamQueryable = context.Set<TeamResult>().Where(x => x.CompetitionId == SelectedCompetitionId);
                     var teamIds = teamQueryable.Select(x => x.CompetitorId);
                     context.Set<TeamCompetitor>().Include(x => x.Members).Where(x => teamIds.Contains(x.CompetitorId)).Load();
@@ -151,7 +151,7 @@ namespace FenraTor.Printing.ViewModels
         {
             switch (SelectedCompetition?.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                     // The row builders expect this order: start number first, then lane or
                     // armband, so the two skaters of a pair arrive one after the other.
                     return queryable.Cast<IndividualResult>().OrderBy(x => x.StartNumber).ThenBy(x => x.ArmbandDbValue);
@@ -159,7 +159,7 @@ namespace FenraTor.Printing.ViewModels
                     return queryable.Cast<MassStartResult>().OrderBy(x => x.StartNumber).ThenBy(x => x.CapNumber);
                 case DistanceType.TeamPursuit:
                 case DistanceType.TeamSprint:
-                case DistanceType.Relay:
+                case DistanceType.TeamRelay:
                     return queryable.Cast<TeamResult>().OrderBy(x => x.StartNumber).ThenBy(x => x.ArmbandDbValue);
             }
             // Fallback order for distance types outside the cases above. It only sorts on the base
@@ -171,7 +171,7 @@ namespace FenraTor.Printing.ViewModels
         {
             // Only individual and mass start distances have individual World Cup standings. Any
             // other type gets an empty map, so no points are printed.
-            if (competition.Distance.DistanceType != DistanceType.Individual && competition.Distance.DistanceType != DistanceType.MassStart)
+            if (competition.Distance.DistanceType != DistanceType.IndividualDistance && competition.Distance.DistanceType != DistanceType.MassStart)
             {
                 return new Dictionary<int, int>();
             }
@@ -211,7 +211,7 @@ namespace FenraTor.Printing.ViewModels
             object results = null;
             switch (SelectedCompetition.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                     results = GetIndividualDrawRows(queryable, context);
                     break;
                 case DistanceType.MassStart:
@@ -221,7 +221,7 @@ namespace FenraTor.Printing.ViewModels
                 case DistanceType.TeamSprint:
                     results = GetTeamDrawRows(queryable, context);
                     break;
-                case DistanceType.Relay:
+                case DistanceType.TeamRelay:
                     results = GetRelayDrawRows(queryable, context);
                     break;
                 default:
@@ -401,7 +401,7 @@ namespace FenraTor.Printing.ViewModels
                 
                 // A team starting on the finish straight fills the Finish side of the row. Every
                 // other start location fills the Start side.
-                if (result.StartLocation == StartLocations.Finish)
+                if (result.StartLocation == StartLocations.Finish1000M)
                 {
                     teamDrawRow.FinishTeamName = team.Name;
                     // The replaced default list holds one blank member. It keeps a side with no
@@ -532,8 +532,8 @@ namespace FenraTor.Printing.ViewModels
             // otherwise.
             switch (SkateEvent.Type)
             {
-                case EventTypes.WorldCupMain:
-                case EventTypes.WorldCupJunior:
+                case EventTypes.WorldCup:
+                case EventTypes.JuniorWorldCup:
                     return ResourceManager.GetString("Print_Result_WorldCup_Points");
             }
             if (!isChampionship)
@@ -580,7 +580,7 @@ namespace FenraTor.Printing.ViewModels
                     // reference time in a first race.
                     bestRecord = competitor.Skater.Records
                         .OrderByDescending(x => x.Date)
-                        .FirstOrDefault(x => x.Distance.DistanceId == SelectedCompetition.Distance.DistanceId && x.RecordType == RecordTypes.WorldRecord);
+                        .FirstOrDefault(x => x.Distance.DistanceId == SelectedCompetition.Distance.DistanceId && x.RecordType == RecordTypes.World);
                 }
                 var previousTime = "";
                 var points = "";
@@ -598,7 +598,7 @@ namespace FenraTor.Printing.ViewModels
                         // Only a finished (OK) previous race shows a time. When the previous race
                         // was in another division, the time is prefixed with that division, for
                         // example "(A) 37.12".
-                        if (innerCompetitorResults.TryGetValue(result.CompetitorId, out var innerResult) && innerResult.Status == ResultStatus.OK)
+                        if (innerCompetitorResults.TryGetValue(result.CompetitorId, out var innerResult) && innerResult.Status == ResultStatus.Finished)
                         {
                             if (result.Competition.DivisionDbValue != innerResult.Competition.DivisionDbValue)
                             {
@@ -633,8 +633,8 @@ namespace FenraTor.Printing.ViewModels
                         {
                             // Championship points show with three decimals and the rank as " / 3".
                             // Both stay blank unless the standing status is OK.
-                            points = standing.Status == ResultStatus.OK ? standing.TotalPoints?.ToDisplayPoints(3) : "";
-                            rank = standing.Status == ResultStatus.OK && standing.Rank != null ? $" / {standing.Rank}" : "";
+                            points = standing.Status == ResultStatus.Finished ? standing.TotalPoints?.ToDisplayPoints(3) : "";
+                            rank = standing.Status == ResultStatus.Finished && standing.Rank != null ? $" / {standing.Rank}" : "";
                         }
                     }
                 }

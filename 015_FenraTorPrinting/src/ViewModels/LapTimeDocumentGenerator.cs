@@ -47,7 +47,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
             // appended directly after the category.
             switch (SelectedCompetition.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                     distanceString = "_" + SelectedCompetition.Distance.TotalDistance.ToString();
                     break;
                 case DistanceType.MassStart:
@@ -59,7 +59,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
                 case DistanceType.TeamSprint:
                     distanceString = "TeamSprint";
                     break;
-                case DistanceType.Relay:
+                case DistanceType.TeamRelay:
                     distanceString = "Relay";
                     break;
                 default:
@@ -93,7 +93,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
             return SelectedCompetition?.Distance.DistanceType switch
             {
                 DistanceType.MassStart => "competition_massstart_laptimes.docx",
-                DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.Relay =>
+                DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay =>
                     "competition_team_laptimes.docx",
                 _ => "competition_individual_laptimes.docx"
             };
@@ -148,7 +148,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
     {
         switch (SelectedCompetition?.Distance.DistanceType)
         {
-            case DistanceType.Individual:
+            case DistanceType.IndividualDistance:
                 // Laps are included with the results, and competitors with skaters are loaded into
                 // the same context so names are available when rows are built.
                 var individualResultQueryable = context.Set<IndividualResult>().Include(x=>x.Laps).Where(x => x.CompetitionId == SelectedCompetition.CompetitionId);
@@ -158,7 +158,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
                 return individualResultQueryable;
             case DistanceType.MassStart:
                 throw new NotImplementedException();
-            case DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.Relay:
+            case DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay:
                 var teamResultQueryable = context.Set<TeamResult>().Include(x=>x.Laps).Where(x => x.CompetitionId == SelectedCompetitionId);
                 var teamIds = teamResultQueryable.Select(x => x.CompetitorId);
                 // Teams are loaded with their members, then the members' own competitor records
@@ -182,12 +182,12 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
     {
         switch (SelectedCompetition?.Distance.DistanceType)
         {
-            case DistanceType.Individual:
+            case DistanceType.IndividualDistance:
                 // Start number orders the pairs; armband orders the two lanes within a pair.
                 return queryable.Cast<IndividualResult>().OrderBy(x => x.StartNumber).ThenBy(x => x.ArmbandDbValue);
             case DistanceType.MassStart:
                 throw new NotImplementedException();
-            case DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.Relay:
+            case DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay:
                 return queryable.Cast<TeamResult>().OrderBy(x => x.StartNumber).ThenBy(x => x.ArmbandDbValue);
         }
 
@@ -212,10 +212,10 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
         object resultRowObject = null;
         switch (SelectedCompetition.Distance.DistanceType)
         {
-            case DistanceType.Individual:
+            case DistanceType.IndividualDistance:
                 resultRowObject = GetIndividualResults(queryable, competitionData);
                 break;
-            case DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.Relay:
+            case DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay:
                 resultRowObject = GetTeamResults(queryable, competitionData);
                 break;
             case DistanceType.MassStart:
@@ -264,7 +264,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
     /// </summary>
     private string GetFinalTime(Result result)
     {
-        if (result.Status != ResultStatus.Ok)
+        if (result.Status != ResultStatus.Finished)
             return result.Time?.ToDisplayTime(2, false) + " (" + result.StatusShortCode + ")";
         else if (result.Time.HasValue)
             return result.Time?.ToDisplayTime(2, false);

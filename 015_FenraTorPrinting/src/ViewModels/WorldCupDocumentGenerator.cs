@@ -29,6 +29,7 @@ public class WorldCupDocumentGenerator : BaseDocumentGenerator<WorldCupStanding>
         // The cup is loaded once here and its context disposed, so EventCategory is read later
         // from this detached instance.
         _worldCup = context.Set<WorldCup>().Find(printContext.WorldCupId);
+        OutputPath = PrintService.ResultPath;
     }
 
     /// <summary>
@@ -40,7 +41,7 @@ public class WorldCupDocumentGenerator : BaseDocumentGenerator<WorldCupStanding>
             ? $"worldcup_{_worldCup.CategoryDbValue}_{_worldCup.EventCategory.EventCategoryId}.docx"
             : _worldCup?.EventCategory.DistanceType switch
             {
-                DistanceType.Team2 or DistanceType.Team4 => "worldcup_team.docx",
+                DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay => "worldcup_team.docx",
                 _ => "worldcup.docx"
             };
 
@@ -51,11 +52,10 @@ public class WorldCupDocumentGenerator : BaseDocumentGenerator<WorldCupStanding>
     {
         return _worldCup.EventCategory.DistanceType switch
         {
-            DistanceType.Individual => context.Set<WorldCupIndividualStanding>().Include(x => x.Skater)
+            DistanceType.IndividualDistance or DistanceType.MassStart => context.Set<WorldCupIndividualStanding>().Include(x => x.Skater)
                 .Include(x => x.Points.Select(y => y.Stage)),
-            DistanceType.Duo => throw new ArgumentOutOfRangeException(),
-            DistanceType.Team2 or 
-                DistanceType.Team4 => context.Set<WorldCupTeamStanding>()
+            DistanceType.TeamPursuit or DistanceType.TeamSprint or
+                DistanceType.TeamRelay => context.Set<WorldCupTeamStanding>()
                 .Include(x => x.Points.Select(p => p.Stage)),
             _ => throw new ArgumentOutOfRangeException()
         };
@@ -65,10 +65,9 @@ public class WorldCupDocumentGenerator : BaseDocumentGenerator<WorldCupStanding>
     {
         return _worldCup.EventCategory.DistanceType switch
         {
-            DistanceType.Individual => queryable.Cast<WorldCupIndividualStanding>()
+            DistanceType.IndividualDistance or DistanceType.MassStart => queryable.Cast<WorldCupIndividualStanding>()
                 .Where(x => x.WorldCupId == _worldCup.WorldCupId),
-            DistanceType.Duo => throw new ArgumentOutOfRangeException(),
-            DistanceType.Team2 or DistanceType.Team4 => queryable.Cast<WorldCupTeamStanding>()
+            DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay => queryable.Cast<WorldCupTeamStanding>()
                 .Where(x => x.WorldCupId == _worldCup.WorldCupId),
             _ => throw new ArgumentOutOfRangeException()
         };
@@ -102,9 +101,8 @@ public class WorldCupDocumentGenerator : BaseDocumentGenerator<WorldCupStanding>
     {
         return _worldCup.EventCategory.DistanceType switch
         {
-            DistanceType.Individual => GetIndividualStandings(queryable),
-            DistanceType.Duo => throw new ArgumentOutOfRangeException(),
-            DistanceType.Team2 or DistanceType.Team4 => GetTeamStandings(queryable),
+            DistanceType.IndividualDistance or DistanceType.MassStart => GetIndividualStandings(queryable),
+            DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay => GetTeamStandings(queryable),
             _ => throw new ArgumentOutOfRangeException()
         };
     }

@@ -79,10 +79,10 @@ internal static class CanonicalEliminationRounds
         // A skater with no status is always counted as still racing.
         if (result.Status.GetValueOrDefault() == default)
             return false;
-        if (result.Status is ResultStatus.DQ or ResultStatus.RET)
+        if (result.Status is ResultStatus.Disqualified or ResultStatus.Withdrawn)
             return true;
         // A DNF without a clock result keeps racing in this calculation.
-        if (result.Status == ResultStatus.DNF && result.ClockResultId is null)
+        if (result.Status == ResultStatus.DidNotFinish && result.ClockResultId is null)
             return false;
 
         var lastLap = result.Laps.Max(l => (decimal?)l.Number);

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.Port.Concrete.Protocols.Scg;
 
@@ -128,7 +129,7 @@ public static class RaceSnapshotBuilder
         var isTerminal =
             result.Status is not null
                 and not ResultStatus.DidNotStart
-                and not ResultStatus.WithdrawnBeforeRace;
+                and not ResultStatus.Withdrawn;
 
         return new RaceSnapshotParticipant
         {
@@ -146,7 +147,7 @@ public static class RaceSnapshotBuilder
                 ResultStatus.DidNotFinish => "DNF",
                 ResultStatus.Disqualified => "DQ",
                 ResultStatus.DidNotStart => "DNS",
-                ResultStatus.WithdrawnBeforeRace => "WDR",
+                ResultStatus.Withdrawn => "WDR",
                 _ => throw new InvalidOperationException("Unknown result status."),
             },
             Rank = result.Rank,

@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using Microsoft.Extensions.Logging;
-using Velopack;
-
 namespace FenraTor.Infrastructure.Services.Updates;
 
 public interface IApplicationUpdateService

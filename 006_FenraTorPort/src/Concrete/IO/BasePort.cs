@@ -37,6 +37,7 @@ public abstract class BasePort(ILogger logger, Encoding? encoding = null) : IPor
     
     public abstract void Dispose();
     public abstract bool IsOpen { get; }
+    public string PortType => GetType().FullName;
     public abstract bool Initialize();
     public abstract void Open();
     public abstract void Close();

@@ -338,10 +338,10 @@ public sealed class FileReader : BasePort
     
     public override JObject Serialize()
     {
-        return [
+        return new JObject {
             new JProperty("PortType", GetType().FullName),
             new JProperty("DataFolder", DataFolder),
-        ];
+        };
     }
 
     public override string ToString()

@@ -210,10 +210,10 @@ public class MultiSerialPort : BasePort
 
     public override JObject Serialize()
     {
-        return [
+        return new JObject {
             new JProperty("PortType", GetType().FullName),
             new JProperty("Ports", _ports.Select(x => x.Serialize())) 
-        ];
+        };
     }
 
     public override string ToString()

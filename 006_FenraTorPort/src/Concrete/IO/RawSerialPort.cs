@@ -218,11 +218,11 @@ public class RawSerialPort : BasePort
     
     public override JObject Serialize()
     {
-        return [
+        return new JObject {
             new JProperty("PortType", GetType().FullName),
             new JProperty("PortName", PortName), 
             new JProperty("BaudRate", BaudRate)
-        ];
+        };
     }
 
     public override string ToString()

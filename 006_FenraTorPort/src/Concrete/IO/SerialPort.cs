@@ -206,11 +206,11 @@ public sealed class SerialPort : BasePort
     
     public override JObject Serialize()
     {
-        return [
+        return new JObject {
             new JProperty("PortType", GetType().FullName),
             new JProperty("PortName", PortName), 
             new JProperty("BaudRate", BaudRate)
-        ];
+        };
     }
 
     public override string ToString()

@@ -338,9 +338,9 @@ namespace FenraTor.Options.Resources.I18N {
         /// <summary>
         ///   Looks up a localized string similar to Lynx Result.
         /// </summary>
-        public static string CLockChoice_LynxResult {
+        public static string ClockChoice_LynxResult {
             get {
-                return ResourceManager.GetString("CLockChoice_LynxResult", resourceCulture);
+                return ResourceManager.GetString("ClockChoice_LynxResult", resourceCulture);
             }
         }
         
@@ -1477,6 +1477,33 @@ namespace FenraTor.Options.Resources.I18N {
         public static string X2UserName {
             get {
                 return ResourceManager.GetString("X2UserName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Copy.
+        /// </summary>
+        public static string Copy {
+            get {
+                return ResourceManager.GetString("Copy", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Test connection.
+        /// </summary>
+        public static string TestConnectionButton_Content {
+            get {
+                return ResourceManager.GetString("TestConnectionButton_Content", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Theme.
+        /// </summary>
+        public static string ThemeLabel_Content {
+            get {
+                return ResourceManager.GetString("ThemeLabel_Content", resourceCulture);
             }
         }
     }

@@ -79,8 +79,9 @@ public class AlgeTdCMultiViewModel : BaseClockViewModel<AlgeTdC8001>
             ComportCollection2.MoveCurrentTo(port.PortName2);
             BaudrateCollection1.MoveCurrentTo(port.BaudRate1);
             BaudrateCollection2.MoveCurrentTo(port.BaudRate2);
-            // The handlers are attached after preselection, so the properties only change when the
-            // user makes a later selection.
+            // The stored values are kept, so a Save that changes one connection does not clear the
+            // other; the handlers then follow later selections.
+            (Com1Name, Com2Name, Com1BaudRate, Com2BaudRate) = (port.PortName1, port.PortName2, port.BaudRate1, port.BaudRate2);
             ComportCollection1.CurrentChanged += (sender, args) =>
             {
                 Com1Name = (string) ComportCollection1.CurrentItem;

@@ -30,7 +30,7 @@ public class AlgeTdCViewModel : BaseClockViewModel<AlgeTdC8001>
     public string Comport
     {
         get => _comport;
-        set => SetProperty(ref _comport, value);
+        set => SetProperty(ref _comport, value, () => SaveCommand.RaiseCanExecuteChanged());
     }
 
     public ListCollectionView ComportCollection { get; }
@@ -60,8 +60,10 @@ public class AlgeTdCViewModel : BaseClockViewModel<AlgeTdC8001>
             // value is not in the list, such as an unplugged port or an unlisted speed.
             ComportCollection.MoveCurrentTo(port.PortName);
             BaudrateCollection.MoveCurrentTo(port.BaudRate);
-            // The handlers are attached after the initial positioning, so it does not set Comport
-            // or BaudRate. Only later selections update them.
+            // The stored values are kept, so Save can run and writes them back unless the user
+            // picks others; the handlers then follow later selections.
+            Comport = port.PortName;
+            BaudRate = port.BaudRate;
             ComportCollection.CurrentChanged += (sender, args) =>
             {
                 Comport = (string) ComportCollection.CurrentItem;

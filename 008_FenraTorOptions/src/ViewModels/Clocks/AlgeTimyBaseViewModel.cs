@@ -38,15 +38,6 @@ namespace FenraTor.Options.ViewModels.Clocks
         {
             try
             {
-                if (TimingDevice.Initialize())
-                {
-                    DialogService.ShowNotification(Rm.GetString("ClockOptionInitSuccess_Message"), Rm.GetString("Success"), MessageBoxImage.Information);
-                }
-                else
-                {
-                    DialogService.ShowNotification(Rm.GetString("ClockOptionInitFailed_Message"), Rm.GetString("Failure"), MessageBoxImage.Information);
-                }
-                
                 // The device list is replaced wholesale by the edited rows, in their current
                 // order. Priority is written from the field, so the property setter does not run
                 // again.
@@ -58,13 +49,22 @@ namespace FenraTor.Options.ViewModels.Clocks
                     TimingDevice.Inputs.Add(input.Input);
                 }
 
+                if (TimingDevice.Initialize())
+                {
+                    DialogService.ShowNotification(Rm.GetString("ClockOptionInitSuccess_Message"), Rm.GetString("Success"), MessageBoxImage.Information);
+                }
+                else
+                {
+                    DialogService.ShowNotification(Rm.GetString("ClockOptionInitFailed_Message"), Rm.GetString("Failure"), MessageBoxImage.Information);
+                }
+
                 // The dialog closes only when nothing above threw. After a port error it stays
                 // open so the user can choose again.
                 CloseDialog(ButtonResult.OK);
             }
             catch (UnauthorizedAccessException)
             {
-                DialogService.ShowNotification("ComportInUse_Message", "Notification", MessageBoxImage.Error);
+                DialogService.ShowNotification(Rm.GetString("ComportInUse_Message"), "Notification", MessageBoxImage.Error);
             }
             catch (IOPortException ex)
             {
@@ -80,7 +80,7 @@ namespace FenraTor.Options.ViewModels.Clocks
         protected override void LoadClockOptions(AlgeTimy timingDevice)
         {
             // The port stays closed while the dialog is open. Cancel reopens it when the device
-            // reports Reading.
+            // is running.
             timingDevice.Port.Close();
 
             foreach (var algeInput in timingDevice.Inputs)

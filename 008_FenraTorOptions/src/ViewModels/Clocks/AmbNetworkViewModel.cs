@@ -19,9 +19,9 @@ namespace FenraTor.Options.ViewModels.Clocks
     /// </summary>
     public class AmbNetworkViewModel : BaseClockViewModel<AmbNetwork>, INotifyDataErrorInfo
     {
-        public List<AmbStartInput> Finish500StartInputChoices { private get; set; }
-        public List<AmbStartInput> Finish1000StartInputChoices { private get; set; }
-        public List<AmbStartInput> Start1000StartInputChoices { private get; set; }
+        public List<AmbStartInput> Finish500StartInputChoices { get; set; }
+        public List<AmbStartInput> Finish1000StartInputChoices { get; set; }
+        public List<AmbStartInput> Start1000StartInputChoices { get; set; }
 
         private readonly Dictionary<string, ICollection<string>> _validationErrors = new Dictionary<string, ICollection<string>>();
 

@@ -50,11 +50,11 @@ namespace FenraTor.Options.ViewModels.Clocks
 
         protected virtual void Cancel()
         {
-            // The port is reopened only when the device reports Reading. Subclasses may have
+            // The port is reopened only when the device is running. Subclasses may have
             // closed it in LoadClockOptions.
-            if (TimingDevice.Status == ClockStatus.Reading)
+            if (TimingDevice.Status == ClockStatus.Running)
             {
-                TimingDevice.Port.Open();
+                TimingDevice.Port?.Open();
             }
             CloseDialog(ButtonResult.Cancel);
         }
@@ -80,7 +80,7 @@ namespace FenraTor.Options.ViewModels.Clocks
             }
             catch (UnauthorizedAccessException)
             {
-                DialogService.ShowNotification("ComportInUse_Message", "Notification", MessageBoxImage.Error);
+                DialogService.ShowNotification(Rm.GetString("ComportInUse_Message"), "Notification", MessageBoxImage.Error);
             }
             catch (IOPortException e)
             {

@@ -424,5 +424,41 @@ namespace FenraTor.Scoreboard.Resources.I18N {
                 return ResourceManager.GetString("ViewMenuItem_Header", resourceCulture);
             }
         }
+        
+        public static string TimingReferenceUnavailable {
+            get {
+                return ResourceManager.GetString("TimingReferenceUnavailable", resourceCulture);
+            }
+        }
+        
+        public static string TimingNoReferenceSplit {
+            get {
+                return ResourceManager.GetString("TimingNoReferenceSplit", resourceCulture);
+            }
+        }
+        
+        public static string TimingNoLeader {
+            get {
+                return ResourceManager.GetString("TimingNoLeader", resourceCulture);
+            }
+        }
+        
+        public static string TimingNoVenueCountry {
+            get {
+                return ResourceManager.GetString("TimingNoVenueCountry", resourceCulture);
+            }
+        }
+        
+        public static string TimingNoVenueTrack {
+            get {
+                return ResourceManager.GetString("TimingNoVenueTrack", resourceCulture);
+            }
+        }
+        
+        public static string TimingNoRecord {
+            get {
+                return ResourceManager.GetString("TimingNoRecord", resourceCulture);
+            }
+        }
     }
 }

@@ -75,7 +75,7 @@ internal sealed class DLineTimingState
         }
         lane.RunningTime = message.Time;
         lane.Status = message.Status;
-        if (message.Status == ScgRunningTimeStatus.Finished)
+        if (message.Status == ScgRunningTimeStatus.Finish)
         {
             lane.FinishTime = message.Time;
             lane.Passage = null;

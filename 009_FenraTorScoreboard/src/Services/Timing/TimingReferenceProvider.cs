@@ -38,7 +38,7 @@ internal sealed class TimingReferenceProvider : ITimingReferenceProvider
             // Record references never expire while the request key is unchanged; only the leader
             // is re-queried, and at most once per LeaderRefreshInterval (15 s) from the last
             // check.
-            if (entry != null && (request.Kind != TimingReferenceKind.LeaderResult || usageTime - entry.CheckedAt < LeaderRefreshInterval))
+            if (entry != null && (request.Kind != TimingReferenceKind.Leader || usageTime - entry.CheckedAt < LeaderRefreshInterval))
                 return TimingReferenceProvider.Project(entry, request);
             using var context = _createContext();
             Competition? competition = null;
@@ -55,7 +55,7 @@ internal sealed class TimingReferenceProvider : ITimingReferenceProvider
             TimingReferenceProvider.SourceData source;
             if (target == null)
                 source = SourceData.Unavailable(nameof(Strings.TimingReferenceUnavailable));
-            else if (request.Kind == TimingReferenceKind.LeaderResult)
+            else if (request.Kind == TimingReferenceKind.Leader)
             {
                 // Rank, then time, then id gives one deterministic leader even when ranks tie. The
                 // projection reads only change markers, so a refresh costs one small query.

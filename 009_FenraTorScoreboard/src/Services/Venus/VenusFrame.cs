@@ -4,9 +4,9 @@ namespace FenraTor.Scoreboard.Services.Venus
 	{
 
 		/// <summary>
-		/// Blank frames of 24×15 and 37×10 spaces, which is 360 and 370 characters.
+		/// Blank frames of 360 and 49 spaces, the main and timing text lengths VenusSceneRenderer writes.
 		/// </summary>
 		public static VenusFrame Clear { get; } = 
-			new(MainText: new string(' ', 24 * 15), TimingText: new string(' ', 37 * 10));
+			new(MainText: new string(' ', 24 * 15), TimingText: new string(' ', 49));
 	}
 }

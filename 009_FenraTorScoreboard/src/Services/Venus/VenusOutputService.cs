@@ -102,7 +102,7 @@ public sealed class VenusOutputService : BindableBase, IDisposable
             AdvanceGeneration();
             Wake();
         }
-        UpdateStatus(settings.Enabled ? settings.IsValid ? VenusOutputState.Starting : VenusOutputState.Error : VenusOutputState.Disabled,
+        UpdateStatus(settings.Enabled ? settings.IsValid ? VenusOutputState.Starting : VenusOutputState.Error : VenusOutputState.Off,
             settings.Enabled && !settings.IsValid ? Text("VenusInvalidDestination", "Invalid Venus IP address or UDP port.") : null);
         Invalidate();
     }
@@ -226,9 +226,9 @@ public sealed class VenusOutputService : BindableBase, IDisposable
     }
     private void UpdateStatus(VenusOutputState state, string? error = null)
     {
-        // Switching to Disabled without an error keeps the previous error text; any other state
+        // Switching to Off without an error keeps the previous error text; any other state
         // replaces it.
-        _state = state; if (error is not null || state != VenusOutputState.Disabled) _lastError = error;
+        _state = state; if (error is not null || state != VenusOutputState.Off) _lastError = error;
         NotifyStatus();
     }
     private void NotifyStatus()

@@ -61,7 +61,7 @@ public class LapBoardRow : BindableBase, IDisposable
 		{
 			return !_disposed
 				&& IsMassStart
-				&& RaceState == ScgRunningTimeStatus.InProgress
+				&& RaceState == ScgRunningTimeStatus.Running
 				&& Laps2Go > 0
 				&& (_bellLaps.Contains(UpcomingLap) || UpcomingLap == TotalLaps);
 		}
@@ -107,7 +107,7 @@ public class LapBoardRow : BindableBase, IDisposable
 
 		switch (message.Status)
 		{
-			case ScgRunningTimeStatus.Created:
+			case ScgRunningTimeStatus.Start:
 				// A repeated Created message with the same lap does nothing, so the board is not
 				// reset again.
 				if (previousStatus != message.Status || firstLap != _firstLap)
@@ -116,19 +116,19 @@ public class LapBoardRow : BindableBase, IDisposable
 				}
 
 				return Task.CompletedTask;
-			case ScgRunningTimeStatus.Finished:
+			case ScgRunningTimeStatus.Finish:
 				if (previousStatus != message.Status)
 				{
 					CancelUpdates();
 				}
 
-				RaceState = ScgRunningTimeStatus.Finished;
+				RaceState = ScgRunningTimeStatus.Finish;
 				return Task.CompletedTask;
 		}
 
 		// A running message after Finished resets the row first, so a restarted race gets its
 		// start delay again.
-		if (previousStatus == ScgRunningTimeStatus.Finished)
+		if (previousStatus == ScgRunningTimeStatus.Finish)
 		{
 			Ready(firstLap);
 		}
@@ -141,7 +141,7 @@ public class LapBoardRow : BindableBase, IDisposable
 		CancelUpdates();
 		_firstLap = firstLap;
 		_latestLap = firstLap;
-		RaceState = ScgRunningTimeStatus.Created;
+		RaceState = ScgRunningTimeStatus.Start;
 		// Shows the lap before firstLap as the one completed. With firstLap 1 and 16 laps,
 		// LapNumber is 0 and Laps2Go is 16.
 		LapNumber = firstLap - 1M;
@@ -152,7 +152,7 @@ public class LapBoardRow : BindableBase, IDisposable
 		CancellationToken token = _updateCancellation.Token;
 		// Starts the delayed start only once, while still Created and no start delay is pending.
 		// Repeated running messages reuse the same _startup task.
-		bool shouldStart = RaceState == ScgRunningTimeStatus.Created && _startup.IsCompleted;
+		bool shouldStart = RaceState == ScgRunningTimeStatus.Start && _startup.IsCompleted;
 		if (shouldStart)
 		{
 			_startup = CompleteStartupAsync(token);
@@ -177,7 +177,7 @@ public class LapBoardRow : BindableBase, IDisposable
 			await _delay(StartupDelayMilliseconds, token);
 			if (!token.IsCancellationRequested)
 			{
-				RaceState = ScgRunningTimeStatus.InProgress;
+				RaceState = ScgRunningTimeStatus.Running;
 			}
 		}
 		catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -235,7 +235,7 @@ public class LapBoardRow : BindableBase, IDisposable
 				return _configuredLaps;
 			}
 
-			bool raceHasStarted = RaceState != ScgRunningTimeStatus.Created;
+			bool raceHasStarted = RaceState != ScgRunningTimeStatus.Start;
 			var checkedLapDistance = Distance.LapDistance(0);
 
 			bool includesFinishLine = checkedLapDistance == 0 || checkedLapDistance == 400;
@@ -254,14 +254,14 @@ public class LapBoardRow : BindableBase, IDisposable
 				return (int)Math.Floor(TotalLaps - LapNumber);
 			}
 
-			if (RaceState == ScgRunningTimeStatus.Finished)
+			if (RaceState == ScgRunningTimeStatus.Finish)
 			{
 				return 0;
 			}
 
 			// Once running, the lap being skated counts as used. LapNumber 0 with 16 laps shows
 			// 15.
-			decimal currentLap = LapNumber + (RaceState == ScgRunningTimeStatus.InProgress ? 1 : 0);
+			decimal currentLap = LapNumber + (RaceState == ScgRunningTimeStatus.Running ? 1 : 0);
 			return (int)Math.Clamp(_configuredLaps - currentLap, 0, _configuredLaps);
 		}
 	}
@@ -271,7 +271,7 @@ public class LapBoardRow : BindableBase, IDisposable
 	{
 		get
 		{
-			if (!IsMassStart || RaceState != ScgRunningTimeStatus.Finished)
+			if (!IsMassStart || RaceState != ScgRunningTimeStatus.Finish)
 			{
 				if (Laps2Go >= 0)
 				{

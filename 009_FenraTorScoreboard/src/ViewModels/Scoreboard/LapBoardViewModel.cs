@@ -195,7 +195,7 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
                 {
                     // Only a message that is not a start recovers the snapshot, because a start
                     // begins from scratch.
-                    ChangeCompetition(message.CompetitionId, message.Status != ScgRunningTimeStatus.Started);
+                    ChangeCompetition(message.CompetitionId, message.Status != ScgRunningTimeStatus.Start);
                 }
                 if (Competition?.Distance is null)
                 {
@@ -204,7 +204,7 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
 
                 CurrentRaceNumber = message.StartNumber;
                 var isMassStart = IsMassStart;
-                var started = message.Status == ScgRunningTimeStatus.Started;
+                var started = message.Status == ScgRunningTimeStatus.Start;
                 var lap = (int)message.CurrentLap;
 
                 // A start at lap 0 or 1 for a mass start begins a new race, so old rows are
@@ -212,7 +212,7 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
                 if (isMassStart && started && lap <= 1)
                 {
                     // A repeated start message keeps a row that has not recorded a lap yet.
-                    if (_lastRunningStatus != ScgRunningTimeStatus.Started
+                    if (_lastRunningStatus != ScgRunningTimeStatus.Start
                         || MassStartRow?.LapNumber > 0m)
                     {
                         ClearRows();
@@ -394,7 +394,7 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
             {
                 // A mass start always has exactly one row, created here with a placeholder started
                 // message before any clock data arrives.
-                Rows.Add(CreateRow(new RunningTimeMessage { Status = ScgRunningTimeStatus.Started }));
+                Rows.Add(CreateRow(new RunningTimeMessage { Status = ScgRunningTimeStatus.Start }));
                 RaisePropertyChanged(nameof(MassStartRow));
             }
 
@@ -446,7 +446,7 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
 
             if (_disposed || sender != _appClock
                 || !IsElimination || e.Message?.CompetitionId != Competition?.CompetitionId
-                || (_lastRunningStatus == ScgRunningTimeStatus.Started && !_followRestartProgress))
+                || (_lastRunningStatus == ScgRunningTimeStatus.Start && !_followRestartProgress))
             {
                 return;
             }
@@ -469,7 +469,7 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
             }
 
             if (_disposed || !IsElimination
-                || (_lastRunningStatus == ScgRunningTimeStatus.Started && !_followRestartProgress))
+                || (_lastRunningStatus == ScgRunningTimeStatus.Start && !_followRestartProgress))
             {
                 return;
             }

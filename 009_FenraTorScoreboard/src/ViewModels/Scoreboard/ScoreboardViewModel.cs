@@ -98,7 +98,7 @@ public class ScoreboardViewModel : ViewModel, IScoreboardController
             _lastRunningTime.Clear();
         }
 
-        if (message.Status == ScgRunningTimeStatus.Started)
+        if (message.Status == ScgRunningTimeStatus.Running)
         {
             var timestamp = _timeProvider.GetTimestamp();
             // The revision rises only when a skater starts fresh or reappears after at least 6

@@ -8,6 +8,7 @@ using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure.Extensions;
 using FenraTor.Port.Concrete.Protocols.Scg;
 using FenraTor.Scoreboard.Interfaces;
+using FenraTor.Scoreboard.Models;
 
 namespace FenraTor.Scoreboard.ViewModels.Scoreboard;
 

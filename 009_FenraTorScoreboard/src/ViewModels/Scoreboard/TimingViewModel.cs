@@ -83,7 +83,7 @@ public class TimingViewModel : ViewModel, IDisposable
     /// The top five is hidden whenever another kind of extra information is selected in the display
     /// settings.
     /// </summary>
-    public bool ShowTopFive => _appContext.TimingDisplaySettings.ExtraInformation == ExtraInformation.None && _topFive.ShowTopFive;
+    public bool ShowTopFive => _appContext.TimingDisplaySettings.ExtraInformation == TimingExtraInformation.TopFive && _topFive.ShowTopFive;
     public bool ShowComparison => _referenceState.IsActive;
     public TimingReferenceSnapshot Reference => _referenceState.Reference;
 

@@ -2,6 +2,10 @@ using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;
 using FenraTor.Infrastructure;
+using FenraTor.Infrastructure.CompetitionInformation;
+using FenraTor.Dialog.Modules.CompetitionModule.ResultEditor;
+using FenraTor.Dialog.Modules.CompetitionModule.ViewModels;
+using FenraTor.Dialog.Modules.CompetitionModule.Views;
 using System.Windows.Controls;
 using Unity;
 
@@ -16,6 +20,21 @@ namespace FenraTor.Dialog.Modules.CompetitionModule
         {
             _container = container;
             _registry = registry;
+        }
+
+        /// <summary>
+        /// Dialogs under the names the menu, the launcher, the draw and the editor open them by.
+        /// </summary>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterSingleton<IConditionEditorLauncher, ConditionEditorLauncher>();
+            containerRegistry.Register<IResultEditorInteraction, ResultEditorInteraction>();
+            containerRegistry.RegisterDialog<ConditionListView, ConditionListViewModel>();
+            containerRegistry.RegisterDialog<SelectCompetitionDrawView, SelectCompetitionDrawViewModel>();
+            containerRegistry.RegisterDialog<CapNumberDistributionView, CapNumberDistributionViewModel>(nameof(CapNumberDistributionViewModel));
+            containerRegistry.RegisterDialog<AssignTranspondersView, AssignTranspondersViewModel>();
+            containerRegistry.RegisterDialog<ResultEditorView>();
+            containerRegistry.RegisterDialog<ResultEditorDecisionView>();
         }
 
         /// <summary>

@@ -6,6 +6,8 @@ using Prism.Modularity;
 using Prism.Regions;
 
 using FenraTor.Infrastructure;
+using FenraTor.Dialog.Modules.DatabaseModule.ViewModels;
+using FenraTor.Dialog.Modules.DatabaseModule.Views;
 
 using Unity;
 
@@ -22,6 +24,31 @@ public class DatabaseMenuModule : IModule
     {
         _registry = registry;
         _container = container;
+    }
+
+    /// <summary>
+    /// Each list dialog is registered under its view name (as the menu opens it), each edit dialog
+    /// under its view model's name (as the lists open it), the record details for navigation.
+    /// </summary>
+    public void RegisterTypes(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.RegisterDialog<SeasonListView>();
+        containerRegistry.RegisterDialog<SeasonEditView>(nameof(SeasonEditViewModel));
+        containerRegistry.RegisterDialog<EventListView>();
+        containerRegistry.RegisterDialog<EventEditView>(nameof(EventEditViewModel));
+        containerRegistry.RegisterDialog<TrackListView>();
+        containerRegistry.RegisterDialog<TrackEditView>(nameof(TrackEditViewModel));
+        containerRegistry.RegisterDialog<OfficialListView>();
+        containerRegistry.RegisterDialog<OfficialEditView>(nameof(OfficialEditViewModel));
+        containerRegistry.RegisterDialog<SkaterListView>();
+        containerRegistry.RegisterDialog<SkaterEditView>(nameof(SkaterEditViewModel));
+        containerRegistry.RegisterDialog<AgeCategoryListView>();
+        containerRegistry.RegisterDialog<AgeCategoryEditView>(nameof(AgeCategoryEditViewModel));
+        containerRegistry.RegisterDialog<PersonalBestListView>();
+        containerRegistry.RegisterDialog<TransponderListView>();
+        containerRegistry.RegisterDialog<RecordListView>();
+        containerRegistry.RegisterForNavigation<IndividualRecordDetailView>();
+        containerRegistry.RegisterForNavigation<TeamRecordDetailView>();
     }
 
     /// <summary>

@@ -2,6 +2,9 @@ using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;
 using FenraTor.Infrastructure;
+using FenraTor.Dialog.Modules.EventModule.Support;
+using FenraTor.Dialog.Modules.EventModule.ViewModels;
+using FenraTor.Dialog.Modules.EventModule.Views;
 using Unity;
 
 namespace FenraTor.Dialog.Modules.EventModule
@@ -15,6 +18,24 @@ namespace FenraTor.Dialog.Modules.EventModule
         {
             _registry = registry;
             _container = container;
+        }
+
+        /// <summary>
+        /// Dialogs under the names the menu, the lists and the editors open them by.
+        /// </summary>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterSingleton<ICompetitionCopyService, CompetitionCopyService>();
+            containerRegistry.RegisterDialog<CompetitionListView>();
+            containerRegistry.RegisterDialog<CompetitionEditView>(nameof(CompetitionEditViewModel));
+            containerRegistry.RegisterDialog<CompetitionCopyView>();
+            containerRegistry.RegisterDialog<CompetitorListView>();
+            containerRegistry.RegisterDialog<TeamCompetitorListView>();
+            containerRegistry.RegisterDialog<TeamCompetitorEditView>(nameof(TeamCompetitorEditViewModel));
+            containerRegistry.RegisterDialog<ChampionshipListView>();
+            containerRegistry.RegisterDialog<ChampionshipEditView>(nameof(ChampionshipEditViewModel));
+            containerRegistry.RegisterDialog<ChampionshipStageEditView>(nameof(AddChampionshipStageViewModel));
+            containerRegistry.RegisterDialog<ChampionshipStandingView>();
         }
 
         public void OnInitialized(IContainerProvider containerProvider)

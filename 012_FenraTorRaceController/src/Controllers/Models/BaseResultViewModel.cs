@@ -83,17 +83,17 @@ namespace FenraTor.RaceController.Controllers.Models
 		}
 		public virtual string StatusString
 		{
-			// Both no status and FinishedWithTime show as an empty code, so a finished time
+			// Both no status and Finished show as an empty code, so a finished time
 			// carries no label.
 			get => Status switch
 			{
 				null => "",
-				ResultStatus.FinishedWithTime => "",
-				ResultStatus.Leaving => "ELM",
+				ResultStatus.Finished => "",
+				ResultStatus.Eliminated => "ELM",
 				ResultStatus.DidNotFinish => "DNF",
-				ResultStatus.Disqualification => "DQ",
+				ResultStatus.Disqualified => "DQ",
 				ResultStatus.DidNotStart => "DNS",
-				ResultStatus.Retirement => $"WDR",
+				ResultStatus.Withdrawn => $"WDR",
 				_ => throw new ArgumentOutOfRangeException($"Status not implemented"),
 			};
 			// Only "(none)" and the listed codes are accepted; any other text throws.
@@ -101,12 +101,12 @@ namespace FenraTor.RaceController.Controllers.Models
 			{
 				switch (value)
 				{
-					// Clearing the code keeps FinishedWithTime while a time is present, so a timed
+					// Clearing the code keeps Finished while a time is present, so a timed
 					// row never loses its status this way.
 					case "(none)":
 						if (Time != null)
 						{
-							Status = ResultStatus.FinishedWithTime;
+							Status = ResultStatus.Finished;
 							break;
 						}
 						Status = null;
@@ -115,16 +115,16 @@ namespace FenraTor.RaceController.Controllers.Models
 						Status = ResultStatus.DidNotFinish;
 						break;
 					case "ELM":
-						Status = ResultStatus.Leaving;
+						Status = ResultStatus.Eliminated;
 						break;
 					case "DQ":
-						Status = ResultStatus.Disqualification;
+						Status = ResultStatus.Disqualified;
 						break;
 					case "DNS":
 						Status = ResultStatus.DidNotStart;
 						break;
 					case "WDR":
-						Status = ResultStatus.Retirement;
+						Status = ResultStatus.Withdrawn;
 						break;
 					default:
 						throw new ArgumentOutOfRangeException($"Unkown status string:{value}");
@@ -140,17 +140,17 @@ namespace FenraTor.RaceController.Controllers.Models
 		{
 			get => _time;
 			// The callback runs only when the time actually changes. Clearing the time drops
-			// FinishedWithTime, and setting a time on a row with no status marks it finished.
+			// Finished, and setting a time on a row with no status marks it finished.
 			// Other statuses such as DQ are left alone.
 			set => SetProperty(ref _time, value, () =>
 			{
-				if (value == null && Status == ResultStatus.FinishedWithTime)
+				if (value == null && Status == ResultStatus.Finished)
 				{
 					Status = null;
 				}
 				else if (value != null && Status == null)
 				{
-					Status = ResultStatus.FinishedWithTime;
+					Status = ResultStatus.Finished;
 				}
 			});
 		}

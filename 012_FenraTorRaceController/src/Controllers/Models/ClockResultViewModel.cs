@@ -29,11 +29,11 @@ namespace FenraTor.RaceController.Controllers.Models
                 {
                     OperatorStatus = value switch
                     {
-                        "ELM" => ResultStatus.Leaving,
-                        "DQ" => ResultStatus.Disqualification,
+                        "ELM" => ResultStatus.Eliminated,
+                        "DQ" => ResultStatus.Disqualified,
                         "DNF" => ResultStatus.DidNotFinish,
                         "DNS" => ResultStatus.DidNotStart,
-                        "WDR" => ResultStatus.Retirement,
+                        "WDR" => ResultStatus.Withdrawn,
                         _ => null,
                     };
                 }

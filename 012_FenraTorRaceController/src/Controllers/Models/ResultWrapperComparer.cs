@@ -40,9 +40,9 @@ namespace FenraTor.RaceController.Controllers.Models
                 // the ranking.
                 if (x.Status > y.Status) return 1;
                 if (x.Status < y.Status) return -1;
-                // Rows sharing a status other than FinishedWithTime count as equal, so their times
+                // Rows sharing a status other than Finished count as equal, so their times
                 // and start numbers are never used.
-                if (x.Status != ResultStatus.FinishedWithTime
+                if (x.Status != ResultStatus.Finished
                     && x.Status == y.Status) return 0;
             }
             // x and y are qualified:

@@ -1084,5 +1084,32 @@ namespace FenraTor.RaceController.Resources.I18N {
                 return ResourceManager.GetString("WorldCupTab", resourceCulture);
             }
         }
+            
+        /// <summary>
+        ///   Looks up a localized string similar to Prepare restart.
+        /// </summary>
+        public static string PrepareRestartButton {
+            get {
+                return ResourceManager.GetString("PrepareRestartButton", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Skaters in race.
+        /// </summary>
+        public static string SkatersInRaceLabel {
+            get {
+                return ResourceManager.GetString("SkatersInRaceLabel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stop clock.
+        /// </summary>
+        public static string StopClockButton {
+            get {
+                return ResourceManager.GetString("StopClockButton", resourceCulture);
+            }
+        }
     }
 }

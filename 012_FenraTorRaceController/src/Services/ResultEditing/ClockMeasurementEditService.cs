@@ -64,7 +64,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
         {
             FenraTorEventSource.Log.Error(ex.ToString());
             return Failure(
-                EditorOperationStatus.InfrastructureError,
+                EditorOperationStatus.Failure,
                 new ResultEditorIssue
                 {
                     Code = "MeasurementSaveFailed",
@@ -93,7 +93,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
             FenraTorEventSource.Log.Error(exception.ToString());
             return new MeasurementSaveOutcome
             {
-                Status = EditorOperationStatus.AutoRecalculationFailed,
+                Status = EditorOperationStatus.CommittedRefreshFailure,
                 Committed = true,
                 Issues = new[]
                 {
@@ -120,7 +120,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
         using DbContextTransaction transaction = db.Database
             .BeginTransaction(IsolationLevel.Serializable);
         var loaded = await new ResultEvidenceLoader()
-            .LoadAsync(db, batch.CompetitionId, token: token);
+            .LoadAsync(db, batch.CompetitionId, null, token);
 
         // A different event or a changed configuration makes every baseline in the batch
         // unreliable, so the whole batch is a conflict.
@@ -148,7 +148,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
                 || !loaded.Clocks.Any(x => x.ClockId == key.ClockId)))
         {
             return Failure(
-                EditorOperationStatus.FormatError,
+                EditorOperationStatus.ValidationFailure,
                 new ResultEditorIssue { Code = "InvalidMeasurementIdentity" });
         }
 
@@ -160,7 +160,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
             if (current == null)
             {
                 return Failure(
-                    EditorOperationStatus.FormatError,
+                    EditorOperationStatus.ValidationFailure,
                     new ResultEditorIssue
                     {
                         Code = "InvalidMeasurementIdentity",
@@ -176,7 +176,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
                     && !Enum.IsDefined(typeof(ResultStatus), edit.Status.Value)))
             {
                 return Failure(
-                    EditorOperationStatus.FormatError,
+                    EditorOperationStatus.ValidationFailure,
                     new ResultEditorIssue
                     {
                         Code = "InvalidResultStatus",
@@ -193,7 +193,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
             if (current == null)
             {
                 return Failure(
-                    EditorOperationStatus.FormatError,
+                    EditorOperationStatus.ValidationFailure,
                     new ResultEditorIssue
                     {
                         Code = "InvalidMeasurementIdentity",
@@ -238,7 +238,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
                         lap)))
             {
                 return Failure(
-                    EditorOperationStatus.FormatError,
+                    EditorOperationStatus.ValidationFailure,
                     new ResultEditorIssue
                     {
                         Code = "InvalidPassingCorrection",
@@ -261,7 +261,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
                 || !(edit.LapBaseline?.ClockLapId > 0))
             {
                 return Failure(
-                    EditorOperationStatus.FormatError,
+                    EditorOperationStatus.ValidationFailure,
                     new ResultEditorIssue
                     {
                         Code = "InvalidMeasurementIdentity",
@@ -286,7 +286,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
                 || !edit.Baseline.LapsLoaded)
             {
                 return Failure(
-                    EditorOperationStatus.FormatError,
+                    EditorOperationStatus.ValidationFailure,
                     new ResultEditorIssue
                     {
                         Code = "InvalidMeasurementIdentity",
@@ -314,10 +314,10 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
                         && x.ClockId == edit.Key.ClockId);
                 target.Status = edit.Status;
                 // OperatorStatus is set only in elimination races and only for statuses other than
-                // Started; otherwise it is cleared.
+                // Finished; otherwise it is cleared.
                 target.OperatorStatus = loaded.Competition.Distance
                         .DistanceId == "MS_ELIM"
-                        && edit.Status != ResultStatus.Started
+                        && edit.Status != ResultStatus.Finished
                     ? edit.Status
                     : null;
             }
@@ -350,7 +350,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
             // for nothing.
             if (source.Status == edit.Status && source.OperatorStatus
                     == (loaded.Competition.Distance.DistanceId == "MS_ELIM"
-                        && edit.Status != ResultStatus.Started
+                        && edit.Status != ResultStatus.Finished
                         ? edit.Status
                         : null))
             {
@@ -358,7 +358,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
             }
             source.Status = edit.Status;
             source.OperatorStatus = loaded.Competition.Distance.DistanceId == "MS_ELIM"
-                    && edit.Status != ResultStatus.Started
+                    && edit.Status != ResultStatus.Finished
                 ? edit.Status
                 : null;
             affected.Add(source);
@@ -366,7 +366,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
         var removedLaps = new List<ClockLap>();
         var forcedFinish = new HashSet<ClockResult>();
         // A row is forced to re-derive its time when the deleted lap is the terminal lap and the
-        // row had a time or was Started. The terminal lap is judged from the loaded snapshot,
+        // row had a time or was Finished. The terminal lap is judged from the loaded snapshot,
         // before any lap is removed.
         foreach (ClockLapDeletion edit in batch.Deletions)
         {
@@ -384,7 +384,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
                 currentSource.Status,
                 loaded.Input.Context.TotalLaps)?.ClockLapId;
             if (terminalId == lap.ClockLapId && (currentSource.Time != null
-                || currentSource.Status == ResultStatus.Started))
+                || currentSource.Status == ResultStatus.Finished))
             {
                 forcedFinish.Add(source);
             }
@@ -480,8 +480,8 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
             }
         }
         // This runs after the passings, so a passing added in the same batch can become the new
-        // terminal lap. With no terminal lap left, a Started row falls back to no status unless
-        // this batch sets Started explicitly; that case is then rejected as
+        // terminal lap. With no terminal lap left, a Finished row falls back to no status unless
+        // this batch sets Finished explicitly; that case is then rejected as
         // FinishedResultRequiresTime.
         foreach (ClockResult source in forcedFinish)
         {
@@ -495,8 +495,8 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
             source.Time = terminal?.PassageTime;
             var saved = batch.Statuses.Any(x => x.Key.ResultId == source.ResultId
                 && x.Key.ClockId == source.ClockId
-                && x.Status == ResultStatus.Started);
-            if (terminal == null && source.Status == ResultStatus.Started && !saved)
+                && x.Status == ResultStatus.Finished);
+            if (terminal == null && source.Status == ResultStatus.Finished && !saved)
                 source.Status = null;
         }
 
@@ -506,14 +506,14 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
             Results = loaded.Input.Results,
             ClockResults = sources.Select(ResultEvidenceLoader.MapSource).ToArray()
         };
-        // A timing-affected row left Started without a time is rejected before the full projection
+        // A timing-affected row left Finished without a time is rejected before the full projection
         // runs.
         var unfinished = timingAffected.FirstOrDefault(
-            x => x.Status == ResultStatus.Started && x.Time == null);
+            x => x.Status == ResultStatus.Finished && x.Time == null);
         if (unfinished != null)
         {
             return Failure(
-                EditorOperationStatus.FormatError,
+                EditorOperationStatus.ValidationFailure,
                 new ResultEditorIssue
                 {
                     Code = "FinishedResultRequiresTime",
@@ -554,7 +554,7 @@ public sealed class ClockMeasurementEditService : IClockMeasurementEditService
         {
             return new MeasurementSaveOutcome
             {
-                Status = EditorOperationStatus.FormatError,
+                Status = EditorOperationStatus.ValidationFailure,
                 Issues = sourceIssues.Concat(resultIssues).ToArray()
             };
         }

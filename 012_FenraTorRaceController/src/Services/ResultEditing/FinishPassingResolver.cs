@@ -7,9 +7,9 @@ namespace FenraTor.RaceController.Services.ResultEditing
     {
         public static bool IsFullDistance(EditorCanonicalResult result, ResultStatus? sourceStatus)
         {
-            if (result.IsLapped || result.Status == ResultStatus.NotFinished) return false;
+            if (result.IsLapped || result.Status == ResultStatus.DidNotFinish) return false;
             // A missing source status counts as on distance.
-            return sourceStatus == null || sourceStatus.Value == ResultStatus.OnDistance;
+            return sourceStatus == null || sourceStatus.Value == ResultStatus.Finished;
         }
 
         public static bool IsValidTarget(EditorCanonicalResult result, ResultStatus? sourceStatus, decimal totalLaps, decimal number, EditorClockLap existing)

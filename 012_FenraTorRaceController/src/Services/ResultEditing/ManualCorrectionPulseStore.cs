@@ -15,10 +15,10 @@ namespace FenraTor.RaceController.Services.ResultEditing
             // Reuse only a manual pulse matching this clock, competition, competitor and start
             // number that no other lap refers to, since rewriting a shared pulse would change that
             // lap's time too.
-            if (pulse == null || pulse.Type != PulseTypes.Manual || pulse.ClockId != source.ClockId || pulse.CompetitionId != competition.CompetitionId
+            if (pulse == null || pulse.Type != PulseTypes.ManualPassing || pulse.ClockId != source.ClockId || pulse.CompetitionId != competition.CompetitionId
                 || pulse.CompetitorId != source.Result.CompetitorId || pulse.RaceNumber != source.Result.StartNumber || await db.Set<ClockLap>().AnyAsync(x => x.PulseId == pulse.PulseId && x.ClockLapId != lap.ClockLapId, token))
             {
-                pulse = new Pulse { ClockId = source.ClockId, CompetitionId = competition.CompetitionId, CompetitorId = source.Result.CompetitorId, RaceNumber = source.Result.StartNumber, Type = PulseTypes.Manual, Loop = lap.Loop };
+                pulse = new Pulse { ClockId = source.ClockId, CompetitionId = competition.CompetitionId, CompetitorId = source.Result.CompetitorId, RaceNumber = source.Result.StartNumber, Type = PulseTypes.ManualPassing, Loop = lap.Loop };
                 db.Set<Pulse>().Add(pulse);
                 lap.Pulse = pulse;
             }

@@ -199,7 +199,7 @@ namespace FenraTor.RaceController.Services.ResultEditing
                         Time = x.Time,
                         PulseModified = x.Pulse.Modified,
                         PulseRawTime = x.Pulse.RawTime,
-                        IsManual = x.Pulse.Type == DomainEntities.PulseTypes.Manual
+                        IsManual = x.Pulse.Type == DomainEntities.PulseTypes.ManualPassing
                     }).ToListAsync(token);
                 // LapsLoaded is true even when the clock result has no laps, so an empty list
                 // means none exist.

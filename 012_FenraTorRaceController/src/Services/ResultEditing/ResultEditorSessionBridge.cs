@@ -28,8 +28,8 @@ namespace FenraTor.RaceController.Services.ResultEditing
             Session session;
             // Callbacks run outside the lock so they cannot block registration.
             lock (_sync) session = _session;
-            // With no session or another competition, reports Clean.
-            return session?.CompetitionId == competitionId ? session.ReadState() : EditorSessionState.Clean;
+            // With no session or another competition, reports Unknown.
+            return session?.CompetitionId == competitionId ? session.ReadState() : EditorSessionState.Unknown;
         }
 
         public IDisposable RegisterSession(

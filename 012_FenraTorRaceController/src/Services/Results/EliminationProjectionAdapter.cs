@@ -21,7 +21,7 @@ internal static class EliminationProjectionAdapter
     {
         if (source?.Time is null ||
             (source.Status != ResultStatus.DidNotFinish
-             && source.Status != ResultStatus.DidNotProgress
+             && source.Status != ResultStatus.Eliminated
              && source.Status != ResultStatus.Disqualified))
         {
             return null;

@@ -74,15 +74,15 @@ public sealed class ResultCalculationService : IResultCalculationService
     {
         if (request is null) throw new ArgumentNullException(nameof(request));
         token.ThrowIfCancellationRequested();
-        // Background rebuilds are refused unless the context names the master clock.
-        if (request.Origin == ResultCalculationOrigin.Background
+        // Live-master rebuilds are refused unless the context names the master clock.
+        if (request.Origin == ResultCalculationOrigin.LiveMaster
             && request.Context?.IsMasterClock != true)
         {
             throw new InvalidOperationException(
                 "Only the Master Clock may calculate background results.");
         }
 
-        if (request.Mode == ResultCalculationMode.Incremental)
+        if (request.Mode == ResultCalculationMode.LiveUpdate)
         {
             throw new InvalidOperationException(
                 "Live updates use the race-session incremental calculation path, " +
@@ -90,7 +90,7 @@ public sealed class ResultCalculationService : IResultCalculationService
         }
 
         var selectedRebuild = request.Mode == ResultCalculationMode.SelectedResultRebuild;
-        if (request.Mode != ResultCalculationMode.Rebuild && !selectedRebuild)
+        if (request.Mode != ResultCalculationMode.FullRebuild && !selectedRebuild)
         {
             throw new InvalidOperationException("Calculation must be an explicit rebuild.");
         }
@@ -98,7 +98,7 @@ public sealed class ResultCalculationService : IResultCalculationService
         // A selected rebuild needs a foreground request with a positive result id; a full rebuild
         // must not name a result.
         if ((selectedRebuild
-            && (request.Origin != ResultCalculationOrigin.Foreground
+            && (request.Origin != ResultCalculationOrigin.ExplicitEditor
                 || request.ResultId is null
                 || request.ResultId <= 0))
             || (!selectedRebuild && request.ResultId is not null))
@@ -114,12 +114,12 @@ public sealed class ResultCalculationService : IResultCalculationService
         var competition = await ResultEvidenceLoader.LoadCompetitionAsync(
             db, request.CompetitionId, token);
         // Pair distances cannot be rebuilt one result at a time.
-        if (selectedRebuild && competition.Distance.DistanceType == DistanceType.Pair)
+        if (selectedRebuild && competition.Distance.DistanceType == DistanceType.IndividualDistance)
         {
             return (ValidationFailure(request, "SelectedResultRebuildUnsupported"), null);
         }
         var evidence = await new ResultEvidenceLoader().LoadAsync(
-            db, competition, request.Origin == ResultCalculationOrigin.Background
+            db, competition, request.Origin == ResultCalculationOrigin.LiveMaster
                 ? request.Context : null, token, request.ResultId);
         // An empty load means the requested result does not belong to this competition.
         if (selectedRebuild && evidence.Input.Results.Count == 0)
@@ -167,7 +167,7 @@ public sealed class ResultCalculationService : IResultCalculationService
         return (new ResultCalculationOutcome
         {
             CompetitionId = request.CompetitionId,
-            Status = EditorOperationStatus.Succeeded,
+            Status = EditorOperationStatus.Success,
             Committed = true,
             Results = results
         }, projection);

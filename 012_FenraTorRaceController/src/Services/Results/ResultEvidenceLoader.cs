@@ -415,7 +415,7 @@ namespace FenraTor.RaceController.Services.Results
                         SegmentOffset =
                             lap.ClockRaceSegment?.Offset,
                         IsManual = lap.Pulse?.Type ==
-                            PulseTypes.Manual,
+                            PulseTypes.ManualPassing,
                         Loop = lap.Loop,
                         PassageTime = lap.PassageTime,
                         Time = lap.Time
@@ -425,7 +425,7 @@ namespace FenraTor.RaceController.Services.Results
         }
 
         /// <summary>
-        /// Unknown clock type codes map to IndividualOfficial.
+        /// Unknown clock type codes map to Unkown.
         /// </summary>
         internal static EditorClock MapClock(Clock clock)
         {
@@ -436,12 +436,12 @@ namespace FenraTor.RaceController.Services.Results
                 Name = clock.Name,
                 ClockType = clock.ClockTypeDbValue switch
                 {
-                    "O" => ClockTypes.PrimaryOfficial,
-                    "T" => ClockTypes.Timing,
-                    "P" => ClockTypes.PhotoCell,
-                    "C" => ClockTypes.Manual,
-                    "M" => ClockTypes.Master,
-                    _ => ClockTypes.IndividualOfficial
+                    "O" => ClockTypes.Optical,
+                    "T" => ClockTypes.Transponder,
+                    "P" => ClockTypes.Photofinish,
+                    "C" => ClockTypes.Competition,
+                    "M" => ClockTypes.Manual,
+                    _ => ClockTypes.Unkown
                 }
             };
         }

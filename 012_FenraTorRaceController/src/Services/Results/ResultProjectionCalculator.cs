@@ -12,7 +12,7 @@ public sealed class ResultProjectionCalculator
     {
         if (input?.Context == null) throw new ArgumentException("A calculation context is required.", nameof(input));
         var context = input.Context; var distance = new Distance(context.DistanceId);
-        var massStart = distance.DistanceType == DistanceType.MassStartRace;
+        var massStart = distance.DistanceType == DistanceType.MassStart;
         var isElimination = context.DistanceId == "MS_ELIM";
         var priorities = context.Clocks.ToDictionary(x => x.ClockId, x => x.Priority);
         // Readings from clocks not configured in the context are ignored, so every priority lookup
@@ -68,7 +68,7 @@ public sealed class ResultProjectionCalculator
                 previousPassage = chosen.PassageTime;
             }
             selectedLaps.Add(old.ResultId, laps);
-            Result entity = !massStart ? distance.DistanceType == DistanceType.IndividualTimeTrialRace ? new IndividualResult() : new TeamResult() : new MassStartResult { IsLapped = old.IsLapped };
+            Result entity = !massStart ? distance.DistanceType == DistanceType.IndividualDistance ? new IndividualResult() : new TeamResult() : new MassStartResult { IsLapped = old.IsLapped };
             entity.ResultId = old.ResultId; entity.CompetitionId = context.CompetitionId; entity.CompetitorId = old.CompetitorId; entity.Fall = old.Fall;
             entity.IsManualTime = old.IsManualTime; entity.Status = selected?.Status; entity.Time = selected?.Time; entity.ClockResultId = selected?.ClockResultId;
             entity.Laps = laps.Select(lap => new Lap { LapId = lap.LapId, ResultId = old.ResultId, Number = lap.Number, ClockLapId = lap.ClockLapId, PassageTime = lap.PassageTime, Time = lap.Time }).ToList();
@@ -100,9 +100,9 @@ public sealed class ResultProjectionCalculator
         else if (massStart)
         {
             AssignSprintPoints(distance, entities.Cast<MassStartResult>().ToList());
-            MassStartResult.RankMassStartResults(entities.Cast<MassStartResult>().ToList(), ResultTimeSource.Official);
+            MassStartResult.RankMassStartResults(entities.Cast<MassStartResult>().ToList(), context.LapTimePrecision);
         }
-        else BaseResultEntity.RankResults(entities, ResultTimeSource.Official);
+        else BaseResultEntity.RankResults(entities, context.LapTimePrecision);
         var projectedResults = entities.Select(result => Map(result, input.Results.Single(x => x.ResultId == result.ResultId),
             isElimination ? selectedResults[result.ResultId]?.ClockResultId : null, selectedLaps[result.ResultId],
             result.ClockResultId == null ? null : context.Clocks.Single(x => x.ClockId == selectedResults[result.ResultId].ClockId).Name)).ToArray();
@@ -111,7 +111,7 @@ public sealed class ResultProjectionCalculator
         // A finished status with no time is reported per result and clock so the editor can point
         // at the row.
         issues.AddRange(selectedResults.Where(x => x.Value is { Status: ResultStatus.Finished, Time: null }).Select(x => new ResultEditorIssue
-        { Code = "FinishedResultRequiresTime", Key = new MeasurementRowKey(x.Key, x.Value.ClockId) }));
+        { Code = "FinishedResultRequiresTime", Key = new MeasurementRowKey(x.Key, x.Value.ClockId, null) }));
         return new ResultProjection { Results = projectedResults, Elimination = elimination, Issues = issues.AsReadOnly() };
     }
 

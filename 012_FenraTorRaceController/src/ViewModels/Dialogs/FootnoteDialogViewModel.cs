@@ -154,7 +154,7 @@ namespace FenraTor.RaceController.ViewModels.Dialogs
 		{
 			switch (ResultType)
 			{
-				case DistanceType.Individual:
+				case DistanceType.IndividualDistance:
 					LoadIndividualResult();
 					break;
 				case DistanceType.MassStart:

@@ -13,7 +13,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition
     /// <summary>
     /// Base class for all Clock devices
     /// </summary>
-    public abstract class CompetitionClockBase : ICompetitionClock
+    public abstract class CompetitionClockBase : ICompetitionClock, IRunningTimeTimingDevice
     {
         /// <summary>
         /// Logger instance

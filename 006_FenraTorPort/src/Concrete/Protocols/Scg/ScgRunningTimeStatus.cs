@@ -9,6 +9,9 @@ namespace FenraTor.Port.Concrete.Protocols.Scg
     {
         Start,
         Running,
-        Finish
+        Finish,
+        // Appended for the scoreboard (009): the false start and penalty displays of its timing rows.
+        FalseStart,
+        Penalty
     }
 }

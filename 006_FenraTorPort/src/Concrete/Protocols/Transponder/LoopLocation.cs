@@ -24,5 +24,6 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder
         L10,   // Lap10地点
         L11,   // Lap11地点
         L12,   // Lap12地点
+        Uknown,   // no loop (e.g. photo-finish passings)
     }
 }

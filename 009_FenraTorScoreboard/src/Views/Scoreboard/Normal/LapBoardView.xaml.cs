@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using FenraTor.Scoreboard.Services;
 using FenraTor.Scoreboard.ViewModels.Scoreboard;
 
 namespace FenraTor.Scoreboard.Views.Scoreboard.Normal;
@@ -8,6 +9,7 @@ public partial class LapBoardView : UserControl
     public LapBoardView()
     {
         InitializeComponent();
+        FontFamily = ScoreboardAppContext.UbuntuCondensedUri;
     }
 
     /// <summary>

@@ -3,20 +3,9 @@ using FenraTor.Scoreboard.Services;
 using FenraTor.Scoreboard.ViewModels.Scoreboard;
 
 namespace FenraTor.Scoreboard.Views.Scoreboard.Normal {
+    // Merged with LapBoardView.xaml.cs (which holds the constructors and sets the condensed font):
+    // this part adds the typed ViewModel.
     public partial class LapBoardView : UserControl {
-        public LapBoardView() {
-            InitializeComponent();
-            FontFamily = ScoreboardAppContext.UbuntuCondensedUri;
-        }
-
-        /// <summary>
-        /// Goes through the ViewModel property, so DataContext and ViewModel always refer to the
-        /// same object.
-        /// </summary>
-        public LapBoardView(LapBoardViewModel viewModel) : this() {
-            ViewModel = viewModel;
-        }
-
         public LapBoardViewModel ViewModel {
             // The cast throws if DataContext holds anything other than a LapBoardViewModel.
             get => (LapBoardViewModel)DataContext;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using FenraTor.DAL;
-using FenraTor.DAL.Enums;
 using FenraTor.Infrastructure.ResultEditing;
 using Prism.Events;
 using Prism.Mvvm;

@@ -115,7 +115,7 @@ public sealed class ResultEditorEditSession
             Statuses = Sources.Where(x => !x.IsResetStaged && x.Status != x.Baseline.Status)
                 .Select(x => new ClockStatusEdit
                 {
-                    Key = new MeasurementRowKey(x.ResultId, x.ClockId),
+                    Key = new MeasurementRowKey(x.ResultId, x.ClockId, null),
                     Baseline = x.Baseline,
                     Status = x.Status
                 }).ToArray(),
@@ -138,7 +138,7 @@ public sealed class ResultEditorEditSession
             Resets = Sources.Where(source => source.IsResetStaged)
                 .Select(source => new ClockResultReset
                 {
-                    Key = new MeasurementRowKey(source.ResultId, source.ClockId),
+                    Key = new MeasurementRowKey(source.ResultId, source.ClockId, null),
                     Baseline = source.Baseline
                 }).ToArray()
         };

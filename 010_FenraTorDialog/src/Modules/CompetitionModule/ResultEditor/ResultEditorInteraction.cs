@@ -36,7 +36,7 @@ public sealed class ResultEditorInteraction : IResultEditorInteraction
         {
             selectedResultName is null ? EditorText.Get("ResultEditorRecalculatePrompt")
                 : string.Format(EditorText.Get("ResultEditorRecalculateSelectedPrompt"), selectedResultName),
-            EditorText.Get(sessionState == EditorSessionState.Live
+            EditorText.Get(sessionState == EditorSessionState.KnownLive
                 ? "ResultEditorLiveWarning" : "ResultEditorUnknownLiveWarning")
         };
         if (!isMaster)

@@ -43,7 +43,7 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                     .OrderBy(x => x.StartNumber).ThenBy(x => x.ArmbandDbValue).ToList();
                 // A unisex competition takes every individual competitor of the event; any other
                 // category keeps only people whose gender matches the category's database value.
-                if (competition.Category == Categories.Unisex)
+                if (competition.Category == Categories.Mixed)
                 {
                     Competitors = peDb.Set<IndividualCompetitor>().SqlQuery(@"SELECT * FROM Competitor AS C LEFT JOIN Person AS P ON C.SkaterId = P.PersonId
                     WHERE C.EventId = {0} AND Discriminator = 'individual'", competition.EventId).ToList();
@@ -84,9 +84,8 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
 
         private void DistributeQuartets()
         {
-            // Orders by the numeric armband value so that R, W, b, bb sort in that order within a
-            // start number; the quartet state machine below relies on this order being the order
-            // of assignment.
+            // Orders by start number and armband value; the quartet state machine below then hands
+            // out Red, White, Blue, Yellow within each start number.
             var results = Results.OrderBy(x => x.StartNumber).ThenBy(x => (int)x.Armband).ToList();
             EditableIndividualResult previous = null;
             foreach (var result in results)
@@ -95,9 +94,9 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                 if (previous is null)
                 {
                     result.StartNumber = 1;
-                    result.Armband = Armbands.R;
+                    result.Armband = Armbands.Red;
                 }
-                else if (previous.StartNumber == 1 && previous.Armband == Armbands.R)
+                else if (previous.StartNumber == 1 && previous.Armband == Armbands.Red)
                 {
                     // With an odd count not filling quartets, the second row becomes a lone skater
                     // in race 2 (count % 4 == 1) or joins race 1 as a trio R, b (count % 4 == 3);
@@ -106,37 +105,37 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                     if (results.Count % 4 == 1)
                     {
                         result.StartNumber = 2;
-                        result.Armband = Armbands.R;
+                        result.Armband = Armbands.Red;
                     }
                     if (results.Count % 4 == 3)
                     {
                         result.StartNumber = 1;
-                        result.Armband = Armbands.b;
+                        result.Armband = Armbands.Blue;
                     }
                 }
-                else if (previous.StartNumber == 1 && previous.Armband == Armbands.W && results.Count % 4 == 2)
+                else if (previous.StartNumber == 1 && previous.Armband == Armbands.White && results.Count % 4 == 2)
                 {
                     result.StartNumber = 2;
-                    result.Armband = Armbands.R;
+                    result.Armband = Armbands.Red;
                 }
-                else if (previous.Armband == Armbands.bb)
+                else if (previous.Armband == Armbands.Yellow)
                 {
                     result.StartNumber = previous.StartNumber + 1;
-                    result.Armband = Armbands.R;
+                    result.Armband = Armbands.Red;
                 }
-                else if (previous.Armband == Armbands.b)
+                else if (previous.Armband == Armbands.Blue)
                 {
-                    result.Armband = Armbands.bb;
+                    result.Armband = Armbands.Yellow;
                     result.StartNumber = previous.StartNumber;
                 }
-                else if (previous.Armband == Armbands.W)
+                else if (previous.Armband == Armbands.White)
                 {
-                    result.Armband = Armbands.b;
+                    result.Armband = Armbands.Blue;
                     result.StartNumber = previous.StartNumber;
                 }
-                else if (previous.Armband == Armbands.R)
+                else if (previous.Armband == Armbands.Red)
                 {
-                    result.Armband = Armbands.W;
+                    result.Armband = Armbands.White;
                     result.StartNumber = previous.StartNumber;
                 }
                 result.EndEdit();
@@ -159,21 +158,21 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                 if (previous is null)
                 {
                     result.StartNumber = 1;
-                    result.Armband = Armbands.R;
+                    result.Armband = Armbands.Red;
                 }
-                else if (previous.StartNumber == 1 && previous.Armband == Armbands.R && results.Count % 2 == 1)
+                else if (previous.StartNumber == 1 && previous.Armband == Armbands.Red && results.Count % 2 == 1)
                 {
                     result.StartNumber = 2;
-                    result.Armband = Armbands.R;
+                    result.Armband = Armbands.Red;
                 }
-                else if (previous.Armband == Armbands.W)
+                else if (previous.Armband == Armbands.White)
                 {
                     result.StartNumber = previous.StartNumber + 1;
-                    result.Armband = Armbands.R;
+                    result.Armband = Armbands.Red;
                 }
                 else
                 {
-                    result.Armband = Armbands.W;
+                    result.Armband = Armbands.White;
                     result.StartNumber = previous.StartNumber;
                 }
                 result.EndEdit();
@@ -212,17 +211,19 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
             if (lastResult.StartNumber == 0)
             {
                 result.StartNumber = 1;
-                result.Armband = Armbands.R;
+                result.Armband = Armbands.Red;
             }
-            else if ((int)lastResult.Armband % 2 == 1)
+            // A pair is complete once its inner-lane (even) armband is drawn: Red starts a pair,
+            // White closes it.
+            else if ((int)lastResult.Armband % 2 == 0)
             {
                 result.StartNumber = lastResult.StartNumber + 1;
-                result.Armband = Armbands.R;
+                result.Armband = Armbands.Red;
             }
             else
             {
                 result.StartNumber = lastResult.StartNumber;
-                result.Armband = Armbands.W;
+                result.Armband = Armbands.White;
             }
         }
 

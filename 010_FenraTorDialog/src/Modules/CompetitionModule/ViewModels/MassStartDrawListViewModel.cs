@@ -1,7 +1,6 @@
 using Prism.Commands;
 using Prism.Services.Dialogs;
 using FenraTor.DAL.Abstract;
-using FenraTor.DAL.Commands;
 using FenraTor.DAL.Entities;
 using FenraTor.Dialog.CommandHandlers;
 using FenraTor.Dialog.Commands;
@@ -39,6 +38,49 @@ public class MassStartDrawListViewModel : ViewModel, IDrawChanged
     private readonly List<Skater> _skaters;
 
     internal readonly List<EditableMassStartResult> Results;
+
+    public MassStartDrawListViewModel(IFenraTorContext appContext, int competitionId, IDialogService dialogService)
+    {
+        _appContext = appContext;
+        _competitionId = competitionId;
+        _dialogService = dialogService;
+        _rm = new System.Resources.ResourceManager(typeof(Resources.I18N.Strings));
+        using (var db = _appContext.GetDbContext())
+        {
+            var competition = db.Set<Competition>().Include(x => x.EliminationConfiguration).First(x => x.CompetitionId == competitionId);
+            IsEliminationRace = competition.Distance.DistanceId == Distance.MS_ELIM;
+            ConfiguredStartingSkaterCount = competition.EliminationConfiguration?.StartingSkaterCount ?? 0;
+            // As in the individual draw: a mixed competition takes every individual competitor of
+            // the event, any other only those whose gender matches the category.
+            var genderDbValue = FenraTor.DAL.DbEnum.GetDbValue(competition.Category);
+            Competitors = db.Set<IndividualCompetitor>().Include(x => x.Skater)
+                .Where(x => x.EventId == competition.EventId).ToList()
+                .Where(x => competition.Category == Categories.Mixed || x.Skater?.GenderDbValue == genderDbValue)
+                .OrderBy(x => x.CNR).ToList();
+            _skaters = Competitors.Where(x => x.Skater != null).Select(x => x.Skater).ToList();
+            Results = db.Set<MassStartResult>().Where(x => x.CompetitionId == competitionId).ToList()
+                .OrderBy(x => x.StartNumber).ThenBy(x => x.CapNumber)
+                .Select(x =>
+                {
+                    var competitor = Competitors.FirstOrDefault(c => c.CompetitorId == x.CompetitorId);
+                    return new EditableMassStartResult(new MassStartResultData
+                    {
+                        ResultId = x.ResultId,
+                        StartNumber = x.StartNumber,
+                        CapNumber = x.CapNumber,
+                        CNR = competitor?.CNR,
+                        Competitor = competitor,
+                        Skater = competitor?.Skater
+                    });
+                }).ToList();
+        }
+        Results.ForEach(TrackResult);
+        EditableResults = new ListCollectionView(Results);
+        SaveCommand = new DelegateCommand(Save, () => Results.All(x => x.IsValid));
+        CapNumberCommand = new DelegateCommand(DistributeCapNumbers, () => Results.Any() && Results.All(x => x.IsValid));
+        RefreshStartListCount();
+        DrawChanged = false;
+    }
 
     /// <summary>
     /// Gives rows that have a competitor consecutive start numbers from 1, keeping their current

@@ -91,7 +91,7 @@ public class ResultEditorViewModel : ViewModel, IDialogAware
 	public EditorStatusOption[] StatusOptions { get; } = [.. new ResultStatus?[]
 		{
 			null, ResultStatus.Finished, ResultStatus.DidNotStart, ResultStatus.DidNotFinish,
-			ResultStatus.Disqualified, ResultStatus.Withdrawn, ResultStatus.Fell
+			ResultStatus.Disqualified, ResultStatus.Withdrawn, ResultStatus.Eliminated
 		}
 		.Select(status => new EditorStatusOption(status))];
 	public DelegateCommand SaveCommand { get; }
@@ -138,14 +138,14 @@ public class ResultEditorViewModel : ViewModel, IDialogAware
 		&& !_session.HasConflicts;
 
 	/// <summary>
-	/// Recalculating one result is offered only for pairs, group-of-three, relay and special
-	/// distances.
+	/// Recalculating one result is offered for every distance but the mass start, whose results
+	/// depend on each other.
 	/// </summary>
 	private bool CanRecalculateSelected => IsEditingEnabled && _result is not null
 		&& _session?.Snapshot.Configuration.DistanceId is { } distanceId
-		&& new DAL.Entities.Distance(distanceId).DistanceType is DAL.Entities.DistanceType.Pairs
-			or DAL.Entities.DistanceType.GroupOfThree or DAL.Entities.DistanceType.Relay
-			or DAL.Entities.DistanceType.Special;
+		&& new DAL.Entities.Distance(distanceId).DistanceType is DAL.Entities.DistanceType.IndividualDistance
+			or DAL.Entities.DistanceType.TeamSprint or DAL.Entities.DistanceType.TeamRelay
+			or DAL.Entities.DistanceType.TeamPursuit;
 
 	public bool HasChanges => _session?.IsDirty == true;
 	public ResultEditorEditSession? Session => _session;
@@ -588,8 +588,8 @@ public class ResultEditorViewModel : ViewModel, IDialogAware
 			var outcome = await _calculation.CalculateAsync(new ResultCalculationRequest
 			{
 				CompetitionId = _competition.CompetitionId,
-				Origin = ResultCalculationOrigin.ExplicitUserRequest,
-				Mode = selectedResult is null ? ResultCalculationMode.Competition : ResultCalculationMode.SelectedResult,
+				Origin = ResultCalculationOrigin.ExplicitEditor,
+				Mode = selectedResult is null ? ResultCalculationMode.FullRebuild : ResultCalculationMode.SelectedResultRebuild,
 				ResultId = selectedResult?.ResultId
 			}, _lifetime.Token);
 			if (!outcome.Committed) { StatusMessage = Describe(outcome.Issues); return; }

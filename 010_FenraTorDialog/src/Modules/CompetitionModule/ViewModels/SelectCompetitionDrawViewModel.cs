@@ -85,14 +85,14 @@ public class SelectCompetitionDrawViewModel : ViewModel, IDialogAware
     {
         IViewModel? res = null;
 
-        if (selectedCompetition.Distance.DistanceType == DistanceType.Individual)
+        if (selectedCompetition.Distance.DistanceType == DistanceType.IndividualDistance)
         {
             res = new IndividualDrawListViewModel(_appContext, selectedCompetition.CompetitionId, _dialogService);
         }
 
-        if (selectedCompetition.Distance.DistanceType == DistanceType.RelayTeam
+        if (selectedCompetition.Distance.DistanceType == DistanceType.TeamRelay
             || selectedCompetition.Distance.DistanceType == DistanceType.TeamPursuit
-            || selectedCompetition.Distance.DistanceType == DistanceType.Team)
+            || selectedCompetition.Distance.DistanceType == DistanceType.TeamSprint)
         {
             res = new TeamDrawListViewModel(_appContext, selectedCompetition.CompetitionId, _dialogService);
         }

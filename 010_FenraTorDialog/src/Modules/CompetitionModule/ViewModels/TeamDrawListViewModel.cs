@@ -8,7 +8,6 @@ using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Abstract;
 using FenraTor.Infrastructure.Controls.MessageBox;
 using FenraTor.Infrastructure.Interfaces;
-using FenraTor.Infrastructure.IPC;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -31,6 +30,41 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
 
         public ListCollectionView EditableResults { get; }
         public ListCollectionView ArmbandChoices { get; }
+
+        public TeamDrawListViewModel(IFenraTorContext appContext, int competitionId, IDialogService dialogService)
+        {
+            _appContext = appContext;
+            _competitionId = competitionId;
+            _dialogService = dialogService;
+            using (var dbContext = _appContext.GetDbContext())
+            {
+                var competition = dbContext.Set<Competition>().First(x => x.CompetitionId == competitionId);
+                // A mixed competition offers every team of the event, any other only the teams of
+                // its category.
+                Competitors = dbContext.Set<TeamCompetitor>().Include(x => x.Members)
+                    .Where(x => x.EventId == competition.EventId).ToList()
+                    .Where(x => competition.Category == Categories.Mixed || x.Category == competition.Category)
+                    .OrderBy(x => x.CNR).ToList();
+                var results = dbContext.Set<TeamResult>().Include(x => x.Competitor)
+                    .Where(x => x.CompetitionId == competitionId).ToList()
+                    .OrderBy(x => x.StartNumber).ThenBy(x => x.ArmbandDbValue).ToList();
+                _initialIds = results.Select(x => x.ResultId).ToArray();
+                // Rows point at the loaded competitor objects, so the picker lists and the rows
+                // agree by reference.
+                Results = results.Select(x => new EditableTeamResult(new TeamResultData
+                {
+                    ResultId = x.ResultId,
+                    StartNumber = x.StartNumber,
+                    Armband = x.Armband,
+                    CNR = x.Competitor?.CNR,
+                    Competitor = Competitors.FirstOrDefault(c => c.CompetitorId == x.CompetitorId) ?? x.Competitor as TeamCompetitor
+                })).ToList();
+            }
+            EditableResults = new ListCollectionView(Results);
+            ArmbandChoices = new ListCollectionView(Enum.GetValues(typeof(Armbands)).Cast<Enum>().ToList());
+            SaveCommand = new DelegateCommand(Save, () => Results.All(x => x.IsValid));
+            DrawChanged = false;
+        }
 
         #region Commands
 
@@ -95,17 +129,17 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
             if (last.StartNumber == 0)
             {
                 result.StartNumber = 1;
-                result.Armband = Armbands.None;
+                result.Armband = Armbands.White;
             }
             else if ((int)last.Armband % 2 == 1)
             {
                 result.StartNumber = last.StartNumber + 1;
-                result.Armband = Armbands.None;
+                result.Armband = Armbands.White;
             }
             else
             {
                 result.StartNumber = last.StartNumber;
-                result.Armband = Armbands.D;
+                result.Armband = Armbands.Red;
             }
         }
 

@@ -17,12 +17,12 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.Views
         {
             // PreviewMouseDown runs before the button's Click, so pending cell and row edits reach
             // the bound items before the command reads them.
-            SourceResultsGrid.CommitEdit(DataGridEditingUnit.Cell, exitEdit: true);
-            SourceResultsGrid.CommitEdit(DataGridEditingUnit.Row, exitEdit: true);
+            SourceResultsGrid.CommitEdit(DataGridEditingUnit.Cell, exitEditingMode: true);
+            SourceResultsGrid.CommitEdit(DataGridEditingUnit.Row, exitEditingMode: true);
             // Both grids are committed because any button may be pressed while either one is
             // editing.
-            SourceLapsGrid.CommitEdit(DataGridEditingUnit.Cell, exitEdit: true);
-            SourceLapsGrid.CommitEdit(DataGridEditingUnit.Row, exitEdit: true);
+            SourceLapsGrid.CommitEdit(DataGridEditingUnit.Cell, exitEditingMode: true);
+            SourceLapsGrid.CommitEdit(DataGridEditingUnit.Row, exitEditingMode: true);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
                 DialogService.ShowNotification(
                     _resourceManager.GetString("DeleteCategoryWithSkaters_Message"),
                     _resourceManager.GetString("DeleteCategoryWithSkaters_Title"),
-                    MessageBoxImage.Exclamation);
+                    MessageBoxImage.Warning);
                 return;
             }
             base.DeleteCommand();

@@ -2,7 +2,7 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
 {
 	using FenraTor.Infrastructure;
 	using FenraTor.Infrastructure.Abstract;
-	using FenraTor.Port.Annotations;
+	using FenraTor.Infrastructure.Annotations;
 	using System;
 	using System.ComponentModel;
 	using System.IO;

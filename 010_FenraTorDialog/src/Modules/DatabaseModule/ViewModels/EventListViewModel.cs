@@ -36,7 +36,7 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
                         string.Format(_resourceManager.GetString("DeleteActiveEventWarningMessage"),
                             SelectedEntity.Name),
                         _resourceManager.GetString("DeleteActiveEventWarningTitle"),
-                        MessageBoxImage.Exclamation);
+                        MessageBoxImage.Warning);
                     return;
                 }
             }

@@ -7,7 +7,6 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
 	using FenraTor.Infrastructure.Interfaces;
 	using FenraTor.DAL.Abstract;
 	using FenraTor.DAL.Entities;
-	using Dialog.Support;
 	using FenraTor.Dialog.Modules.DatabaseModule.Support;
 	using Prism.Commands;
 	using Prism.Events;
@@ -172,6 +171,27 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
 		[OptionalDependency]
 		public ICompetitionInformationInvalidation InformationInvalidation { get; set; }
 
+		public IndividualRecordDetailViewModel(IAppContext appContext, IEventAggregator eventAggregator)
+		{
+			_appContext = appContext;
+			_eventAggregator = eventAggregator;
+			SaveCommand = new DelegateCommand(ExecuteSave, CanExecuteSave);
+			DeleteCommand = new DelegateCommand(ExecuteDelete, CanExecuteDelete);
+			_laps = new BindingList<EditableIndividualRecordLap>();
+			_laps.AddingNew += LapsOnAddingNew;
+			_laps.ListChanged += LapsOnListChanged;
+			EditableLaps = new System.Windows.Data.ListCollectionView(_laps);
+			// Individual records are kept on individual distances only.
+			DistanceChoices = new System.Windows.Data.ListCollectionView(Distance.All().Where(x => x.DistanceType == DistanceType.IndividualDistance).ToList());
+			RecordTypeChoices = new System.Windows.Data.ListCollectionView(RecordTypeHelper.GetRecordTypes());
+			using (var d = appContext.GetDbContext())
+			{
+				TrackChoices = new System.Windows.Data.ListCollectionView(d.Set<Track>().OrderBy(x => x.Name).ToList());
+				SkaterChoices = new System.Windows.Data.ListCollectionView(d.Set<Skater>().Where(x => x.IsActive)
+					.OrderBy(x => x.LastName).ThenBy(x => x.FirstName).ToList());
+			}
+		}
+
         public EditableIndividualRecord Record
         {
             get => _record;
@@ -332,8 +352,9 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
 				{
 					Record = new EditableIndividualRecord(record, new IndividualRecordData
 					{
-						Skater = record.Skater,
-						Track = record.Track,
+						// The choice lists' own objects, so the pickers show the stored values.
+						Skater = SkaterChoices.Cast<Skater>().FirstOrDefault(x => x.PersonId == record.SkaterId) ?? record.Skater,
+						Track = TrackChoices.Cast<Track>().FirstOrDefault(x => x.TrackId == record.TrackId) ?? record.Track,
 						Time = record.Time,
 						Distance = record.Distance,
 						Date = record.Date,
@@ -353,11 +374,11 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
 
 		private void InitNewRecord()
 		{
-			Record = new EditableIndividualRecord(new IndividualRecord() {RecordType = RecordTypes.Record}, new IndividualRecordData()
+			Record = new EditableIndividualRecord(new IndividualRecord() {RecordType = RecordTypes.World}, new IndividualRecordData()
 			{
 				Date = DateTime.Today,
 				Distance = new Distance("ID_500"),
-				RecordType = RecordTypes.Record,
+				RecordType = RecordTypes.World,
 				
 			});
             _laps.Clear();

@@ -41,7 +41,7 @@ public class PersonalBestListViewModel : ViewModel, IDialogAware
             Number = competitor?.CNR;
             // Only single-distance records set a flag. A missing total distance becomes key -1,
             // which no flag property reads.
-            foreach (var record in records.Where(x => x.Distance.DistanceType == DistanceType.Singles))
+            foreach (var record in records.Where(x => x.Distance.DistanceType == DistanceType.IndividualDistance))
             {
                 _hasPersonalRecords[record.Distance.TotalDistance ?? -1] = true;
             }
@@ -140,7 +140,7 @@ public class PersonalBestListViewModel : ViewModel, IDialogAware
     {
         public EditablePersonalBest(IndividualRecord entity, RecordData initialValues) : base(entity, initialValues)
         {
-            DistanceChoices = CollectionViewSource.GetDefaultView(Distance.All().Where(x => x.DistanceType == DistanceType.Singles));
+            DistanceChoices = CollectionViewSource.GetDefaultView(Distance.All().Where(x => x.DistanceType == DistanceType.IndividualDistance));
             // Modified is set only by StoreChanges and is reset here so a fresh item starts
             // unmodified.
             Modified = false;
@@ -188,7 +188,7 @@ public class PersonalBestListViewModel : ViewModel, IDialogAware
             {
                 ValidateProperty(nameof(Distance), Distance);
                 ValidateProperty(nameof(Date), Date);
-                ValidateProperty(nameof(EventName), EventName);
+                ValidateProperty(nameof(EventName), (object)EventName);
                 ValidateProperty(nameof(RecordTime), RecordTime);
 
                 return string.Empty == Error;
@@ -208,7 +208,7 @@ public class PersonalBestListViewModel : ViewModel, IDialogAware
 
     private readonly IFenraTorContext _appContext;
     private readonly BindingList<EditablePersonalBest> _editablePersonalBests = [];
-    private readonly string _recordType = DbEnum.GetDbValue(RecordTypes.Singles);
+    private readonly string _recordType = DbEnum.GetDbValue(RecordTypes.Personal);
     private readonly ObservableCollection<SkaterRow> _skaters;
 
     private string _nameSearchFilter = string.Empty;
@@ -315,7 +315,7 @@ public class PersonalBestListViewModel : ViewModel, IDialogAware
         var newPb = new EditablePersonalBest(new IndividualRecord
         {
             SkaterId = SelectedSkaterRow!.SkaterId,
-            RecordType = RecordTypes.Singles,
+            RecordType = RecordTypes.Personal,
         }, new RecordData
         {
             Date = DateTime.Today,

@@ -189,11 +189,15 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
             _laps.ListChanged += (obj, args) => RecalculateLapTimes();
             EditableLaps = new ListCollectionView(_laps);
 
+            // Distance and country are complex types, listed from their own catalogues; only the
+            // tracks come from the database.
+            DistanceChoices = new ListCollectionView(DAL.Entities.Distance.All().Where(x =>
+                    x.DistanceType == DistanceType.TeamSprint || x.DistanceType == DistanceType.TeamPursuit || x.DistanceType == DistanceType.TeamRelay)
+                .OrderBy(x => x.TotalDistance).ToList());
+            CountryChoices = new ListCollectionView(Country.All().ToList());
             using (var dbContext = appContext.GetDbContext())
             {
-                DistanceChoices = new ListCollectionView(dbContext.Set<DAL.Entities.Distance>().Where((x) =>
-                        x.DistanceType == DistanceType.TeamSprint || x.DistanceType == DistanceType.TeamPursuit || x.DistanceType == DistanceType.TeamRelay)
-                    .OrderBy(x => x.Metres).ToList());
+                TrackChoices = new ListCollectionView(dbContext.Set<Track>().OrderBy(x => x.Name).ToList());
             }
 
             CategoryChoices = new ListCollectionView(CategoryHelper.GetCategories());
@@ -234,7 +238,8 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
                     Record = new EditableTeamRecord(record, new TeamRecordData()
                     {
                         TeamName = record.Name,
-                        Track = record.Track,
+                        // The choice list's own object, so the picker shows the stored track.
+                        Track = TrackChoices.Cast<Track>().FirstOrDefault(x => x.TrackId == record.TrackId) ?? record.Track,
                         Time = record.Time,
                         Distance = record.Distance,
                         Date = record.Date,
@@ -263,14 +268,14 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
         {
             Record = new EditableTeamRecord(new TeamRecord()
             {
-                RecordType = RecordTypes.WorldRecord,
-                Category = Categories.Elite,
+                RecordType = RecordTypes.World,
+                Category = Categories.Men,
             }, new TeamRecordData()
             {
                 Date = DateTime.Today,
                 Distance = new DAL.Entities.Distance("TS_3LAPS"),
-                RecordType = RecordTypes.WorldRecord,
-                Category = Categories.Elite,
+                RecordType = RecordTypes.World,
+                Category = Categories.Men,
             });
             
             _laps.Clear();

@@ -12,14 +12,12 @@ using System.Windows.Controls.Primitives;
 using FenraTor.Dialog.Modules.DatabaseModule.Support;
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
-using FenraTor.DAL.Repositories;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Interfaces;
 using System.Resources;
 using FenraTor.Dialog.Resources.I18N;
 using FenraTor.Infrastructure.Controls.MessageBox;
 using FenraTor.Port.Abstract;
-using FenraTor.Port.Concrete.Helper;
 using FenraTor.Port.Concrete.Protocols.Transponder;
 using System.Threading.Tasks;
 

@@ -10,9 +10,9 @@ public class AgeCategoryListView : EntityListView<AgeCategoryEditView>
     {
         // The false passed to the base constructor is shared with the event list, while the person
         // lists pass true.
-        AddColumn("Code", Width: 50);
+        AddColumn("Code", width: 50);
         AddColumn("Name");
-        AddColumn("MinAge", Width: 50);
-        AddColumn("MaxAge", Width: 50);
+        AddColumn("MinAge", width: 50);
+        AddColumn("MaxAge", width: 50);
     }
 }

@@ -16,7 +16,7 @@ public class EventEditView : EntityEditView
         AddControl<CheckBox>("IsNational");
         AddControl<ComboBox>("Track");
         // EventPath is shown read-only, so this form never changes it.
-        AddControl<TextBox>("EventPath", isReadOnly: true);
+        AddControl<TextBox>("EventPath", readOnly: true);
 
         FinalizeDialog("Save", "Cancel");
     }

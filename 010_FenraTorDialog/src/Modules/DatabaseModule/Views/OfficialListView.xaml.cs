@@ -7,6 +7,6 @@ public class OfficialListView : PersonListView<OfficialEditView>
     public OfficialListView(OfficialListViewModel listViewModel) : base(listViewModel)
     {
         // The ApiId column follows the name, gender and country columns added by the base list.
-        AddColumn("ApiId", Width: 50);
+        AddColumn("ApiId", width: 50);
     }
 }

@@ -14,7 +14,7 @@ public abstract class PersonEditView : EntityEditView
         // field.
         if (!viewModel.IsNewEntity)
         {
-            AddControl<TextBox>("PersonId", isReadOnly: true);
+            AddControl<TextBox>("PersonId", readOnly: true);
         }
         AddControl<TextBox>("FirstName");
         AddControl<TextBox>("LastName");

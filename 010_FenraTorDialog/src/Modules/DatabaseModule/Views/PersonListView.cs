@@ -12,8 +12,8 @@ public abstract class PersonListView<TEditView> : EntityListView<TEditView> wher
     /// </summary>
     protected PersonListView(IEntityListViewModel listViewModel) : base(listViewModel, true)
     {
-        AddColumn("FirstName", Width: 120);
-        AddColumn("LastName", Width: 120);
+        AddColumn("FirstName", width: 120);
+        AddColumn("LastName", width: 120);
         AddColumn("Gender");
         // The Country column shows only the country code, read through the nested path.
         AddColumn("Country.Code", "Country");

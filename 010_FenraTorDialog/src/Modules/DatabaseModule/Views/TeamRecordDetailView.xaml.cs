@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using FenraTor.Dialog.Modules.DatabaseModule.ViewModels;
-using FenraTor.Infrastructure.ExtensionMethods;
 
 namespace FenraTor.Dialog.Modules.DatabaseModule.Views
 {

@@ -220,10 +220,10 @@ internal static class CompetitionCopyBuilder
             }
         }
 
-        // Pulses not reached through a clock lap are copied here. With a lap limit only start and
-        // DNF-finish pulses are kept; CopyPulse skips any pulse that was already copied.
+        // Pulses not reached through a clock lap are copied here. With a lap limit only start
+        // pulses (timed or manual) are kept; CopyPulse skips any pulse that was already copied.
         foreach (var pulse in pulses.Where(x => !lastLap.HasValue
-            || x.Type == PulseTypes.Start || x.Type == PulseTypes.DNFFin))
+            || x.Type == PulseTypes.Start || x.Type == PulseTypes.ManualStart))
             CopyPulse(pulse);
         // Ice and air conditions are copied only with full results.
         if (!excludesEnd)

@@ -10,7 +10,7 @@ using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Interfaces;
-using FenraTor.Port.Annotations;
+using FenraTor.Infrastructure.Annotations;
 
 namespace FenraTor.Dialog.Modules.EventModule.ViewModels {
     /// <summary>
@@ -119,13 +119,13 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels {
                     "title",
                     _rm.GetString("AddChampionship_Title")},
                 {
-                    "championshipId", null}
+                    "entityId", null}
             }, new System.Action<IDialogResult>(dialogResult => {
                     if ((dialogResult.Result == ButtonResult.OK)) {
                         // The whole list is queried again rather than the new item added, so it
                         // lands in Created order.
                         this._championships.Clear();
-                        CollectionExtensions.AddRange(this._championships, this._dbContext.Set<Championship>().Include<Championship, System.Collections.Generic.ICollection<ChampionshipStage>>((x => x.Stages)).Where<Championship>((x => (x.EventId == this._appContext.SelectedEvent.EventId))).OrderBy<Championship, System.DateTime>((x => x.Created)).ToList<Championship>());
+                        this._championships.AddRange(this._dbContext.Set<Championship>().Include<Championship, System.Collections.Generic.ICollection<ChampionshipStage>>((x => x.Stages)).Where<Championship>((x => (x.EventId == this._appContext.SelectedEvent.EventId))).OrderBy<Championship, System.DateTime>((x => x.Created)).ToList<Championship>());
                     }
                 }));
         }

@@ -78,14 +78,14 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels
 
         private ICollectionView GetDivisionCollection(Event selectedEvent)
         {
-            // Single events offer only default(Divisions) and Men, Combined events only Ladies and
-            // Pairs. A missing event or any other type gets the full nullable list.
+            // World cups offer divisions A and B, junior world cups Junior and Neo-Senior. A missing
+            // event or any other type gets the full nullable list.
             switch (selectedEvent?.Type)
             {
-                case EventTypes.Single:
-                    return CreateStringEnumCollection(new[] { default(Divisions), Divisions.Men }, Entity.Division, false);
-                case EventTypes.Combined:
-                    return CreateStringEnumCollection(new[] { Divisions.Ladies, Divisions.Pairs }, Entity.Division, false);
+                case EventTypes.WorldCup:
+                    return CreateStringEnumCollection(new[] { default(Divisions), Divisions.Division_B }, Entity.Division, false);
+                case EventTypes.JuniorWorldCup:
+                    return CreateStringEnumCollection(new[] { Divisions.Junior, Divisions.NeoSenior }, Entity.Division, false);
             }
 
             // Default to all divisions
@@ -408,28 +408,27 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels
 
             switch (Distance?.DistanceType)
             {
-                case DAL.Entities.DistanceType.Ranking:
+                case DAL.Entities.DistanceType.IndividualDistance:
                     competitionName += $" {Distance.TotalDistance}m";
                     break;
-                case DAL.Entities.DistanceType.Sprint:
-                case DAL.Entities.DistanceType.Point:
-                case DAL.Entities.DistanceType.Elimination:
-                case DAL.Entities.DistanceType.PreEliminationRun:
+                case DAL.Entities.DistanceType.TeamSprint:
+                case DAL.Entities.DistanceType.MassStart:
+                case DAL.Entities.DistanceType.TeamPursuit:
                     competitionName += $" {Distance.Name}";
                     break;
-                case DAL.Entities.DistanceType.Relay:
+                case DAL.Entities.DistanceType.TeamRelay:
                     break;
             }
 
             if (Entity.DistanceNumber != null)
             {
-                // For ranking distances the distance number goes in front of the name.
-                if (Distance?.DistanceType == DAL.Entities.DistanceType.Ranking)
+                // For individual distances the distance number goes in front of the name.
+                if (Distance?.DistanceType == DAL.Entities.DistanceType.IndividualDistance)
                     competitionName = Entity.NumberDisplayValue + " " + competitionName;
 
                 // For elimination distances, number 1 appends " Final" and number 2 appends "
                 // Semi-Final".
-                if (Distance?.DistanceType == DAL.Entities.DistanceType.Elimination)
+                if (IsEliminationRace)
                 {
                     if (Entity.DistanceNumber == 1 ) { competitionName += " Final"; }
                     if (Entity.DistanceNumber == 2 ) {  competitionName += " Semi-Final"; }

@@ -43,6 +43,15 @@ namespace FenraTor.Dialog.Modules.EventModule.Views
             }
         }
 
+        private void CompetitorGrid_KeyDown(object sender, KeyEventArgs e)
+        {
+            // Enter outside an auto-complete box commits the whole row.
+            if (e.Key == Key.Enter)
+            {
+                CompetitorGrid.CommitEdit(DataGridEditingUnit.Row, true);
+            }
+        }
+
         private void DataGrid_InitializingNewItem(object sender, InitializingNewItemEventArgs e)
         {
             // Only individual competitors get default values; other row types are left as the grid

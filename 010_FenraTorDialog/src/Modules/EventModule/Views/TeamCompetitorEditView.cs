@@ -82,6 +82,15 @@ namespace FenraTor.Dialog.Modules.EventModule.Views {
             }
         }
 
+        /// <summary>
+        /// Enter outside an auto-complete box commits the whole member row.
+        /// </summary>
+        private void TeamMemberDataGrid_OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
+            if ((e.Key == System.Windows.Input.Key.Enter)) {
+                TeamMemberDataGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
+            }
+        }
+
         object FenraTor.Infrastructure.Interfaces.IView.DataContext {
             get => base.DataContext;
             set => base.DataContext = value;

@@ -80,7 +80,7 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.Support
         {
             // Events are matched on their stored type values for both world cup kinds.
             var worldCupType = DbEnum.GetDbValue(EventTypes.WorldCup);
-            var worldCupJuniorType = DbEnum.GetDbValue(EventTypes.WorldCupJunior);
+            var worldCupJuniorType = DbEnum.GetDbValue(EventTypes.JuniorWorldCup);
 
             //Set up World cup events
             foreach (var e in _dbContext.Set<Event>()

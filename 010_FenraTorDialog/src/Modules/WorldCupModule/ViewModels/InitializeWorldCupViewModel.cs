@@ -21,7 +21,7 @@ public class InitializeWorldCupViewModel : BindableBase, IDialogAware
             {
                 // Junior options show the first rule's own name; all others show a season span,
                 // e.g. 2025 gives 2025 and 2026.
-                return EventType != EventTypes.Junior
+                return EventType != EventTypes.JuniorWorldCup
                     ? string.Format(Resources.GetString("InitializeWorldCupConfirmation_SeniorRule")!, StartYear, StartYear + 1)
                     : new RuleChoice(Rules[0]).Name;
             }
@@ -33,13 +33,13 @@ public class InitializeWorldCupViewModel : BindableBase, IDialogAware
     /// </summary>
     public IReadOnlyList<RuleOption> Rules { get; } =
     [
-        new(2026, EventTypes.Single, typeof(WcIndividual202627), typeof(WcTeam202627)),
-        new(2026, EventTypes.Junior, typeof(WcJunior202627)),
-        new(2025, EventTypes.Single, typeof(WcIndividual202526), typeof(WcTeam202526)),
-        new(2024, EventTypes.Single, typeof(WcIndividual202425), typeof(WcTeam202425)),
-        new(2024, EventTypes.Junior, typeof(WcJuniorIndividual202425)),
-        new(2023, EventTypes.Single, typeof(WcIndividual202324), typeof(WcTeam202324)),
-        new(2023, EventTypes.Junior, typeof(WcJuniorIndividual202324))
+        new(2026, EventTypes.WorldCup, typeof(WcIndividual202627), typeof(WcTeam202627)),
+        new(2026, EventTypes.JuniorWorldCup, typeof(WcJunior202627)),
+        new(2025, EventTypes.WorldCup, typeof(WcIndividual202526), typeof(WcTeam202526)),
+        new(2024, EventTypes.WorldCup, typeof(WcIndividual202425), typeof(WcTeam202425)),
+        new(2024, EventTypes.JuniorWorldCup, typeof(WcJuniorIndividual202425)),
+        new(2023, EventTypes.WorldCup, typeof(WcIndividual202324), typeof(WcTeam202324)),
+        new(2023, EventTypes.JuniorWorldCup, typeof(WcJuniorIndividual202324))
     ];
 
     public InitializeWorldCupViewModel()
@@ -77,17 +77,17 @@ public class InitializeWorldCupViewModel : BindableBase, IDialogAware
         // Prompt has a private setter without notification, so the change is raised explicitly.
         RaisePropertyChanged(nameof(Prompt));
 
-        if (eventType is EventTypes.Junior or EventTypes.Single)
+        if (eventType is EventTypes.JuniorWorldCup or EventTypes.WorldCup)
         {
             List<RuleOption> options = [.. Rules.Where(x => x.EventType == eventType)];
-            // A 2025 season with Junior matches the 2024 entry; a season older than every entry
+            // A 2025 season with JuniorWorldCup matches the 2024 entry; a season older than every entry
             // falls back to the oldest option.
             SelectedRule = options.FirstOrDefault(x => x.StartYear <= season.Start.Year) ?? options.Last();
         }
         else
         {
-            // Any other or missing event type preselects the newest Single entry.
-            SelectedRule = Rules.First(x => x.EventType == EventTypes.Single);
+            // Any other or missing event type preselects the newest WorldCup entry.
+            SelectedRule = Rules.First(x => x.EventType == EventTypes.WorldCup);
         }
     }
 

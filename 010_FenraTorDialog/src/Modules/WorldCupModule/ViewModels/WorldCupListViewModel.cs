@@ -88,7 +88,7 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
             // Only these event types use the selected event's season. Otherwise, or if that season
             // is not found, the latest season by Start is used, and First throws when no season
             // exists.
-            if (eventType is EventTypes.JudgingSheets or EventTypes.Tespp)
+            if (eventType is EventTypes.WorldCup or EventTypes.JuniorWorldCup)
             {
                 season = seasons.FirstOrDefault(x => x.SeasonId == _appContext.SelectedEvent.SeasonId);
             }

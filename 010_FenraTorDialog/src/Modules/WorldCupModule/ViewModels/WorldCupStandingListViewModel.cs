@@ -96,8 +96,8 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
 
             switch (worldCup.EventCategory.DistanceType)
             {
-                case DistanceType.Sprint:
-                case DistanceType.Middle:
+                case DistanceType.IndividualDistance:
+                case DistanceType.MassStart:
                     (await context.Set<WorldCupIndividualStanding>()
                         .Include(x => x.Skater)
                         .Include(x => x.Points.Select(y => y.Stage))
@@ -107,9 +107,9 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
                         .ToListAsync()
                         ).ForEach(x => _standings.Add(new WorldCupStandingRow(x)));
                     break;
-                case DistanceType.Skiathlon:
-                case DistanceType.Pursuit:
-                case DistanceType.Relay:
+                case DistanceType.TeamSprint:
+                case DistanceType.TeamPursuit:
+                case DistanceType.TeamRelay:
                     (await context.Set<WorldCupTeamStanding>()
                         .Include(x => x.Points.Select(y => y.Stage))
                         .Where(x => x.WorldCupId == worldCup.WorldCupId)

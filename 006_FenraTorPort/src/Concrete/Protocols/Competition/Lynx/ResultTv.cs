@@ -266,7 +266,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Lynx
             {
                 Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Normal, () =>
                 {
-                    StartPulse?.Invoke(this, new CompetitionClockPassageEventArgs(0, data));
+                    StartPulse?.Invoke(this, new CompetitionClockPassageEventArgs(0, data, 0));
                     Logger.LogDebug($"Received StartPulse(Time: {time})");
                 });
 
@@ -313,7 +313,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Lynx
                     loggerFactory,
                     (int)json["Port"]["RemotePort"],
                     (string)json["Port"]["RemoteAddress"],
-                    System.Text.Encoding.GetEncoding((string)json["Port"]["Encoding"])
+                    System.Text.Encoding.GetEncoding((string)json["Port"]["Encoder"])
                 );
             }
             else

@@ -235,7 +235,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Scg
                     {
                         StartPulse?.Invoke(
                             this,
-                            new CompetitionClockPassageEventArgs(message.Time, message.ToDataString()));
+                            new CompetitionClockPassageEventArgs(message.Time, message.ToDataString(), 0));
                     });
                     break;
 
@@ -348,16 +348,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Scg
         {
             // With no WPF application, such as in tests, handlers run synchronously on the calling
             // thread.
-            var dispatcher = Application.Current?.Dispatcher;
-            if (dispatcher == null)
-            {
-                action();
-                return;
-            }
-
-            _ = dispatcher.BeginInvoke(
-                System.Windows.Threading.DispatcherPriority.Normal,
-                action);
+            UiDispatch.Post(action);
         }
 
         private void LogMalformedPayload(string payload)

@@ -15,7 +15,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.SwissTiming
     /// <summary>
     /// Swiss Timing communication device - Olympic Protocol
     /// </summary>
-    public abstract class StTcpOlympic : ITimingDevice
+    public abstract class StTcpOlympic : IRunningTimeTimingDevice
     {
         /// <summary>
         /// The running clock used by this device

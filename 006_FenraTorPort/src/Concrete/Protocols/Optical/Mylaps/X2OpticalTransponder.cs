@@ -7,7 +7,7 @@ using System.Windows;
 using Microsoft.Extensions.Logging;
 using MylapsSDK;
 using MylapsSDK.Containers;
-using MylapsSDK.MylapsSDKLibrary;
+using static MylapsSDK.MylapsSDKLibrary;
 using MylapsSDK.Objects;
 using Newtonsoft.Json.Linq;
 using FenraTor.Port.Abstract;

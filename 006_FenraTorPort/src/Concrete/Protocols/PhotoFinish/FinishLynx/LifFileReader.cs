@@ -202,7 +202,7 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx
                         lineStr = lineStr.Remove(0, index + 1);
                     }
 
-                } while (lineStr.Contains(","));
+                } while (lineStr.Length > 0);
 
                 try
                 {
@@ -213,13 +213,14 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx
                         heat = ParseIntSafe(line[0]);
                         round = ParseIntSafe(line[2]);
                     }
-                    else if (line.Count >= 6 && ParseIntSafe(line[0]) > 0)
+                    else if (line.Count >= 7 && ParseIntSafe(line[0]) > 0)
                     {
                         parsed.Add(new
                         {
                             heat,
                             round,
-                            StartNumber = ParseIntSafe(line[1]),
+                            Cnr = ParseIntSafe(line[1]),
+                            Lane = int.TryParse(line[2], out var lane) ? lane : (int?)null,
                             StartPosition = line[4] + " " + line[5],
                             ScheduleNumber = ParseIntSafe(line[0]) % 2,
                             Time = ConvertTimeToDecimal(line[6]),
@@ -246,7 +247,7 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx
                 // A null time compares as false, so rows without a usable time are never reported.
                 if (time >= 0)
                 {
-                    Passing?.Invoke(this, new PhotoFinishPassageEventArgs(p.Cnr, time.Value, p.RawData, p.StartNumber, p.StartPosition, p.ScheduleNumber));
+                    Passing?.Invoke(this, new PhotoFinishPassageEventArgs(p.Cnr, time.Value, p.RawData, null, p.Lane, p.ScheduleNumber));
                 }
             }
         }

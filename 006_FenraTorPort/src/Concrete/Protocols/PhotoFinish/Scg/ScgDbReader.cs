@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using FenraTor.Port.Abstract;
 using FenraTor.Port.Annotations;

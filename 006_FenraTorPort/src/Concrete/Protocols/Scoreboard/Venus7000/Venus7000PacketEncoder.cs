@@ -32,7 +32,7 @@ public static class Venus7000PacketEncoder
     private static string Normalize(string text)
     {
         const string source = "ÀÁàáäëüéöøåÄÜÉÖÅØíÍÓ";
-        const string replacement = "AAAAaeueooaAUEOAOiIO";
+        const string replacement = "AAaaaeueooaAUEOAOiIO";
         var chars = text.ToCharArray();
         for (var index = 0; index < chars.Length; index++)
         {

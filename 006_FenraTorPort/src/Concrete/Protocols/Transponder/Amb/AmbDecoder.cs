@@ -6,7 +6,6 @@ using FenraTor.Port.Abstract;
 using FenraTor.Port.Concrete.IO;
 using FenraTor.Port.Concrete.IO.EventArgs;
 using FenraTor.Port.Concrete.IO.Exceptions;
-using FenraTor.Port.Concrete.IO.Protocol;
 using System.Windows.Threading;
 using System.Windows;
 

@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using FenraTor.Port.Abstract;
-using FenraTor.Port.Abstract.IO;
 using FenraTor.Port.Concrete.IO;
 using FenraTor.Port.Concrete.IO.EventArgs;
 using FenraTor.Port.Concrete.IO.Exceptions;

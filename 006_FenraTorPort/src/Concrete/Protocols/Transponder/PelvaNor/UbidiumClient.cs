@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Google.Protobuf.WellKnownTypes;
+using Duration = Google.Protobuf.WellKnownTypes.Duration;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Microsoft.Extensions.Logging;
@@ -403,7 +404,7 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
         }
         return new JObject(
             new JObject(
-                new JProperty(nameof(Type), GetType().FullName),
+                new JProperty("Type", GetType().FullName),
                 new JProperty(nameof(IpAddress), IpAddress),
                 new JProperty(nameof(Loops), new JArray(loops))));
     }

@@ -1,0 +1,1 @@
+-- Run by RunScripts.Up. The program calls no stored procedure by name, so none is created here.

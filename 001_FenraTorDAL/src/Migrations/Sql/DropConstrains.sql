@@ -1,0 +1,12 @@
+-- Run by RunScripts.Down: removes what CreateConstrains.sql adds, skipping what is already gone.
+IF OBJECT_ID(N'[dbo].[CK_Event_Type]', N'C') IS NOT NULL ALTER TABLE [dbo].[Event] DROP CONSTRAINT [CK_Event_Type]
+IF OBJECT_ID(N'[dbo].[CK_Competition_Division]', N'C') IS NOT NULL ALTER TABLE [dbo].[Competition] DROP CONSTRAINT [CK_Competition_Division]
+IF OBJECT_ID(N'[dbo].[CK_Competition_Category]', N'C') IS NOT NULL ALTER TABLE [dbo].[Competition] DROP CONSTRAINT [CK_Competition_Category]
+IF OBJECT_ID(N'[dbo].[CK_Competition_Start_before_End]', N'C') IS NOT NULL ALTER TABLE [dbo].[Competition] DROP CONSTRAINT [CK_Competition_Start_before_End]
+IF OBJECT_ID(N'[dbo].[CK_Result_StartLane]', N'C') IS NOT NULL ALTER TABLE [dbo].[Result] DROP CONSTRAINT [CK_Result_StartLane]
+IF OBJECT_ID(N'[dbo].[CK_Result_StartLocation]', N'C') IS NOT NULL ALTER TABLE [dbo].[Result] DROP CONSTRAINT [CK_Result_StartLocation]
+IF OBJECT_ID(N'[dbo].[CK_Team_Category]', N'C') IS NOT NULL ALTER TABLE [dbo].[Team] DROP CONSTRAINT [CK_Team_Category]
+IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'UIX_Event(CNR_EventId)' AND object_id = OBJECT_ID(N'[dbo].[Competitor]')) DROP INDEX [UIX_Event(CNR_EventId)] ON [dbo].[Competitor]
+IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'UIX_Lap(Number_ResultId)' AND object_id = OBJECT_ID(N'[dbo].[Lap]')) DROP INDEX [UIX_Lap(Number_ResultId)] ON [dbo].[Lap]
+IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'UIX_Result(CompetitionId_StartNumber_StartLane)' AND object_id = OBJECT_ID(N'[dbo].[Result]')) DROP INDEX [UIX_Result(CompetitionId_StartNumber_StartLane)] ON [dbo].[Result]
+IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'UIX_Result(CompetitionId_StartNumber_StartLocation)' AND object_id = OBJECT_ID(N'[dbo].[Result]')) DROP INDEX [UIX_Result(CompetitionId_StartNumber_StartLocation)] ON [dbo].[Result]

@@ -1,0 +1,1 @@
+-- Run by RunScripts.Down. CreateStoredProcedures.sql creates no procedure, so none is dropped here.

@@ -1,0 +1,7 @@
+// Gap filled from the callers: marker of a view model (ITabViewModel, IView<T>); no member is read through it.
+namespace FenraTor.Infrastructure.Interfaces
+{
+    public interface IViewModel
+    {
+    }
+}

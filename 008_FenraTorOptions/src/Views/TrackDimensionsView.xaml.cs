@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using FenraTor.Options.ViewModels;
+
+namespace FenraTor.Options.Views;
+
+public partial class TrackDimensionsView : UserControl
+{
+    public TrackDimensionsView(TrackDimensionsViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+    }
+}

@@ -1,0 +1,67 @@
+using System.Data;
+using FenraTor.DAL.Entities;
+using FenraTor.ImportExport.ViewModels;
+using FenraTor.Infrastructure.Interfaces;
+using FenraTor.Tests.DAL;
+using GemBox.Spreadsheet;
+using Prism.Services.Dialogs;
+
+namespace FenraTor.Tests.ImportExport;
+
+public class SkaterImportTests
+{
+    private static readonly string[] Header =
+        ["ISUID", "FirstName", "LastName", "Gender", "Birthdate", "Country", "Region", "Category", "Club", "TeamSponsor", "City"];
+
+    private readonly MemoryDbContext _db = new MemoryDbContext().With(new AgeCategory { Code = "JA", Name = "Junior A" });
+
+    /// <summary>Writes the rows under the header to a temporary .xlsx and reads it through the import menu.</summary>
+    private (ImportSkatersViewModel, DataTable) Import(params object[][] rows)
+    {
+        var file = new ExcelFile();
+        var sheet = file.Worksheets.Add("Skaters");
+        for (var c = 0; c < Header.Length; c++) sheet.Cells[0, c].Value = Header[c];
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++) sheet.Cells[r + 1, c].Value = rows[r][c];
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        file.Save(path);
+
+        var context = Fake.Of<IFenraTorContext>(("GetDbContext", _db));
+        var dialogs = Fake.Of<IDialogService>();
+        var table = ImportSkatersViewModel.GetDataTable();
+        try
+        {
+            Assert.True(new ImportMenuViewModel(context, dialogs, Fake.Of<ITransponderTransferService>()).ReadFile(table, path));
+        }
+        finally { File.Delete(path); }
+
+        var viewModel = new ImportSkatersViewModel(context, dialogs);
+        viewModel.OnDialogOpened(new DialogParameters { { "dataTable", table } });
+        return (viewModel, table);
+    }
+
+    [Fact]
+    public void Workbook_BecomesSkater_WithRegionIdentifier()
+    {
+        var (viewModel, _) = Import(["SSNED21503200501", " Anna ", "de Vries", "f", new DateTime(2005, 3, 15), "NED", "gr", "JA", "Club", "", "Groningen"]);
+
+        viewModel.AcceptCommand.Execute();
+
+        var skater = Assert.Single(_db.Set<Skater>());
+        Assert.Equal(("Anna", "de Vries", Genders.Female, "NED", "NED_GR", "GR"),
+            (skater.FirstName, skater.LastName, skater.Gender, skater.Country.Code, skater.Region.Identifier, skater.Region.Code));
+        Assert.Equal((new DateTime(2005, 3, 15), "JA", "SSNED21503200501", null), (skater.BirthDate, skater.AgeCategoryCode, skater.ISUID, skater.TeamSponsor));
+    }
+
+    [Fact]
+    public void InvalidRegion_UnknownCategory_AndDuplicateIsuId_BlockTheImport()
+    {
+        var (viewModel, table) = Import(
+            ["SSNED21503200501", "A", "B", "M", "", "NED", "XX", "", "", "", ""],
+            ["SSNED21503200502", "C", "D", "M", "", "NED", "", "ZZ", "", "", ""],
+            ["SSNED21503200502", "E", "F", "M", "", "NED", "", "", "", "", ""]);
+
+        Assert.All(table.Rows.Cast<DataRow>(), row => Assert.NotEmpty((string)row["error"]));
+        Assert.False(viewModel.AcceptCommand.CanExecute());
+    }
+}

@@ -1,0 +1,137 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using FenraTor.Port.Concrete.IO;
+using FenraTor.Port.Concrete.Protocols.Competition;
+using FenraTor.Port.Concrete.Protocols.Competition.Alge;
+using FenraTor.Port.Concrete.Protocols.Competition.SwissTiming;
+using FenraTor.Port.Concrete.Protocols.PhotoFinish;
+using FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx;
+using FenraTor.Port.Concrete.Protocols.Transponder.Amb;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace FenraTor.Tests.Port;
+
+public class DeviceTests
+{
+    private static readonly NullLoggerFactory Log = NullLoggerFactory.Instance;
+
+    [Fact]
+    public void StTcp_ParsesFieldsAndRejectsMalformed()
+    {
+        var message = StTcpMessage.ParseMessage("trp|0003|0123|01:02:03.5|x");
+
+        Assert.Equal(StTcpMessageType.TransponderPassing, message.Type);
+        Assert.Equal(("0003", "0123", 3723.5m), (message.Channel, message.Bib, message.TimeStamp));
+        Assert.Null(StTcpMessage.ParseMessage("PLS|0001|9999|00:00:01.0"));
+        Assert.Null(StTcpMessage.ParseMessage("XYZ|0001|9999|00:00:01.0|"));
+        Assert.Null(StTcpMessage.ParseMessage("PLS|0001|9999|01:02.5|"));
+        Assert.Equal(4500m, StTcpMessage.TimeStringToDecimalSeconds("00:75:00"));
+        Assert.Null(StTcpMessage.TimeStringToDecimalSeconds(" "));
+    }
+
+    [Theory]
+    [InlineData(12345u, "12345")]
+    [InlineData(108863338u, "LP-00042")]
+    [InlineData(100663296u + 75 * 100000 + 7, "LC-00007")]
+    public void Amb_ConvertsTransponderIdToChipCode(uint id, string code)
+    {
+        Assert.Equal(code, new AmbDecoder(Log, new FakePort()).ConvertToChipCode(id));
+    }
+
+    [Fact]
+    public void AlgeTdC_ReportsRaceTimesFromTheStart()
+    {
+        var port = new FakePort();
+        using var clock = new AlgeTdC8001(Log, port);
+        var starts = new List<decimal>();
+        var passings = new List<CompetitionClockPassageEventArgs>();
+        clock.StartPulse += (_, e) => starts.Add(e.Time);
+        clock.Passing += (_, e) => passings.Add(e);
+        clock.Initialize();
+
+        port.Receive(" 0012 C0  23:59:50.0000 00");
+        port.Receive(" 0034 C0  23:59:50.0010 00");    // the second device's copy of the start
+        port.Receive(" 0012 C1  00:00:20.5000 00");
+        port.Receive(" 0034 C4M 00:01:02.1200 00");
+        port.Receive("garbage");
+
+        Assert.Equal([0m], starts);
+        Assert.Equal(new[] { (12, 30.5m), (34, 72.12m) }, passings.Select(p => (p.Cnr, p.Time)));
+    }
+
+    [Fact]
+    public async Task LifFile_ReportsRankedRowsWithTimes()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(folder, "heat.lif"),
+                "5,1,2,500m Heat,,\r\n1,12,2,\"Doe, J\",John,NED,1:12.34,0.41\r\n2,34,1,Roe,Jan,NOR,1:13.10\r\n" +
+                "3,56,4,X,Y,GER,DNF,\r\n0,78,3,A,B,C,1:20.00,\r\n");
+            File.WriteAllText(Path.Combine(folder, "other.txt"), "1,99,1,A,B,C,1:00.00,");
+            using var reader = new LifFileReader(Log, new FileReader(Log, folder)) { Offset = 0.5m };
+            var passings = new List<PhotoFinishPassageEventArgs>();
+            reader.Passing += (_, e) => passings.Add(e);
+
+            Assert.True(reader.Initialize());
+            await reader.ReloadData();
+
+            Assert.Equal(new[] { (12, 72.84m, (int?)2, (int?)1), (34, 73.60m, 1, 0) },
+                passings.Select(p => (p.Cnr, p.Time, p.Lane, p.ScheduleNumber)));
+            Assert.All(passings, p => Assert.Null(p.StartNumber));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void LynxScoreboard_ReadsDvrccRecords()
+    {
+        var port = new FakePort();
+        var stream = new ScoreboardStream(Log, port) { Offset = 0.5m };
+        var passings = new List<PhotoFinishPassageEventArgs>();
+        stream.Passing += (_, e) => passings.Add(e);
+        stream.Initialize();
+
+        port.Receive("\u0013DVRCC\u0002" + "1   00012 " + "1:05.32".PadLeft(12) + "\u0004" +
+                     "\u0013DVRXX\u0002" + "1   00013 " + "9.99".PadLeft(12) + "\u0004" +
+                     "\u0013DVRCC\u0002" + "2   00034 " + "58.10".PadLeft(12) + "\u0004" +
+                     "\u0013DVRCC\u0002short\u0004\u0013DVRCC\u0002" + "3   0A034 " + "58.10".PadLeft(12));
+
+        Assert.Equal(new[] { (12, 65.82m), (34, 58.60m) }, passings.Select(p => (p.Cnr, p.Time)));
+    }
+
+    [Fact]
+    public async Task TcpClient_SplitsLinesOnTerminatorAcrossReads()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var lines = new BlockingCollection<string>();
+            using var port = new TcpClientPort(Log, ((IPEndPoint)listener.LocalEndpoint).Port, "127.0.0.1") { LineTerminator = ";" };
+            port.DataReceived += (_, e) => lines.Add(e.Data);
+            port.Open();
+            using var server = await listener.AcceptTcpClientAsync();
+            port.Initialize();
+            var stream = server.GetStream();
+
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("A;B;C"));
+            Assert.Equal("A", Take(lines));
+            Assert.Equal("B", Take(lines));
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("D;"));
+            Assert.Equal("CD", Take(lines));
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    private static string Take(BlockingCollection<string> lines) =>
+        lines.TryTake(out var line, TimeSpan.FromSeconds(5)) ? line : throw new TimeoutException();
+}

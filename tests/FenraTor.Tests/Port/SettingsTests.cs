@@ -1,0 +1,50 @@
+using System.Text;
+using FenraTor.Port.Concrete.IO;
+using FenraTor.Port.Concrete.Protocols.Competition.Lynx;
+using FenraTor.Port.Concrete.Protocols.Transponder;
+using FenraTor.Port.Concrete.Protocols.Transponder.FenraTor;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace FenraTor.Tests.Port;
+
+public class SettingsTests
+{
+    private static readonly NullLoggerFactory Log = NullLoggerFactory.Instance;
+
+    [Fact]
+    public void ResultTv_KeepsTcpEndpointAndEncoding()
+    {
+        using var device = new ResultTv(Log, new TcpClientPort(Log, 5050, "127.0.0.1", Encoding.UTF8));
+
+        using var copy = ResultTv.Deserialize(device.Serialize(), Log);
+
+        var port = Assert.IsType<TcpClientPort>(copy.Port);
+        Assert.Equal((5050, "127.0.0.1", "utf-8"), (port.RemotePort, port.RemoteAddress, port.Encoder.WebName));
+    }
+
+    [Fact]
+    public void TransponderServer_KeepsPortAndLoops()
+    {
+        var loop = new TransponderLoop
+        {
+            Id = "101", Name = "RCM", Location = LoopLocation.L2, Position = 0.14m, InnerLaneCorrection = 0.0079m,
+            OuterLaneCorrection = -0.0079m, StartChannel = "-1", StartOffset = 0.1m, PassingOffset = -0.02m
+        };
+        using var device = new FenraTorTransponderServer(Log, new TcpServerPort(Log, 5051)) { Loops = [loop] };
+
+        using var copy = FenraTorTransponderServer.Deserialize(device.Serialize(), Log);
+
+        Assert.Equal(5051, Assert.IsType<TcpServerPort>(copy.Port).LocalPort);
+        Assert.Equivalent(loop, Assert.Single(copy.Loops));
+    }
+
+    [Fact]
+    public void UnknownPortType_IsRefused()
+    {
+        using var device = new ResultTv(Log, new TcpClientPort(Log, 5050, "127.0.0.1"));
+        var json = device.Serialize();
+        json["Port"]!["PortType"] = typeof(UdpClientPort).FullName;
+
+        Assert.Throws<ArgumentException>(() => ResultTv.Deserialize(json, Log));
+    }
+}
