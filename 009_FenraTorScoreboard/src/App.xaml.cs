@@ -11,6 +11,16 @@ using FenraTor.Logging;
 using FenraTor.Options.Support;
 using FenraTor.Infrastructure.Annotations;
 using FenraTor.Scoreboard.Interfaces;
+using FenraTor.Scoreboard.ViewModels;
+using FenraTor.Scoreboard.ViewModels.Scoreboard;
+using FenraTor.Scoreboard.Views;
+using FenraTor.DAL;
+using FenraTor.DAL.Abstract;
+using FenraTor.Infrastructure;
+using FenraTor.Infrastructure.Controls;
+using FenraTor.Port.Concrete.Protocols.Scoreboard.DLine;
+using FenraTor.Port.Concrete.Protocols.Scoreboard.Venus7000;
+using Prism.Services.Dialogs;
 using System;
 using System.ComponentModel;
 using AppContext = FenraTor.Infrastructure.Services.AppContext;
@@ -90,6 +100,51 @@ namespace FenraTor.Scoreboard
             // Den stillen Update-Hintergrundcheck startet nur das Hauptfenster.
             if (MainWindow is MainWindow)
                 Container.Resolve<IApplicationUpdateService>().StartAutomaticCheck();
+        }
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterInstance<ILoggerFactory>(_logging!.LoggerFactory);
+            containerRegistry.Register(typeof(ILogger<>), typeof(Logger<>));
+            containerRegistry.RegisterInstance(UpdateConfiguration.Create());
+            containerRegistry.RegisterSingleton<IApplicationUpdateClient, VelopackUpdateClient>();
+            containerRegistry.RegisterSingleton<IApplicationUpdateUserInterface, ApplicationUpdateUserInterface>();
+            containerRegistry.RegisterSingleton<IApplicationUpdateService, ApplicationUpdateService>();
+            containerRegistry.RegisterDialogWindow<FluentDialogWindow>();
+            containerRegistry.RegisterInfrastructureDialogs();
+            containerRegistry.RegisterDialog<OptionsView, OptionsViewModel>(nameof(OptionsView));
+
+            // Without a connection string CreateShell shows the connection settings instead, so
+            // nothing below is needed.
+            if (!CSInitializer.HasValidConnectionString(AppContext.ConfigFilePath))
+                return;
+
+            var dbContextFactory = new DbContextFactory(CSInitializer.Load(AppContext.ConfigFilePath), _logging.LoggerFactory);
+            var dbContext = dbContextFactory.GetDbContext();
+            containerRegistry.RegisterInstance(dbContext);
+            var appContext = new Services.ScoreboardAppContext(dbContext, _logging.LoggerFactory);
+            _appContext = appContext;
+            containerRegistry.RegisterInstance<IScoreboardAppContext>(appContext);
+            containerRegistry.RegisterInstance<IAppContext>(appContext);
+            containerRegistry.RegisterInstance<IDbContextFactory>(appContext);
+
+            // The settings restore the scoreboard's layout and position; a first start gets a new one.
+            appContext.ScoreboardController ??= new ScoreboardViewModel(appContext);
+            var controller = (ScoreboardViewModel)appContext.ScoreboardController;
+            containerRegistry.RegisterInstance<IScoreboardController>(controller);
+            containerRegistry.RegisterInstance(controller);
+
+            _venusOutput = new Services.Venus.VenusOutputService(appContext, new Venus7000UdpSender(), Dispatcher,
+                _logging.LoggerFactory.CreateLogger<Services.Venus.VenusOutputService>());
+            _dLineOutput = new Services.DLine.DLineOutputService(appContext, new DLineSerialSender(), Dispatcher,
+                _logging.LoggerFactory.CreateLogger<Services.DLine.DLineOutputService>());
+            containerRegistry.RegisterInstance(_venusOutput);
+            containerRegistry.RegisterInstance(_dLineOutput);
+            _venusOutput.Start(controller);
+            _dLineOutput.Start(controller);
+
+            LogApplicationContext(appContext);
+            appContext.PropertyChanged += OnAppContextPropertyChanged;
         }
 
         private void OnAppContextPropertyChanged(object sender, PropertyChangedEventArgs e)

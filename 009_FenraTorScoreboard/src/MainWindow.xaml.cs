@@ -1,4 +1,5 @@
 using FenraTor.Scoreboard.Views.Scoreboard;
+using FenraTor.Scoreboard.ViewModels;
 using FenraTor.Scoreboard.ViewModels.Scoreboard;
 using FenraTor.Options;
 using System;

@@ -11,9 +11,16 @@ using FenraTor.Infrastructure.Support;
 using FenraTor.Logging;
 using FenraTor.Options;
 using FenraTor.Options.Support;
+using FenraTor.DAL;
+using FenraTor.DAL.Abstract;
+using FenraTor.Infrastructure;
+using FenraTor.Infrastructure.Controls;
+using FenraTor.PhotoFinish.CommandHandlers;
+using FenraTor.PhotoFinish.Commands;
 using FenraTor.PhotoFinish.Interfaces;
 using FenraTor.PhotoFinish.Services;
-using FenraTor.Port.Annotations;
+using JetBrains.Annotations;
+using Velopack;
 using Microsoft.Extensions.Logging;
 using FenraTor.Infrastructure.Logging;
 
@@ -30,6 +37,10 @@ namespace FenraTor.PhotoFinish
         protected override void OnStartup(StartupEventArgs e)
         {
             const string applicationName = "FenraTor.PhotoFinish";
+            // 011 has no Program.cs (App.xaml makes its Main), so Velopack's install and update hooks run here,
+            // before any window; the update client's UpdateManager needs them. A downloaded update is applied first.
+            VelopackApp.Build().Run();
+            ApplicationUpdateStartup.ApplyPendingUpdateAndRestart(new VelopackUpdateClient(UpdateConfiguration.Create()));
             try
             {
                 _logging = new LoggingBootstrap(applicationName, "PhotoFinish-.log");
@@ -90,6 +101,45 @@ namespace FenraTor.PhotoFinish
             {
                 Container.Resolve<IApplicationUpdateService>().StartAutomaticCheck();
             }
+        }
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterInstance<ILoggerFactory>(_logging!.LoggerFactory);
+            containerRegistry.Register(typeof(ILogger<>), typeof(Logger<>));
+            containerRegistry.RegisterInstance(UpdateConfiguration.Create());
+            containerRegistry.RegisterSingleton<IApplicationUpdateClient, VelopackUpdateClient>();
+            containerRegistry.RegisterSingleton<IApplicationUpdateUserInterface, ApplicationUpdateUserInterface>();
+            containerRegistry.RegisterSingleton<IApplicationUpdateService, ApplicationUpdateService>();
+            containerRegistry.RegisterDialogWindow<FluentDialogWindow>();
+            containerRegistry.RegisterInfrastructureDialogs();
+            containerRegistry.RegisterSingleton<PhotoFinishActivation>();
+            containerRegistry.Register<IAppAsyncCommandHandler<SavePulseCommand>, SavePulseCommandHandler>();
+            containerRegistry.Register<IAppAsyncCommandHandler<SaveClockLapCommand>, SaveClockLapCommandHandler>();
+            containerRegistry.Register<IAppAsyncCommandHandler<ClearClockLapsCommand>, ClearClockLapsCommandHandler>();
+            containerRegistry.Register<IAppAsyncCommandHandler<SaveClockResultCommand>, SaveClockResultCommandHandler>();
+            containerRegistry.Register<IAppAsyncCommandHandler<SaveTerminalEvidenceCommand>, SaveTerminalEvidenceCommandHandler>();
+            containerRegistry.Register<IAppAsyncCommandHandler<SaveFinalEvidenceCommand>, SaveFinalEvidenceCommandHandler>();
+            containerRegistry.RegisterSingleton<MainWindow>();
+
+            // Without a connection string only the connection dialog is shown (CreateShell).
+            if (!CSInitializer.HasValidConnectionString(FenraTor.Infrastructure.Services.AppContext.ConfigFilePath))
+            {
+                return;
+            }
+
+            var dbContextFactory = new DbContextFactory(CSInitializer.Load(FenraTor.Infrastructure.Services.AppContext.ConfigFilePath), _logging.LoggerFactory);
+            var dbContext = dbContextFactory.GetDbContext();
+            containerRegistry.RegisterInstance<IDbContextFactory>(dbContextFactory);
+            containerRegistry.RegisterInstance(dbContext);
+
+            var appContext = new PhotoFinishContext(dbContext, _logging.LoggerFactory);
+            _appContext = appContext;
+            containerRegistry.RegisterInstance<IPhotoFinishAppContext>(appContext);
+            containerRegistry.RegisterInstance<ITimingAppContext>(appContext);
+            containerRegistry.RegisterInstance<IAppContext>(appContext);
+            ApplyTheme(appContext.Theme);
+            appContext.PropertyChanged += OnAppContextPropertyChanged;
         }
 
         private void ApplyTheme(ApplicationTheme theme)
@@ -199,6 +249,9 @@ namespace FenraTor.PhotoFinish
             if (_appContext != null)
             {
                 _appContext.PropertyChanged -= OnAppContextPropertyChanged;
+                // Writes settings still waiting to be saved.
+                TryDispose(_appContext, "application context");
+                _appContext = null;
             }
 
             // The listener and Sentry are released before the logging bootstrap. They were built

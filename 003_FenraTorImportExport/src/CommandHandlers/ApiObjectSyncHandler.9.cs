@@ -61,7 +61,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                     throw new InvalidOperationException($"Skater <IsuID: {apiRecord.Skater.IocCode}> not found in database. Maybe sync competitors first.");
 
                 var trackId = track?.TrackId;
-                var distance = new Distance(apiRecord.Distance);
+                var distance = new Distance(apiRecord.FenraTorDistanceId);
                 // A record counts as already stored when skater, track, record type, distance,
                 // date and time all match; a null track id matches only stored records that also
                 // have no track.
@@ -80,7 +80,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                     {
                         Skater = skater,
                         Date = apiRecord.Date,
-                        Distance = new Distance(apiRecord.Distance),
+                        Distance = new Distance(apiRecord.FenraTorDistanceId),
                         Track = track,
                         RecordType = GetRecordType(apiRecord.Type),
                         Time = apiRecord.Time

@@ -141,7 +141,12 @@ public class ScoreboardAppContext(IDbContext dbContext, ILoggerFactory loggerFac
     public IScoreboardController? ScoreboardController
     {
         get => _scoreboardController;
-        set => SetProperty(ref _scoreboardController, value);
+        set
+        {
+            // A controller set from outside (a fresh one at startup) persists its changes through
+            // this context, as a restored one does.
+            if (SetProperty(ref _scoreboardController, value) && value != null) value.OnSave += (_, _) => Save();
+        }
     }
 
     /// <summary>

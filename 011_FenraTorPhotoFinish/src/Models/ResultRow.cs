@@ -217,12 +217,12 @@ public class ResultRow:BindableBase
                 // A new ResultStatus value needs a case here, or reading StatusString throws.
                 return Status switch
                 {
-                    ResultStatus.OK => "",
-                    ResultStatus.ELM => "ELM",
-                    ResultStatus.DNF => "DNF",
-                    ResultStatus.DQ => "DQ",
-                    ResultStatus.DNS => "DNS",
-                    ResultStatus.WDR => "WDR",
+                    ResultStatus.Finished => "",
+                    ResultStatus.Eliminated => "ELM",
+                    ResultStatus.DidNotFinish => "DNF",
+                    ResultStatus.Disqualified => "DQ",
+                    ResultStatus.DidNotStart => "DNS",
+                    ResultStatus.Withdrawn => "WDR",
                     _ => throw new ArgumentOutOfRangeException("Status not implemented")
                 };
             }
@@ -235,19 +235,19 @@ public class ResultRow:BindableBase
                         Status = null;
                         break;
                     case "DNF":
-                        Status = ResultStatus.DNF;
+                        Status = ResultStatus.DidNotFinish;
                         break;
                     case "ELM":
-                        Status = ResultStatus.ELM;
+                        Status = ResultStatus.Eliminated;
                         break;
                     case "DQ":
-                        Status = ResultStatus.DQ;
+                        Status = ResultStatus.Disqualified;
                         break;
                     case "DNS":
-                        Status = ResultStatus.DNS;
+                        Status = ResultStatus.DidNotStart;
                         break;
                     case "WDR":
-                        Status = ResultStatus.WDR;
+                        Status = ResultStatus.Withdrawn;
                         break;
                     default: throw new ArgumentOutOfRangeException("Unkown status string:" + value);
                 }

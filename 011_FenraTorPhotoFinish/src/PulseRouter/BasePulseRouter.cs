@@ -1,6 +1,5 @@
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
-using FenraTor.Logging.Abstract;
 using FenraTor.Port.Abstract;
 using FenraTor.Port.Concrete.Protocols;
 

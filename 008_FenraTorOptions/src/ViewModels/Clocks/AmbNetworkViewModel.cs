@@ -244,7 +244,8 @@ namespace FenraTor.Options.ViewModels.Clocks
         /// </summary>
         protected override bool CanExecuteSave()
         {
-            return !HasErrors &&
+            // The view asks before the dialog hands over the device.
+            return TimingDevice != null && !HasErrors &&
                    !string.IsNullOrEmpty(Finish500Address + Finish1000Address + Start1000Address);
         }
 

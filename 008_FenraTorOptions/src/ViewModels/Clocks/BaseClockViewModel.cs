@@ -111,6 +111,9 @@ namespace FenraTor.Options.ViewModels.Clocks
             TimingDevice = parameters.GetValue<T>("timingDevice");
             ClockPriority = TimingDevice.Priority;
             LoadClockOptions(TimingDevice);
+            // The view was bound before the device arrived; many options are loaded into fields.
+            RaisePropertyChanged(string.Empty);
+            SaveCommand.RaiseCanExecuteChanged();
         }
 
         public string Title

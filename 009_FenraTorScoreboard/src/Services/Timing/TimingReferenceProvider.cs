@@ -60,7 +60,7 @@ internal sealed class TimingReferenceProvider : ITimingReferenceProvider
                 // Rank, then time, then id gives one deterministic leader even when ranks tie. The
                 // projection reads only change markers, so a refresh costs one small query.
                 var leaderQuery = context.Set<Result>()
-                    .Where(x => x.CompetitionId == request.CompetitionId && x.Status == ResultStatus.Ok && x.Rank > 0 && x.Time.HasValue && x.Time > 0)
+                    .Where(x => x.CompetitionId == request.CompetitionId && x.Status == ResultStatus.Finished && x.Rank > 0 && x.Time.HasValue && x.Time > 0)
                     .OrderBy(x => x.Rank)
                     .ThenBy(x => x.Time)
                     .ThenBy(x => x.ResultId)
@@ -158,7 +158,7 @@ internal sealed class TimingReferenceProvider : ITimingReferenceProvider
         // Records dated any time on the effective day still count, because the bound is midnight
         // of the following day and the comparison is strict.
         var before = request.EffectiveDate.Date.AddDays(1);
-        if (distance.DistanceType == DistanceType.Individual)
+        if (distance.DistanceType == DistanceType.IndividualDistance)
         {
             var individualQuery = context.Set<IndividualRecord>().Include(x => x.Laps).Include(x => x.Skater)
                 .Where(x => x.RecordTypeDbValue == recordType && x.Distance.DistanceId == distance.DistanceId && x.Skater.GenderDbValue == category && x.Date < before);

@@ -187,13 +187,13 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
         /// Points are shown with three decimals only for OK results; other statuses show their
         /// short code.
         /// </summary>
-        public string TotalPointsDisplayValue => Status == ResultStatus.OK ? TotalPoints?.ToString("0.000") : StatusShortCode;
+        public string TotalPointsDisplayValue => Status == ResultStatus.Finished ? TotalPoints?.ToString("0.000") : StatusShortCode;
 
         public decimal? PointsBehind { get; set; }
         /// <summary>
         /// Empty for the leader (zero gap) and for results that are not OK.
         /// </summary>
-        public string PointsBehindDisplayValue => Status != ResultStatus.OK || PointsBehind == 0m ? "" : RoundUp(PointsBehind, 2)?.ToString("0.00");
+        public string PointsBehindDisplayValue => Status != ResultStatus.Finished || PointsBehind == 0m ? "" : RoundUp(PointsBehind, 2)?.ToString("0.00");
 
         public bool HasTiebreak { get; set; }
         public bool IsNational { get; set; }

@@ -305,7 +305,7 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
 
         public int EliminationRowCount => Math.Max(2, EliminatedSkaters.Length);
 
-        public bool IsMassStart => Competition?.Distance?.DistanceType is DistanceType.Masstart;
+        public bool IsMassStart => Competition?.Distance?.DistanceType is DistanceType.MassStart;
 
         public bool IsElimination => Competition?.Distance?.DistanceId == "MS_ELIM";
 

@@ -307,7 +307,7 @@ internal class RaceRow : BindableBase, IDisposable
             // Task.Delay rejects negative spans, so a negative setting counts as zero.
             int delay = Math.Max(0, appContext.PassingDisplayTime);
             LapRank = lapDiff.Item1;
-            if (competition?.Distance?.DistanceType == DistanceType.Solo)
+            if (competition?.Distance?.DistanceType == DistanceType.IndividualDistance)
                 Distance = competition.Distance.LapDistance((int)message.Lap - 1);
 
             LapNumber = message.Lap;

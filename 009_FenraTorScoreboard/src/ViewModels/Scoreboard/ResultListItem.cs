@@ -97,9 +97,9 @@ internal class ResultListItem : BindableBase
     {
         get
         {
-            // Any status other than Started shows its short code in place of the time, even if a
+            // Any status other than Finished shows its short code in place of the time, even if a
             // time is present.
-            if (Status != ResultStatus.Started) 
+            if (Status != ResultStatus.Finished) 
             {
                 return StatusShortCode;
             }
@@ -111,9 +111,9 @@ internal class ResultListItem : BindableBase
     {
         get
         {
-            // A status other than Started gives an empty string, not null, so the column stays
+            // A status other than Finished gives an empty string, not null, so the column stays
             // blank.
-            if (Status != ResultStatus.Started) 
+            if (Status != ResultStatus.Finished) 
             {
                 return "";
             }

@@ -60,7 +60,7 @@ internal sealed class TimingTopFive : BindableBase, IDisposable
         }
 
         if (competition is null
-            || competition.Distance.DistanceType != DistanceType.Timing
+            || competition.Distance.DistanceType != DistanceType.IndividualDistance
             || _appContext.ScoreboardController is ScoreboardViewModel { Layout: ScoreboardLayout.Small })
         {
             SetSinglePair(false);
@@ -211,7 +211,7 @@ internal sealed class TimingTopFive : BindableBase, IDisposable
             // Six rows are read although five are shown. This lets a fifth place that ties with
             // the sixth still be flagged.
             var rows = await db.Set<Result>().Include(x => x.Competitor)
-                .Where(x => x.CompetitionId == competitionId && x.Status == ResultStatus.Normal && x.Rank > 0 && x.Time.HasValue)
+                .Where(x => x.CompetitionId == competitionId && x.Status == ResultStatus.Finished && x.Rank > 0 && x.Time.HasValue)
                 .OrderBy(x => x.Rank)
                 .ThenBy(x => x.Time)
                 .ThenBy(x => x.ResultId)

@@ -245,7 +245,7 @@ public class TimingViewModel : ViewModel, IDisposable
                 .Max(x => (int?)x.StartNumber) ?? 0;
             switch (Competition.Distance.DistanceType)
             {
-                case DistanceType.Individual:
+                case DistanceType.IndividualDistance:
                 {
                     var individualCompetitor = dbContext.Set<IndividualCompetitor>()
                         .Include(x => x.Skater)
@@ -253,11 +253,11 @@ public class TimingViewModel : ViewModel, IDisposable
                     if(individualCompetitor is not null) raceRowModel = new RaceRow(message, individualCompetitor, _appContext);
                     break;
                 }
-                // Team, pursuit and elimination distances all show a team competitor; any other
-                // distance type adds no row.
-                case DistanceType.Team:
-                case DistanceType.Pursuit:
-                case DistanceType.Elimination:
+                // Team pursuit, team sprint and team relay distances all show a team competitor;
+                // any other distance type adds no row.
+                case DistanceType.TeamPursuit:
+                case DistanceType.TeamSprint:
+                case DistanceType.TeamRelay:
                 {
                     var teamCompetitor = dbContext.Set<TeamCompetitor>()
                         .FirstOrDefault(x => x.CNR == message.Cnr && x.EventId == _event.EventId);

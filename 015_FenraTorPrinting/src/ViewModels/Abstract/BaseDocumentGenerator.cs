@@ -88,7 +88,7 @@ namespace FenraTor.Printing.ViewModels.Abstract
             }
             catch (FileNotFoundException error)
             {
-                MessageBox.Show(error.Message, "File not found!");
+                ShowMissingTemplate(error);
             }
 
             // Null here means the template could not be found and the user has already been told.
@@ -115,6 +115,15 @@ namespace FenraTor.Printing.ViewModels.Abstract
             MergeDocument(document, context, orderedQueryable);
 
             return document;
+        }
+
+        /// <summary>
+        /// Kept out of GenerateDocument, so that generating needs WPF only when a template is missing.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowMissingTemplate(FileNotFoundException error)
+        {
+            MessageBox.Show(error.Message, "File not found!");
         }
 
         protected void MailMergeOnFieldMerging(object sender, FieldMergingEventArgs e)

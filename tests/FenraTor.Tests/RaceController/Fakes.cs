@@ -1,0 +1,62 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Reflection;
+using FenraTor.DAL.Entities;
+using FenraTor.Port.Abstract;
+using FenraTor.Port.Concrete.Protocols;
+using FenraTor.Port.Concrete.Protocols.Transponder;
+using FenraTor.RaceController.Controllers.Models;
+using FenraTor.RaceController.Models;
+using Newtonsoft.Json.Linq;
+
+namespace FenraTor.Tests.RaceController;
+
+/// <summary>Interface fake: getters return the given values (by property name), other calls defaults.</summary>
+public class Fake<T> : DispatchProxy where T : class
+{
+    private readonly Dictionary<string, object> _values = new();
+
+    public static T Create(params (string Name, object Value)[] values)
+    {
+        var proxy = DispatchProxy.Create<T, Fake<T>>();
+        foreach (var (name, value) in values) ((Fake<T>)(object)proxy)._values[name] = value;
+        return proxy;
+    }
+
+    protected override object Invoke(MethodInfo method, object[] args)
+    {
+        if (method.Name.StartsWith("get_") && _values.TryGetValue(method.Name[4..], out var value)) return value;
+        if (method.Name.StartsWith("set_")) { _values[method.Name[4..]] = args[0]; return null; }
+        return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+    }
+}
+
+public sealed class FakeTransponderClock : ITransponderClock
+{
+    public event EventHandler<TransponderPassageEventArgs> Passing;
+    public event EventHandler<PulseEventArgs> StartPulse;
+    public event PropertyChangedEventHandler PropertyChanged;
+    public string Name => "fake";
+    public int ClockId { get; set; } = 4;
+    public int Priority { get; set; }
+    public TimingDeviceType DeviceType => TimingDeviceType.Transponder;
+    public bool IsRunTime => false;
+    public ClockStatus Status => ClockStatus.Running;
+    public IPort Port => null;
+    public bool Initialize() => true;
+    public JObject Serialize() => new();
+    public ITimingDevice DeepCopy() => this;
+    public void Dispose() { }
+    public void Pass(TransponderLoop loop, string code, decimal time) => Passing?.Invoke(this, new TransponderPassageEventArgs(loop, code, time, code));
+    public void Start(decimal time) => StartPulse?.Invoke(this, new PulseEventArgs(time, "start"));
+}
+
+internal static class RaceFactory
+{
+    public static ClockResultViewModel Result(string distanceId, int cnr, int competitorId = 0, int startNumber = 1) => new()
+    {
+        Distance = new Distance(distanceId), CNR = cnr, CompetitorId = competitorId == 0 ? cnr : competitorId,
+        ClockResultId = cnr, ResultId = cnr, StartNumber = startNumber, StartLane = Lanes.Inner,
+        ClockLaps = new ObservableCollection<RaceLap>(),
+    };
+}

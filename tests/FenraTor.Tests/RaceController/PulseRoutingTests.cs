@@ -1,0 +1,98 @@
+using System.ComponentModel;
+using System.Reactive.Concurrency;
+using FenraTor.DAL.Entities;
+using FenraTor.Port.Concrete.Protocols.Transponder;
+using FenraTor.RaceController.Interfaces;
+using FenraTor.RaceController.Models;
+using FenraTor.RaceController.PulseRouters;
+using FenraTor.RaceController.Support;
+
+namespace FenraTor.Tests.RaceController;
+
+public class PulseRoutingTests
+{
+    private static readonly TransponderLoop Finish = new() { Id = "1", Name = "Finish", Location = LoopLocation.F1 };
+    private static readonly TransponderLoop Lap5 = new() { Id = "5", Name = "L5", Location = LoopLocation.L5, Position = .5m };
+
+    private static TransponderAssignment Chip(string id, string code) =>
+        new() { CompetitorId = 7, CompetitionId = 5, TransponderId = id, Transponder = new Transponder { TransponderId = id, Code = code } };
+
+    [Fact]
+    public void A_skaters_two_chips_become_one_passing_pulse_with_the_earliest_time()
+    {
+        var races = new ObservableRaceCollection { new IndividualRace(RaceFactory.Result(Distance.ID_1000, 70, 7, 3), 2) };
+        var controller = Fake<IRaceController>.Create(("Races", races), ("Competition", new Competition { CompetitionId = 5 }),
+            ("AssignedTransponders", new BindingList<TransponderAssignment> { Chip("012L", "AB-00001"), Chip("012R", "AB-00002") }));
+        var clock = new FakeTransponderClock();
+        var scheduler = new HistoricalScheduler();
+        var pulses = new List<RawPulse>();
+        var reads = new List<TransponderInfo>();
+        using var router = new TransponderPulseRouter(clock, controller, null, null, scheduler);
+        router.OnPulse += (_, pulse) => pulses.Add(pulse);
+        router.OnTransponderArrived += (_, info) => reads.Add(info);
+
+        clock.Pass(Finish, "AB-00002", 100.25m);
+        clock.Pass(Finish, "AB-00001", 100.2m);
+        clock.Pass(Finish, "ZZ-99999", 100.3m);
+        scheduler.AdvanceBy(TimeSpan.FromMilliseconds(1));
+
+        var pulse = Assert.Single(pulses);
+        Assert.Equal(PulseTypes.Passing, pulse.Type);
+        Assert.Equal(7, pulse.CompetitorId);
+        Assert.Equal(3, pulse.RaceNumber);
+        Assert.Equal(5, pulse.CompetitionId);
+        Assert.Equal(4, pulse.ClockId);
+        Assert.Equal(100.2m, pulse.RawTime);
+        Assert.Equal("F1", pulse.Loop);
+        Assert.Same(Finish, pulse.Container);
+        Assert.Equal(3, reads.Count);
+        Assert.Null(reads[2].CompetitorId);
+
+        // A lap loop gives an intermediate; a single chip is released when the window closes.
+        clock.Pass(Lap5, "AB-00001", 120m);
+        scheduler.AdvanceBy(TimeSpan.FromMilliseconds(100));
+        Assert.Single(pulses);
+        scheduler.AdvanceBy(TimeSpan.FromMilliseconds(200));
+        Assert.Equal(PulseTypes.Intermediate, pulses[1].Type);
+    }
+
+    [Fact]
+    public void Start_pulse_goes_to_the_lowest_start_number_waiting()
+    {
+        var races = new ObservableRaceCollection
+        {
+            new IndividualRace(RaceFactory.Result(Distance.ID_500, 1, 1, 4), 2),
+            new IndividualRace(RaceFactory.Result(Distance.ID_500, 2, 2, 5), 2),
+        };
+        var controller = Fake<IRaceController>.Create(("Races", races), ("AssignedTransponders", new BindingList<TransponderAssignment>()));
+        var clock = new FakeTransponderClock();
+        RawPulse received = null;
+        using var router = new TransponderPulseRouter(clock, controller, null, null, new HistoricalScheduler());
+        router.OnPulse += (_, pulse) => received = pulse;
+        clock.Start(12m);
+        Assert.Equal(PulseTypes.Start, received.Type);
+        Assert.Equal(4, received.RaceNumber);
+    }
+
+    [Fact]
+    public void Pairing_buffer_waits_for_a_second_chip_or_the_window()
+    {
+        var scheduler = new HistoricalScheduler();
+        var released = new List<string>();
+        using var buffer = new TransponderPairingBuffer<string>(scheduler, released.Add);
+
+        buffer.Add(1, "F1", "A", 10.10m, "first");
+        buffer.Add(1, "F1", "A", 10.05m, "repeat");
+        buffer.Add(1, "F1", "A", 10.40m, "later");
+        Assert.Empty(released);
+        scheduler.AdvanceBy(TimeSpan.FromMilliseconds(250));
+        Assert.Equal(new[] { "repeat", "later" }, released);
+
+        buffer.Add(2, "F1", "A", 20m, "left");
+        buffer.Add(2, "F1", "B", 20.1m, "right");
+        buffer.Add(2, "F1", "B", 20.2m, "absorbed");
+        Assert.Equal("left", released[2]);
+        scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+        Assert.Equal(3, released.Count);
+    }
+}
