@@ -4,6 +4,7 @@ using System.Windows;
 using Prism.Commands;
 using Prism.Mvvm;
 using FenraTor.Resources.I18N;
+using SKM.V3.Methods;
 using Xceed.Wpf.Toolkit;
 
 namespace FenraTor.License

@@ -108,7 +108,7 @@ public class LapBoardRow : BindableBase, IDisposable
 		switch (message.Status)
 		{
 			case ScgRunningTimeStatus.Start:
-				// A repeated Created message with the same lap does nothing, so the board is not
+				// A repeated Start message with the same lap does nothing, so the board is not
 				// reset again.
 				if (previousStatus != message.Status || firstLap != _firstLap)
 				{
@@ -126,7 +126,7 @@ public class LapBoardRow : BindableBase, IDisposable
 				return Task.CompletedTask;
 		}
 
-		// A running message after Finished resets the row first, so a restarted race gets its
+		// A running message after Finish resets the row first, so a restarted race gets its
 		// start delay again.
 		if (previousStatus == ScgRunningTimeStatus.Finish)
 		{
@@ -150,7 +150,7 @@ public class LapBoardRow : BindableBase, IDisposable
 	private Task UpdateRunningLap(int lap)
 	{
 		CancellationToken token = _updateCancellation.Token;
-		// Starts the delayed start only once, while still Created and no start delay is pending.
+		// Starts the delayed start only once, while still at Start and no start delay is pending.
 		// Repeated running messages reuse the same _startup task.
 		bool shouldStart = RaceState == ScgRunningTimeStatus.Start && _startup.IsCompleted;
 		if (shouldStart)

@@ -35,7 +35,7 @@ public class ScoreboardViewModel : ViewModel, IScoreboardController
     }
 
     /// <summary>
-    /// Null while any skater has had a Started message within the timeout; otherwise it is the
+    /// Null while any skater has had a Running message within the timeout; otherwise it is the
     /// current revision. Callers can compare revisions to see whether a new race started since they
     /// last checked.
     /// </summary>
@@ -113,14 +113,14 @@ public class ScoreboardViewModel : ViewModel, IScoreboardController
         }
         else
         {
-            // Any non-Started status takes the skater off the ice at once, without waiting for the
+            // Any non-Running status takes the skater off the ice at once, without waiting for the
             // timeout.
             _lastRunningTime.Remove(message.Cnr);
         }
     }
     
     /// <summary>
-    /// A skater with no Started message for this long counts as no longer running.
+    /// A skater with no Running message for this long counts as no longer running.
     /// </summary>
     private static readonly TimeSpan RunningTimeTimeout = TimeSpan.FromSeconds(6);
 
