@@ -22,7 +22,7 @@ namespace FenraTor.RaceController.Controllers
   /// <summary>
   /// Clock RaceController
   /// </summary>
-  public class ClockResultsController : BindableBase, IClockResultsController
+  public class ClockResultsController : BindableBase, IClockResultsController, IDisposable
   {
     private readonly IFenraTorContext _appContext;
     [NotNull]

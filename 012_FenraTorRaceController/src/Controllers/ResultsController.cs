@@ -31,7 +31,7 @@ namespace FenraTor.RaceController.Controllers;
 /// recalculates positions, publishes snapshots and updates championship standings. All official
 /// calculation shares _calculationGate so only one runs at a time.
 /// </summary>
-public class ResultsController : BindableBase, IResultsController
+public class ResultsController : BindableBase, IResultsController, IDisposable
 {
     private readonly IFenraTorContext _appContext;
     private readonly ResultStore _resultStore;

@@ -5,9 +5,11 @@ using System.Windows;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure;
 using FenraTor.Infrastructure.Interfaces;
+using FenraTor.Infrastructure.ResultEditing;
 using FenraTor.RaceController.Controllers;
 using FenraTor.RaceController.Interfaces;
 using FenraTor.RaceController.Models;
+using FenraTor.RaceController.Services.ResultEditing;
 using FenraTor.RaceController.ViewModels;
 using FenraTor.RaceController.Views;
 using Prism.Regions;
@@ -28,6 +30,7 @@ namespace FenraTor.RaceController.Services
         private readonly IFenraTorContext _appContext;
         private readonly Dictionary<string, Func<IUnityContainer, object>> _regionViews = new();
         private IUnityContainer _scope;
+        private IDisposable _editorSession;
         private FrameworkElement _content;
         private bool _isSetUp;
 
@@ -185,7 +188,14 @@ namespace FenraTor.RaceController.Services
                 // The controllers are built now, so a competition that cannot be raced fails here
                 // and not half way through filling the regions.
                 scope.Resolve<IRaceController>();
-                scope.Resolve<IResultsController>();
+                var results = (ResultsController)scope.Resolve<IResultsController>();
+                // 010's result editor sees this session (live only on the master clock), and its
+                // recalculations and lap deletions reach the live results; DisposeScope ends it.
+                var bridge = (ResultEditorSessionBridge)_container.Resolve<IResultEditorSessionBridge>();
+                _editorSession = bridge.RegisterSession(competitionId,
+                    () => lifetime.IsEnded ? EditorSessionState.LocallyStoppedRemoteUnknown
+                        : authority.IsMasterClock ? EditorSessionState.KnownLive : EditorSessionState.Unknown,
+                    results.RefreshCanonicalAsync, results.RequestFreshCalculation);
                 return scope;
             }
             catch
@@ -199,6 +209,8 @@ namespace FenraTor.RaceController.Services
         {
             var scope = _scope;
             _scope = null;
+            _editorSession?.Dispose();
+            _editorSession = null;
             scope?.Dispose();
         }
 
