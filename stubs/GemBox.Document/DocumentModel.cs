@@ -70,13 +70,6 @@ namespace GemBox.Document
 
         public static DocumentModel Load(Stream stream, LoadOptions options = null) => new(stream);
 
-        /// <summary>Saves as PDF (stand-in, see the file header) for a .pdf path, otherwise as .docx.</summary>
-        public void Save(string path)
-        {
-            using var stream = File.Create(path);
-            Save(stream, Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? new PdfSaveOptions() : new DocxSaveOptions());
-        }
-
         public void Save(Stream stream, SaveOptions options)
         {
             if (options is PdfSaveOptions)

@@ -20,7 +20,6 @@ namespace MylapsSDK
         {
             MDP_NT_DATAVALUE = 0, MDP_NOTIFY_TYPE_LIVE = 0,
             MDP_NT_HISTORIC = 1, MDP_NOTIFY_TYPE_BUFFERED = 1,
-            MDP_NT_OTHER = 2,
         }
 
         public enum MTAOBJECTDATA

@@ -193,10 +193,6 @@ namespace Prism.Common
     {
         private readonly List<KeyValuePair<string, object>> _entries = new();
 
-        public int Count => _entries.Count;
-        public IEnumerable<string> Keys => _entries.Select(e => e.Key);
-        public object this[string key] => _entries.FirstOrDefault(e => e.Key == key).Value;
-
         public void Add(string key, object value) => _entries.Add(new KeyValuePair<string, object>(key, value));
         public bool ContainsKey(string key) => _entries.Any(e => e.Key == key);
 

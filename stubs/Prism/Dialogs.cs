@@ -15,21 +15,15 @@ namespace Prism.Services.Dialogs
         None = 0,
         OK = 1,
         Cancel = 2,
-        Abort = 3,
-        Retry = 4,
-        Ignore = 5,
         Yes = 6,
         No = 7
     }
 
     public interface IDialogParameters
     {
-        int Count { get; }
-        IEnumerable<string> Keys { get; }
         void Add(string key, object value);
         bool ContainsKey(string key);
         T GetValue<T>(string key);
-        bool TryGetValue<T>(string key, out T value);
     }
 
     public class DialogParameters : ParametersBase, IDialogParameters { }

@@ -17,7 +17,6 @@ namespace Prism.Ioc
         object Resolve(Type type);
         object Resolve(Type type, string name);
         T Resolve<T>() => (T)Resolve(typeof(T));
-        T Resolve<T>(string name) => (T)Resolve(typeof(T), name);
     }
 
     public interface IContainerRegistry
@@ -26,24 +25,15 @@ namespace Prism.Ioc
         IContainerRegistry Register(Type from, Type to, string name);
         IContainerRegistry RegisterSingleton(Type from, Type to);
         IContainerRegistry RegisterInstance(Type type, object instance);
-        bool IsRegistered(Type type);
-        bool IsRegistered(Type type, string name);
 
         IContainerRegistry Register<T>() => Register(typeof(T), typeof(T));
         IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom => Register(typeof(TFrom), typeof(TTo));
-        IContainerRegistry Register<TFrom, TTo>(string name) where TTo : TFrom => Register(typeof(TFrom), typeof(TTo), name);
         IContainerRegistry RegisterSingleton<T>() => RegisterSingleton(typeof(T), typeof(T));
         IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom => RegisterSingleton(typeof(TFrom), typeof(TTo));
         IContainerRegistry RegisterInstance<T>(T instance) => RegisterInstance(typeof(T), instance);
-        bool IsRegistered<T>() => IsRegistered(typeof(T));
     }
 
     public interface IContainerExtension : IContainerProvider, IContainerRegistry { }
-
-    public interface IContainerExtension<out TContainer> : IContainerExtension
-    {
-        TContainer Instance { get; }
-    }
 
     /// <summary>Registrations of navigation views, dialogs and dialog windows.</summary>
     public static class ContainerExtensions
@@ -84,7 +74,6 @@ namespace Prism.Modularity
     {
         IEnumerable<Type> Modules { get; }
         IModuleCatalog AddModule(Type moduleType);
-        IModuleCatalog AddModule<T>() where T : IModule => AddModule(typeof(T));
     }
 
     public class ModuleCatalog : IModuleCatalog
@@ -105,7 +94,7 @@ namespace Prism.Modularity
 
 namespace Prism.Unity
 {
-    public class UnityContainerExtension : IContainerExtension<IUnityContainer>
+    public class UnityContainerExtension : IContainerExtension
     {
         public UnityContainerExtension() : this(new UnityContainer()) { }
         public UnityContainerExtension(IUnityContainer container) => Instance = container;
@@ -134,9 +123,6 @@ namespace Prism.Unity
             Instance.RegisterInstance(type, null, instance, new ContainerControlledLifetimeManager());
             return this;
         }
-
-        public bool IsRegistered(Type type) => Instance.IsRegistered(type, null);
-        public bool IsRegistered(Type type, string name) => Instance.IsRegistered(type, name);
     }
 
     /// <summary>
@@ -191,7 +177,6 @@ namespace Prism.Unity
             container.RegisterSingleton(typeof(IEventAggregator), typeof(EventAggregator));
             container.RegisterSingleton(typeof(IDialogService), typeof(DialogService));
             container.Register(typeof(IDialogWindow), typeof(DefaultDialogWindow));
-            ViewModelLocator.Factory = container.Resolve;
         }
 
         protected abstract void RegisterTypes(IContainerRegistry containerRegistry);

@@ -14,7 +14,6 @@ using Prism.Ioc;
 
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Unity")]
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Regions")]
-[assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Mvvm")]
 [assembly: XmlnsPrefix("http://prismlibrary.com/", "prism")]
 
 namespace Prism.Mvvm
@@ -23,18 +22,6 @@ namespace Prism.Mvvm
     public static class ViewModelLocator
     {
         private static readonly Dictionary<Type, Type> Registered = new();
-        internal static Func<Type, object> Factory = Activator.CreateInstance;
-
-        public static readonly DependencyProperty AutoWireViewModelProperty = DependencyProperty.RegisterAttached(
-            "AutoWireViewModel", typeof(bool?), typeof(ViewModelLocator),
-            new PropertyMetadata(null, (d, e) =>
-            {
-                if (e.NewValue is true && d is FrameworkElement view && !DesignerProperties.GetIsInDesignMode(d)) AutoWire(view, Factory);
-            }));
-
-        public static bool? GetAutoWireViewModel(DependencyObject obj) => (bool?)obj.GetValue(AutoWireViewModelProperty);
-        public static void SetAutoWireViewModel(DependencyObject obj, bool? value) => obj.SetValue(AutoWireViewModelProperty, value);
-
         public static void Register(Type viewType, Type viewModelType) => Registered[viewType] = viewModelType;
 
         public static Type GetViewModelType(Type viewType)
@@ -72,15 +59,8 @@ namespace Prism.Regions
 
     public class NavigationContext
     {
-        public NavigationContext(IRegion region, string target, NavigationParameters parameters)
-        {
-            Region = region;
-            Target = target;
-            Parameters = parameters ?? new NavigationParameters();
-        }
+        public NavigationContext(NavigationParameters parameters) => Parameters = parameters ?? new NavigationParameters();
 
-        public IRegion Region { get; }
-        public string Target { get; }
         public NavigationParameters Parameters { get; }
     }
 
@@ -93,17 +73,11 @@ namespace Prism.Regions
 
     public interface IRegion
     {
-        string Name { get; }
-        IEnumerable<object> Views { get; }
-        object ActiveView { get; }
-        void Add(object view);
-        void Remove(object view);
         void RemoveAll();
         void Activate(object view);
-        void RequestNavigate(string target, NavigationParameters parameters = null);
     }
 
-    public interface IRegionCollection : IEnumerable<IRegion>
+    public interface IRegionCollection
     {
         IRegion this[string regionName] { get; }
         bool ContainsRegionWithName(string regionName);
@@ -119,7 +93,6 @@ namespace Prism.Regions
     public interface IRegionManager
     {
         IRegionCollection Regions { get; }
-        IRegionManager RegisterViewWithRegion(string regionName, Type viewType);
         IRegionManager RegisterViewWithRegion(string regionName, Func<object> getContentDelegate);
         /// <summary>Shows the view registered for navigation under target in the region (waits for the region if it does not exist yet).</summary>
         void RequestNavigate(string regionName, string target, NavigationParameters parameters = null);
@@ -139,7 +112,6 @@ namespace Prism.Regions
         }
 
         public string Name { get; }
-        public IEnumerable<object> Views => _views.ToArray();
         public object ActiveView => _host switch
         {
             ContentControl content => content.Content,
@@ -226,7 +198,7 @@ namespace Prism.Regions
 
         public void RequestNavigate(string target, NavigationParameters parameters = null)
         {
-            var context = new NavigationContext(this, target, parameters);
+            var context = new NavigationContext(parameters);
             var view = _views.FirstOrDefault(v => (v.GetType().Name == target || v.GetType().FullName == target)
                                                    && NavigationAware(v).All(n => n.IsNavigationTarget(context)))
                        ?? _container.Resolve(typeof(object), target);
@@ -251,8 +223,6 @@ namespace Prism.Regions
         internal void Add(Region region) => _regions[region.Name] = region;
         public bool ContainsRegionWithName(string regionName) => _regions.ContainsKey(regionName);
         public bool Remove(string regionName) => _regions.Remove(regionName);
-        public IEnumerator<IRegion> GetEnumerator() => _regions.Values.Cast<IRegion>().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class RegionManager : IRegionManager, IRegionViewRegistry

@@ -12,8 +12,6 @@ namespace WPFLocalizeExtension.Extensions
     [MarkupExtensionReturnType(typeof(object))]
     public class LocExtension : MarkupExtension
     {
-        public LocExtension() { }
-
         public LocExtension(string key) => Key = key;
 
         [ConstructorArgument("key")]

@@ -10,7 +10,6 @@ namespace WPFLocalizeExtension.Engine
         public static readonly DependencyProperty DesignCultureProperty = DependencyProperty.RegisterAttached(
             "DesignCulture", typeof(string), typeof(LocalizeDictionary), new PropertyMetadata(null));
 
-        public static string GetDesignCulture(DependencyObject obj) => (string)obj.GetValue(DesignCultureProperty);
         public static void SetDesignCulture(DependencyObject obj, string value) => obj.SetValue(DesignCultureProperty, value);
     }
 }

@@ -2,7 +2,6 @@
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("https://github.com/XAMLMarkupExtensions/WPFLocalizationExtension", "WPFLocalizeExtension.Extensions")]
-[assembly: XmlnsDefinition("https://github.com/XAMLMarkupExtensions/WPFLocalizationExtension", "WPFLocalizeExtension.Engine")]
 [assembly: XmlnsDefinition("https://github.com/XAMLMarkupExtensions/WPFLocalizationExtension", "WPFLocalizeExtension.Providers")]
 [assembly: XmlnsDefinition("https://github.com/XAMLMarkupExtensions/WPFLocalizeExtension", "WPFLocalizeExtension.Extensions")]
 [assembly: XmlnsDefinition("https://github.com/XAMLMarkupExtensions/WPFLocalizeExtension", "WPFLocalizeExtension.Engine")]

@@ -25,9 +25,7 @@ namespace WPFLocalizeExtension.Providers
         internal static string LastAssembly { get; private set; }
         internal static string LastDictionary { get; private set; }
 
-        public static string GetDefaultAssembly(DependencyObject obj) => (string)obj.GetValue(DefaultAssemblyProperty);
         public static void SetDefaultAssembly(DependencyObject obj, string value) => obj.SetValue(DefaultAssemblyProperty, value);
-        public static string GetDefaultDictionary(DependencyObject obj) => (string)obj.GetValue(DefaultDictionaryProperty);
         public static void SetDefaultDictionary(DependencyObject obj, string value) => obj.SetValue(DefaultDictionaryProperty, value);
 
         /// <summary>Walks up the logical (else visual) tree from the element for the nearest value set of the property.</summary>
