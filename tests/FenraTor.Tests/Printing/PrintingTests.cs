@@ -12,23 +12,6 @@ namespace FenraTor.Tests.Printing;
 
 public class PrintingTests
 {
-    /// <summary>The application context the generators read: selected event, database, folders.</summary>
-    public class ContextProxy : DispatchProxy
-    {
-        internal Event Event;
-        internal FenraTor.DAL.Abstract.IDbContext Db;
-        internal string Folder;
-
-        protected override object Invoke(MethodInfo method, object[] args) => method.Name switch
-        {
-            "get_SelectedEvent" => Event,
-            "GetDbContext" => Db,
-            "get_EventFolder" or "get_AppDataFolder" => Folder,
-            "get_LapTimePrecision" => 2,
-            _ => method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null
-        };
-    }
-
     private static IFenraTorContext Context()
     {
         var country = new Country("NED");
@@ -54,10 +37,10 @@ public class PrintingTests
             start++;
         }
 
-        var proxy = DispatchProxy.Create<IFenraTorContext, ContextProxy>();
-        var state = (ContextProxy)(object)proxy;
-        (state.Event, state.Db, state.Folder) = (skateEvent, db, Directory.CreateTempSubdirectory("fenrator-print").FullName);
-        return proxy;
+        // The application context the generators read: selected event, database, folders.
+        var folder = Directory.CreateTempSubdirectory("fenrator-print").FullName;
+        return Fake.Of<IFenraTorContext>(("SelectedEvent", skateEvent), ("GetDbContext", db), ("EventFolder", folder),
+            ("AppDataFolder", folder), ("LapTimePrecision", 2));
     }
 
     [Fact]

@@ -11,26 +11,6 @@ using Newtonsoft.Json.Linq;
 
 namespace FenraTor.Tests.RaceController;
 
-/// <summary>Interface fake: getters return the given values (by property name), other calls defaults.</summary>
-public class Fake<T> : DispatchProxy where T : class
-{
-    private readonly Dictionary<string, object> _values = new();
-
-    public static T Create(params (string Name, object Value)[] values)
-    {
-        var proxy = DispatchProxy.Create<T, Fake<T>>();
-        foreach (var (name, value) in values) ((Fake<T>)(object)proxy)._values[name] = value;
-        return proxy;
-    }
-
-    protected override object Invoke(MethodInfo method, object[] args)
-    {
-        if (method.Name.StartsWith("get_") && _values.TryGetValue(method.Name[4..], out var value)) return value;
-        if (method.Name.StartsWith("set_")) { _values[method.Name[4..]] = args[0]; return null; }
-        return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
-    }
-}
-
 public sealed class FakeTransponderClock : ITransponderClock
 {
     public event EventHandler<TransponderPassageEventArgs> Passing;

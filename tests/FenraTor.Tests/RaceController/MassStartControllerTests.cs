@@ -35,7 +35,7 @@ public class MassStartControllerTests
     [Fact]
     public async Task Passings_rank_the_field_and_a_skater_two_laps_down_is_lapped()
     {
-        using var controller = new Controller(Fake<IFenraTorContext>.Create());
+        using var controller = new Controller(Fake.Of<IFenraTorContext>());
         var races = new[] { 1, 2, 3 }.Select(x => new MassStartRace(RaceFactory.Result(Distance.MS_16LAPS, x), 2, x, 5)).ToArray();
         controller.Races.AddRange(races);
 

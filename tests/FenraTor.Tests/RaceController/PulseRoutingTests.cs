@@ -21,7 +21,7 @@ public class PulseRoutingTests
     public void A_skaters_two_chips_become_one_passing_pulse_with_the_earliest_time()
     {
         var races = new ObservableRaceCollection { new IndividualRace(RaceFactory.Result(Distance.ID_1000, 70, 7, 3), 2) };
-        var controller = Fake<IRaceController>.Create(("Races", races), ("Competition", new Competition { CompetitionId = 5 }),
+        var controller = Fake.Of<IRaceController>(("Races", races), ("Competition", new Competition { CompetitionId = 5 }),
             ("AssignedTransponders", new BindingList<TransponderAssignment> { Chip("012L", "AB-00001"), Chip("012R", "AB-00002") }));
         var clock = new FakeTransponderClock();
         var scheduler = new HistoricalScheduler();
@@ -64,7 +64,7 @@ public class PulseRoutingTests
             new IndividualRace(RaceFactory.Result(Distance.ID_500, 1, 1, 4), 2),
             new IndividualRace(RaceFactory.Result(Distance.ID_500, 2, 2, 5), 2),
         };
-        var controller = Fake<IRaceController>.Create(("Races", races), ("AssignedTransponders", new BindingList<TransponderAssignment>()));
+        var controller = Fake.Of<IRaceController>(("Races", races), ("AssignedTransponders", new BindingList<TransponderAssignment>()));
         var clock = new FakeTransponderClock();
         RawPulse received = null;
         using var router = new TransponderPulseRouter(clock, controller, null, null, new HistoricalScheduler());

@@ -22,7 +22,7 @@ public class ScoreboardViewModelTests
     [Fact]
     public void Serialize_RoundTripsLayoutPositionAndPaging()
     {
-        var context = Fake.Create<IScoreboardAppContext>();
+        var context = Fake.Of<IScoreboardAppContext>();
         var viewModel = new ScoreboardViewModel(context)
         {
             Layout = ScoreboardLayout.Compact, Left = -1920, Top = 10, Width = 1280, Height = 720,
@@ -44,8 +44,8 @@ public class ScoreboardViewModelTests
     [Fact]
     public void IdleRaceRevision_FollowsRunningSkaters()
     {
-        var context = Fake.Create<IScoreboardAppContext>();
-        var clock = Fake.Create<IApplicationClock>();
+        var context = Fake.Of<IScoreboardAppContext>();
+        var clock = Fake.Of<IApplicationClock>();
         context.ApplicationClock = clock;
         var time = new ManualTime();
         var viewModel = new ScoreboardViewModel(context, time);
@@ -74,7 +74,7 @@ public class ScoreboardViewModelTests
 
         // A replaced clock is no longer followed, and the revision moves on.
         Send(clock, 8, ScgRunningTimeStatus.Running, competition: 2);
-        context.ApplicationClock = Fake.Create<IApplicationClock>();
+        context.ApplicationClock = Fake.Of<IApplicationClock>();
         Assert.Equal(idle + 5, viewModel.IdleRaceRevision);
         Send(clock, 8, ScgRunningTimeStatus.Running, competition: 2);
         Assert.Equal(idle + 5, viewModel.IdleRaceRevision);
