@@ -2,6 +2,7 @@
 // IFenraTorContext).
 using System.ComponentModel;
 using System.Globalization;
+using System.Net;
 using System.Reflection;
 using System.Resources;
 using System.Runtime.CompilerServices;
@@ -73,22 +74,23 @@ public class GeneralOptionsViewModel : ViewModel, ITabViewModel
     public int? AutoSwitchTimer { get => _appContext.AutoSwitchTimer; set => Set(AutoSwitchTimer, value, x => _appContext.AutoSwitchTimer = x); }
 
     /// <summary>
-    /// The local UDP port of the application clock that keeps the workstations in step; empty turns it
-    /// off. A new port replaces the running clock (disposed first, so the port is free again) and starts.
+    /// The UDP port the application clock broadcasts to, where the scoreboards listen; empty turns it off.
+    /// The clock sends from a port the system chooses, so a scoreboard on this PC can bind the entered one.
+    /// A new port replaces the running clock (disposed first) and starts.
     /// </summary>
     public string ApplicationInterfacePort
     {
-        get => (_appContext.ApplicationClock?.Port as UdpClientPort)?.LocalPort.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+        get => (_appContext.ApplicationClock?.Port as UdpClientPort)?.RemotePort.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
         set
         {
             int? port = int.TryParse(value, out var number) ? number : null;
             if (!string.IsNullOrWhiteSpace(value) && port == null) return;
-            if (port != null && (_appContext.ApplicationClock?.Port as UdpClientPort)?.LocalPort == port) return;
+            if (port != null && (_appContext.ApplicationClock?.Port as UdpClientPort)?.RemotePort == port) return;
             _appContext.ApplicationClock?.Dispose();
             _appContext.ApplicationClock = null;
             if (port != null)
             {
-                var clock = new ScgSkatingClock(_loggerFactory, new UdpClientPort(_loggerFactory, port.Value, string.Empty, 0));
+                var clock = new ScgSkatingClock(_loggerFactory, new UdpClientPort(_loggerFactory, 0, IPAddress.Broadcast.ToString(), port.Value));
                 clock.Initialize();
                 _appContext.ApplicationClock = clock;
             }
