@@ -74,7 +74,8 @@ public class GeneralOptionsViewModel : ViewModel, ITabViewModel
     public int? AutoSwitchTimer { get => _appContext.AutoSwitchTimer; set => Set(AutoSwitchTimer, value, x => _appContext.AutoSwitchTimer = x); }
 
     /// <summary>
-    /// The UDP port the application clock broadcasts to, where the scoreboards listen; empty turns it off.
+    /// The UDP port the application clock sends to, where the scoreboards listen; empty turns it off. It
+    /// broadcasts, unless the clock restored from the settings names another address, which is kept.
     /// The clock sends from a port the system chooses, so a scoreboard on this PC can bind the entered one.
     /// A new port replaces the running clock (disposed first) and starts.
     /// </summary>
@@ -86,11 +87,12 @@ public class GeneralOptionsViewModel : ViewModel, ITabViewModel
             int? port = int.TryParse(value, out var number) ? number : null;
             if (!string.IsNullOrWhiteSpace(value) && port == null) return;
             if (port != null && (_appContext.ApplicationClock?.Port as UdpClientPort)?.RemotePort == port) return;
+            var address = (_appContext.ApplicationClock?.Port as UdpClientPort)?.RemoteAddress is { Length: > 0 } saved ? saved : IPAddress.Broadcast.ToString();
             _appContext.ApplicationClock?.Dispose();
             _appContext.ApplicationClock = null;
             if (port != null)
             {
-                var clock = new ScgSkatingClock(_loggerFactory, new UdpClientPort(_loggerFactory, 0, IPAddress.Broadcast.ToString(), port.Value));
+                var clock = new ScgSkatingClock(_loggerFactory, new UdpClientPort(_loggerFactory, 0, address, port.Value));
                 clock.Initialize();
                 _appContext.ApplicationClock = clock;
             }

@@ -19,11 +19,10 @@ public class ApplicationInterfaceTests
         using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var entered = ((IPEndPoint)listener.Client.LocalEndPoint!).Port;
         var context = Fake.Of<IFenraTorContext>();
+        // The address saved with the clock in the settings points the interface at this PC.
+        context.ApplicationClock = new ScgSkatingClock(NullLoggerFactory.Instance, new UdpClientPort(NullLoggerFactory.Instance, 0, IPAddress.Loopback.ToString(), 0));
         new GeneralOptionsViewModel(context, Fake.Of<IDialogService>(), NullLoggerFactory.Instance).ApplicationInterfacePort = entered.ToString();
         using var clock = context.ApplicationClock;
-        var port = Assert.IsType<UdpClientPort>(clock.Port);
-        Assert.Equal(IPAddress.Broadcast.ToString(), port.RemoteAddress);
-        port.RemoteAddress = IPAddress.Loopback.ToString(); // the test stays on this PC
         var sent = new RunningTimeMessage { CompetitionId = 4, ClockId = 1, ActiveCompetitors = [17], StartNumber = 6, Cnr = 17, Time = 12.5m, LastLoop = "F1" };
 
         clock.Send(sent);
