@@ -137,14 +137,14 @@ namespace FenraTor.RaceController.Controllers
                 }
             }
 
+            RaisePulseProcessed(pulse, race, raceLap);
             // Runs even when race is null or the loop was rejected; a lapped skater returns before
-            // ranking and sending, so its passing never reaches the displays.
+            // ranking and sending, so its passing is stored but never reaches the displays.
             if (_formatPolicy.DetectLappedParticipants && IsLapped(race as IMassStartRace))
             {
-                return new PulseContainer(null, race);
+                return new PulseContainer(raceLap, race);
             }
 
-            RaisePulseProcessed(pulse, race, raceLap);
             if (raceLap is null)
                 return new PulseContainer(null, race);
 
@@ -187,9 +187,9 @@ namespace FenraTor.RaceController.Controllers
             if (race is null)
                 return false;
 
-            // Lapped means another skater is at least two laps further than this one, e.g. laps 7
-            // and 5.
-            if (Races.Any(x => x.Lap - race.Lap >= 2))
+            // Lapped means another skater is at least one lap further than this one at his own
+            // crossing, e.g. laps 5 and 4: that skater has already passed him.
+            if (Races.Any(x => x.Lap - race.Lap >= 1))
             {
                 // The lapped lap is recorded before the optional pause, so it is kept even when
                 // auto-pause is off.
@@ -211,8 +211,8 @@ namespace FenraTor.RaceController.Controllers
             if (race is null)
                 return;
 
-            // Live rank counts skaters on the same or a later lap with a lower time, plus one; an
-            // exact time tie shares the rank.
+            // Live rank counts the skaters who passed this lap (or are further, a finisher past the
+            // last lap) with a lower time, plus one; an exact time tie shares the rank.
             race.Rank = Races.Count(x => x.Lap >= race.Lap && x.Time < race.Time) + 1;
             var olderRace = Races.Cast<IMassStartRace>().AsParallel().Where(x => x.Lap < race.Lap && x.State == RaceStates.Racing);
             // Racing skaters on an earlier lap than this one lose their live rank until their own

@@ -191,15 +191,18 @@ namespace FenraTor.RaceController.Controllers
             // Other devices and distances pass every passing through.
             var ignoreFirstPassing =
                 deviceType == TimingDeviceType.Optical && race.Distance.DistanceId == "ID_1000";
+            // A photo finish sees only the finish crossing: its time is the race's final lap.
+            if (deviceType == TimingDeviceType.PhotoFinish)
+                race.Lap = race.Distance.Laps;
             return race.ProcessPassing(pulse, ignoreStartTime, ignoreFirstPassing);
         }
 
         protected override async Task<PulseContainer> ProcessPassingPulse(RawPulse pulse)
         {
             RaceLap lap = null;
-            // A pulse is matched to a race by competitor id, so an unknown competitor leaves race
-            // null and no lap is processed.
-            var race = Races.FirstOrDefault(x => x.CompetitorId == pulse.CompetitorId);
+            // A pulse is matched to a racing race by competitor id, so an unknown competitor or a
+            // read before the start (warm-up) leaves race null and no lap is processed.
+            var race = Races.FirstOrDefault(x => x.CompetitorId == pulse.CompetitorId && x.State == RaceStates.Racing);
 
             var ignoreStartTime = AppContext.TimingDevice.IsRunTime;
 

@@ -49,8 +49,20 @@ namespace FenraTor.RaceController.Models
                 RaceLaps.RemoveAll(x => x.Number == lap.Number);
                 RaceLaps.Add(lap);
                 Time = time;
+                // A finishing skater moves past the last lap, so the live rank counts him ahead of
+                // skaters still on it.
+                if (State == RaceStates.Finished)
+                    Lap += LapStep;
             }
             return lap;
+        }
+
+        public override void UpdateLapManual(decimal number, decimal value)
+        {
+            base.UpdateLapManual(number, value);
+            // A last lap entered by hand finishes the skater as a live one: past the last lap.
+            if (number >= TotalLaps)
+                Lap = number + LapStep;
         }
 
         public void CalculatePoints() => SprintPoints = RaceLaps.Sum(x => x.Points);
@@ -62,8 +74,9 @@ namespace FenraTor.RaceController.Models
         }
 
         /// <summary>
-        /// Takes the stored laps: the lap under way follows the highest counted lap, Time is its
-        /// passage, and a skater who passed the last lap is finished.
+        /// Takes the stored laps: the lap under way follows the highest counted lap (past the last
+        /// lap for a finished skater), Time is its passage, and a skater who passed the last lap is
+        /// finished.
         /// </summary>
         public void LoadLaps(List<RaceLap> laps)
         {
@@ -74,7 +87,7 @@ namespace FenraTor.RaceController.Models
             var last = laps.Where(x => x.IsLap).OrderByDescending(x => x.Number).FirstOrDefault();
             LastPassing = last?.PassageTime ?? 0;
             Time = last?.PassageTime ?? 0;
-            _lap = last == null ? 1 : System.Math.Min(last.Number + 1, _totalLaps);
+            _lap = last == null ? 1 : last.Number + 1;
             RaisePropertyChanged(nameof(Lap));
             if (last != null && last.Number >= _totalLaps)
                 State = RaceStates.Finished;

@@ -21,7 +21,8 @@ namespace FenraTor.RaceController.Services
     /// <summary>
     /// Puts the pair-race or mass-start content for the selected competition into the Shell's
     /// content region and fills its regions. Each competition gets its own child container holding
-    /// its controllers and view models; changing the competition disposes it and builds the next.
+    /// its controllers and view models; changing the competition or the clock disposes it and builds
+    /// the next.
     /// </summary>
     public sealed class RaceViewManager : IRaceViewManager, IDisposable
     {
@@ -67,7 +68,7 @@ namespace FenraTor.RaceController.Services
 
         private void AppContextOnPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(IFenraTorContext.SelectedCompetition))
+            if (e.PropertyName is not (nameof(IFenraTorContext.SelectedCompetition) or nameof(IFenraTorContext.TimingDevice)))
                 return;
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher != null && !dispatcher.CheckAccess())

@@ -2,11 +2,17 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Reflection;
 using FenraTor.DAL.Entities;
+using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Port.Abstract;
 using FenraTor.Port.Concrete.Protocols;
 using FenraTor.Port.Concrete.Protocols.Transponder;
+using FenraTor.RaceController.Controllers;
 using FenraTor.RaceController.Controllers.Models;
+using FenraTor.RaceController.Interfaces;
 using FenraTor.RaceController.Models;
+using FenraTor.RaceController.PulseRouters;
+using FenraTor.RaceController.Services;
+using FenraTor.RaceController.Support;
 using Newtonsoft.Json.Linq;
 
 namespace FenraTor.Tests.RaceController;
@@ -39,4 +45,21 @@ internal static class RaceFactory
         ClockResultId = cnr, ResultId = cnr, StartNumber = startNumber, StartLane = Lanes.Inner,
         ClockLaps = new ObservableCollection<RaceLap>(),
     };
+}
+
+/// <summary>A pair controller on the given device (its own router built from it) with one race, storing nothing.</summary>
+internal sealed class PairController : PairRaceController
+{
+    public PairController(ITimingDevice device, IRace race) : this(Fake.Of<IFenraTorContext>(("TimingDevice", device)), race) { }
+
+    private PairController(IFenraTorContext context, IRace race)
+        : base(context, new ClockLapStore(context), new LogTimingEventService(context), Fake.Of<ISoundEffectService>(), new RaceSessionOperationBoundary())
+    {
+        Competition = new Competition { Distance = race.Distance };
+        Races.Add(race);
+    }
+
+    public Task Feed(RawPulse pulse) => ProcessPulseAsync(pulse);
+    protected override Task PersistPulseAsync(RawPulse pulse, RaceLap lap) => Task.CompletedTask;
+    protected override Task CheckStatus() => Task.CompletedTask;
 }

@@ -23,10 +23,20 @@ public class MassStartControllerTests
 
     private sealed class Controller : MassStartRaceController
     {
-        public Controller(IFenraTorContext context)
-            : base(context, new ClockLapStore(context), null, new Policy(), new RaceSessionOperationBoundary()) => LapCount = 5;
+        public readonly List<RaceLap> Stored = new();
 
-        protected override Task PersistPulseAsync(RawPulse pulse, RaceLap lap) => Task.CompletedTask;
+        public Controller(IFenraTorContext context, IMassStartFormatPolicy policy = null)
+            : base(context, new ClockLapStore(context), null, policy ?? new Policy(), new RaceSessionOperationBoundary())
+        {
+            LapCount = policy?.TotalLaps ?? 5;
+            Competition = new Competition { Distance = new Distance(Distance.MS_10LAPS) };
+        }
+
+        protected override Task PersistPulseAsync(RawPulse pulse, RaceLap lap)
+        {
+            Stored.Add(lap);
+            return Task.CompletedTask;
+        }
 
         public Task Feed(PulseTypes type, decimal time, int competitorId = 0) =>
             ProcessPulseAsync(new RawPulse { Type = type, RawTime = time, CompetitorId = competitorId });
@@ -53,5 +63,42 @@ public class MassStartControllerTests
         Assert.Equal(3m, races[2].LappedLap);
         Assert.False(races[1].IsLapped);
         Assert.Equal(5, controller.Lap);
+    }
+
+    /// <summary>
+    /// MS_10LAPS from 0 up to the given time: A 30 s laps, B 0.5 s and C 1 s behind (C wins the
+    /// final sprint in 299.8, A 300.0, B 300.5), D 40 s laps; at equal times A crosses first.
+    /// </summary>
+    private static async Task<MassStartRace[]> Race(Controller controller, decimal until)
+    {
+        var races = Enumerable.Range(1, 4).Select(x => new MassStartRace(RaceFactory.Result(Distance.MS_10LAPS, x), 2, x, 10)).ToArray();
+        controller.Races.AddRange(races);
+        await controller.Feed(PulseTypes.Start, 0m);
+        var final = new[] { 300m, 300.5m, 299.8m };
+        var passings = new[] { 0m, .5m, 1m }
+            .SelectMany((behind, i) => Enumerable.Range(1, 10).Select(lap => (Id: i + 1, Time: lap == 10 ? final[i] : 30 * lap + behind)))
+            .Concat(Enumerable.Range(1, 10).Select(lap => (Id: 4, Time: 40m * lap)));
+        foreach (var (id, time) in passings.OrderBy(x => x.Time).Where(x => x.Time <= until))
+            await controller.Feed(PulseTypes.Passing, time, id);
+        return races;
+    }
+
+    [Fact]
+    public async Task Final_sprint_points_and_order_follow_the_finishing_order()
+    {
+        using var controller = new Controller(Fake.Of<IFenraTorContext>(), new MassStartFormatPolicy(10));
+        var races = (await Race(controller, 301m)).Take(3).ToArray();
+        Assert.Equal(new[] { 26, 14, 32 }, races.Select(x => x.SprintPoints));
+        Assert.Equal(new int?[] { 2, 3, 1 }, races.Select(x => x.Rank));
+    }
+
+    [Fact]
+    public async Task A_skater_one_lap_down_is_lapped_at_his_crossing_and_that_passing_is_stored()
+    {
+        using var controller = new Controller(Fake.Of<IFenraTorContext>(), new MassStartFormatPolicy(10));
+        var d = (await Race(controller, 120m))[3];
+        Assert.True(d.IsLapped);
+        Assert.Equal(4m, d.LappedLap);
+        Assert.Contains(controller.Stored, x => x?.ClockResultId == 4 && x.Number == 3 && x.PassageTime == 120m);
     }
 }

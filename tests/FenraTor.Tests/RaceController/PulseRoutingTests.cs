@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using System.Reactive.Concurrency;
 using FenraTor.DAL.Entities;
+using FenraTor.Port.Abstract;
+using FenraTor.Port.Concrete.Protocols.PhotoFinish;
 using FenraTor.Port.Concrete.Protocols.Transponder;
 using FenraTor.RaceController.Interfaces;
 using FenraTor.RaceController.Models;
@@ -54,6 +56,47 @@ public class PulseRoutingTests
         Assert.Single(pulses);
         scheduler.AdvanceBy(TimeSpan.FromMilliseconds(200));
         Assert.Equal(PulseTypes.Intermediate, pulses[1].Type);
+    }
+
+    [Fact]
+    public async Task A_warm_up_read_before_the_start_is_no_lap_of_the_pair_race()
+    {
+        var race = new IndividualRace(RaceFactory.Result(Distance.ID_500, 70, 7, 3), 2);
+        using var controller = new PairController(Fake.Of<ITimingDevice>(("DeviceType", TimingDeviceType.Transponder)), race);
+        controller.AssignedTransponders.Add(Chip("012L", "AB-00001"));
+        var clock = new FakeTransponderClock();
+        var scheduler = new HistoricalScheduler();
+        var fed = new List<Task>();
+        using var router = new TransponderPulseRouter(clock, controller, null, null, scheduler);
+        router.OnPulse += (_, pulse) => fed.Add(controller.Feed(pulse));
+
+        clock.Pass(Finish, "AB-00001", 36000m);
+        scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+        clock.Start(36100m);
+        foreach (var time in new[] { 36110.5m, 36138.214m })
+        {
+            clock.Pass(Finish, "AB-00001", time);
+            scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+        }
+        await Task.WhenAll(fed);
+
+        Assert.Equal(RaceStates.Finished, race.State);
+        Assert.Equal(38.214m, race.Time);
+        Assert.Equal(new[] { 10.5m, 38.214m }, race.Laps.Values.Select(x => x.PassageTime));
+    }
+
+    [Fact]
+    public void A_photo_finish_time_is_the_final_lap_of_the_race()
+    {
+        var camera = Fake.Of<IPhotoFinishClock>(("DeviceType", TimingDeviceType.PhotoFinish));
+        var race = new IndividualRace(RaceFactory.Result(Distance.ID_500, 70, 7, 3), 2);
+        using var controller = new PairController(camera, race);
+        race.ProcessStartPulse(new RawPulse { Type = PulseTypes.Start, RawTime = 100m });
+
+        ((Fake)(object)camera).Raise("Passing", new PhotoFinishPassageEventArgs(70, 138.214m, "70 138.214"));
+
+        Assert.Equal(RaceStates.Finished, race.State);
+        Assert.Equal(38.214m, race.Time);
     }
 
     [Fact]

@@ -113,8 +113,8 @@ public sealed class ResultCalculationService : IResultCalculationService
         using var transaction = _transactions.Begin(db);
         var competition = await ResultEvidenceLoader.LoadCompetitionAsync(
             db, request.CompetitionId, token);
-        // Pair distances cannot be rebuilt one result at a time.
-        if (selectedRebuild && competition.Distance.DistanceType == DistanceType.IndividualDistance)
+        // Mass starts cannot be rebuilt one result at a time: their results depend on each other.
+        if (selectedRebuild && competition.Distance.DistanceType == DistanceType.MassStart)
         {
             return (ValidationFailure(request, "SelectedResultRebuildUnsupported"), null);
         }
