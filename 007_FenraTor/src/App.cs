@@ -158,6 +158,13 @@ namespace FenraTor
             containerRegistry.RegisterInfrastructureDialogs();
             containerRegistry.RegisterSingleton<Shell>();
 
+            // Building the context starts the saved timing device and the application clock, so
+            // nothing of it is built behind a refused licence (see CreateShell).
+            if (!_licenseHelper.IsValid())
+            {
+                return;
+            }
+
             if (!CSInitializer.HasValidConnectionString(AppContext.ConfigFilePath))
             {
                 return;

@@ -135,6 +135,7 @@ namespace FenraTor.Statusbar.ViewModels
         {
             RaisePropertyChanged(nameof(HasClock));
             RaisePropertyChanged(nameof(ClockName));
+            RaisePropertyChanged(nameof(ClockId));
             RaisePropertyChanged(nameof(ClockIsConnected));
         }
     }

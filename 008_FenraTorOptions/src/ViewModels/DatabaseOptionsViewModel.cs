@@ -1,5 +1,6 @@
 // Gap filled from the callers (009 builds it as an options tab with its context) and 008's strings: the
 // database tab.
+using System.Windows;
 using Prism.Commands;
 using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Options.Support;
@@ -8,7 +9,8 @@ namespace FenraTor.Options.ViewModels;
 
 /// <summary>
 /// The connection string of the program's config file, tested and saved as in the connection window;
-/// a saved string also becomes the context's, so new database contexts use it. Shows the data folder.
+/// the program's database contexts were built on the old string, so saving asks for a restart and shuts
+/// down. Shows the data folder.
 /// </summary>
 public class DatabaseOptionsViewModel : DbConnectionViewModel, ITabViewModel
 {
@@ -27,6 +29,7 @@ public class DatabaseOptionsViewModel : DbConnectionViewModel, ITabViewModel
     protected override void Save()
     {
         base.Save();
-        _appContext.ConnectionString = ConnectionString;
+        MessageBox.Show(Rm.GetString("SavedConnection_Message"), Rm.GetString("SavedConnection_Title"), MessageBoxButton.OK);
+        Application.Current.Shutdown();
     }
 }

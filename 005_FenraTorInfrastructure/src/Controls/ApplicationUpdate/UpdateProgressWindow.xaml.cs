@@ -21,7 +21,8 @@ namespace FenraTor.Infrastructure.Controls.ApplicationUpdate
 
       /// <summary>
       /// Returns true when the download finished without cancellation, false when it was cancelled,
-      /// and rethrows other failures. The download starts only once the window has loaded.
+      /// and rethrows other failures. Shows the window; the download starts once it has loaded, and
+      /// the window closes when the download ends.
       /// </summary>
       public async Task<bool> RunAsync(Func<IProgress<int>, CancellationToken, Task> download)
       {
@@ -38,14 +39,17 @@ namespace FenraTor.Infrastructure.Controls.ApplicationUpdate
             try
             {
                var completed = await operation.RunAsync(token => download(progress, token));
+               Close();
                completion.TrySetResult(completed);
             }
             catch (Exception exception)
             {
+               Close();
                completion.TrySetException(exception);
             }
          };
 
+         Show();
          return await completion.Task;
       }
 

@@ -1093,6 +1093,24 @@ namespace FenraTor.Options.Resources.I18N {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The database connection has been saved. Start the program again to use it.
+        /// </summary>
+        public static string SavedConnection_Message {
+            get {
+                return ResourceManager.GetString("SavedConnection_Message", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Database connection saved.
+        /// </summary>
+        public static string SavedConnection_Title {
+            get {
+                return ResourceManager.GetString("SavedConnection_Title", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Comet ScgDb Photo Reader.
         /// </summary>
         public static string ScgDbReaderView_Title {
