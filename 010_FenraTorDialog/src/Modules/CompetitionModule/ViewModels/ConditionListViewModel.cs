@@ -98,14 +98,14 @@ public class ConditionListViewModel : ViewModel, IDialogAware
             e.NewObject = new EditableCondition(new Condition { CompetitionId = _competitionId, TimeStamp = DateTime.Now, Occasion = occasion });
         };
         _conditions.ListChanged += (_, _) => Validate();
-        Conditions = new ListCollectionView(_conditions);
+        Conditions = CollectionViewSource.GetDefaultView(_conditions);
         OccasionChoices = Enum.GetValues(typeof(Occasions)).Cast<Occasions>().ToList();
         WindDirectionChoices = Enum.GetValues(typeof(WindDirections)).Cast<WindDirections>().ToList();
         SaveCommand = new DelegateCommand(async () => await SaveAsync(), () => Error == null);
         CancelCommand = new DelegateCommand(() => RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel)));
     }
 
-    public ListCollectionView Conditions { get; }
+    public ICollectionView Conditions { get; }
     public List<Occasions> OccasionChoices { get; }
     public List<WindDirections> WindDirectionChoices { get; }
     public DelegateCommand SaveCommand { get; }

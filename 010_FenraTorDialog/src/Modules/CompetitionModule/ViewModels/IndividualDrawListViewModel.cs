@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data.Entity;
 using System.Linq;
 using System.Resources;
@@ -74,19 +75,30 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                 }
                 EditableResults = new ListCollectionView(Results);
             }
+            Results.ForEach(TrackResult);
             LaneChoices = new ListCollectionView(Enum.GetValues(typeof(Lanes)).Cast<Enum>().Select(value => value).ToList());
             ArmbandChoices = new ListCollectionView(Enum.GetValues(typeof(Armbands)).Cast<Enum>().Select(value => value).ToList());
             SaveCommand = new DelegateCommand(Save, () => Results.All(x => x.IsValid));
-            PairsCommand = new DelegateCommand(DistributePairs, () => Results.All(x => x.IsValid));
-            QuartetsCommand = new DelegateCommand(DistributeQuartets, () => Results.All(x => x.IsValid));
+            PairsCommand = new DelegateCommand(() => { DistributePairs(Results); DrawChanged = true; }, () => Results.All(x => x.IsValid));
+            QuartetsCommand = new DelegateCommand(() => { DistributeQuartets(Results); DrawChanged = true; }, () => Results.All(x => x.IsValid));
             DrawChanged = false;
         }
 
-        private void DistributeQuartets()
+        /// <summary>Position of an armband in the draw: Red, White, Blue, Yellow, then the others by value.</summary>
+        private static int DrawPosition(Armbands armband) => armband switch
         {
-            // Orders by start number and armband value; the quartet state machine below then hands
+            Armbands.Red => 0,
+            Armbands.White => 1,
+            Armbands.Blue => 2,
+            Armbands.Yellow => 3,
+            _ => (int)armband
+        };
+
+        internal static void DistributeQuartets(List<EditableIndividualResult> rows)
+        {
+            // Orders by start number and draw position; the quartet state machine below then hands
             // out Red, White, Blue, Yellow within each start number.
-            var results = Results.OrderBy(x => x.StartNumber).ThenBy(x => (int)x.Armband).ToList();
+            var results = rows.OrderBy(x => x.StartNumber).ThenBy(x => DrawPosition(x.Armband)).ToList();
             EditableIndividualResult previous = null;
             foreach (var result in results)
             {
@@ -96,12 +108,10 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                     result.StartNumber = 1;
                     result.Armband = Armbands.Red;
                 }
-                else if (previous.StartNumber == 1 && previous.Armband == Armbands.Red)
+                else if (previous.StartNumber == 1 && previous.Armband == Armbands.Red && results.Count % 2 == 1)
                 {
                     // With an odd count not filling quartets, the second row becomes a lone skater
-                    // in race 2 (count % 4 == 1) or joins race 1 as a trio R, b (count % 4 == 3);
-                    // for any other count neither branch runs and the row keeps its current start
-                    // number and armband.
+                    // in race 2 (count % 4 == 1) or joins race 1 as a trio R, b (count % 4 == 3).
                     if (results.Count % 4 == 1)
                     {
                         result.StartNumber = 2;
@@ -141,15 +151,14 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                 result.EndEdit();
                 previous = result;
             }
-            DrawChanged = true;
         }
 
         /// <summary>
         /// Rows are renumbered from 1 in their current order, two per start number as R then W.
         /// </summary>
-        private void DistributePairs()
+        internal static void DistributePairs(List<EditableIndividualResult> rows)
         {
-            var results = Results.OrderBy(x=>x.StartNumber).ThenBy(x=>x.Armband).ToList();
+            var results = rows.OrderBy(x=>x.StartNumber).ThenBy(x=>DrawPosition(x.Armband)).ToList();
             EditableIndividualResult previous = null;
             for (int i = 0; i < results.Count; i++)
             {
@@ -178,7 +187,6 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                 result.EndEdit();
                 previous = result;
             }
-            DrawChanged = true;
         }
 
         public DelegateCommand SaveCommand { get; }
@@ -200,11 +208,33 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
 
         public void SetDrawChanged() => DrawChanged = true;
 
+        private void TrackResult(EditableIndividualResult result)
+        {
+            // Removing before adding keeps one subscription even if a row is initialised twice.
+            result.PropertyChanged -= ResultOnPropertyChanged;
+            result.PropertyChanged += ResultOnPropertyChanged;
+        }
+
+        private void ResultOnPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            // Only validity changes affect the command states.
+            if (e.PropertyName != nameof(EditableIndividualResult.IsValid)) return;
+            SaveCommand.RaiseCanExecuteChanged();
+            PairsCommand.RaiseCanExecuteChanged();
+            QuartetsCommand.RaiseCanExecuteChanged();
+        }
+
         public void InitializeResult(EditableIndividualResult result)
         {
-            // The new row continues after the highest start number and armband present; with no
-            // rows at all it is left unchanged.
-            var lastResult = Results.OrderBy(x =>x.StartNumber).ThenBy(x=>x.Armband).LastOrDefault();
+            TrackResult(result);
+            InitializeResult(Results, result);
+        }
+
+        internal static void InitializeResult(List<EditableIndividualResult> rows, EditableIndividualResult result)
+        {
+            // The new row continues after the highest start number and draw position present; with
+            // no rows at all it is left unchanged.
+            var lastResult = rows.OrderBy(x =>x.StartNumber).ThenBy(x=>DrawPosition(x.Armband)).LastOrDefault();
             if (lastResult is null) return;
             // A last row with start number 0 has not been drawn yet, so numbering restarts at race
             // 1.
@@ -342,7 +372,13 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
         /// </summary>
         public string StartLane => DbEnum.GetDbValue((Lanes)((int)Armband % 2));
 
-        public bool IsValid { get; set; }
+        private bool _isValid;
+
+        public bool IsValid
+        {
+            get => _isValid;
+            set => SetProperty(ref _isValid, value);
+        }
 
         public string Country => EditableData.Skater?.Country?.Code ?? "";
 

@@ -10,6 +10,7 @@ using FenraTor.Infrastructure.Controls.MessageBox;
 using FenraTor.Infrastructure.Interfaces;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data.Entity;
 using System.Linq;
 using System.Resources;
@@ -60,6 +61,7 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
                     Competitor = Competitors.FirstOrDefault(c => c.CompetitorId == x.CompetitorId) ?? x.Competitor as TeamCompetitor
                 })).ToList();
             }
+            Results.ForEach(TrackResult);
             EditableResults = new ListCollectionView(Results);
             ArmbandChoices = new ListCollectionView(Enum.GetValues(typeof(Armbands)).Cast<Enum>().ToList());
             SaveCommand = new DelegateCommand(Save, () => Results.All(x => x.IsValid));
@@ -113,8 +115,23 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
             DrawChanged = false;
         }
 
+        private void TrackResult(EditableTeamResult result)
+        {
+            // Removing before adding keeps one subscription even if a row is initialised twice.
+            result.PropertyChanged -= ResultOnPropertyChanged;
+            result.PropertyChanged += ResultOnPropertyChanged;
+        }
+
+        private void ResultOnPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            // Only validity changes affect whether the draw may be saved.
+            if (e.PropertyName == nameof(EditableTeamResult.IsValid)) SaveCommand.RaiseCanExecuteChanged();
+        }
+
         public void InitializeResult(EditableTeamResult result)
         {
+            TrackResult(result);
+
             // The last row is the one with the highest start number, then highest armband value;
             // an empty list leaves the new row at its defaults.
             var last = Results.OrderBy(x => x.StartNumber).ThenBy(x => x.Armband).LastOrDefault();
@@ -274,6 +291,12 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
             }
         }
 
-        public bool IsValid { get; set; }
+        private bool _isValid;
+
+        public bool IsValid
+        {
+            get => _isValid;
+            set => SetProperty(ref _isValid, value);
+        }
     }
 }

@@ -39,6 +39,7 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
                 _dbContext.Dispose();
                 RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
             });
+            InitializeStagesCommand = new DelegateCommand(ExecuteInitializeStages);
         }
 
         public ICollectionView Stages { get; private set; }
@@ -126,6 +127,18 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
             RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
         }
 
+        private void ExecuteInitializeStages()
+        {
+            // The cup's own rule sets up the stages of its season's cups, this one included, and
+            // saves them; the list then shows this cup's stages as the rule left them.
+            _worldCup.GetRuleInstance().InitializeWorldCup(_dbContext, _worldCup.Season);
+            _stages.Clear();
+            foreach (var stage in _worldCup.Stages)
+            {
+                _stages.Add(new EditableWorldCupStage(stage));
+            }
+        }
+
         private void StagesOnAddingNew(object sender, AddingNewEventArgs e)
         {
             // The next number is the highest number plus one: with stages 1, 2 and 5 the new one
@@ -166,8 +179,22 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
         public void OnDialogOpened(IDialogParameters parameters)
         {
             Title = parameters.GetValue<string>("title");
-            var worldCupId = parameters.GetValue<int>("worldCupId");
+            LoadStages(parameters.GetValue<int>("worldCupId"));
 
+            // Views and handlers are set up only after the initial fill, so loading triggers none
+            // of the handlers. The view has bound both already, so they are announced.
+            Stages = CollectionViewSource.GetDefaultView(_stages);
+            CompetitionStages = CollectionViewSource.GetDefaultView(_competitions);
+            RaisePropertyChanged(nameof(Stages));
+            RaisePropertyChanged(nameof(CompetitionStages));
+
+            _stages.AddingNew += StagesOnAddingNew;
+            _competitions.AddingNew += CompetitionsOnAddingNew;
+            CompetitionStages.CollectionChanged += CompetitionStagesOnCollectionChanged;
+        }
+
+        internal void LoadStages(int worldCupId)
+        {
             _worldCup = _dbContext.Set<WorldCup>().First(x => x.WorldCupId == worldCupId);
 
             foreach (var stage in _dbContext.Set<WorldCupStage>()
@@ -176,15 +203,6 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
             {
                 _stages.Add(new EditableWorldCupStage(stage));
             }
-
-            // Views and handlers are set up only after the initial fill, so loading triggers none
-            // of the handlers.
-            Stages = CollectionViewSource.GetDefaultView(_stages);
-            CompetitionStages = CollectionViewSource.GetDefaultView(_competitions);
-
-            _stages.AddingNew += StagesOnAddingNew;
-            _competitions.AddingNew += CompetitionsOnAddingNew;
-            CompetitionStages.CollectionChanged += CompetitionStagesOnCollectionChanged;
         }
 
         public string Title
