@@ -23,6 +23,35 @@ public class DrawAndAssignmentTests
         Assert.Equal(new[] { 3, 4 }, forEmpty.Select(x => x.PersonId));
     }
 
+    [Theory]
+    [InlineData(4, "1R 1W 1B 1Y", "2R", "1R 1W 2R 2W", "3R")]
+    [InlineData(5, "1R 2R 2W 2B 2Y", "3R", "1R 2R 2W 3R 3W", "4R")]
+    [InlineData(6, "1R 1W 2R 2W 2B 2Y", "3R", "1R 1W 2R 2W 3R 3W", "4R")]
+    public void DrawsHandOutRedWhiteBlueYellowAndANewRowFollowsTheLast(int count, string quartets, string afterQuartets, string pairs, string afterPairs)
+    {
+        static string Show(IEnumerable<EditableIndividualResult> rows) => string.Join(" ", rows.Select(x => $"{x.StartNumber}{x.Armband.ToString()[0]}"));
+        static string NextRow(List<EditableIndividualResult> rows)
+        {
+            // As the grid does: the new row is in the list when it is initialized.
+            var row = new EditableIndividualResult(new IndividualResultData());
+            rows.Add(row);
+            IndividualDrawListViewModel.InitializeResult(rows, row);
+            return Show(new[] { row });
+        }
+        var rows = Enumerable.Range(0, count).Select(_ => new EditableIndividualResult(new IndividualResultData())).ToList();
+
+        IndividualDrawListViewModel.DistributeQuartets(rows);
+        Assert.Equal(quartets, Show(rows));
+        Assert.Equal(afterQuartets, NextRow(rows.ToList()));
+
+        IndividualDrawListViewModel.DistributePairs(rows);
+        Assert.Equal(pairs, Show(rows));
+        IndividualDrawListViewModel.DistributePairs(rows);
+        Assert.Equal(pairs, Show(rows));
+        Assert.Equal(afterPairs, NextRow(rows));
+        Assert.Equal(afterPairs.Replace('R', 'W'), NextRow(rows));
+    }
+
     [Fact]
     public void GeneratedAssignmentGivesEachStarterOneTransponderSetFromTheStartNumber()
     {

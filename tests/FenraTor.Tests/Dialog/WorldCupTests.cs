@@ -3,6 +3,7 @@ using FenraTor.DAL.Entities;
 using FenraTor.DAL.Support.WorldCupRules;
 using FenraTor.Dialog.Modules.WorldCupModule.ViewModels;
 using FenraTor.Tests.DAL;
+using FenraTor.Infrastructure.Interfaces;
 using Prism.Services.Dialogs;
 
 namespace FenraTor.Tests.Dialog;
@@ -42,5 +43,31 @@ public class WorldCupTests
         var standing = cup.IndividualStandings.OrderBy(x => x.Rank).ToList();
         Assert.Equal(new[] { 1, 2 }, standing.Select(x => x.SkaterId));
         Assert.Equal(new[] { 60, 54 }, standing.Select(x => x.TotalPoints));
+    }
+
+    [Fact]
+    public void StagesDialogShowsTheCupsStagesAndInitializesThemFromItsRule()
+    {
+        var season = new Season { SeasonId = 1, Name = "2026/2027", Start = new DateTime(2026, 7, 1), End = new DateTime(2027, 6, 30) };
+        var first = new Event { EventId = 1, SeasonId = 1, Season = season, Type = EventTypes.WorldCup };
+        var second = new Event { EventId = 2, SeasonId = 1, Season = season, Type = EventTypes.WorldCup };
+        Competition Race(int id, Event worldCupEvent) => new()
+        {
+            CompetitionId = id, EventId = worldCupEvent.EventId, Event = worldCupEvent, Category = Categories.Men, Division = Divisions.Division_A,
+            Distance = new Distance(Distance.ID_500), ScheduleTime = new DateTime(2026, 11, 7 * id, 12, 0, 0)
+        };
+        var (stored, added) = (Race(1, first), Race(2, second));
+        var cup = new WorldCup { WorldCupId = 1, SeasonId = 1, Season = season, Name = "500 m Men", Category = Categories.Men, Rule = typeof(WcIndividual202627).FullName };
+        var stage = new WorldCupStage { WorldCupStageId = 1, WorldCupId = 1, WorldCup = cup, Number = 1, Name = "Stage 1" };
+        stage.Competitions.Add(stored);
+        cup.Stages.Add(stage);
+        var context = new MemoryDbContext().With(season).With(first, second).With(stored, added).With(cup).With(stage);
+        var dialog = new WorldCupStagesViewModel(Fake.Of<IAppContext>(("GetDbContext", context)));
+
+        dialog.LoadStages(1);
+        Assert.Same(stage, dialog._stages.Single().Entity);
+
+        dialog.InitializeStagesCommand.Execute();
+        Assert.Equal(new[] { stored, added }, dialog._stages.Select(x => x.Entity.Competitions.Single()));
     }
 }
