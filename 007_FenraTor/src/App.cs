@@ -171,11 +171,11 @@ namespace FenraTor
             }
 
             var dbContextFactory = new DbContextFactory(CSInitializer.Load(AppContext.ConfigFilePath), _logging.LoggerFactory);
-            var dbContext = dbContextFactory.GetDbContext();
             containerRegistry.RegisterInstance<IDbContextFactory>(dbContextFactory);
-            containerRegistry.RegisterInstance(dbContext);
+            // A new context per resolve: each dialog saves, cancels and disposes only its own.
+            containerRegistry.Register<IDbContext>(() => dbContextFactory.GetDbContext());
 
-            var appContext = new FenraTorContext(dbContext, _logging.LoggerFactory);
+            var appContext = new FenraTorContext(dbContextFactory.GetDbContext(), _logging.LoggerFactory);
             containerRegistry.RegisterInstance<IFenraTorContext>(appContext);
             containerRegistry.RegisterInstance<ITimingAppContext>(appContext);
             containerRegistry.RegisterInstance<IAppContext>(appContext);
@@ -250,12 +250,6 @@ namespace FenraTor
 
                 return null;
             }
-
-            // All seasons are loaded into the resolved context before the shell is built, so the
-            // shell and its modules start with them already in memory.
-            Container.Resolve<IDbContext>()
-                .Set<Season>()
-                .Load();
 
             return Container.Resolve<Shell>();
         }

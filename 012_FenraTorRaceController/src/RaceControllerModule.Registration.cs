@@ -40,6 +40,7 @@ namespace FenraTor.RaceController
       _container.RegisterFactory<ICompetitionInformationProvider>(
         c => new CompetitionInformationProvider(c.Resolve<IAppContext>(), c.Resolve<ICompetitionInformationLoader>()),
         new ContainerControlledLifetimeManager());
+      containerRegistry.RegisterSingleton<ICompetitionInformationInvalidation, CompetitionInformationInvalidation>();
       _container.RegisterFactory<IResultCalculationService>(
         c => new ResultCalculationService(c.Resolve<IDbContextFactory>()), new ContainerControlledLifetimeManager());
       _container.RegisterFactory<IClockMeasurementEditService>(

@@ -25,12 +25,14 @@ namespace Prism.Ioc
         IContainerRegistry Register(Type from, Type to, string name);
         IContainerRegistry RegisterSingleton(Type from, Type to);
         IContainerRegistry RegisterInstance(Type type, object instance);
+        IContainerRegistry Register(Type type, Func<object> factoryMethod);
 
         IContainerRegistry Register<T>() => Register(typeof(T), typeof(T));
         IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom => Register(typeof(TFrom), typeof(TTo));
         IContainerRegistry RegisterSingleton<T>() => RegisterSingleton(typeof(T), typeof(T));
         IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom => RegisterSingleton(typeof(TFrom), typeof(TTo));
         IContainerRegistry RegisterInstance<T>(T instance) => RegisterInstance(typeof(T), instance);
+        IContainerRegistry Register<T>(Func<object> factoryMethod) => Register(typeof(T), factoryMethod);
     }
 
     public interface IContainerExtension : IContainerProvider, IContainerRegistry { }
@@ -121,6 +123,13 @@ namespace Prism.Unity
         public IContainerRegistry RegisterInstance(Type type, object instance)
         {
             Instance.RegisterInstance(type, null, instance, new ContainerControlledLifetimeManager());
+            return this;
+        }
+
+        /// <summary>Transient: the factory runs on every resolve.</summary>
+        public IContainerRegistry Register(Type type, Func<object> factoryMethod)
+        {
+            Instance.RegisterFactory(type, _ => factoryMethod());
             return this;
         }
     }

@@ -18,7 +18,7 @@ namespace FenraTor.Dialog.Abstract
 {
     /// <summary>
     /// Base view model for the edit dialogs. It loads or creates the entity, saves it through the
-    /// shared context, and closes the dialog with OK or Cancel.
+    /// dialog's own context, and closes the dialog with OK or Cancel.
     /// </summary>
     public abstract class EntityEditViewModel<TEntity> : DataErrorViewModel, IDialogAware, IEntityEditViewModel where TEntity : class, new()
     {
@@ -203,6 +203,8 @@ namespace FenraTor.Dialog.Abstract
             // The views bound the choice lists before they were made in LoadEntity; an empty name
             // refreshes every binding.
             RaisePropertyChanged(string.Empty);
+            // Save was evaluated before the entity was loaded.
+            Save.RaiseCanExecuteChanged();
         }
 
         public string Title { get => _title; set => SetProperty(ref _title, value); }

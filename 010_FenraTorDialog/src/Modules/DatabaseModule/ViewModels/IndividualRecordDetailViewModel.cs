@@ -180,7 +180,7 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
 			_laps = new BindingList<EditableIndividualRecordLap>();
 			_laps.AddingNew += LapsOnAddingNew;
 			_laps.ListChanged += LapsOnListChanged;
-			EditableLaps = new System.Windows.Data.ListCollectionView(_laps);
+			EditableLaps = System.Windows.Data.CollectionViewSource.GetDefaultView(_laps);
 			// Individual records are kept on individual distances only.
 			DistanceChoices = new System.Windows.Data.ListCollectionView(Distance.All().Where(x => x.DistanceType == DistanceType.IndividualDistance).ToList());
 			RecordTypeChoices = new System.Windows.Data.ListCollectionView(RecordTypeHelper.GetRecordTypes());

@@ -104,7 +104,7 @@ public class RecordListViewModel : ViewModel, IDialogAware
         using var dbContext = _appContext.GetDbContext();
         var individual = dbContext.Set<IndividualRecord>().Include(x => x.Skater).Include(x => x.Track)
             .Where(x => x.RecordTypeDbValue != _personalDbValue).ToList();
-        var team = dbContext.Set<TeamRecord>().Include(x => x.Track).Include(x => x.Country)
+        var team = dbContext.Set<TeamRecord>().Include(x => x.Track)
             .Where(x => x.RecordTypeDbValue != _personalDbValue).ToList();
         _records.Clear();
         _records.AddRange(individual.Select(ToItem));

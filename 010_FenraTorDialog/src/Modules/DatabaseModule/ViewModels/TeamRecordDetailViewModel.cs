@@ -187,7 +187,7 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
             // Any list change, including edits to a lap's passage time, reruns the lap time
             // calculation.
             _laps.ListChanged += (obj, args) => RecalculateLapTimes();
-            EditableLaps = new ListCollectionView(_laps);
+            EditableLaps = CollectionViewSource.GetDefaultView(_laps);
 
             // Distance and country are complex types, listed from their own catalogues; only the
             // tracks come from the database.

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using FenraTor.Dialog.Modules.DatabaseModule.ViewModels;
 
 namespace FenraTor.Dialog.Modules.DatabaseModule.Views
@@ -19,11 +21,12 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.Views
             AddControl<TextBox>(nameof(viewModel.TeamSponsor));
             
             // Existing skaters only, because the external person list needs a skater id that a new
-            // skater does not have yet.
-            if (!viewModel.IsNewEntity) // editablePersons does not (yet) work without skaterid
-            {
-                AddControl<ExternalPersonListView>(nameof(viewModel.EditableExternalPersonIds));
-            }
+            // skater does not have yet. The entity is loaded after this constructor, so the list is
+            // hidden through a binding to IsNewEntity.
+            var hiddenForNew = new DataTrigger { Binding = new Binding(nameof(viewModel.IsNewEntity)) { Source = viewModel }, Value = true };
+            hiddenForNew.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));
+            AddControl<ExternalPersonListView>(nameof(viewModel.EditableExternalPersonIds)).Style =
+                new Style(typeof(ExternalPersonListView)) { Triggers = { hiddenForNew } };
 
             FinalizeDialog("Save", "Cancel");
 

@@ -92,6 +92,7 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels {
             // Competitions are loaded without tracking because they are only shown as choices.
             System.Collections.Generic.List<Competition> competitionList = this._dbContext.Set<Competition>().Where<Competition>((x => (x.EventId == this._eventId))).AsNoTracking<Competition>().ToList<Competition>();
             this.Competitions = new System.Collections.ObjectModel.ObservableCollection<Competition>(competitionList);
+            this.RaisePropertyChanged("Competitions");
         }
 
         public string Title {

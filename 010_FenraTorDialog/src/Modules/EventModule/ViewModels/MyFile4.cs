@@ -69,7 +69,8 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels {
         }
 
         public string Name {
-            get => this.Entity.Name;
+            // The view evaluates Save before OnDialogOpened loads the entity.
+            get => this.Entity?.Name;
             set {
                 if ((this.Entity.Name == value)) {
                     return;

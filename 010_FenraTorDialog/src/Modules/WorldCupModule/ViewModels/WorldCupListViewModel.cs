@@ -190,7 +190,8 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
             {
                 if (dialogResult.Result == ButtonResult.OK)
                 {
-                    _worldCups.Add(dialogResult.Parameters.GetValue<WorldCup>("entity"));
+                    // The editor's entity belongs to its own context, so this context reads the row again.
+                    _worldCups.Add(_dbContext.Set<WorldCup>().Find(dialogResult.Parameters.GetValue<WorldCup>("entity").WorldCupId));
                 }
             });
         }
