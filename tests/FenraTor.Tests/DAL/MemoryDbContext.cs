@@ -29,7 +29,8 @@ internal sealed class MemoryDbContext : IDbContext
     public Task<int> SaveChangesAsync(CancellationToken cancellationToken) => Task.FromResult(0);
     public void ReloadNavigationProperty<TEntity, TElement>(TEntity entity,
         Expression<Func<TEntity, ICollection<TElement>>> navigationProperty) where TEntity : class where TElement : class { }
-    public void Dispose() { }
+    public bool Disposed { get; private set; }
+    public void Dispose() => Disposed = true;
 
     private sealed class MemorySet<T> : DbSet<T>, IQueryable<T> where T : class
     {
@@ -37,6 +38,9 @@ internal sealed class MemoryDbContext : IDbContext
         private readonly IQueryable<T> _query;
         public MemorySet() => _query = _items.AsQueryable();
         public override T Add(T entity) { _items.Add(entity); return entity; }
+        /// <summary>By the property named after the type plus "Id", as the edit dialogs' keys are.</summary>
+        public override T Find(params object[] keyValues) =>
+            _items.FirstOrDefault(x => Equals(typeof(T).GetProperty(typeof(T).Name + "Id")?.GetValue(x), keyValues?.FirstOrDefault()));
         public override T Remove(T entity) { _items.Remove(entity); return entity; }
         public override IEnumerable<T> RemoveRange(IEnumerable<T> entities)
         {

@@ -11,6 +11,7 @@ using Prism.Events;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using FenraTor.DAL;
+using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.Dialog.Modules.DatabaseModule.Support;
 using FenraTor.Infrastructure;
@@ -104,12 +105,15 @@ public class RecordListViewModel : ViewModel, IDialogAware
         using var dbContext = _appContext.GetDbContext();
         var individual = dbContext.Set<IndividualRecord>().Include(x => x.Skater).Include(x => x.Track)
             .Where(x => x.RecordTypeDbValue != _personalDbValue).ToList();
-        var team = dbContext.Set<TeamRecord>().Include(x => x.Track)
+        var team = TeamRecords(dbContext)
             .Where(x => x.RecordTypeDbValue != _personalDbValue).ToList();
         _records.Clear();
         _records.AddRange(individual.Select(ToItem));
         _records.AddRange(team.Select(ToItem));
     }
+
+    /// <summary>Country is a complex type, read with the record's own row, so only Track is included.</summary>
+    internal static IQueryable<TeamRecord> TeamRecords(IDbContext dbContext) => dbContext.Set<TeamRecord>().Include(x => x.Track);
 
     internal RecordListItem ToItem(Record record)
     {
