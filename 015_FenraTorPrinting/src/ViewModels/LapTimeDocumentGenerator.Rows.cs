@@ -1,5 +1,6 @@
 // Gap filled from the callers: the rows part of LapTimeDocumentGenerator. Results of one pair (start number) and
-// quartet (armband / 2) share a row; an even armband is the inner lane (individual) or finish side (team).
+// quartet (armband / 2) share a row; an even armband is the inner lane (individual) or finish side (team). A
+// mass-start skater has a row of their own on the inner side.
 using System.Globalization;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure.Extensions;
@@ -9,14 +10,19 @@ namespace FenraTor.Printing.ViewModels;
 public sealed partial class LapTimeDocumentGenerator
 {
     private List<IndividualResultRow> GetIndividualResults(IOrderedQueryable<Result> queryable, Competition competition) =>
-        GetRows<IndividualResultRow>(queryable.Cast<IndividualResult>().ToList().Select(x => ((Result)x, x.ArmbandDbValue)), competition,
-            (row, result, inner) =>
-            {
-                var skater = ((IndividualCompetitor)result.Competitor).Skater;
-                if (inner) (row.InnerFirstName, row.InnerLastName, row.InnerClub) = (skater.FirstName, skater.LastName, skater.Club);
-                else (row.OuterFirstName, row.OuterLastName, row.OuterClub) = (skater.FirstName, skater.LastName, skater.Club);
-                return skater.Country?.Code;
-            });
+        GetRows<IndividualResultRow>(queryable.Cast<IndividualResult>().ToList().Select(x => ((Result)x, x.ArmbandDbValue)), competition, FillSkater);
+
+    /// <summary>One row per skater, on the inner side: each result gets a quartet of its own.</summary>
+    private List<IndividualResultRow> GetMassStartResults(IOrderedQueryable<Result> queryable, Competition competition) =>
+        GetRows<IndividualResultRow>(queryable.Cast<MassStartResult>().ToList().Select((x, i) => ((Result)x, i * 2)), competition, FillSkater);
+
+    private static string FillSkater(IndividualResultRow row, Result result, bool inner)
+    {
+        var skater = ((IndividualCompetitor)result.Competitor).Skater;
+        if (inner) (row.InnerFirstName, row.InnerLastName, row.InnerClub) = (skater.FirstName, skater.LastName, skater.Club);
+        else (row.OuterFirstName, row.OuterLastName, row.OuterClub) = (skater.FirstName, skater.LastName, skater.Club);
+        return skater.Country?.Code;
+    }
 
     private List<TeamResultRow> GetTeamResults(IOrderedQueryable<Result> queryable, Competition competition) =>
         GetRows<TeamResultRow>(queryable.Cast<TeamResult>().ToList().Select(x => ((Result)x, x.ArmbandDbValue)), competition,

@@ -157,7 +157,10 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
                 context.Set<IndividualCompetitor>().Include(x => x.Skater).Where(x=> competitorIds.Contains(x.CompetitorId)).Load();
                 return individualResultQueryable;
             case DistanceType.MassStart:
-                throw new NotImplementedException();
+                var massStartResultQueryable = context.Set<MassStartResult>().Include(x=>x.Laps).Where(x => x.CompetitionId == SelectedCompetition.CompetitionId);
+                var massStartCompetitorIds = massStartResultQueryable.Select(x => x.CompetitorId);
+                context.Set<IndividualCompetitor>().Include(x => x.Skater).Where(x=> massStartCompetitorIds.Contains(x.CompetitorId)).Load();
+                return massStartResultQueryable;
             case DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay:
                 var teamResultQueryable = context.Set<TeamResult>().Include(x=>x.Laps).Where(x => x.CompetitionId == SelectedCompetitionId);
                 var teamIds = teamResultQueryable.Select(x => x.CompetitorId);
@@ -186,7 +189,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
                 // Start number orders the pairs; armband orders the two lanes within a pair.
                 return queryable.Cast<IndividualResult>().OrderBy(x => x.StartNumber).ThenBy(x => x.ArmbandDbValue);
             case DistanceType.MassStart:
-                throw new NotImplementedException();
+                return queryable.Cast<MassStartResult>().OrderBy(x => x.StartNumber).ThenBy(x => x.CapNumber);
             case DistanceType.TeamPursuit or DistanceType.TeamSprint or DistanceType.TeamRelay:
                 return queryable.Cast<TeamResult>().OrderBy(x => x.StartNumber).ThenBy(x => x.ArmbandDbValue);
         }
@@ -208,7 +211,6 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
             InnerLane = ResourceManager.GetString("Print_Innerlane"),
             OuterLane = ResourceManager.GetString("Print_Outerlane")
         };
-        // Stays null for mass start, so the "Starters" range gets no rows.
         object resultRowObject = null;
         switch (SelectedCompetition.Distance.DistanceType)
         {
@@ -219,6 +221,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
                 resultRowObject = GetTeamResults(queryable, competitionData);
                 break;
             case DistanceType.MassStart:
+                resultRowObject = GetMassStartResults(queryable, competitionData);
                 break;
             default:
                 throw new ArgumentOutOfRangeException();

@@ -171,11 +171,29 @@ namespace FenraTor.Printing.Resources.I18N {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to **armbands** blue girl.
+        /// </summary>
+        public static string Print_Armband_BlueGirl {
+            get {
+                return ResourceManager.GetString("Print_Armband_BlueGirl", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to **armbands** green.
         /// </summary>
         public static string Print_Armband_Green {
             get {
                 return ResourceManager.GetString("Print_Armband_Green", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to **armbands** none.
+        /// </summary>
+        public static string Print_Armband_None {
+            get {
+                return ResourceManager.GetString("Print_Armband_None", resourceCulture);
             }
         }
         
@@ -194,6 +212,15 @@ namespace FenraTor.Printing.Resources.I18N {
         public static string Print_Armband_Red {
             get {
                 return ResourceManager.GetString("Print_Armband_Red", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to **armbands** red boy.
+        /// </summary>
+        public static string Print_Armband_RedBoy {
+            get {
+                return ResourceManager.GetString("Print_Armband_RedBoy", resourceCulture);
             }
         }
         
