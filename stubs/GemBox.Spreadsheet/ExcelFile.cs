@@ -3,10 +3,12 @@
 // ClosedXML. Indexes are 0-based as the callers use them. .xlsx/.xlsm load and save through ClosedXML;
 // .csv loads every field as text into one sheet and saves the active sheet's formatted values (plain
 // RFC 4180 quoting; the separator of a loaded file is the one of , ; or tab its first line uses most).
-// Old binary .xls is not read (NotSupportedException). SetLicense does nothing: no licence check here.
+// Old binary .xls loads through ExcelDataReader (its sheets' values, no formatting) into the same workbook.
+// SetLicense does nothing: no licence check here.
 using System.Globalization;
 using System.Text;
 using ClosedXML.Excel;
+using ExcelDataReader;
 
 namespace GemBox.Spreadsheet
 {
@@ -33,7 +35,7 @@ namespace GemBox.Spreadsheet
         {
             var extension = Path.GetExtension(path).ToLowerInvariant();
             if (extension == ".csv") return LoadCsv(path);
-            if (extension == ".xls") throw new NotSupportedException("Binary .xls workbooks are not supported; save the file as .xlsx.");
+            if (extension == ".xls") return LoadXls(path);
             return new ExcelFile(new XLWorkbook(path));
         }
 
@@ -41,6 +43,24 @@ namespace GemBox.Spreadsheet
         {
             if (Path.GetExtension(path).Equals(".csv", StringComparison.OrdinalIgnoreCase)) SaveCsv(path);
             else Book.SaveAs(path);
+        }
+
+        private static ExcelFile LoadXls(string path)
+        {
+            // ExcelDataReader decodes the workbook's code page through this provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            using var stream = File.OpenRead(path);
+            using var reader = ExcelReaderFactory.CreateBinaryReader(stream);
+            var file = new ExcelFile();
+            do
+            {
+                var sheet = file.Book.AddWorksheet(reader.Name);
+                for (var row = 1; reader.Read(); row++)
+                    for (var column = 0; column < reader.FieldCount; column++)
+                        if (reader.GetValue(column) is { } value) sheet.Cell(row, column + 1).Value = XLCellValue.FromObject(value);
+            } while (reader.NextResult());
+
+            return file;
         }
 
         private static ExcelFile LoadCsv(string path)

@@ -25,15 +25,20 @@ public class SkaterImportTests
             for (var c = 0; c < rows[r].Length; c++) sheet.Cells[r + 1, c].Value = rows[r][c];
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
         file.Save(path);
+        try
+        {
+            return Read(path);
+        }
+        finally { File.Delete(path); }
+    }
 
+    /// <summary>Reads a workbook through the import menu and opens the skater import on it.</summary>
+    private (ImportSkatersViewModel, DataTable) Read(string path)
+    {
         var context = Fake.Of<IFenraTorContext>(("GetDbContext", _db));
         var dialogs = Fake.Of<IDialogService>();
         var table = ImportSkatersViewModel.GetDataTable();
-        try
-        {
-            Assert.True(new ImportMenuViewModel(context, dialogs, Fake.Of<ITransponderTransferService>()).ReadFile(table, path));
-        }
-        finally { File.Delete(path); }
+        Assert.True(new ImportMenuViewModel(context, dialogs, Fake.Of<ITransponderTransferService>()).ReadFile(table, path));
 
         var viewModel = new ImportSkatersViewModel(context, dialogs);
         viewModel.OnDialogOpened(new DialogParameters { { "dataTable", table } });
@@ -51,6 +56,19 @@ public class SkaterImportTests
         Assert.Equal(("Anna", "de Vries", Genders.Female, "NED", "NED_GR", "GR"),
             (skater.FirstName, skater.LastName, skater.Gender, skater.Country.Code, skater.Region.Identifier, skater.Region.Code));
         Assert.Equal((new DateTime(2005, 3, 15), "JA", "SSNED21503200501", null), (skater.BirthDate, skater.AgeCategoryCode, skater.ISUID, skater.TeamSponsor));
+    }
+
+    [Fact]
+    public void OldXlsWorkbook_BecomesSkater()
+    {
+        // skaters.xls: a BIFF8 workbook written by xlwt 1.3.0 with the header and one skater row.
+        var (viewModel, _) = Read(Path.Combine(AppContext.BaseDirectory, "ImportExport", "skaters.xls"));
+
+        viewModel.AcceptCommand.Execute();
+
+        var skater = Assert.Single(_db.Set<Skater>());
+        Assert.Equal(("Anna", "de Vries", Genders.Female, "NED", "GR", new DateTime(2005, 3, 15), "Groningen"),
+            (skater.FirstName, skater.LastName, skater.Gender, skater.Country.Code, skater.Region.Code, skater.BirthDate, skater.City));
     }
 
     [Fact]
