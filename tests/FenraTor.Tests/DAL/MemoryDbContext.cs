@@ -37,6 +37,9 @@ internal sealed class MemoryDbContext : IDbContext
         private readonly IQueryable<T> _query;
         public MemorySet() => _query = _items.AsQueryable();
         public override T Add(T entity) { _items.Add(entity); return entity; }
+        /// <summary>By the key named after the type (Event: EventId).</summary>
+        public override T Find(params object[] keyValues) =>
+            _items.FirstOrDefault(x => Equals(typeof(T).GetProperty(typeof(T).Name + "Id")?.GetValue(x), keyValues[0]));
         public override T Remove(T entity) { _items.Remove(entity); return entity; }
         public override IEnumerable<T> RemoveRange(IEnumerable<T> entities)
         {

@@ -1,5 +1,6 @@
 using System.Reflection;
 using DocumentFormat.OpenXml.Packaging;
+using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Printing;
@@ -76,6 +77,53 @@ public class PrintingTests
         Assert.Equal(fileName, new DrawDocumentGenerator(Context(), new PrintContext { CompetitionId = 7, PrintVersion = version }).FileName);
         Assert.Equal(fileName.Replace("Draw", "Transponders"),
             new DrawTransponderDocumentGenerator(Context(), new PrintContext { CompetitionId = 7, PrintVersion = version }).FileName);
+    }
+
+    [Fact]
+    public void MassStartLapTimes_OneRowPerSkaterWithItsLaps()
+    {
+        var country = new Country("NED");
+        var skateEvent = new Event { EventId = 1, Name = "Test Cup", Track = new Track { Name = "Thialf", Place = "Heerenveen", Country = country } };
+        var competition = new Competition
+        {
+            CompetitionId = 8, EventId = 1, Event = skateEvent, ScheduleNumber = 4, Name = "Mass start Men", Distance = new Distance(Distance.MS_3LAPS)
+        };
+        var db = new MemoryDbContext().With(skateEvent).With(competition);
+        foreach (var (start, first, last, laps) in new[] { (1, "Jan", "Smit", new[] { 40.1m, 30.2m }), (2, "Piet", "Bos", new[] { 40.3m, 30.0m, 29.5m }) })
+        {
+            var competitor = new IndividualCompetitor
+            {
+                CompetitorId = start, CNR = 10 + start, EventId = 1, SkaterId = start,
+                Skater = new Skater { PersonId = start, FirstName = first, LastName = last, Country = country }
+            };
+            var result = new MassStartResult
+            {
+                ResultId = start, CompetitionId = 8, Competition = competition, CompetitorId = start, Competitor = competitor, StartNumber = start, CapNumber = start,
+                Status = ResultStatus.Finished, Time = laps.Sum(), Rank = 3 - start
+            };
+            for (var lap = 0; lap < laps.Length; lap++)
+                result.Laps.Add(new Lap { Number = lap + 1, Time = laps[lap], PassageTime = laps.Take(lap + 1).Sum(), Result = result });
+            db.With(competitor).With(result);
+        }
+
+        var folder = Directory.CreateTempSubdirectory("fenrator-print").FullName;
+        var context = Fake.Of<IFenraTorContext>(("SelectedEvent", skateEvent), ("GetDbContext", db), ("EventFolder", folder),
+            ("AppDataFolder", folder), ("LapTimePrecision", 2));
+        using var stream = new MemoryStream();
+        new LapTimeDocumentGenerator(context, new PrintContext { CompetitionId = 8 }).GenerateDocument().Save(stream, new DocxSaveOptions());
+
+        using var docx = WordprocessingDocument.Open(stream, false);
+        // Per skater: the skater's row, then a table of its laps (number, distance, passage, lap time, rank).
+        var tables = docx.MainDocumentPart!.Document.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Table>()
+            .Select(x => x.Elements<DocumentFormat.OpenXml.Wordprocessing.TableRow>().Select(r => r.Elements<DocumentFormat.OpenXml.Wordprocessing.TableCell>().Select(c => c.InnerText).ToArray()).ToArray())
+            .ToList();
+        Assert.Equal(4, tables.Count);
+        Assert.Equal(["1", "11 Jan Smit (NED) "], Assert.Single(tables[0]));
+        Assert.Equal(["2", "12 Piet Bos (NED) "], Assert.Single(tables[2]));
+        Assert.Equal([["1", "40.10", "40.10", "1"], ["2", "1:10.30", "30.20", "2"], ["Finish", "1:10.30", "", "2"]],
+            tables[1].Select(x => new[] { x[0], x[2], x[3], x[4] }));
+        Assert.Equal([["1", "40.30", "40.30", "2"], ["2", "1:10.30", "30.00", "1"], ["3", "1:39.80", "29.50", "1"], ["Finish", "1:39.80", "", "1"]],
+            tables[3].Select(x => new[] { x[0], x[2], x[3], x[4] }));
     }
 
     private static CompetitionEliminationConfiguration Elimination(int finalists, params int[] rounds) => new()
