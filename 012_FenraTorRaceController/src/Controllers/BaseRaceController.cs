@@ -210,6 +210,10 @@ namespace FenraTor.RaceController.Controllers
 
     private void AppContextOnPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
+      // A controller disposed earlier in this same notification must not subscribe again.
+      if (IsDisposed) {
+        return;
+      }
       switch (e.PropertyName) {
         case nameof(AppContext.TimingDevice):
           SubscribeClockEvents(AppContext.TimingDevice);

@@ -201,8 +201,10 @@ namespace FenraTor.RaceController.Controllers
         {
             RaceLap lap = null;
             // A pulse is matched to a racing race by competitor id, so an unknown competitor or a
-            // read before the start (warm-up) leaves race null and no lap is processed.
-            var race = Races.FirstOrDefault(x => x.CompetitorId == pulse.CompetitorId && x.State == RaceStates.Racing);
+            // read before the start (warm-up) leaves race null and no lap is processed. A photo
+            // finish gives no start pulse, so its passing reaches the competitor's race in any state.
+            var photoFinish = AppContext.TimingDevice.DeviceType == TimingDeviceType.PhotoFinish;
+            var race = Races.FirstOrDefault(x => x.CompetitorId == pulse.CompetitorId && (photoFinish || x.State == RaceStates.Racing));
 
             var ignoreStartTime = AppContext.TimingDevice.IsRunTime;
 

@@ -35,6 +35,7 @@ public sealed class FakeTransponderClock : ITransponderClock
     public void Dispose() { }
     public void Pass(TransponderLoop loop, string code, decimal time) => Passing?.Invoke(this, new TransponderPassageEventArgs(loop, code, time, code));
     public void Start(decimal time) => StartPulse?.Invoke(this, new PulseEventArgs(time, "start"));
+    public bool HasHandlers => Passing != null || StartPulse != null;
 }
 
 internal static class RaceFactory
@@ -50,13 +51,13 @@ internal static class RaceFactory
 /// <summary>A pair controller on the given device (its own router built from it) with one race, storing nothing.</summary>
 internal sealed class PairController : PairRaceController
 {
-    public PairController(ITimingDevice device, IRace race) : this(Fake.Of<IFenraTorContext>(("TimingDevice", device)), race) { }
+    public PairController(ITimingDevice device, params IRace[] races) : this(Fake.Of<IFenraTorContext>(("TimingDevice", device)), races) { }
 
-    private PairController(IFenraTorContext context, IRace race)
+    public PairController(IFenraTorContext context, params IRace[] races)
         : base(context, new ClockLapStore(context), new LogTimingEventService(context), Fake.Of<ISoundEffectService>(), new RaceSessionOperationBoundary())
     {
-        Competition = new Competition { Distance = race.Distance };
-        Races.Add(race);
+        Competition = new Competition { Distance = races[0].Distance };
+        foreach (var race in races) Races.Add(race);
     }
 
     public Task Feed(RawPulse pulse) => ProcessPulseAsync(pulse);

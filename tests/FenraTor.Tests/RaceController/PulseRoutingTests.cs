@@ -1,9 +1,11 @@
 using System.ComponentModel;
 using System.Reactive.Concurrency;
 using FenraTor.DAL.Entities;
+using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Port.Abstract;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish;
 using FenraTor.Port.Concrete.Protocols.Transponder;
+using FenraTor.RaceController.Controllers;
 using FenraTor.RaceController.Interfaces;
 using FenraTor.RaceController.Models;
 using FenraTor.RaceController.PulseRouters;
@@ -89,14 +91,33 @@ public class PulseRoutingTests
     public void A_photo_finish_time_is_the_final_lap_of_the_race()
     {
         var camera = Fake.Of<IPhotoFinishClock>(("DeviceType", TimingDeviceType.PhotoFinish));
-        var race = new IndividualRace(RaceFactory.Result(Distance.ID_500, 70, 7, 3), 2);
-        using var controller = new PairController(camera, race);
-        race.ProcessStartPulse(new RawPulse { Type = PulseTypes.Start, RawTime = 100m });
+        var first = new IndividualRace(RaceFactory.Result(Distance.ID_500, 70, 7, 3), 2);
+        var second = new IndividualRace(RaceFactory.Result(Distance.ID_500, 71, 8, 4), 2);
+        using var controller = new PairController(camera, first, second);
 
-        ((Fake)(object)camera).Raise("Passing", new PhotoFinishPassageEventArgs(70, 138.214m, "70 138.214"));
+        ((Fake)(object)camera).Raise("Passing", new PhotoFinishPassageEventArgs(70, 38.214m, "70 38.214"));
+        ((Fake)(object)camera).Raise("Passing", new PhotoFinishPassageEventArgs(71, 38.900m, "71 38.900"));
 
-        Assert.Equal(RaceStates.Finished, race.State);
-        Assert.Equal(38.214m, race.Time);
+        Assert.Equal((RaceStates.Finished, 38.214m), (first.State, first.Time));
+        Assert.Equal((RaceStates.Finished, 38.900m), (second.State, second.Time));
+    }
+
+    [Fact]
+    public void A_controller_disposed_during_a_clock_change_leaves_the_new_clock_alone()
+    {
+        var clockA = new FakeTransponderClock();
+        var clockB = new FakeTransponderClock();
+        var context = Fake.Of<IFenraTorContext>(("TimingDevice", clockA));
+        PairRaceController controller = null;
+        // The race view manager subscribes first and closes the session on the same notification.
+        context.PropertyChanged += (_, _) => controller.Dispose();
+        controller = new PairController(context, new IndividualRace(RaceFactory.Result(Distance.ID_500, 70), 2));
+        Assert.True(clockA.HasHandlers);
+
+        context.TimingDevice = clockB;
+
+        Assert.False(clockA.HasHandlers);
+        Assert.False(clockB.HasHandlers);
     }
 
     [Fact]
