@@ -85,7 +85,7 @@ public class MassStartResult : Result
                 }
                 else
 
-                    if (uLap == previousLap && u.SprintPoints < previous.SprintPoints)
+                    if (uLap == previousLap && System.Nullable.Compare(u.SprintPoints, previous.SprintPoints) < 0)
                 {
                     // Less sprint points ranks later
                     rank = i + 1;
