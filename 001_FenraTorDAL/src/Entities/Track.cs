@@ -31,8 +31,8 @@ namespace FenraTor.DAL.Entities
 
         public override string ToString()
         {
-            // Dereferences Country, so a track whose Country is not loaded or not set throws here.
-            return Name + " (" + Country.Code + ")";
+            // A track whose Country is not set yet (e.g. a new one) shows its name alone.
+            return Country == null ? Name : Name + " (" + Country.Code + ")";
         }
     }
 }
