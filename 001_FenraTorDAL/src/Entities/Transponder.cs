@@ -55,9 +55,8 @@ namespace FenraTor.DAL.Entities
 
         public bool Equals(Transponder x, Transponder y)
         {
-            // Two transponders count as equal when Code plus TransponderId hash alike, so distinct
-            // pairs can collide.
-            return x.GetHashCode() == y.GetHashCode();
+            // Two transponders count as equal when both Code and TransponderId match.
+            return x.Code == y.Code && x.TransponderId == y.TransponderId;
         }
 
         public int GetHashCode(Transponder transponder)
