@@ -31,7 +31,7 @@ namespace FenraTor.DAL.Migrations
                         Millisecond = c.Int(nullable: false),
                         Distance = c.Int(nullable: false),
                         Start = c.DateTime(nullable: false),
-                        End = c.DateTime(nullable: false, storeType: "date"),
+                        End = c.DateTime(nullable: false),
                         Impulse_ImpulseId = c.Int(),
                         Pulse_PulseId = c.Int(),
                     })
