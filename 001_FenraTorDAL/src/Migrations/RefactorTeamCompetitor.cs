@@ -18,9 +18,15 @@ namespace FenraTor.DAL.Migrations
             AddColumn("dbo.Competitor", "Name", c => c.String(maxLength: 64));
             AddColumn("dbo.Competitor", "Category", c => c.String(maxLength: 1, fixedLength: true));
             AddColumn("dbo.Competitor", "Country", c => c.String(maxLength: 3, fixedLength: true, unicode: false));
+            Sql(@"UPDATE c SET c.[Name] = t.[Name], c.[Category] = t.[Category], c.[Country] = t.[Country]
+					FROM [dbo].[Competitor] c
+					INNER JOIN [dbo].[Team] t ON c.[TeamId] = t.[TeamId]");
             AddColumn("dbo.Record", "Name", c => c.String());
             AddColumn("dbo.Record", "CategoryDbValue", c => c.String());
             AddColumn("dbo.Record", "Country", c => c.String());
+            Sql(@"UPDATE r SET r.[Name] = t.[Name], r.[CategoryDbValue] = t.[Category], r.[Country] = t.[Country]
+					FROM [dbo].[Record] r
+					INNER JOIN [dbo].[Team] t ON r.[TeamId] = t.[TeamId]");
             // This column is non-nullable, so existing Record rows must receive a value when it is
             // added.
             AddColumn("dbo.Record", "Category", c => c.Int(nullable: false));
