@@ -143,7 +143,7 @@ namespace FenraTor.DAL
         public void ReloadNavigationProperty<TEntity, TElement>(TEntity entity, Expression<Func<TEntity, ICollection<TElement>>> navigationProperty)
             where TEntity : class where TElement : class
         {
-            Entry(entity).Collection(navigationProperty).Query();
+            Entry(entity).Collection(navigationProperty).Load();
         }
 
         protected override DbEntityValidationResult ValidateEntity(DbEntityEntry entityEntry, IDictionary<object, object> items)
