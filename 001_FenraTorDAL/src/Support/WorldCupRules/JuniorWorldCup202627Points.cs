@@ -119,7 +119,7 @@ internal static class JuniorWorldCup202627Points
         var highest = result.Laps.OrderByDescending(x => x.Number).FirstOrDefault();
         // Non-finishers sort by more laps, then earlier passage time. Rank breaks ties only when
         // no lap is recorded.
-        return (sprintPointsRank, -1, -(highest?.Number ?? 0), highest?.PassageTime ?? -1, highest is null ? result.Rank ?? 0 : 0);
+        return (sprintPointsRank, decimal.MaxValue, -(highest?.Number ?? 0), highest?.PassageTime ?? -1, highest is null ? result.Rank ?? 0 : 0);
     }
 
     internal static int SkaterId(Result result) => ((IndividualCompetitor)result.Competitor).SkaterId;
