@@ -92,7 +92,7 @@ namespace FenraTor.DAL.Support.WorldCupRules
                         }
                         break;
                     case Divisions.Division_B:
-                        table = table == TableA1 ? TableB1 : TableB2;
+                        table = table == TableA1 || table == TableB1 ? TableB1 : TableB2;
                         break;
                     default:
                         throw new ArgumentOutOfRangeException();
