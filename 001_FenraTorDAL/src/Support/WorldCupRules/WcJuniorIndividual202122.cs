@@ -211,9 +211,9 @@ namespace FenraTor.DAL.Support.WorldCupRules
 
                         if (wc.Stages.Any())
                         {
-                            // The last stage in the collection is marked final. Stages that were
-                            // final before are not reset here, so if new stages are added later,
-                            // an earlier stage may remain marked final.
+                            // The last stage in the collection is marked final. Every stage is
+                            // reset first, so only the last stage stays marked final.
+                            foreach (var s in wc.Stages) s.IsFinal = false;
                             wc.Stages.Last().IsFinal = true;
                         }
 
