@@ -74,9 +74,8 @@ namespace FenraTor.DAL.Support.WorldCupRules
                 .ThenBy(x => x.Status)
                 .ThenByDescending(x => x.SprintPoints)
                 .ThenBy(x => x.Time).ToList();
-            // Skaters share a rank only when distance, status, sprint points and time all match;
-            // laps are not compared here.
-            rankingList = rankingList.RankItems((x, y) => x.DistanceNumber != y.DistanceNumber || x.Status != y.Status || x.SprintPoints != y.SprintPoints || x.Time != y.Time, x => x.Rank).ToList();
+            // Skaters share a rank only when distance, laps, status, sprint points and time all match.
+            rankingList = rankingList.RankItems((x, y) => x.DistanceNumber != y.DistanceNumber || x.LastLap != y.LastLap || x.Status != y.Status || x.SprintPoints != y.SprintPoints || x.Time != y.Time, x => x.Rank).ToList();
             // On distance 2, skaters whose status is neither finished nor did-not-finish get no
             // rank and so score zero points.
             rankingList.Where(x => x.Status != ResultStatus.DidNotFinish
