@@ -224,8 +224,8 @@ namespace FenraTor.DAL.Support.WorldCupRules
                 return;
             }
 
-            // Max throws on an empty table, which the default PrizeMoneyTable is.
-            foreach (var standing in standings.Where(x => x.Rank <= PrizeMoneyTable.Keys.Max()))
+            // An empty table, which the default PrizeMoneyTable is, selects no standings.
+            foreach (var standing in standings.Where(x => x.Rank <= PrizeMoneyTable.Keys.DefaultIfEmpty().Max()))
             {
                 standing.PrizeMoney = PrizeMoneyTable.ContainsKey(standing.Rank ?? 0)
                     ? PrizeMoneyTable[standing.Rank ?? 0]
