@@ -305,7 +305,7 @@ namespace FenraTor.DAL.Utilities
 
         /// <summary>
         /// Uses the record of the chosen type for this distance whose skater gender matches the
-        /// competition category, taking the one with the earliest Date.
+        /// competition category, taking the one with the latest Date.
         /// </summary>
         private void SetIndividualRecordTimes()
         {
@@ -317,7 +317,7 @@ namespace FenraTor.DAL.Utilities
                         record.RecordTypeDbValue == recordType
                         && record.Distance.DistanceId == _competition.Distance.DistanceId
                         && record.Skater.GenderDbValue == _competition.CategoryDbValue)
-                    .OrderBy(record => record.Date).FirstOrDefault();
+                    .OrderByDescending(record => record.Date).FirstOrDefault();
                 // No matching record leaves the record table empty, so every record gap stays
                 // null.
                 if (record == null) return;
