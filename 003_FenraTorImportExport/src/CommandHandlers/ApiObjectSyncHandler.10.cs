@@ -279,6 +279,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                             var factor = index == 0 ? 1 : lap.Splits[index - 1] / split;
                             var splitResult = lapResults.FirstOrDefault(
                                 item => item.Result.Id == result.Id
+                                    && item.Lap == lap.Number
                                     && item.Split == index + 1) ?? new LapResult();
                             splitResult.Result = result;
                             splitResult.Lap = lap.Number;
