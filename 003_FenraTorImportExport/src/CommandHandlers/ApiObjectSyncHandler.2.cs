@@ -252,11 +252,12 @@ namespace FenraTor.ImportExport.CommandHandlers
                     context.Set<TeamCompetitor>().Add(dbCompetitor);
                 }
 
-                // If this skater already appears as a team member of any competition, not only the
-                // current one, the entry is skipped. That also skips creating its result and team
+                // If this skater already appears as a team member of the current competition, the
+                // entry is skipped. That also skips creating its result and team
                 // membership. The competitor added above is still saved.
                 if (context.Set<Competition>().Any(
-                        x => x.TeamMembers.Any(m => m.TeamCompetitor.Skater.ApiId == apiStartListEntry.Skater.Id)))
+                        x => x.CompetitionId == competition.CompetitionId &&
+                             x.TeamMembers.Any(m => m.TeamCompetitor.Skater.ApiId == apiStartListEntry.Skater.Id)))
                     continue;
 
                 var dbResult = await context.Set<TeamResult>().FirstOrDefaultAsync(x =>
@@ -330,32 +331,39 @@ namespace FenraTor.ImportExport.CommandHandlers
                 else
                 {
                     // A new result gets no lap summaries in this pass. They are added on a later
-                    // call, once the result exists. The competitor is looked up by ISU card and
-                    // may be null if none is stored.
+                    // call, once the result exists. The competitor is looked up by ISU card, and
+                    // no result is added if none is stored.
+                    var competitor = context.Set<IndividualCompetitor>().FirstOrDefault(x =>
+                        x.ISUCard == apiIndividualResult.IsuCard);
+                    if (competitor is null) continue;
                     competition.Results.Add(new CompetitorResult
                     {
                         Competition = competition,
                         CompetitorType = CompetitorTypes.Invidual,
                         Rank = apiIndividualResult.Rank,
-                        Competitor = context.Set<IndividualCompetitor>().FirstOrDefault(x =>
-                            x.ISUCard == apiIndividualResult.IsuCard)
+                        Competitor = competitor
                     });
                 }
 
-                // Both clock updates run once for every result in the command, and each sends the
-                // full result arrays again. First throws if the competition lacks a reference or
-                // medal clock, or a technical clock.
+            }
+
+            // Both clock updates run once, after the results above are saved, and each sends the
+            // full result arrays. First throws if the competition lacks a reference or
+            // medal clock, or a technical clock.
+            var affected = await context.SaveChangesAsync();
+            if (command.Results.Any())
+            {
                 var resultClocks = competition.Clocks;
 
-                await UpdateClockResult(context, competition.CompetitionId, resultClocks.First(x =>
+                affected += await UpdateClockResult(context, competition.CompetitionId, resultClocks.First(x =>
                         x.ClockTypeEnum == ClockTypes.ReferenceLaps || x.ClockTypeEnum == ClockTypes.MedalLaps),
                         command.Results);
 
-                await UpdateClockResult(context, competition.CompetitionId, resultClocks.First(x => x.ClockTypeEnum == ClockTypes.Technical),
+                affected += await UpdateClockResult(context, competition.CompetitionId, resultClocks.First(x => x.ClockTypeEnum == ClockTypes.Technical),
                     command.TechnicalResults);
             }
 
-            return await context.SaveChangesAsync();
+            return affected + await context.SaveChangesAsync();
         }
 
         /// <summary>
