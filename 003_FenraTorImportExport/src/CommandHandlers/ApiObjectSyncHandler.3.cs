@@ -291,7 +291,7 @@ public partial class ApiObjectSyncHandler : IAppAsyncCommandHandler<SaveApiEvent
                     // A match needs competition, group, function, performance, dance name,
                     // discipline and skater to be equal. Group.Discipline is assumed to be
                     // non-null here.
-                    var existing = dbContext.OfficialsSets.FirstOrDefault(x =>
+                    var existing = dbContext.OfficialsSets.Local.FirstOrDefault(x =>
                         x.CompetitionApiId == competition.ApiId
                         && x.Group == group.GroupName
                         && x.OfficialFunction == (Functions)official.Function
@@ -1196,7 +1196,7 @@ public partial class ApiObjectSyncHandler : IAppAsyncCommandHandler<SaveApiEvent
                 }
                 // This looks for an earlier photo with the same result and lane name
                 // (case-insensitive). Without a linked result no lookup is made.
-                var existing = startList != null ? dbContext.FinishPhotos.FirstOrDefault(x => x.IndividualResult.Id == startList.Id
+                var existing = startList != null ? dbContext.FinishPhotos.Local.FirstOrDefault(x => x.IndividualResult?.Id == startList.Id
                                                                                               && x.LaneName.Equals(laneName, StringComparison.OrdinalIgnoreCase)) : null;
                 var newPhoto = new FinishPhoto
                 {
