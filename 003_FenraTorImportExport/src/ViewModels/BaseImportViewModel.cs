@@ -67,7 +67,7 @@ namespace FenraTor.ImportExport.ViewModels
 
          // Runs after ValidateRow because ValidateRow clears all row errors, including duplicate
          // markers.
-         ValidateUniqueness(args.Row, args.Column);
+         ValidateUniqueness();
 
          // Accept's CanExecute reads HasErrors, which any edit can change.
          AcceptCommand.RaiseCanExecuteChanged();
@@ -82,7 +82,7 @@ namespace FenraTor.ImportExport.ViewModels
 
          // An empty value in a nullable unique column never counts as a duplicate, so the full
          // table scan is skipped.
-         if (column.AllowDBNull && string.IsNullOrEmpty((string)row[column]))
+         if (column.AllowDBNull && string.IsNullOrEmpty(row[column] as string))
          {
             return;
          }
@@ -96,11 +96,11 @@ namespace FenraTor.ImportExport.ViewModels
          
          // remove all previous errors
          IEnumerable<DataRow> previousErrorRows = rows.Where(x => x.RowError == RowUniqueErrorValue);
-         // Rows still carrying the duplicate marker are reset first, so a row whose duplicate was
-         // edited away loses its error.
+         // Rows still carrying the duplicate marker are revalidated first, so a row whose duplicate
+         // was edited away loses the marker but keeps its own field error.
          foreach (DataRow row in previousErrorRows)
          {
-            SetError(row, string.Empty);
+            ValidateRow(row);
          }
          
          // check duplicates
@@ -108,7 +108,7 @@ namespace FenraTor.ImportExport.ViewModels
          {
             foreach (DataRow row in rows)
             {
-               if (uniqueColumn.AllowDBNull && string.IsNullOrEmpty((string)row[uniqueColumn]))
+               if (uniqueColumn.AllowDBNull && string.IsNullOrEmpty(row[uniqueColumn] as string))
                {
                   // nullable and empty, can be duplicated
                   continue;
@@ -118,7 +118,7 @@ namespace FenraTor.ImportExport.ViewModels
 
                // Matching is exact and case-sensitive. Every row rescans all rows, so n rows cost
                // n² comparisons per unique column.
-               List<DataRow> matchingRows = rows.Where(x => (string)x[uniqueColumn] == value).ToList();
+               List<DataRow> matchingRows = rows.Where(x => (x[uniqueColumn] as string) == value).ToList();
 
                if (matchingRows.Count() > 1)
                {
