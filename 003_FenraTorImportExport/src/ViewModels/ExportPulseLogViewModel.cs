@@ -47,7 +47,7 @@ namespace FenraTor.ImportExport.ViewModels
             {
                 // Only competitions of the event selected at construction are offered; the context
                 // is disposed right after, so the list holds detached entities.
-                var competitions = context.Set<Competition>().Where(x => x.EventId == appContext.SelectedEvent.EventId)
+                var competitions = appContext.SelectedEvent == null ? new List<Competition>() : context.Set<Competition>().Where(x => x.EventId == appContext.SelectedEvent.EventId)
                     .ToList();
                 Competitions = new CollectionView(competitions);
                 Competitions.CurrentChanged += CompetitionsOnCurrentChanged;
@@ -91,9 +91,8 @@ namespace FenraTor.ImportExport.ViewModels
 
         private void Save()
         {
-            // Returns without exporting or closing when the application-wide event or competition
-            // is unset, even if the dialog has its own selections.
-            if (_appAppContext.SelectedEvent == null || _appAppContext.SelectedCompetition == null)
+            // Returns without exporting or closing when the dialog has no competition selected.
+            if (!(Competitions.CurrentItem is Competition))
             {
                 return;
             }
