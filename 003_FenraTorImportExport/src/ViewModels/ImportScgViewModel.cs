@@ -56,7 +56,7 @@ namespace FenraTor.ImportExport.ViewModels
             },
                 () => !Competitions.IsEmpty);
             
-            ImportDataCommand = new DelegateCommand(ExecuteMethod);
+            ImportDataCommand = new DelegateCommand(ExecuteMethod, () => SelectedScgEvent != null);
 
             this._dB = new SqlDatabase(_appContext.ScgConnectionString);
 
@@ -90,6 +90,8 @@ namespace FenraTor.ImportExport.ViewModels
                 {
                     return;
                 }
+
+                ImportDataCommand.RaiseCanExecuteChanged();
 
                 // A null event also goes through here, which leaves the race list empty.
                 LoadCompetitions(value);
