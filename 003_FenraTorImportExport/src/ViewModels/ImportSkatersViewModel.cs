@@ -61,7 +61,7 @@ namespace FenraTor.ImportExport.ViewModels
         protected override void SaveRow(IDbContext context, DataRow row)
         {
             Skater skater = null;
-            var isuId = (string)row[@"isuid"];
+            var isuId = row[@"isuid"] as string;
             if (!string.IsNullOrWhiteSpace(isuId))
                 skater = context.Set<Skater>().FirstOrDefault(x => x.ISUID == isuId);
 
@@ -87,7 +87,7 @@ namespace FenraTor.ImportExport.ViewModels
             // comparison is case-sensitive.
             skater.AgeCategoryCode = TransformToString(row[@"category"]);
             skater.Country = new Country((string)row[@"country"]);
-            skater.BirthDate = string.IsNullOrWhiteSpace((string)row[@"birthdate"])
+            skater.BirthDate = string.IsNullOrWhiteSpace(row[@"birthdate"] as string)
                 ? (DateTime?)null
                 : DateTime.Parse((string)row[@"birthdate"], CultureInfo.CurrentCulture, DateParsingStyles);
 
