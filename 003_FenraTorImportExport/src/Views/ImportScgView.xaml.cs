@@ -26,7 +26,18 @@ namespace FenraTor.ImportExport.Views
         {
             // Subscribed on Loaded, not in a constructor, so a DataContext set after the
             // parameterless constructor is also picked up.
-            if (DataContext is ImportScgViewModel viewModel) viewModel.OnSyncronizeData += ViewModelOnOnSyncronizeData;
+            if (DataContext is ImportScgViewModel viewModel)
+            {
+                viewModel.OnSyncronizeData -= ViewModelOnOnSyncronizeData;
+                viewModel.OnSyncronizeData += ViewModelOnOnSyncronizeData;
+            }
+            Unloaded -= OnViewUnloaded;
+            Unloaded += OnViewUnloaded;
+        }
+
+        private void OnViewUnloaded(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is ImportScgViewModel viewModel) viewModel.OnSyncronizeData -= ViewModelOnOnSyncronizeData;
         }
 
         private void ViewModelOnOnSyncronizeData(object sender, EventArgs eventArgs)
