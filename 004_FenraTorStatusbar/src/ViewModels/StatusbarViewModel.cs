@@ -21,6 +21,11 @@ namespace FenraTor.Statusbar.ViewModels
             {
                 _appContext.TimingDevice.PropertyChanged += TimingDeviceOnPropertyChanged;
             }
+
+            if (_appContext.ApplicationClock != null)
+            {
+                _appContext.ApplicationClock.PropertyChanged += ApplicationClockOnPropertyChanged;
+            }
         }
 
         public string ClockName =>
