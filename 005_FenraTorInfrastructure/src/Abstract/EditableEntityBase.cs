@@ -166,6 +166,7 @@ namespace FenraTor.Infrastructure.Abstract
         #region Edit Entity Logic
 
         protected TDataStruct BackupData;
+        private bool _isEditing;
         protected TDataStruct EditableData;
         public TEntity Entity;
 
@@ -212,6 +213,8 @@ namespace FenraTor.Infrastructure.Abstract
 
         public virtual void BeginEdit()
         {
+            if (_isEditing) return;
+            _isEditing = true;
             BackupData = EditableData;
         }
 
@@ -222,6 +225,7 @@ namespace FenraTor.Infrastructure.Abstract
         {
             StoreChanges(EditableData);
             BackupData = new TDataStruct();
+            _isEditing = false;
 
             RaiseStoredChanges();
         }
@@ -232,6 +236,7 @@ namespace FenraTor.Infrastructure.Abstract
         public virtual void CancelEdit()
         {
             EditableData = BackupData;
+            _isEditing = false;
         }
 
         protected virtual void RaiseStoredChanges()
