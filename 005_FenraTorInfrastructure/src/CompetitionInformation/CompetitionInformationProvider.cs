@@ -72,7 +72,7 @@ public sealed class CompetitionInformationProvider : ICompetitionInformationProv
             var competition = _app.SelectedCompetition;
             // A competition that belongs to a different event is treated as no competition, so a
             // stale competition selection never loads.
-            competitionId = competition?.EventId == eventId ? competition.CompetitionId : null;
+            competitionId = competition is not null && competition.EventId == eventId ? competition.CompetitionId : null;
             // The old snapshot is cleared at once when the selection moved, so readers never see
             // data for the previous competition while the new one loads.
             clear = _current is not null && (_current.EventId != eventId || _current.CompetitionId != competitionId);
