@@ -128,7 +128,14 @@ public sealed class FileReader : BasePort
         if(args.ChangeType == WatcherChangeTypes.Deleted || args.ChangeType == WatcherChangeTypes.Renamed)
             return;
         
-        await ReadFileData(args.FullPath);
+        try
+        {
+            await ReadFileData(args.FullPath);
+        }
+        catch (Exception e)
+        {
+            Logger.LogError(e, "Unable to handle file change {FilePath}", args.FullPath);
+        }
     }
     #endregion
     
