@@ -109,10 +109,13 @@ public class RawSerialPort : BasePort
             
             DataReceived?.Invoke(this, new IODataReceivedEventArgs(data));   // Invoke the event
         }
+        catch (IOTimeoutException exception)
+        {
+            Logger.LogInformation(exception, $"{this}: Received timeout while reading");
+        }
         catch (TimeoutException exception)
         {
-            Logger.LogInformation($"{this}: Received timeout while reading");
-            throw new IOTimeoutException("Received timeout while reading", exception);  // Rethrow the exception as our own IOException
+            Logger.LogInformation(exception, $"{this}: Received timeout while reading");
         }
     }
 
