@@ -235,10 +235,13 @@ public sealed class SerialPort : BasePort
             var data = ReadLine();
             DataReceived?.Invoke(this, new IODataReceivedEventArgs(data));   // Invoke the event
         }
-        catch (TimeoutException exception)
+        catch (IOTimeoutException)
+        {
+            // ReadLine has already logged the timeout; the partial line stays buffered for a later notification.
+        }
+        catch (TimeoutException)
         {
             Logger.LogInformation($"{this}: Received timeout while reading");
-            throw new IOTimeoutException("Received timeout while reading", exception);  // Rethrow the exception as our own IOException
         }
     }
 }
