@@ -147,7 +147,24 @@ public sealed class TcpServerPort : BasePort
         if (!_isListening)
             return;
 
-        var tcpClient = _tcpListener.EndAcceptTcpClient(ar);
+        TcpClient tcpClient;
+        try
+        {
+            tcpClient = _tcpListener.EndAcceptTcpClient(ar);
+        }
+        catch (SocketException socketException)
+        {
+            Logger.LogWarning($"{this}: {socketException}");
+            try
+            {
+                _tcpListener.BeginAcceptTcpClient(ConnectionAccepted, null);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogWarning($"{this}: {exception}");
+            }
+            return;
+        }
         _clients[tcpClient.GetHashCode()] = tcpClient;
         OnPropertyChanged(nameof(ClientCount));
 
