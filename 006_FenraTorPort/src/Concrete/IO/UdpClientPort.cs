@@ -155,8 +155,17 @@ public class UdpClientPort : BasePort
         }
         catch (SocketException exception)
         {
-            // After any other socket error, the receive loop is not restarted.
+            // After any other socket error, the receive loop is restarted while the socket is open.
             _logger.LogError(exception, $"{this}: UDP receive failed");
+            try
+            {
+                if (client.Client != null)
+                    client.BeginReceive(ReceiveCallback, ar.AsyncState);
+            }
+            catch (Exception restartException) when (restartException is ObjectDisposedException || restartException is SocketException)
+            {
+                _logger.LogError(restartException, $"{this}: UDP receive could not be restarted");
+            }
         }
     }
 
@@ -231,6 +240,10 @@ public class UdpClientPort : BasePort
             catch (ObjectDisposedException)
             {
                 _logger.LogWarning($"{this}: Send thread ended abnormally. Port was disposed");
+            }
+            catch (SocketException exception)
+            {
+                _logger.LogError(exception, $"{this}: UDP send failed");
             }
 
         }, state);
