@@ -393,7 +393,7 @@ namespace FenraTor.Port.Concrete.Protocols.Optical.Fds
                 // numbers both work.
                 Channel channel = (Channel)Enum.Parse(typeof(Channel), token["Channel"]!.ToString());
                 TriggerType trigger = (TriggerType)Enum.Parse(typeof(TriggerType), token["TriggerType"]!.ToString());
-                decimal offset = Convert.ToDecimal(token["Offset"]!.ToString());
+                decimal offset = (decimal)token["Offset"]!;
 
                 alge.Inputs.Add(new AlgeInput
                 {
