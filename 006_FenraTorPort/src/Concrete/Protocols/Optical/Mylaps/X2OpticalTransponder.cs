@@ -129,15 +129,14 @@ public class X2OpticalTransponder : OpticalBase
                 new JProperty(nameof(input.TriggerType), input.TriggerType),
                 new JProperty(nameof(input.Offset), input.Offset)));
 
-        // Settings are wrapped in an outer JObject around the inner object; Deserialize reads the
-        // properties directly from the object it is given.
+        // Settings are returned as a single flat object; Deserialize reads the properties directly
+        // from the object it is given.
         return new JObject(
-            new JObject(
                 new JProperty("Type", GetType().FullName),
                 new JProperty(nameof(HostName), HostName),
                 new JProperty(nameof(UserName), UserName),
                 new JProperty(nameof(Password), Password),
-                new JProperty(nameof(Inputs), new JArray(inputs))));
+                new JProperty(nameof(Inputs), new JArray(inputs)));
     }
 
     /// <summary>
@@ -181,7 +180,10 @@ public class X2OpticalTransponder : OpticalBase
     public override void Dispose()
     {
         // The message loop exits at its next one-second wait once Status leaves Running.
-        Status = ClockStatus.Disposing;
+        lock (_threadLock)
+        {
+            Status = ClockStatus.Disposing;
+        }
 
         _runningClock.RunningTimeUpdate -= RunningClockOnRunningTimeUpdate;
     }
@@ -200,7 +202,7 @@ public class X2OpticalTransponder : OpticalBase
         mta.NotifyConnectHandlers += NotifyConnectHandlers;
         mta.NotifyConnectionStateHandlers += NotifyConnectionStateHandlers;
 
-        // Connect runs inside the lock; this method takes no other lock.
+        // Connect runs inside the lock; this method takes it again only for the switch to Running.
         lock (_threadLock)
         {
             mta.Connect(serverName, UserName!, Password!);
@@ -217,7 +219,11 @@ public class X2OpticalTransponder : OpticalBase
 
         // The backing field is set directly, so this transition is neither logged nor raised as a
         // property change.
-        _status = ClockStatus.Running;
+        lock (_threadLock)
+        {
+            if (_status != ClockStatus.Disposing)
+                _status = ClockStatus.Running;
+        }
 
         // Each call waits up to one second for messages, which bounds how long shutdown takes to
         // be noticed.
