@@ -141,7 +141,7 @@ public class StQuantum : OpticalBase
         // At least six characters guarantee that the channel field at chars 2 and 3 exists.
         if (data.Length < 6) return;
 
-        var time = ParseTime(data);
+        var time = ParseTime(data[4..]);
 
         if (!int.TryParse(data.Substring(2, 2), NumberStyles.Number, CultureInfo.InvariantCulture, out var channel))
             return;
