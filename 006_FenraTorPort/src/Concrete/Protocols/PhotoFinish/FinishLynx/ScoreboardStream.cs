@@ -138,6 +138,7 @@ public class ScoreboardStream : PhotoFinishBase
         {
             new JProperty("Type", GetType().FullName),
             new JProperty(nameof(Port), Port.Serialize()),
+            new JProperty(nameof(Offset), Offset),
         };
         return new JObject(data);
     }
@@ -159,6 +160,7 @@ public class ScoreboardStream : PhotoFinishBase
 
 
         var clock = new ScoreboardStream(loggerFactory, port);
+        clock.Offset = (decimal?)json[nameof(Offset)] ?? 0;
 
         return clock;
     }
