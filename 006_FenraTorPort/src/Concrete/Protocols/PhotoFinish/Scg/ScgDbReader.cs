@@ -124,7 +124,7 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.Scg
                     Passing?.Invoke(this, new PhotoFinishPassageEventArgs(photoResult.Cnr, photoResult.DecimalTime, "", null, null, photoResult.ScheduleNumber));
                 }
             }
-            catch (SqlException ex)
+            catch (Exception ex)
             {
                 Logger.LogWarning(ex, "Unable to read SCG photo-finish database");
             }
@@ -201,7 +201,7 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.Scg
         /// </summary>
         public override string ToString()
         {
-            return "SCG Db Reader(" + ( _connectionString.Length < 35
+            return "SCG Db Reader(" + ( _connectionString == null || _connectionString.Length < 35
                     ? _connectionString
                     : $"{_connectionString.Substring(0, 32)}...") + ")";
         }
