@@ -21,6 +21,7 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
         private int _decoderId;
         private uint _messageNumber;
         private decimal _noise;
+        private string _buffer = "";
         private readonly TransponderLoop _loop;
 
         public AmbDecoder(ILoggerFactory loggerFactory, IPort port) : base(loggerFactory.CreateLogger<AmbDecoder>(), port)
@@ -48,11 +49,12 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
             }
 
             Status = ClockStatus.Initializing;
+            _buffer = "";
 
-            Port.Open();
             Port.DataReceived -= OnDataReceived;
             try
             {
+                Port.Open();
                 Port.Initialize();
                 Port.DataReceived += OnDataReceived;
                 Status = ClockStatus.Running;
@@ -61,6 +63,7 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
             catch (IOPortException exception)
             {
                 Logger.LogError(exception, $"{this}: Error initializing port{exception.Message}");
+                Status = ClockStatus.Error;
                 throw;
             }
         }
@@ -74,13 +77,12 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
 
             try
             {
-                string data = e.Data;
-                // Framing is checked only within this one chunk; a record split across two chunks
-                // does not meet the loop condition and is lost.
-                var stx = e.Data.IndexOf('\u0001');
-                var eol = e.Data.IndexOf("\r\n", StringComparison.Ordinal);
-                // The loop stops once no start marker is left or the next CRLF comes before the
-                // next marker.
+                string data = _buffer + e.Data;
+                _buffer = "";
+                // An unfinished record at the end of a chunk is kept and joined to the next chunk.
+                var stx = data.IndexOf('\u0001');
+                var eol = stx >= 0 ? data.IndexOf("\r\n", stx, StringComparison.Ordinal) : -1;
+                // The loop stops once no start marker with a following CRLF is left.
                 while (stx < eol && stx >= 0)
                 {
                     string s = data.Substring(stx + 1, eol - (stx + 1));
@@ -135,8 +137,10 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
                     }
 
                     stx = data.IndexOf('\u0001');
-                    eol = data.IndexOf("\r\n", StringComparison.Ordinal);
+                    eol = stx >= 0 ? data.IndexOf("\r\n", stx, StringComparison.Ordinal) : -1;
                 }
+
+                _buffer = stx >= 0 ? data.Substring(stx) : "";
             }
             catch (TimeoutException)
             {
@@ -253,7 +257,7 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
             for (var i = 2; i >= 0; i--)
             {
                 // A leading digit of zero is dropped, leaving a two-letter prefix.
-                if (i == 2 && allInAlphanumericId % 15 == 0)
+                if (i == 0 && allInAlphanumericId % 15 == 0)
                 {
                     continue; // ignore first 0 as it is part of the key
                 }
