@@ -282,9 +282,15 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Mylaps
                 // Subscribe to IO events and passings
                 eventData.SubscribeToEventData(MTAEVENTDATA.MTAED_IO, uint.MaxValue, false);
                 eventData.SubscribeToEventData(MTAEVENTDATA.MTAED_PASSING, uint.MaxValue, false);
-                // Set with no lock or change notification; Status readers will see Running, but
-                // bindings are not told.
-                _status = ClockStatus.Running;
+                // Set with no change notification and only while still Initializing; Status
+                // readers will see Running, but bindings are not told.
+                lock (_threadLock)
+                {
+                    if (_status == ClockStatus.Initializing)
+                    {
+                        _status = ClockStatus.Running;
+                    }
+                }
                 // Each pass blocks for up to one second while the SDK dispatches callbacks on this
                 // thread; that wait is the delay before a stop request takes effect.
                 while (_status == ClockStatus.Running)
