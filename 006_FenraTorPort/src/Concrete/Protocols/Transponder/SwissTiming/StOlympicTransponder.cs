@@ -20,10 +20,10 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.SwissTiming
     public class StOlympicTransponder : StTcpOlympic, ITransponderClock
     {
         /// <summary>
-        /// The array holds a single default value and nothing shown ever fills it. The filter below
-        /// therefore passes only that one message type.
+        /// The array holds the message types handled below. The filter below
+        /// therefore passes only passing and pulse messages.
         /// </summary>
-        private readonly StTcpMessageType[] _validMessages = new StTcpMessageType[1];
+        private readonly StTcpMessageType[] _validMessages = { StTcpMessageType.TransponderPassing, StTcpMessageType.Pulse };
 
         /// <summary>
         /// List of loops registered to transponder clock
