@@ -125,6 +125,13 @@ namespace FenraTor.Options.ViewModels.Clocks
                 // The result is stored on the row so CanExecuteSave can read it without running
                 // the rule again.
                 input.IsValid = validationResult.IsValid;
+                foreach (var other in _viewModel._inputs.Where(x => x != input && !x.IsValid))
+                {
+                    if (_viewModel._inputs.Count(x => x.Channel == other.Channel) == 1)
+                    {
+                        other.IsValid = true;
+                    }
+                }
                 _viewModel.SaveCommand.RaiseCanExecuteChanged();
 
                 return validationResult;
