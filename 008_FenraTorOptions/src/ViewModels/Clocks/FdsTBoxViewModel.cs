@@ -39,7 +39,11 @@ namespace FenraTor.Options.ViewModels.Clocks
         public string Comport
         {
             get { return _comport; }
-            set { SetProperty<string>(ref _comport, value); }
+            set
+            {
+                SetProperty<string>(ref _comport, value);
+                SaveCommand.RaiseCanExecuteChanged();
+            }
         }
 
         public int BaudRate
@@ -114,6 +118,7 @@ namespace FenraTor.Options.ViewModels.Clocks
             {
                 ComportCollection.MoveCurrentTo(rawSerialPort.PortName);
                 BaudRateCollection.MoveCurrentTo(rawSerialPort.BaudRate);
+                _baudRate = rawSerialPort.BaudRate;
                 // Handlers are attached after the initial MoveCurrentTo calls, so loading the
                 // saved selection does not write back through Comport and BaudRate.
                 ComportCollection.CurrentChanged += (sender, args) => { Comport = (string)ComportCollection.CurrentItem; };
