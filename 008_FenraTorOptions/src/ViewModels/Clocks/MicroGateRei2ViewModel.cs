@@ -112,10 +112,12 @@ namespace FenraTor.Options.ViewModels.Clocks
                 timingDevice.Port.Close();
                 ComportCollection.MoveCurrentTo(rawSerialPort.PortName);
                 BaudRateCollection.MoveCurrentTo(rawSerialPort.BaudRate);
+                Comport = rawSerialPort.PortName;
+                BaudRate = rawSerialPort.BaudRate;
             }
 
-            // Handlers are attached after the initial selection, so restoring the saved port does
-            // not write back through the properties.
+            // Handlers are attached after the initial selection; the saved port values are
+            // assigned to the properties directly above.
             ComportCollection.CurrentChanged += (sender, args) => { Comport = (string)ComportCollection.CurrentItem; };
             BaudRateCollection.CurrentChanged += (sender, args) => { BaudRate = (int)BaudRateCollection.CurrentItem; };
         }
@@ -163,6 +165,9 @@ namespace FenraTor.Options.ViewModels.Clocks
 
                 // Stored on the row so CanExecuteSave sees the result for every input.
                 input.IsValid = result.IsValid;
+                foreach (var other in _viewModel._inputs)
+                    if (_viewModel._inputs.Count(x => x.Channel == other.Channel) == 1)
+                        other.IsValid = true;
 
                 _viewModel.SaveCommand.RaiseCanExecuteChanged();
                 return result;
