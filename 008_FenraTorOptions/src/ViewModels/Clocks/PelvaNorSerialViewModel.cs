@@ -61,6 +61,8 @@ namespace FenraTor.Options.ViewModels.Clocks
             {
                 ComportCollection.MoveCurrentTo(rawSerialPort.PortName);
                 BaudRateCollection.MoveCurrentTo(rawSerialPort.BaudRate);
+                Comport = rawSerialPort.PortName;
+                BaudRate = rawSerialPort.BaudRate;
             }
 
             // Attached after the initial MoveCurrentTo calls, so restoring the saved selection
