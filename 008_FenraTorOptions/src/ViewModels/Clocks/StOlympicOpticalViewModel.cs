@@ -102,8 +102,8 @@ public class StOlympicOpticalViewModel : BaseClockViewModel<StOlympicOptical>
             EditableTriggerInput<AlgeInput, Channel> input = group.Items[0] as EditableTriggerInput<AlgeInput, Channel>;
             ValidationResult result = new ValidationResult( true, null );
 
-            // If two inputs share a channel, the edited row fails. Only the edited row's flag
-            // changes; the other row keeps its previous IsValid.
+            // If two inputs share a channel, the edited row fails. The flags of the other rows
+            // are refreshed as well, so a resolved duplicate no longer blocks saving.
             if( _viewModel._inputs.Count( x => x.Channel == input.Channel ) > 1 )
             {
                 result = new ValidationResult( false, "Channel can only be assigned once" );
@@ -111,6 +111,10 @@ public class StOlympicOpticalViewModel : BaseClockViewModel<StOlympicOptical>
 
             // Stored on the item so CanExecuteSave can read it without re-running the rule.
             input.IsValid = result.IsValid;
+            foreach( EditableTriggerInput<AlgeInput, Channel> other in _viewModel._inputs )
+            {
+                if( other != input ) other.IsValid = _viewModel._inputs.Count( x => x.Channel == other.Channel ) == 1;
+            }
 
             _viewModel.SaveCommand.RaiseCanExecuteChanged();
             return result;
