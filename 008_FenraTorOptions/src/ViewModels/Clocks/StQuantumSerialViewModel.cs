@@ -46,14 +46,15 @@ namespace FenraTor.Options.ViewModels.Clocks
             {
                 TimingDevice.Port.Close();
                 // MoveCurrentTo runs before the CurrentChanged handlers are attached, so Comport
-                // and BaudRate are not filled from the stored port, and saving stays blocked until
-                // a port is picked.
+                // and BaudRate are filled here from the stored port.
                 ComportCollection.MoveCurrentTo(serial.PortName);
                 BaudRateCollection.MoveCurrentTo(serial.BaudRate);
+                Comport = serial.PortName;
+                BaudRate = serial.BaudRate;
             }
             UseSystemRunningTime = TimingDevice.UseSystemRunningClock;
 
-            // Attached after the initial selection, so only a user's choice sets Comport and
+            // Attached after the initial selection, so later a user's choice sets Comport and
             // re-checks whether Save is allowed.
             ComportCollection.CurrentChanged += (sender, args) => Comport = (string)ComportCollection.CurrentItem;
 
