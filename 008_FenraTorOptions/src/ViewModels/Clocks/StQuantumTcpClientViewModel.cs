@@ -119,7 +119,7 @@ namespace FenraTor.Options.ViewModels.Clocks
                 }
 
                 // Within one group, several rows with the same channel are all marked invalid;
-                // changing one row re-checks only that row.
+                // changing one row re-checks that row and clears the flag of rows whose channel is no longer shared.
                 var input = (value as BindingGroup).Items[0] as EditableTriggerInput<AlgeInput, Channel>;
                 var result = new ValidationResult(true, null);
                 if (_viewModel._inputs.Count(x => x.Channel == input.Channel) > 1)
@@ -128,6 +128,10 @@ namespace FenraTor.Options.ViewModels.Clocks
                 }
 
                 input.IsValid = result.IsValid;
+                foreach (var other in _viewModel._inputs.Where(x => !x.IsValid && _viewModel._inputs.Count(y => y.Channel == x.Channel) == 1))
+                {
+                    other.IsValid = true;
+                }
                 _viewModel.SaveCommand.RaiseCanExecuteChanged();
                 return result;
             }
