@@ -43,8 +43,8 @@ public class GeneralOptionsViewModel : ViewModel, ITabViewModel
         get => _appContext.CultureInfo;
         set
         {
-            // When the current culture is null this throws, because Equals is called on it.
-            if (_appContext.CultureInfo.Equals(value)) return;
+            // Either culture may be null; the static Equals compares them safely.
+            if (Equals(_appContext.CultureInfo, value)) return;
             _appContext.CultureInfo = value;
             RaisePropertyChanged(nameof(SelectedCultureInfo));
         }
