@@ -67,7 +67,7 @@ internal class RaceRow : BindableBase, IDisposable
         {
             LocationObject = competitor?.Skater.Region;
         }
-        else LocationObject = competitor?.Skater.Country;
+        else LocationObject = competitor?.Skater?.Country;
 
         IsTeam = false;
     }
