@@ -78,8 +78,13 @@ public class ScheduleViewModel : ViewModel
             .OrderBy(x => x.ScheduleTime)
             .ToList();
         
-        // Min and Max throw on an event with no competitions, so an event must have at least one
-        // scheduled competition.
+        // Min and Max throw on an event with no competitions, so such an event shows an empty
+        // schedule.
+        if (competitions.Count == 0)
+        {
+            _schedule.Clear();
+            return;
+        }
         var firstDay = competitions.Min(x => x.ScheduleTime);
         var lastDay = competitions.Max(x => x.ScheduleTime);
         if (firstPage)
