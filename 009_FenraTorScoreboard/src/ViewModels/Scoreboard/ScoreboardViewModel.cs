@@ -392,7 +392,7 @@ public class ScoreboardViewModel : ViewModel, IScoreboardController
         // The scale is read from the active window; with none, or no composition target, a scale
         // of 1 is used and device pixels are kept.
         var wnd = System.Windows.Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
-        var source = PresentationSource.FromVisual(wnd);
+        var source = wnd is null ? null : PresentationSource.FromVisual(wnd);
         var scaleX = 1d;
         var scaleY = 1d;
         var compositionTarget = source?.CompositionTarget;
