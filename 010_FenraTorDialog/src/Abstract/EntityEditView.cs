@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -233,9 +234,25 @@ namespace FenraTor.Dialog.Abstract
             dp.SetBinding(DatePicker.SelectedDateProperty, new Binding(binding)
             {
                 ValidatesOnDataErrors = true,
+                Converter = new DatePartConverter(tp),
             });
             tp.SetBinding(Xceed.Wpf.Toolkit.TimePicker.ValueProperty, new Binding(binding));
             return element;
+        }
+
+        /// <summary>
+        /// Keeps the time of day shown by the time picker when the date picker writes a new date.
+        /// </summary>
+        private sealed class DatePartConverter : IValueConverter
+        {
+            private readonly Xceed.Wpf.Toolkit.TimePicker _timePicker;
+
+            public DatePartConverter(Xceed.Wpf.Toolkit.TimePicker timePicker) => _timePicker = timePicker;
+
+            public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value;
+
+            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+                => value is DateTime date && _timePicker.Value is DateTime time ? date.Date + time.TimeOfDay : value;
         }
 
         private CheckBox CreateCheckBox(string binding)
