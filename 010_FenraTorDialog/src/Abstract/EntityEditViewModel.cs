@@ -174,9 +174,14 @@ namespace FenraTor.Dialog.Abstract
         protected ICollectionView CreateForeignKeyCollection<TForeignKey>(TForeignKey? currentValue, Expression<Func<TForeignKey, bool>>? filter = null, bool allowNull = false) where TForeignKey : class
         {
             var dbSet = DbContext.Set<TForeignKey>();
-            ListCollectionView collection = filter == null ?
-                new(dbSet.ToList()) :
-                new(dbSet.Where(filter).ToList());
+            var items = filter == null ?
+                dbSet.ToList() :
+                dbSet.Where(filter).ToList();
+            if (allowNull)
+            {
+                items.Insert(0, null!);
+            }
+            ListCollectionView collection = new(items);
             collection.MoveCurrentTo(currentValue);
             return collection;
         }
