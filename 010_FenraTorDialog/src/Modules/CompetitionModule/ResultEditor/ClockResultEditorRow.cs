@@ -214,6 +214,7 @@ public sealed class ClockResultEditorRow : BindableBase, IDataErrorInfo {
         if (!replaceAll) _status = current.Status;
         Laps.Clear(); _target = null;
         foreach (var x in current.Laps) Laps.Add(new ClockLapEditorRow(this, x.Number, x));
+        if (IsFullDistance && !Laps.Any(x => x.Number == TotalLaps)) Laps.Add(new ClockLapEditorRow(this, TotalLaps, null));
         UpdateTargetLap();
         RaisePropertyChanged(nameof(Status)); RaisePropertyChanged(nameof(Rank)); RaisePropertyChanged(nameof(StoredTime)); RaisePropertyChanged(nameof(PassingTimeText));
         RaisePropertyChanged(nameof(CanEditTime)); RaisePropertyChanged(nameof(HasLoadedLaps)); RaisePropertyChanged(nameof(CanReset)); Changed?.Invoke(this, EventArgs.Empty);
