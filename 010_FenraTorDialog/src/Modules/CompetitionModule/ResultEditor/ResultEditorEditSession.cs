@@ -17,6 +17,12 @@ public sealed class ResultEditorEditSession
     /// </summary>
     private EditorConfigurationBaseline _configuration;
 
+    /// <summary>
+    /// The snapshot whose lap time precision edits are checked against. It follows the same rule as
+    /// the configuration.
+    /// </summary>
+    private ResultEditorSnapshot _configurationSnapshot;
+
     public ResultEditorSnapshot Snapshot { get; private set; }
     public ObservableCollection<ClockResultEditorRow> Sources { get; } = [];
     public bool HasConfigurationConflict { get; private set; }
@@ -32,6 +38,7 @@ public sealed class ResultEditorEditSession
     {
         Snapshot = snapshot ?? throw new ArgumentNullException(nameof(snapshot));
         _configuration = snapshot.Configuration;
+        _configurationSnapshot = snapshot;
         foreach (var source in snapshot.ClockResults)
         {
             // Single throws unless every clock result matches exactly one result and one clock in
@@ -161,7 +168,7 @@ public sealed class ResultEditorEditSession
         // match exactly.
         HasConfigurationConflict = dirty.Length != 0
             && (_configuration.CompetitionModified != snapshot.Configuration.CompetitionModified
-                || Snapshot.LapTimePrecision != snapshot.LapTimePrecision
+                || _configurationSnapshot.LapTimePrecision != snapshot.LapTimePrecision
                 || _configuration.EliminationModified != snapshot.Configuration.EliminationModified
                 || !_configuration.Clocks.Select(x => (x.ClockId, x.Priority))
                     .SequenceEqual(snapshot.Configuration.Clocks.Select(x => (x.ClockId, x.Priority)))
@@ -171,7 +178,10 @@ public sealed class ResultEditorEditSession
 
         Snapshot = snapshot;
         if (dirty.Length == 0)
+        {
             _configuration = snapshot.Configuration;
+            _configurationSnapshot = snapshot;
+        }
         Sources.Clear();
         foreach (var row in replacement.Sources)
         {
