@@ -22,11 +22,11 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ValidationRules
         private readonly ResourceManager _rm = new ResourceManager(typeof(FenraTor.Dialog.Resources.I18N.Strings));
 
         /// <summary>
-        /// Runs on the converted proposed value with ValidatesOnTargetUpdated set, so the rule is
+        /// Runs on the updated value with ValidatesOnTargetUpdated set, so the rule is
         /// expected on a row BindingGroup rather than a single cell.
         /// </summary>
         public MassStartDrawInputValidationRule(List<IndividualCompetitor> competitors, List<EditableMassStartResult> results) :
-            base(ValidationStep.ConvertedProposedValue, true)
+            base(ValidationStep.UpdatedValue, true)
         {
             _competitors = competitors;
             _results = results;
