@@ -21,7 +21,7 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ValidationRules
         private readonly List<EditableTeamResult> _results;
         private readonly ResourceManager _rm = new ResourceManager(typeof(FenraTor.Dialog.Resources.I18N.Strings));
         public TeamDrawInputValidationRule(List<TeamCompetitor> competitors, List<EditableTeamResult> results) :
-            base(ValidationStep.ConvertedProposedValue, true)
+            base(ValidationStep.UpdatedValue, true)
         {
             _competitors = competitors;
             _results = results;
