@@ -76,7 +76,7 @@ public class EditableMassStartResult : EditableBase<MassStartResultData>
     public Skater Skater
     {
         get => EditableData.Skater;
-        set => SetProperty(ref EditableData.Skater, value, () => EditableData.CNR = null);
+        set => SetProperty(ref EditableData.Skater, value, () => { EditableData.CNR = null; RaisePropertyChanged(nameof(CNR)); RaisePropertyChanged(nameof(Country)); });
 
     }
 
