@@ -163,6 +163,9 @@ public class MassStartDrawListViewModel : ViewModel, IDrawChanged
         // Rows without a competitor are dropped first, because the projection below reads
         // Competitor.CompetitorId.
         Results.RemoveAll(x => x.Competitor == null);
+        // WPF refuses Refresh while a grid edit is open.
+        if (!EditableResults.IsEditingItem && !EditableResults.IsAddingNew)
+            EditableResults.Refresh();
 
         using (var db = _appContext.GetDbContext())
         {
