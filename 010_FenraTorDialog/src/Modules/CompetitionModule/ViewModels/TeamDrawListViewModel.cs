@@ -90,6 +90,9 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
             // Rows with no team picked are dropped from the list itself, not just from the save,
             // so they also vanish from the grid.
             Results.RemoveAll(x => x.Competitor == null);
+            // WPF refuses Refresh while a grid edit is open.
+            if (!EditableResults.IsEditingItem && !EditableResults.IsAddingNew)
+                EditableResults.Refresh();
 
             using (var dbContext = _appContext.GetDbContext())
             {
