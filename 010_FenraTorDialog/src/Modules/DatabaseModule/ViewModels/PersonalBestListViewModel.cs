@@ -289,11 +289,12 @@ public class PersonalBestListViewModel : ViewModel, IDialogAware
         if (SelectedSkaterRow is null) return;
         if (e.ListChangedType != ListChangedType.ItemDeleted) return;
         using var dbContext = _appContext.GetDbContext();
-        // Every database record of the selected skater whose id is no longer in the list gets
-        // deleted. New items not yet saved have id 0 and match nothing.
+        // Every stored personal best of the selected skater whose id is no longer in the list gets
+        // deleted; the skater's other records stay. New items not yet saved have id 0 and match nothing.
         var recordIds = _editablePersonalBests.Select(x => x.Entity.RecordId);
         foreach (var record in dbContext.Set<IndividualRecord>()
                      .Where(x => x.SkaterId == SelectedSkaterRow.SkaterId)
+                     .Where(x => x.RecordTypeDbValue == _recordType)
                      .Where(x => !recordIds.Contains(x.RecordId)))
         {
             dbContext.Entry(record).State = EntityState.Deleted;
