@@ -231,8 +231,8 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
             
             using (var dbContext = _appContext.GetDbContext())
             {
-                // Only team records are edited here; an id for any other record type leaves the
-                // current record in place.
+                // Only team records are edited here; an id for any other record type, or one that
+                // no longer exists, opens the editor for a new record instead.
                 if (dbContext.Set<DAL.Entities.Record>().Find(recordId) is TeamRecord record)
                 {
                     Record = new EditableTeamRecord(record, new TeamRecordData()
@@ -258,10 +258,14 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
                         .ToList();
 
                     _laps.AddRange(laps);
+
+                    (Record as BindableBase).PropertyChanged += (sender, args) => SaveCommand.RaiseCanExecuteChanged();
+                }
+                else
+                {
+                    InitNewRecord();
                 }
             }
-            
-            (Record as BindableBase).PropertyChanged += (sender, args) => SaveCommand.RaiseCanExecuteChanged();
         }
 
         private void InitNewRecord()
