@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using PrismCommands = Prism.Commands;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Windows.Controls.Primitives;
 using FenraTor.Dialog.Modules.DatabaseModule.Support;
 using FenraTor.DAL.Abstract;
@@ -73,6 +74,9 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
             EditableTransponders = new ObservableCollection<EditableTransponder>(_editableTransponders);
 
             SaveCommand = new PrismCommands.DelegateCommand(Save, CanSave);
+            foreach (var editable in EditableTransponders)
+                editable.PropertyChanged += OnTransponderChanged;
+            EditableTransponders.CollectionChanged += OnTransponderListChanged;
             CancelCommand = new PrismCommands.DelegateCommand(Cancel, () => !_isTransferring);
             ReadTransponderCommand = new PrismCommands.DelegateCommand(ReadTransponder, CanReadTransponder);
             ImportCommand = new PrismCommands.DelegateCommand(async () => await TransferAsync(importing: true), CanTransfer);
@@ -196,6 +200,19 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
             ReadTransponderCommand.RaiseCanExecuteChanged();
             ImportCommand.RaiseCanExecuteChanged();
             ExportCommand.RaiseCanExecuteChanged();
+        }
+
+        void OnTransponderChanged(object sender, PropertyChangedEventArgs e)
+        {
+            SaveCommand.RaiseCanExecuteChanged();
+        }
+
+        void OnTransponderListChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.NewItems != null)
+                foreach (EditableTransponder item in e.NewItems)
+                    item.PropertyChanged += OnTransponderChanged;
+            SaveCommand.RaiseCanExecuteChanged();
         }
 
         ITransponderClock _readingClock;
@@ -491,7 +508,7 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
         /// Checked again here because IDs loaded from the database or left unset never went through
         /// the setter.
         /// </summary>
-        public bool IsValid => Regex.IsMatch(TransponderId, "^(\\d{3})([LR])$");
+        public bool IsValid => TransponderId != null && Regex.IsMatch(TransponderId, "^(\\d{3})([LR])$");
         #endregion Methods
 
         #region IEditableObject Implementation
