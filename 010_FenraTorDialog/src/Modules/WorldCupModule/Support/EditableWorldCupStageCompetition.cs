@@ -119,7 +119,7 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.Support
             //Remove old competition
             if (BackupData.Competition != null)
             {
-                Entity.Competitions.Remove(Competition);
+                Entity.Competitions.Remove(Entity.Competitions.FirstOrDefault(x => x.CompetitionId == BackupData.Competition.CompetitionId));
             }
 
             //New competition selected
