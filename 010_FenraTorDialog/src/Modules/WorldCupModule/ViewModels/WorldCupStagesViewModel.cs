@@ -189,6 +189,7 @@ namespace FenraTor.Dialog.Modules.WorldCupModule.ViewModels
             RaisePropertyChanged(nameof(CompetitionStages));
 
             _stages.AddingNew += StagesOnAddingNew;
+            _stages.ListChanged += (s, e) => SaveCommand.RaiseCanExecuteChanged();
             _competitions.AddingNew += CompetitionsOnAddingNew;
             CompetitionStages.CollectionChanged += CompetitionStagesOnCollectionChanged;
         }
