@@ -59,10 +59,15 @@ namespace FenraTor.RaceController.Controllers
         return;
       }
       this._checkingStatus = true;
-      // If CheckStatus throws, the flag stays true and every later tick returns early, so status
-      // checks stop for the life of the controller.
-      await this.CheckStatus();
-      this._checkingStatus = false;
+      // If CheckStatus throws, the exception is logged and the flag is cleared, so later ticks
+      // still run their status checks.
+      try {
+        await this.CheckStatus();
+      } catch (Exception ex) {
+        FenraTorEventSource.Log.Error(ex.ToString());
+      } finally {
+        this._checkingStatus = false;
+      }
     }
 
     protected abstract Task CheckStatus();
