@@ -77,7 +77,12 @@ namespace FenraTor.RaceController.Controllers
         }
         if (e.Race.State == RaceStates.Finished) {
           current.Time = e.Race.Time;
-          await CalculateResultsAsync();
+          try {
+            await CalculateResultsAsync();
+          }
+          catch (Exception ex) {
+            Infrastructure.FenraTorEventSource.Log.Warning("Could not save clock results: " + ex.Message);
+          }
         }
       }
     }
@@ -161,11 +166,11 @@ namespace FenraTor.RaceController.Controllers
         result.PropertyChanged -= ResultOnPropertyChanged;
       }
       Results.Clear();
-      // With no competition or no timing device Results stays empty.
-      if (Competition is not {CompetitionId: var competitionId} || _appContext.TimingDevice == null) {
+      // With no competition, no distance or no timing device Results stays empty.
+      if (Competition is not {CompetitionId: var competitionId} || Competition.Distance == null || _appContext.TimingDevice == null) {
         return;
       }
-      // Competition.Distance is not null-checked here, unlike elsewhere in this class.
+      // Competition.Distance was null-checked above.
       var storeResults = _clockResultStore.GetResults(competitionId, _appContext.TimingDevice.ClockId, Competition.Distance.DistanceType);
       // Leave only laps in results (e.g.: start count pulses not needed)
       foreach (var storeResult in storeResults) {
@@ -255,7 +260,12 @@ namespace FenraTor.RaceController.Controllers
         if (e.PropertyName == nameof(ClockResultViewModel.Status) && !_isSettingStatus && sender is ClockResultViewModel result) {
           SynchronizeLocalRaceStatus(result);
         }
-        await CalculateResultsAsync();
+        try {
+          await CalculateResultsAsync();
+        }
+        catch (Exception ex) {
+          Infrastructure.FenraTorEventSource.Log.Warning("Could not save clock results: " + ex.Message);
+        }
       }
     }
 
