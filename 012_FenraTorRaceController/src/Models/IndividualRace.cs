@@ -250,13 +250,13 @@ namespace FenraTor.RaceController.Models
             var passageTime = pulse.RawTime - (ignoreStartTime ? 0 : StartTime);
             var lapTime = passageTime.DbSafeDecimal(LapPrecision) - LastPassing.DbSafeDecimal(LapPrecision);
 
-            if (lapTime <= 0)
+            if (lapTime <= 0 && !(LastPassing > 0 && passageTime < LastPassing && LastPassing - passageTime < 1))
             {
                 return null;
             }
 
             // The maximum allowed speed is 20 meters per second, i.e. a 400m lap time must be at least 20 seconds
-            if ((LapDistance / lapTime) > 20)
+            if (lapTime > 0 && (LapDistance / lapTime) > 20)
             {
                 return null;
             }
