@@ -154,7 +154,7 @@ namespace FenraTor.RaceController.Services.Results
                 // ToDictionaryAsync throws if two selections share a result id, so at most one
                 // selection per result is expected.
                 selections = await db.Set<EliminationResultSourceSelection>()
-                    .Where(x => resultIds.Contains(x.ResultId))
+                    .Where(x => sourceResultIds.Contains(x.ResultId))
                     .ToDictionaryAsync(x => x.ResultId, token);
             }
             else
