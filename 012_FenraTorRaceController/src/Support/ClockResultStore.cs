@@ -141,7 +141,7 @@ namespace FenraTor.RaceController.Support
 
           if (clockResult == null)
           {
-            clockResult = new ClockResult { ClockId = _appContext.TimingDevice.ClockId, ResultId = result.ResultId, Result = result };
+            clockResult = new ClockResult { ClockId = clockId, ResultId = result.ResultId, Result = result };
             context.Set<ClockResult>().Add(clockResult);
           }
         }
