@@ -54,11 +54,14 @@ namespace FenraTor.RaceController.Support
 
             base.Add(race);
             
-            // Armbands are only set once at least two distinct start numbers exist; the first race
-            // added never gets one here.
+            // Armbands are only set once at least two distinct start numbers exist; then every race
+            // in the collection is given the armband for its current pair.
             if(NumberOfPairs>1)
             {
-                AssignArmband(race);
+                foreach (IRace item in Items)
+                {
+                    AssignArmband(item);
+                }
             }
         }
 
