@@ -445,6 +445,7 @@ namespace FenraTor.RaceController.Support
                     context.Set<Lap>().Add(lap);
                 }
                 else if (lap.ClockLap == null ||
+                         lap.ClockLapId == clockLap.ClockLapId ||
                          (lap.ClockLap.ClockResult.Clock.Priority >= clockLap.ClockResult.Clock.Priority
                           && lap.ClockLap.Modified != clockLap.Modified))
                 {
