@@ -58,9 +58,10 @@ namespace FenraTor.RaceController.ViewModels
                     // Passings are collected into two-second batches and delivered on the context
                     // captured here, so the handler touches the collection on the UI thread when
                     // built there.
+                    var uiScheduler = new SynchronizationContextScheduler(
+                        SynchronizationContext.Current ?? new SynchronizationContext());
                     var transponderEventsStream = transponderEvents
-                        .ObserveOn(new SynchronizationContextScheduler(
-                            SynchronizationContext.Current ?? new SynchronizationContext()))
+                        .ObserveOn(uiScheduler)
                         .SubscribeOn(Scheduler.Default)
                         .Buffer(TimeSpan.FromSeconds(2))
                         .Select(x => x.ToArray());
@@ -71,7 +72,7 @@ namespace FenraTor.RaceController.ViewModels
                         .Select(x => Array.Empty<TransponderInfo>());
 
                     var merged = Observable.Merge(transponderEventsStream, heartbeat);
-                    _transponderRx = merged.Subscribe(ProcessTransponder);
+                    _transponderRx = merged.ObserveOn(uiScheduler).Subscribe(ProcessTransponder);
                 }
             }
         }
