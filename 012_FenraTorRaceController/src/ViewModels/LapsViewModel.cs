@@ -168,12 +168,12 @@ namespace FenraTor.RaceController.ViewModels
             }
             
             // A time of zero is the official's way to remove a lap. Any other value is stored as a
-            // manual correction.
+            // manual correction of the passage time, which only the Passings mode shows.
             if (time == 0)
             {
                 await DeleteLap(cnr, lapNumber);
             }
-            else
+            else if (_tableMode == TableMode.Passings)
             {
                 await UpdateLap(cnr, lapNumber, time);
             }
@@ -398,6 +398,12 @@ namespace FenraTor.RaceController.ViewModels
                     // Whole lap N sits at row index N-1.
                     rowNumber = (int)e.Lap.Number - 1;
                     break;
+            }
+
+            if (column == null || rowNumber < 0 || rowNumber >= PassingTable.Rows.Count)
+            {
+                PassingTable.ColumnChanged += LapTableOnColumnChanged;
+                return;
             }
 
             switch (_tableMode)
