@@ -318,14 +318,24 @@ namespace FenraTor.RaceController.ViewModels
             var race = row?.Race;
             if (race == null) return;
 
-            await EditMeasurementAsync(async () =>
+            try
             {
-                await _lapStore.DeleteLap(race.ClockResultId, row.Lap);
-                // The stored lap is deleted first, then the in-memory lap is removed, then the lap
-                // list is rebuilt so the deleted row disappears.
-                race.RemoveLap(row.Lap);
-                ChangeLapSelection();
-            });
+                await EditMeasurementAsync(async () =>
+                {
+                    await _lapStore.DeleteLap(race.ClockResultId, row.Lap);
+                    // The stored lap is deleted first, then the in-memory lap is removed, then the lap
+                    // list is rebuilt so the deleted row disappears.
+                    race.RemoveLap(row.Lap);
+                    ChangeLapSelection();
+                });
+            }
+            catch (Exception ex)
+            {
+                _dialogService.ShowNotification(
+                    ex.Message,
+                    string.Empty,
+                    MessageBoxImage.Error);
+            }
         }
 
         private void ChangeLapSelection()
@@ -350,7 +360,14 @@ namespace FenraTor.RaceController.ViewModels
 
                         if (args.PropertyName == "Time")
                         {
-                            await UpdateLap(row.Race, row.Lap, row.Time);
+                            try
+                            {
+                                await UpdateLap(row.Race, row.Lap, row.Time);
+                            }
+                            catch (Exception ex)
+                            {
+                                _dialogService.ShowNotification(ex.Message, string.Empty, MessageBoxImage.Error);
+                            }
                         }
                     };
 
