@@ -140,6 +140,8 @@ public class TransponderInfoViewModel : ViewModel, IDisposable
 
     private void ProcessTransponder(IList<TransponderInfo> transponders)
     {
+        lock (_infoCollectionLock)
+        {
         foreach (var transponder in transponders)
         {
             // A row is keyed by transponder and loop together, so one chip passing three loops
@@ -170,6 +172,7 @@ public class TransponderInfoViewModel : ViewModel, IDisposable
         SetActiveRaces();
         RemoveOldInfo();
         UpdateLoops();
+        }
     }
 
     private bool InfoFilter(object o)
@@ -189,7 +192,7 @@ public class TransponderInfoViewModel : ViewModel, IDisposable
     private void SetActiveRaces()
     {
         // A row with a null Cnr is marked active only when a race also has a null CNR.
-        Parallel.ForEach(_infoCollection, row => { row.ActiveRace = _races.Any(x => x.CNR == row.Cnr); });
+        foreach (var row in _infoCollection) row.ActiveRace = _races.Any(x => x.CNR == row.Cnr);
     }
 
     private void UpdateLoops()
