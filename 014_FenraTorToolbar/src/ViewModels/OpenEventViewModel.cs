@@ -47,7 +47,7 @@ namespace FenraTor.Toolbar.ViewModels
             // The previous competition is restored only if it belongs to the restored event.
             if (_appContext.SelectedCompetition != null && SelectedEvent?.Competitions != null)
             {
-                SelectCompetition = SelectedEvent.Competitions.FirstOrDefault(x => x.CompetitionId == _appContext.SelectedCompetition.CompetitionId);
+                _selectedCompetition = SelectedEvent.Competitions.FirstOrDefault(x => x.CompetitionId == _appContext.SelectedCompetition.CompetitionId);
             }
         }
 
@@ -91,8 +91,8 @@ namespace FenraTor.Toolbar.ViewModels
             get => _selectedCompetition;
             set
             {
-                // There is no equality guard. Every assignment, including null and the
-                // preselection in the constructor, resets LastStartNumber to 1.
+                // There is no equality guard. Every assignment, including null, resets
+                // LastStartNumber to 1.
                 _selectedCompetition = value;
                 if (_appContext is IFenraTorContext ac)
                 {
