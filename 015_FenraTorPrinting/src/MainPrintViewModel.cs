@@ -417,8 +417,8 @@ namespace FenraTor.Printing
          }
          catch (Exception e)
          {
-            FenraTorEventSource.Log.Warning("Could not initialize Document Generator: " + e.InnerException.Message);
-            _dialogService.ShowNotification(string.Format(Rm.GetString("ErrorCreatingDocumentGeneratorMessage"), e.InnerException.Message),
+            FenraTorEventSource.Log.Warning("Could not initialize Document Generator: " + (e.InnerException ?? e).Message);
+            _dialogService.ShowNotification(string.Format(Rm.GetString("ErrorCreatingDocumentGeneratorMessage"), (e.InnerException ?? e).Message),
                Rm.GetString("ErrorCreatingDocumentGeneratorTitle"),
                MessageBoxImage.Warning);
             return;
