@@ -54,10 +54,11 @@ namespace FenraTor.Printing.ViewModels
 
         protected override IQueryable<Standing> GetQueryable(FenraTor.DAL.Abstract.IDbContext context)
         {
+            var championshipId = Championship?.ChampionshipId;
             return context.Set<Standing>()
                 .Include(x => x.Competitor.Skater)
                 .Include(x => x.Points.Select(y => y.Result))
-                .Where(x => x.ChampionshipId == Championship.ChampionshipId);
+                .Where(x => x.ChampionshipId == championshipId);
         }
 
         protected override IQueryable<Standing> FilterQueryable(FenraTor.DAL.Abstract.IDbContext context, IQueryable<Standing> queryable)
@@ -86,7 +87,7 @@ namespace FenraTor.Printing.ViewModels
             // The event and championship fields are merged before the row data, and the header
             // merge runs after the rows. The clear options are only set once all merges have run.
             document.MailMerge.Execute(BuildSkateEvent(_skatingEvent));
-            document.MailMerge.Execute(new { Championship.Name, Relation = Championship.RuleName });
+            document.MailMerge.Execute(new { Name = Championship?.Name, Relation = Championship?.RuleName });
 
             if (GroupByCategory) WriteGroupedStanding(queryable.ToList(), document);
             else WriteStanding(queryable.ToList(), document);
@@ -266,7 +267,7 @@ namespace FenraTor.Printing.ViewModels
 
         private dynamic GetTableHeader(Event skatingEvent)
         {
-            var stages = Championship.Stages.OrderBy(x => x.Number).ToList();
+            var stages = Championship?.Stages.OrderBy(x => x.Number).ToList() ?? [];
 
             var distances = new List<string>();
             for (int i = 0; i < stages.Count(); i++)
