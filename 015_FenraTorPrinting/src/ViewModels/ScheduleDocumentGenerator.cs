@@ -62,13 +62,13 @@ public class ScheduleDocumentGenerator : BaseDocumentGenerator<Competition>
         
         var days = new List<DayRow>();
 
-        DateTime prevDate = DateTime.MinValue;
+        DateTime? prevDate = null;
         foreach (var competition in queryable.ToList())
         {
             // Days are told apart by day of month only, so a run on the 31st followed by a run on
             // the 31st of the next month would share one row; the ordering by ScheduleTime keeps
             // same-day competitions adjacent.
-            if (competition.ScheduleTime.Day != prevDate.Day)
+            if (competition.ScheduleTime.Day != prevDate?.Day)
             {
                 prevDate = competition.ScheduleTime;
                 days.Add(new DayRow{ Id = competition.ScheduleTime, Day = competition.ScheduleTime.ToLongDateString()});
