@@ -34,4 +34,18 @@ public class RankResultsTests
         Assert.Equal(new int?[] { 3, 1, 2, null, null, null }, results.Select(x => x.Rank));
         Assert.Null(results[2].TimeBehind);
     }
+
+    [Fact]
+    public void MassStart_SkaterWithoutSprintPointsRanksAfterOneWithPoints()
+    {
+        var results = new List<MassStartResult>
+        {
+            new() { Status = ResultStatus.Finished, Time = 300.00m, SprintPoints = 5 },
+            new() { Status = ResultStatus.Finished, Time = 299.00m, SprintPoints = null },
+        };
+
+        MassStartResult.RankMassStartResults(results);
+
+        Assert.Equal(new int?[] { 1, 2 }, results.Select(x => x.Rank));
+    }
 }
