@@ -41,4 +41,19 @@ public class InMemoryLapStoreTests
         // passing the lap number as decimal (the scoreboard) reads it.
         Assert.Equal((2, 0.20m, null), store.AddLapTime(2, competition.Distance.Laps, 70.20m));
     }
+
+    [Fact]
+    public void RecordGapComparesAgainstTheLatestRecord()
+    {
+        IndividualRecord Record(int year, decimal lap1) => new()
+        {
+            RecordType = RecordTypes.World, Date = new DateTime(year, 1, 1), Distance = new Distance(Distance.ID_1000),
+            Skater = new Skater(), Laps = { new RecordLap { Number = 1, PassageTime = lap1 } }
+        };
+        var context = new MemoryDbContext().With(Record(2015, 16.50m), Record(2022, 16.20m));
+        var store = new InMemoryLapStore(() => context) { CompareRecord = RecordTypes.World };
+        store.Competition = new Competition { Distance = new Distance(Distance.ID_1000) };
+
+        Assert.Equal(0.30m, store.AddLapTime(1, 1m, 16.50m).record);
+    }
 }
