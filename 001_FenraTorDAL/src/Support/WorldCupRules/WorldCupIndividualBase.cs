@@ -151,7 +151,7 @@ namespace FenraTor.DAL.Support.WorldCupRules
 			{
 				// Only ranks up to the highest table rank get prize money; ranks inside that range
 				// but absent from the table get null.
-				foreach (var standing in orderedStandings.Where(x => x.Rank <= PrizeMoneyTable.Keys.Max()))
+				foreach (var standing in orderedStandings.Where(x => x.Rank <= PrizeMoneyTable.Keys.DefaultIfEmpty().Max()))
 				{
 					standing.PrizeMoney = PrizeMoneyTable.ContainsKey(standing.Rank!.Value) ? PrizeMoneyTable[standing.Rank!.Value] : (decimal?)null;
 				}
