@@ -84,4 +84,77 @@ public class WorldCup202627Tests
         Assert.All(cup.IndividualStandings, x => Assert.Equal(81, x.TotalPoints));
         Assert.Equal(new int?[] { 1, 2, 3, 3 }, new[] { 1, 2, 3, 4 }.Select(x => Of(cup, x).Rank));
     }
+
+    [Fact]
+    public void Rule201516_EveryBRaceAfterATableA1RaceScoresTableB1()
+    {
+        var stage = new WorldCupStage { WorldCupStageId = 1, Number = 1 };
+        Competition StageRace(int id, Divisions division, int number, int skaters)
+        {
+            var race = new Competition { CompetitionId = id, Division = division, DistanceNumber = number, WorldCupStages = { stage } };
+            for (var s = 1; s <= skaters; s++)
+                race.Results.Add(new IndividualResult { Rank = s, Status = ResultStatus.Finished, Competitor = new IndividualCompetitor { Skater = new Skater { PersonId = id * 100 + s } } });
+            return race;
+        }
+        var cup = new WorldCup();
+
+        new WcIndividual201516().Calculate(new MemoryDbContext().With(StageRace(1, Divisions.Division_A, 1, 17),
+            StageRace(2, Divisions.Division_B, 1, 1), StageRace(3, Divisions.Division_B, 2, 1)), cup, stage);
+
+        Assert.Equal(new[] { 25, 25 }, new[] { 201, 301 }.Select(x => Of(cup, x).TotalPoints));
+    }
+
+    [Fact]
+    public void JuniorRule202324_MassStartNonFinisherWithMoreLapsRanksAhead()
+    {
+        var stage = new WorldCupStage { WorldCupStageId = 1, Number = 1 };
+        var race = new Competition { CompetitionId = 1, DistanceNumber = 1, WorldCupStages = { stage } };
+        foreach (var (skater, laps) in new[] { (1, 8), (2, 10) })
+            race.Results.Add(new MassStartResult { Status = ResultStatus.DidNotFinish, Competitor = new IndividualCompetitor { SkaterId = skater }, Laps = { new Lap { Number = laps } } });
+        var cup = new WorldCup { EventCategory = WorldCupEventCategory.WcMassStart() };
+        // Standings know their cup, as the database's do.
+        foreach (var skater in new[] { 1, 2 }) cup.IndividualStandings.Add(new WorldCupIndividualStanding { SkaterId = skater, WorldCup = cup });
+
+        new WcJuniorIndividual202324().Calculate(new MemoryDbContext().With(race), cup, stage);
+
+        Assert.Equal(new[] { 80, 100 }, new[] { 1, 2 }.Select(x => Of(cup, x).TotalPoints));
+    }
+
+    [Fact]
+    public void JuniorRule202122_OnlyTheNewLastStageStaysFinal()
+    {
+        Competition JuniorRace(int id) => new()
+        {
+            CompetitionId = id, EventId = id, Event = new Event { EventId = id, SeasonId = 1, Type = EventTypes.JuniorWorldCup }, Category = Categories.Men,
+            Division = Divisions.Junior, Distance = new Distance(Distance.ID_500), DistanceNumber = 1, ScheduleTime = new DateTime(2021, 11, id)
+        };
+        var (first, second) = (JuniorRace(1), JuniorRace(2));
+        var cup = new WorldCup { SeasonId = 1, Name = "World Cup Junior 500 m Men", Stages = { new WorldCupStage { Number = 1, IsFinal = true, Competitions = { first } } } };
+
+        new WcJuniorIndividual202122().InitializeWorldCup(new MemoryDbContext().With(cup).With(first, second), new Season { SeasonId = 1 });
+
+        Assert.Equal(new[] { false, true }, cup.Stages.Select(x => x.IsFinal));
+    }
+
+    [Fact]
+    public void Junior202627_MassStartSemifinalFinisherRanksAheadOfNonFinisher()
+    {
+        var stage = new WorldCupStage { WorldCupStageId = 1, Number = 1 };
+        Competition MassStart(int number, params (int Skater, int Rank, ResultStatus Status, decimal? Time, int Laps)[] results)
+        {
+            var race = new Competition { CompetitionId = number, Category = Categories.Men, Division = Divisions.Junior, Distance = new Distance(Distance.MS_ELIM), DistanceNumber = number };
+            foreach (var r in results)
+                race.Results.Add(new MassStartResult { ResultId = number * 100 + r.Skater, Competition = race, Rank = r.Rank, Status = r.Status, Time = r.Time,
+                    Competitor = new IndividualCompetitor { SkaterId = r.Skater }, Laps = { new Lap { Number = r.Laps, PassageTime = 300m } } });
+            stage.Competitions.Add(race);
+            return race;
+        }
+        MassStart(1, (1, 1, ResultStatus.Finished, 330m, 16), (2, 2, ResultStatus.Finished, 331m, 16));
+        MassStart(2, (3, 4, ResultStatus.Finished, 400m, 16), (4, 5, ResultStatus.DidNotFinish, null, 12));
+        var cup = new WorldCup { Name = "World Cup Junior Mass Start Men", EventCategory = WorldCupEventCategory.WcMassStart(), Stages = { stage } };
+
+        new WcJunior202627().Calculate(new MemoryDbContext(), cup, stage);
+
+        Assert.Equal(new[] { 70, 60 }, new[] { 3, 4 }.Select(x => Of(cup, x).TotalPoints));
+    }
 }
