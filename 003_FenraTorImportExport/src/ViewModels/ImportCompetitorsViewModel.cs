@@ -67,9 +67,8 @@ namespace FenraTor.ImportExport.ViewModels
         protected override void SaveRow(IDbContext context, DataRow row)
         {
             Skater skater = null;
-            // The cast assumes the cell holds a string; ReadData always writes a string or an
-            // empty string, never DBNull.
-            var isuId = (string)row[@"isuid"];
+            // A row added in the grid holds DBNull in the cells left empty, which reads as null.
+            var isuId = row[@"isuid"] as string;
             // A blank ISU ID never matches an existing skater, so such rows always create a new
             // skater.
             if (!string.IsNullOrWhiteSpace(isuId))
