@@ -624,13 +624,15 @@ namespace FenraTor.ImportExport.CommandHandlers
                 var dbResult = competition.Results.FirstOrDefault(x => x.Competitor.ISUCard == apiResult.IsuCard);
                 if (dbResult is null)
                 {
+                    var competitor = context.Set<IndividualCompetitor>().FirstOrDefault(x =>
+                        x.ISUCard == apiResult.IsuCard);
+                    if (competitor is null) continue;
                     dbResult = new CompetitorResult
                     {
                         Competition = competition,
                         CompetitorType = CompetitorTypes.Invidual,
                         Rank = apiResult.Rank,
-                        Competitor = context.Set<IndividualCompetitor>().FirstOrDefault(x =>
-                            x.ISUCard == apiResult.IsuCard)
+                        Competitor = competitor
                     };
                 }
                 else
