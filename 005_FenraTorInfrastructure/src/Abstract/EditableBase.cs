@@ -166,6 +166,7 @@ namespace FenraTor.Infrastructure.Abstract
         /// shared references.
         /// </summary>
         private TDataStruct BackupData;
+        private bool _isEditing;
         protected TDataStruct EditableData;
 
         public virtual void StoreChanges(TDataStruct changes)
@@ -186,7 +187,9 @@ namespace FenraTor.Infrastructure.Abstract
 
         public void BeginEdit()
         {
-            // Snapshot the struct; CancelEdit restores exactly this copy.
+            // Snapshot the struct once per edit; CancelEdit restores exactly this copy.
+            if (_isEditing) return;
+            _isEditing = true;
             BackupData = EditableData;
         }
 
@@ -194,12 +197,14 @@ namespace FenraTor.Infrastructure.Abstract
         {
             // Clears the backup but stores nothing; this base class never calls StoreChanges.
             BackupData = new TDataStruct();
+            _isEditing = false;
         }
 
         public void CancelEdit()
         {
             // Restores the snapshot; this raises no property change notification.
             EditableData = BackupData;
+            _isEditing = false;
         }
 
         #endregion
