@@ -166,6 +166,7 @@ namespace FenraTor.Options.ViewModels.Support
 		/// </summary>
 		public void BeginEdit()
 		{
+			if (_oldValues.Count > 0) return;
 			_oldValues["Id"] = Id;
 			_oldValues["Name"] = Name;
 			_oldValues["Location"] = Location;
@@ -197,6 +198,7 @@ namespace FenraTor.Options.ViewModels.Support
 			StartChannel = (StartChannel)_oldValues["StartChannel"];
 			StartOffset = (decimal)_oldValues["StartOffset"];
 			PassingOffset = (decimal)_oldValues["PassingOffset"];
+			_oldValues.Clear();
 		}
 	}
 }
