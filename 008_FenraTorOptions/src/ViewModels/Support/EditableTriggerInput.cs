@@ -73,11 +73,12 @@ public class EditableTriggerInput<TInput, TChannel> : BindableBase, IEditableObj
     }
     
     /// <summary>
-    /// Snapshots the current values. Calling it again overwrites the snapshot, so only the latest
-    /// BeginEdit is kept.
+    /// Snapshots the current values. A call during an edit is ignored, so the snapshot keeps the
+    /// values from before the edit.
     /// </summary>
     public void BeginEdit()
     {
+        if (_oldValues.Count > 0) return;
         _oldValues["Channel"] = Channel;
         _oldValues["TriggerType"] = TriggerType;
         _oldValues["Offset"] = Offset;
@@ -89,13 +90,15 @@ public class EditableTriggerInput<TInput, TChannel> : BindableBase, IEditableObj
     }
 
     /// <summary>
-    /// Only call this after BeginEdit and before EndEdit. EndEdit clears the snapshot, so a missing
-    /// key makes the lookup throw. Restoring goes through the setters, so bound views are notified.
+    /// Only call this after BeginEdit and before EndEdit. EndEdit and this clear the snapshot, so a
+    /// missing key makes the lookup throw. Restoring goes through the setters, so bound views are
+    /// notified.
     /// </summary>
     public void CancelEdit()
     {
         Channel = (TChannel) _oldValues["Channel"];
         TriggerType = (TriggerType) _oldValues["TriggerType"];
         Offset = (decimal) _oldValues["Offset"];
+        _oldValues.Clear();
     }
 }
