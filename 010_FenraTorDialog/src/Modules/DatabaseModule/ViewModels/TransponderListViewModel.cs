@@ -514,11 +514,12 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
         #region IEditableObject Implementation
 
         /// <summary>
-        /// Snapshot for CancelEdit. CancelEdit without a prior BeginEdit, or after EndEdit, throws
-        /// because the dictionary is empty.
+        /// Snapshot for CancelEdit, taken once per edit. CancelEdit without a prior BeginEdit, or
+        /// after EndEdit or CancelEdit, throws because the dictionary is empty.
         /// </summary>
         public void BeginEdit()
         {
+            if (_oldValues.Count > 0) return;
             _oldValues[nameof(Code)] = Code;
             _oldValues[nameof(TransponderId)] = TransponderId;
         }
@@ -533,6 +534,7 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
             // Restored through the properties so that change notifications fire.
             Code = (string)_oldValues[nameof(Code)];
             TransponderId = (string)_oldValues[nameof(TransponderId)];
+            _oldValues.Clear();
         }
 
         #endregion IEditableObject Implementation
