@@ -59,6 +59,7 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels
 
         public void BeginEdit()
         {
+            if (_oldValues.Count > 0) return;
             _oldValues[nameof(CNR)] = CNR;
             _oldValues[nameof(Skater)] = Skater;
         }
@@ -68,6 +69,7 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels
             // BeginEdit must run first, or the lookup throws.
             CNR = (int) _oldValues[nameof(CNR)];
             Skater = (Skater) _oldValues[nameof(Skater)];
+            _oldValues.Clear();
         }
 
         public void EndEdit()
