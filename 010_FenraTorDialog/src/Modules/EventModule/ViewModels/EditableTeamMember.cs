@@ -56,6 +56,7 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels
         {
             // Competitor is stored as a reference, so cancelling undoes reassignment but not
             // changes made inside it.
+            if (_oldValues.Count > 0) return;
             _oldValues["Number"] = Number;
             _oldValues["Competitor"] = Competitor;
         }
@@ -72,6 +73,7 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels
             // notifies the grid.
             Number = (int)_oldValues["Number"];
             Competitor = (IndividualCompetitor)_oldValues["Competitor"];
+            _oldValues.Clear();
         }
     }
 }
