@@ -82,4 +82,32 @@ public class SkaterImportTests
         Assert.All(table.Rows.Cast<DataRow>(), row => Assert.NotEmpty((string)row["error"]));
         Assert.False(viewModel.AcceptCommand.CanExecute());
     }
+
+    [Fact]
+    public void FixingADuplicate_KeepsTheOtherRowsFieldError()
+    {
+        var (viewModel, table) = Import(
+            ["SSNED21503200501", "A", "B", "X", "", "NED", "", "", "", "", ""],
+            ["SSNED21503200501", "C", "D", "M", "", "NED", "", "", "", "", ""]);
+
+        table.Rows[1]["isuid"] = "SSNED21503200502";
+
+        Assert.NotEmpty((string)table.Rows[0]["error"]);
+        Assert.False(viewModel.AcceptCommand.CanExecute());
+    }
+
+    [Fact]
+    public void RowAddedInTheGrid_WithoutIsuIdOrBirthdate_IsSaved()
+    {
+        var (viewModel, table) = Import(["SSNED21503200501", "A", "B", "M", "", "NED", "", "", "", "", ""]);
+        // A row added in the grid keeps DBNull in the cells left empty.
+        var row = table.NewRow();
+        (row["firstname"], row["lastname"], row["gender"], row["country"]) = ("C", "D", "F", "NED");
+        table.Rows.Add(row);
+        row["city"] = "Heerenveen";
+
+        viewModel.AcceptCommand.Execute();
+
+        Assert.Equal(new[] { "A", "C" }, _db.Set<Skater>().Select(x => x.FirstName).OrderBy(x => x));
+    }
 }
