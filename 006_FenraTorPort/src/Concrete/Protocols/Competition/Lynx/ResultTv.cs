@@ -23,6 +23,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Lynx
         public override event EventHandler<CompetitionClockPassageEventArgs>? Passing;
         private readonly SystemTimeRunningClock _runningClock;
         private decimal _lastReceivedTime;
+        private string _buffer = "";
         /// <summary>
         /// The lock covers only returning the reference; reads and writes on the dictionary itself
         /// are not under it.
@@ -82,6 +83,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Lynx
         public override bool Initialize()
         {
             Status = ClockStatus.Initializing;
+            _buffer = "";
 
             // Unsubscribed first so repeated Initialize calls do not attach the handler twice.
             Port.DataReceived -= OnDataReceived;
@@ -120,16 +122,16 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Lynx
 
             try
             {
-                var data = e.Data;
+                var data = _buffer + e.Data;
+                _buffer = "";
                 // A chunk can hold several frames, each ending at 0x04; text after the last 0x04
-                // is discarded, not kept for the next chunk.
+                // is kept and joined to the next chunk.
                 while (data.IndexOf('\u0004') >= 0)
                 {
                     var stopIndex = data.IndexOf('\u0004');
                     var startIndex = data.IndexOf('\u0001');
                     var message = String.Empty;
-                    // A 0x04 with no preceding 0x01 yields an empty message, which then ends
-                    // processing of the whole chunk.
+                    // A 0x04 with no preceding 0x01 yields an empty message, which is skipped.
                     if (startIndex >= 0 && startIndex < stopIndex)
                     {
                         message = data.Substring(startIndex, stopIndex - startIndex + 1);
@@ -139,11 +141,10 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Lynx
                     data = data.Remove(0, stopIndex + 1);
 
                     Status = ClockStatus.Running;
-                    // A frame shorter than three characters stops processing of the rest of the
-                    // chunk, not just this frame.
+                    // A frame shorter than three characters is skipped.
                     if (message.Length < 3)
                     {
-                        return;
+                        continue;
                     }
                     
                     // message[0] is the 0x01 start byte, so the kind letter is at index 1.
@@ -157,6 +158,8 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Lynx
                             break;
                     }
                 }
+
+                _buffer = data.IndexOf('\u0001') >= 0 ? data.Substring(data.IndexOf('\u0001')) : "";
             }
             catch (TimeoutException)
             {
