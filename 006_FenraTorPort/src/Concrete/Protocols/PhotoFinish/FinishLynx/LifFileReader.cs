@@ -259,7 +259,8 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx
             return new JObject(
                 new JObject(
                     new JProperty("Type", GetType().FullName),
-                    new JProperty("Port", Port.Serialize()))
+                    new JProperty("Port", Port.Serialize()),
+                    new JProperty("Offset", Offset))
                 );
         }
 
@@ -276,7 +277,7 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx
                 default:
                     throw new ArgumentException("Unable to deserialize port from settings");
             }
-            return new LifFileReader(loggerFactory, port);
+            return new LifFileReader(loggerFactory, port) { Offset = (decimal?)json["Offset"] ?? 0 };
         }
 
         public override ITimingDevice DeepCopy()
