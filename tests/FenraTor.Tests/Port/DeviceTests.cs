@@ -35,9 +35,28 @@ public class DeviceTests
     [InlineData(12345u, "12345")]
     [InlineData(108863338u, "LP-00042")]
     [InlineData(100663296u + 75 * 100000 + 7, "LC-00007")]
+    [InlineData(100663296u + 240 * 100000 + 1, "FFC-00001")]
     public void Amb_ConvertsTransponderIdToChipCode(uint id, string code)
     {
         Assert.Equal(code, new AmbDecoder(Log, new FakePort()).ConvertToChipCode(id));
+    }
+
+    [Fact]
+    public void Amb_JoinsRecordsSplitAcrossChunks()
+    {
+        var port = new FakePort();
+        using var decoder = new AmbDecoder(Log, port);
+        var numbers = new List<uint>();
+        decoder.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(AmbDecoder.MessageNumber)) numbers.Add(decoder.MessageNumber);
+        };
+        decoder.Initialize();
+
+        port.Receive("\u0001#\t1\t7\t6");
+        port.Receive("4\tx\ty\r\n\u0001#\t1\t8\t128\tx\ty\r\n");
+
+        Assert.Equal([7u, 8u], numbers);
     }
 
     [Fact]
