@@ -1,6 +1,7 @@
 using System.Text;
 using FenraTor.Port.Concrete.IO;
 using FenraTor.Port.Concrete.Protocols.Competition.Lynx;
+using FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx;
 using FenraTor.Port.Concrete.Protocols.Transponder;
 using FenraTor.Port.Concrete.Protocols.Transponder.FenraTor;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -36,6 +37,18 @@ public class SettingsTests
 
         Assert.Equal(5051, Assert.IsType<TcpServerPort>(copy.Port).LocalPort);
         Assert.Equivalent(loop, Assert.Single(copy.Loops));
+    }
+
+    [Fact]
+    public void LynxReaders_KeepOffset()
+    {
+        using var stream = new ScoreboardStream(Log, new TcpClientPort(Log, 8025, "127.0.0.1")) { Offset = 0.25m };
+        using var lif = new LifFileReader(Log, new FileReader(Log, Path.GetTempPath())) { Offset = -0.1m };
+
+        using var streamCopy = ScoreboardStream.Deserialize(stream.Serialize(), Log);
+        using var lifCopy = LifFileReader.Deserialize(lif.Serialize(), Log);
+
+        Assert.Equal((0.25m, -0.1m), (streamCopy.Offset, lifCopy.Offset));
     }
 
     [Fact]
