@@ -153,6 +153,10 @@ namespace FenraTor.Options.ViewModels.Clocks
                 // IsValid is stored on the row so CanExecuteSave can read it without validating
                 // again.
                 input.IsValid = result.IsValid;
+                foreach (var other in _viewModel._inputs.Where(x => !x.IsValid && _viewModel._inputs.Count(y => y.Channel == x.Channel) == 1))
+                {
+                    other.IsValid = true;
+                }
                 _viewModel.SaveCommand.RaiseCanExecuteChanged();
                 return result;
             }
