@@ -177,6 +177,8 @@ namespace FenraTor.Options.ViewModels.Clocks
                 // The result is stored on the row because CanExecuteSave reads IsValid from every
                 // input, not just the one being edited.
                 input.IsValid = result.IsValid;
+                foreach (var other in _viewModel._inputs.Where(x => !x.IsValid && _viewModel._inputs.Count(y => y.Channel == x.Channel) == 1))
+                    other.IsValid = true;
 
                 _viewModel.SaveCommand.RaiseCanExecuteChanged();
                 return result;
