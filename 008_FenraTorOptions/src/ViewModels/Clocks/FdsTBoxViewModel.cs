@@ -118,6 +118,7 @@ namespace FenraTor.Options.ViewModels.Clocks
             {
                 ComportCollection.MoveCurrentTo(rawSerialPort.PortName);
                 BaudRateCollection.MoveCurrentTo(rawSerialPort.BaudRate);
+                _comport = rawSerialPort.PortName;
                 _baudRate = rawSerialPort.BaudRate;
                 // Handlers are attached after the initial MoveCurrentTo calls, so loading the
                 // saved selection does not write back through Comport and BaudRate.
