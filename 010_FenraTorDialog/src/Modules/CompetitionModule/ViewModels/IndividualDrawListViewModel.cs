@@ -263,6 +263,9 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
             // CompetitorId, so they are dropped from the list before saving, and this also affects
             // the grid.
             Results.RemoveAll(x=>x.Competitor is null);
+            // WPF refuses Refresh while a grid edit is open.
+            if (!EditableResults.IsEditingItem && !EditableResults.IsAddingNew)
+                EditableResults.Refresh();
             using (var peDb = _appContext.GetDbContext())
             {
                 StartListCommandHandler startListCommandHandler = new StartListCommandHandler(peDb);
