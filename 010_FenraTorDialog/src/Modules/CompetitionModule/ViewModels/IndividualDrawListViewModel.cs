@@ -429,6 +429,8 @@ namespace FenraTor.Dialog.Modules.CompetitionModule.ViewModels
             set => SetProperty(ref EditableData.Skater, value, () =>
             {
                 EditableData.CNR = null;
+                RaisePropertyChanged(nameof(CNR));
+                RaisePropertyChanged(nameof(Country));
             });
         }
     }
