@@ -1,6 +1,10 @@
 using FenraTor.DAL.Entities;
+using FenraTor.Dialog.Modules.CompetitionModule.ResultEditor;
 using FenraTor.Dialog.Modules.DatabaseModule.ViewModels;
+using FenraTor.Infrastructure.Interfaces;
+using FenraTor.Infrastructure.ResultEditing;
 using FenraTor.Tests.DAL;
+using Prism.Services.Dialogs;
 
 namespace FenraTor.Tests.Dialog;
 
@@ -45,5 +49,44 @@ public class EditValidationTests
 
         Assert.NotNull(editor[nameof(editor.End)]);
         Assert.Null(editor[nameof(editor.Start)]);
+    }
+
+    [Fact]
+    public void TransponderSaveFollowsNewRowsAndDuplicateCodes()
+    {
+        var list = new TransponderListViewModel(new MemoryDbContext().With(
+                new Transponder { TransponderId = "001L", Code = "AB-00001" }, new Transponder { TransponderId = "001R", Code = "AB-00002" }),
+            Fake.Of<IFenraTorContext>(), Fake.Of<ITransponderTransferService>(), Fake.Of<IDialogService>());
+        var states = new List<bool>();
+        list.SaveCommand.CanExecuteChanged += (_, _) => states.Add(list.SaveCommand.CanExecute());
+
+        // As the grid adds a row: its id is filled in only afterwards.
+        var added = new EditableTransponder();
+        list.EditableTransponders.Add(added);
+        list.InitializeTransponder(added);
+        Assert.True(states.Last());
+
+        added.Code = "AB-00001";
+        Assert.False(states.Last());
+    }
+
+    [Fact]
+    public void PrecisionChangeStaysAConflictForEditsOverLaterRefreshes()
+    {
+        ResultEditorSnapshot Snapshot(int precision) => new()
+        {
+            CompetitionId = 1, LapTimePrecision = precision,
+            Configuration = new EditorConfigurationBaseline { DistanceId = Distance.ID_500, TotalLaps = 1 },
+            Clocks = [new EditorClock { ClockId = 1, Name = "Clock" }],
+            Results = [new EditorCanonicalResult { ResultId = 1, Name = "Skater" }],
+            ClockResults = [new EditorClockResult { ClockResultId = 1, ResultId = 1, ClockId = 1 }]
+        };
+        var session = new ResultEditorEditSession(Snapshot(2));
+        session.Sources.Single().PassingTimeText = "40.12";
+
+        session.MergeRefresh(Snapshot(3));
+        session.MergeRefresh(Snapshot(3));
+
+        Assert.True(session.HasConfigurationConflict);
     }
 }
