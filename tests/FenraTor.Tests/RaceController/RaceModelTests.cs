@@ -38,6 +38,21 @@ public class RaceModelTests
     }
 
     [Fact]
+    public void IndividualRace_takes_a_passing_just_before_the_last_one_as_that_lap()
+    {
+        var race = new IndividualRace(RaceFactory.Result(Distance.ID_500, 10), 2);
+        race.ProcessStartPulse(new RawPulse { Type = PulseTypes.Start, RawTime = 5m });
+        // Before the first passing there is no last passing to correct: a read just before the start is dropped.
+        Assert.Null(race.ProcessPassing(At(4.5m), false));
+        race.ProcessPassing(At(15.5m), false);
+
+        var earlier = race.ProcessPassing(At(15.2m), false);
+        Assert.Equal(1, earlier.Number);
+        Assert.Equal(10.2m, race.Laps[1].PassageTime);
+        Assert.Equal(2, race.Lap);
+    }
+
+    [Fact]
     public void Reset_returns_a_race_to_its_start()
     {
         var race = new IndividualRace(RaceFactory.Result(Distance.ID_500, 10), 2);
