@@ -80,6 +80,18 @@ public class PrintingTests
     }
 
     [Fact]
+    public void ScheduleListsACompetitionOnTheFirstDayOfAMonth()
+    {
+        var context = Context();
+        context.GetDbContext().Set<Competition>().Find(7)!.ScheduleTime = new DateTime(2026, 2, 1, 10, 0, 0);
+        using var stream = new MemoryStream();
+        new ScheduleDocumentGenerator(context, new PrintContext()).GenerateDocument().Save(stream, new DocxSaveOptions());
+
+        using var docx = WordprocessingDocument.Open(stream, false);
+        Assert.Contains("500m Men", docx.MainDocumentPart!.Document.Body!.InnerText);
+    }
+
+    [Fact]
     public void MassStartLapTimes_OneRowPerSkaterWithItsLaps()
     {
         var country = new Country("NED");
