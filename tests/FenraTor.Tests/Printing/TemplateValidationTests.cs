@@ -174,6 +174,22 @@ public class TemplateValidationTests
         yield return new WorldCupDocumentGenerator(context, Print(worldCup: 2));
     }
 
+    [Theory]
+    [InlineData(2, "Allround 2")]
+    [InlineData(11, "TEST CUP")]
+    public void Classification_KeepsItsChampionshipFields_AndPrintsWithoutAChampionship(int competitionId, string expected)
+    {
+        // Competition 11 is in no championship: the default template is used.
+        using var stream = new MemoryStream();
+        new ClassificationDocumentGenerator(Context(), new PrintContext { CompetitionId = competitionId, Category = Categories.Men })
+            .GenerateDocument().Save(stream, new DocxSaveOptions());
+
+        using var docx = WordprocessingDocument.Open(stream, false);
+        var text = docx.MainDocumentPart!.Document.Body!.InnerText + string.Concat(docx.MainDocumentPart.HeaderParts.Select(x => x.Header.InnerText));
+        Assert.Contains("TEST CUP", text);
+        Assert.Contains(expected, text);
+    }
+
     [Fact]
     public void EveryTemplate_MergedThroughItsGenerator_IsAValidWordDocument()
     {
