@@ -39,7 +39,11 @@ namespace FenraTor.Options.ViewModels.Clocks
         public string Comport
         {
             get { return _comport; }
-            set { SetProperty<string>(ref _comport, value); }
+            set
+            {
+                SetProperty<string>(ref _comport, value);
+                SaveCommand.RaiseCanExecuteChanged();
+            }
         }
 
         public int BaudRate
@@ -114,6 +118,8 @@ namespace FenraTor.Options.ViewModels.Clocks
             {
                 ComportCollection.MoveCurrentTo(rawSerialPort.PortName);
                 BaudRateCollection.MoveCurrentTo(rawSerialPort.BaudRate);
+                _comport = rawSerialPort.PortName;
+                _baudRate = rawSerialPort.BaudRate;
                 // Handlers are attached after the initial MoveCurrentTo calls, so loading the
                 // saved selection does not write back through Comport and BaudRate.
                 ComportCollection.CurrentChanged += (sender, args) => { Comport = (string)ComportCollection.CurrentItem; };
@@ -172,6 +178,8 @@ namespace FenraTor.Options.ViewModels.Clocks
                 // The result is stored on the row because CanExecuteSave reads IsValid from every
                 // input, not just the one being edited.
                 input.IsValid = result.IsValid;
+                foreach (var other in _viewModel._inputs.Where(x => !x.IsValid && _viewModel._inputs.Count(y => y.Channel == x.Channel) == 1))
+                    other.IsValid = true;
 
                 _viewModel.SaveCommand.RaiseCanExecuteChanged();
                 return result;
