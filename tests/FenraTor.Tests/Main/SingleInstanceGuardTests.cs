@@ -37,7 +37,10 @@ public class SingleInstanceGuardTests
     {
         Assert.True(AcquireOnOtherThread(release: false));
 
-        using var next = SingleInstanceGuard.TryAcquire(_name);
-        Assert.NotNull(next);
+        // The runtime abandons an ended thread's mutex just after Join returns, so the next holder
+        // may need a moment.
+        SingleInstanceGuard next = null;
+        SpinWait.SpinUntil(() => (next = SingleInstanceGuard.TryAcquire(_name)) != null, TimeSpan.FromSeconds(5));
+        using (next) Assert.NotNull(next);
     }
 }
