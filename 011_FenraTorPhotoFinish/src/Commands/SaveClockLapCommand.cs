@@ -21,11 +21,11 @@ public class SaveClockLapCommand : IAppCommand
     /// Both lastLap and lapTimePrecision are int, and lastLap comes first, so swapped arguments
     /// still compile but store the wrong values.
     /// </summary>
-    public SaveClockLapCommand(int raceNummber, int competitorId, int competitionId, decimal passageTime, int clockId,
+    public SaveClockLapCommand(int raceNumber, int competitorId, int competitionId, decimal passageTime, int clockId,
         int lastLap, int lapTimePrecision, string loop)
     {
         Id = Guid.NewGuid();
-        RaceNumber = raceNummber;
+        RaceNumber = raceNumber;
         CompetitorId = competitorId;
         CompetitionId = competitionId;
         PassageTime = passageTime;
