@@ -291,21 +291,21 @@ public class ResultRow:BindableBase
                 if (i > 0)
                     sb.Append('\n');
 
-                var pitr = orderedResults[i];
+                var clockResult = orderedResults[i];
 
                 // A clock without a time still adds an empty line after the first entry.
-                if (pitr.Time != null)
+                if (clockResult.Time != null)
                 {
-                    var caption = pitr.Clock.ClockType.ToString().ToUpper().PadRight(12);
-                    sb.Append($"{caption}: {pitr.Time.Value.ToDisplayTime()}");
+                    var caption = clockResult.Clock.ClockType.ToString().ToUpper().PadRight(12);
+                    sb.Append($"{caption}: {clockResult.Time.Value.ToDisplayTime()}");
 
                     if (finalTime != null)
                     {
-                        var diff = pitr.Time - finalTime;
+                        var diff = clockResult.Time - finalTime;
                         // Clocks that match the final time exactly show no gap.
                         if (diff != 0)
                         {
-                            sb.Append($" {(pitr.Time.Value - finalTime.Value).ToDisplayTimeBehind()}");
+                            sb.Append($" {(clockResult.Time.Value - finalTime.Value).ToDisplayTimeBehind()}");
                         }
                     }
                 }
