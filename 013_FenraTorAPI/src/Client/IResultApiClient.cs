@@ -127,9 +127,9 @@ public interface IResultApiClient
 
 	Task<string> SkaterPhotoEndPoint(string iocCode);
 
-	ApiSkater SkaterDetailEndPoint(int SkaterId, ApiSkater skater = null, Method method = Method.GET);
+	ApiSkater SkaterDetailEndPoint(int skaterId, ApiSkater skater = null, Method method = Method.GET);
 
-	Task<ApiSkater> SkaterDetailEndPointAsync(int SkaterId, ApiSkater skater = null, Method method = Method.GET);
+	Task<ApiSkater> SkaterDetailEndPointAsync(int skaterId, ApiSkater skater = null, Method method = Method.GET);
 
 	ApiSkater CreateSkater(ApiSkater skater);
 
@@ -144,6 +144,6 @@ public interface IResultApiClient
 	/// <summary>
 	/// Reads or writes one schedule item of an event.
 	/// </summary>
-	ApiScheduleItem ScheduleItemDetailEndPoint(string isuId, int schduleItemId, ApiScheduleItem scheduleItem = null,
+	ApiScheduleItem ScheduleItemDetailEndPoint(string isuId, int scheduleItemId, ApiScheduleItem scheduleItem = null,
 		Method method = Method.GET);
 }

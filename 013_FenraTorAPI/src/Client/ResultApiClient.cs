@@ -526,16 +526,16 @@ namespace FenraTor.API.Client
 
         }
 
-        public ApiSkater SkaterDetailEndPoint(int SkaterId, ApiSkater skater = null, Method method = Method.GET)
+        public ApiSkater SkaterDetailEndPoint(int skaterId, ApiSkater skater = null, Method method = Method.GET)
         {
             var request = new RestRequest("skaters/{skaterId}/", method);
-            request.AddParameter("skaterId", SkaterId, ParameterType.UrlSegment);
+            request.AddParameter("skaterId", skaterId, ParameterType.UrlSegment);
             return this.Execute<ApiSkater>(request, skater);
         }
-        public async Task<ApiSkater> SkaterDetailEndPointAsync(int SkaterId, ApiSkater skater = null, Method method = Method.GET)
+        public async Task<ApiSkater> SkaterDetailEndPointAsync(int skaterId, ApiSkater skater = null, Method method = Method.GET)
         {
             var request = new RestRequest("skaters/{skaterId}/", method);
-            request.AddParameter("skaterId", SkaterId, ParameterType.UrlSegment);
+            request.AddParameter("skaterId", skaterId, ParameterType.UrlSegment);
             return await this.ExecuteAsync<ApiSkater>(request, skater);
         }
 
@@ -572,11 +572,11 @@ namespace FenraTor.API.Client
         /// <summary>
         /// The method sends the schedule item as the body when it is not GET.
         /// </summary>
-        public ApiScheduleItem ScheduleItemDetailEndPoint(string isuId, int schduleItemId, ApiScheduleItem scheduleItem = null, Method method = Method.GET)
+        public ApiScheduleItem ScheduleItemDetailEndPoint(string isuId, int scheduleItemId, ApiScheduleItem scheduleItem = null, Method method = Method.GET)
         {
             var request = new RestRequest("timing/events/{isuId}/schedule/{scheduleItemId}/", method);
             request.AddParameter("isuId", isuId, ParameterType.UrlSegment);
-            request.AddParameter("scheduleItemId", schduleItemId, ParameterType.UrlSegment);
+            request.AddParameter("scheduleItemId", scheduleItemId, ParameterType.UrlSegment);
             return Execute<ApiScheduleItem>(request, scheduleItem);
         }
     }
