@@ -19,8 +19,7 @@ namespace FenraTor.API.Model
 
         public override IApiLap[] GetLaps()
         {
-            IApiLap[] array = Laps.ToArray();
-            return array;
+            return Laps.ToArray();
         }
 
         /// <summary>

@@ -17,8 +17,7 @@ namespace FenraTor.API.Model
 
         public override IApiLap[] GetLaps()
         {
-            IApiLap[] array = Laps.ToArray();
-            return array;
+            return Laps.ToArray();
         }
     }
 

@@ -38,8 +38,7 @@ namespace FenraTor.API.Model
 
         public override IApiLap[] GetLaps()
         {
-            IApiLap[] array = Laps.ToArray();
-            return array;
+            return Laps.ToArray();
         }
     }
 
