@@ -250,35 +250,35 @@ namespace FenraTor.Printing.ViewModels.Abstract
                     break;
             }
 
-            var lever = "";
+            var revisionMarker = "";
 
             // Any value outside Revision1 to Revision4, including null, prints no revision marker.
             switch (selectedPrintVersion)
             {
                 case PrintVersions.Revision1:
-                    lever = $"*{ResourceManager.GetString("PrintVersions_Revision1").ToLower()}*";
+                    revisionMarker = $"*{ResourceManager.GetString("PrintVersions_Revision1").ToLower()}*";
                     break;
 
                 case PrintVersions.Revision2:
-                    lever = $"*{ResourceManager.GetString("PrintVersions_Revision2").ToLower()}*";
+                    revisionMarker = $"*{ResourceManager.GetString("PrintVersions_Revision2").ToLower()}*";
                     break;
 
                 case PrintVersions.Revision3:
-                    lever = $"*{ResourceManager.GetString("PrintVersions_Revision3").ToLower()}*";
+                    revisionMarker = $"*{ResourceManager.GetString("PrintVersions_Revision3").ToLower()}*";
                     break;
 
                 case PrintVersions.Revision4:
-                    lever = $"*{ResourceManager.GetString("PrintVersions_Revision4").ToLower()}*";
+                    revisionMarker = $"*{ResourceManager.GetString("PrintVersions_Revision4").ToLower()}*";
                     break;
 
                 default:
-                    lever = "";
+                    revisionMarker = "";
                     break;
             }
 
             // A localized revision marker such as "*revision 1*" follows the name after a space,
             // and a trailing space remains when there is no revision.
-            return new { Competition_Name = $"{doctype?.ToUpper() + ' ' + competition.Name }{' '}{lever}", Competition_ScheduleTimeDate = GetCompetitionDateString(competition), Competition_ScheduleNumber = competition.ScheduleNumber };
+            return new { Competition_Name = $"{doctype?.ToUpper() + ' ' + competition.Name }{' '}{revisionMarker}", Competition_ScheduleTimeDate = GetCompetitionDateString(competition), Competition_ScheduleNumber = competition.ScheduleNumber };
         }
 
         private string GetEventDateString(Event skatingEvent)
