@@ -78,9 +78,9 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
                 divisionNumber = "_" + SelectedCompetition.DivisionDbValue;
             }
 
-            var fileExtension = GetRevisionFileNameString(SelectedPrintVersion);
+            var revisionSuffix = GetRevisionFileNameString(SelectedPrintVersion);
             return
-                $"{SelectedCompetition.ScheduleNumber}_LapTimes_{SelectedCompetition.Category}{distanceString}{divisionNumber}{distanceNumber}{fileExtension}";
+                $"{SelectedCompetition.ScheduleNumber}_LapTimes_{SelectedCompetition.Category}{distanceString}{divisionNumber}{distanceNumber}{revisionSuffix}";
         }
     }
 
