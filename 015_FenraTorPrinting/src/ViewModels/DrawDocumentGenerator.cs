@@ -304,7 +304,7 @@ namespace FenraTor.Printing.ViewModels
                         Armband = result.Armband.ToString(),
                         Country = team.Country.Code,
                         Name = team.Name,
-                        Location = (int)result.ArmbandDbValue + 1,
+                        Location = result.ArmbandDbValue + 1,
                         Number = result.Competitor.CNR.ToString(),
                         Points = points
                     };

@@ -26,7 +26,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
         _appContext = appContext;
         // The competition is loaded once here and kept, so later file and template names use this
         // snapshot.
-        using (var context = ((IDbContextFactory)appContext).GetDbContext())
+        using (var context = appContext.GetDbContext())
         {
             SelectedCompetition = context.Set<Competition>().Find(printContext.CompetitionId);
         }
@@ -231,7 +231,7 @@ public sealed partial class LapTimeDocumentGenerator : BaseDocumentGenerator<Res
         // before the repeating ranges.
         document.MailMerge.Execute(BuildSkateEvent(eventData));
         document.MailMerge.Execute(BuildCompetition(competitionData, DocumentType, SelectedPrintVersion));
-        document.MailMerge.Execute((object)drawPair);
+        document.MailMerge.Execute(drawPair);
         document.MailMerge.Execute(resultRowObject, "Starters");
 
         if (resultRowObject is List<IndividualResultRow> resultRows)
