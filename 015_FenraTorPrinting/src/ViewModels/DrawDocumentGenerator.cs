@@ -547,18 +547,18 @@ namespace FenraTor.Printing.ViewModels
         {
             var championship = context.Set<Championship>().Include(x => x.Standings).FirstOrDefault(x => x.Stages.Any(s => s.CompetitionId == SelectedCompetitionId));
             var worldCupPoints = GetWorldCupIndividualStanding(context, SelectedCompetition);
-            var innerCompetitorResults = new Dictionary<int, Result>();
+            var previousRaceResults = new Dictionary<int, Result>();
             // For a second or later race of the same distance, this loads the results of the
             // previous race at the same event, distance and category, keyed by competitor. Add
             // throws if a competitor appears twice there, for example when the previous race spans
             // more than one competition.
             if (SelectedCompetition.DistanceNumber != null && SelectedCompetition.DistanceNumber > 1)
             {
-                foreach (var innerCompetitor in context.Set<Result>().Include(x => x.Competition)
+                foreach (var previousRaceResult in context.Set<Result>().Include(x => x.Competition)
                     .Where(x => x.Competition.EventId == SelectedCompetition.EventId && x.Competition.DistanceNumber == SelectedCompetition.DistanceNumber - 1 &&
                                 x.Competition.Distance.DistanceId == SelectedCompetition.Distance.DistanceId && x.Competition.CategoryDbValue == SelectedCompetition.CategoryDbValue))
                 {
-                    innerCompetitorResults.Add(innerCompetitor.CompetitorId, innerCompetitor);
+                    previousRaceResults.Add(previousRaceResult.CompetitorId, previousRaceResult);
                 }
             }
 
@@ -598,13 +598,13 @@ namespace FenraTor.Printing.ViewModels
                         // Only a finished (OK) previous race shows a time. When the previous race
                         // was in another division, the time is prefixed with that division, for
                         // example "(A) 37.12".
-                        if (innerCompetitorResults.TryGetValue(result.CompetitorId, out var innerResult) && innerResult.Status == ResultStatus.Finished)
+                        if (previousRaceResults.TryGetValue(result.CompetitorId, out var previousResult) && previousResult.Status == ResultStatus.Finished)
                         {
-                            if (result.Competition.DivisionDbValue != innerResult.Competition.DivisionDbValue)
+                            if (result.Competition.DivisionDbValue != previousResult.Competition.DivisionDbValue)
                             {
-                                previousTime += $"({innerResult.Competition.DivisionDbValue}) ";
+                                previousTime += $"({previousResult.Competition.DivisionDbValue}) ";
                             }
-                            previousTime += innerResult.Time?.ToDisplayTime(2);
+                            previousTime += previousResult.Time?.ToDisplayTime(2);
                         }
                     }
                     else
