@@ -105,22 +105,22 @@ namespace FenraTor.Printing.ViewModels
             document.MailMerge.Execute(standingRows, "Standings");
         }
 
-        private void WriteGroupedStanding(List<Standing> standingRows, DocumentModel document)
+        private void WriteGroupedStanding(List<Standing> standings, DocumentModel document)
         {
             var groupedRows = new List<GroupedStandingRow>();
 
-            foreach (var standingRow in standingRows.GroupBy(x => x.Competitor.Skater.AgeCategoryCode))
+            foreach (var categoryGroup in standings.GroupBy(x => x.Competitor.Skater.AgeCategoryCode))
             {
                 // Ranks and points-behind are recomputed within each age category and written back
                 // onto the Standing objects. The rows built next therefore show the per-category
                 // values, not the overall ones.
-                CalculateRanking([.. standingRow]);
+                CalculateRanking([.. categoryGroup]);
 
                 groupedRows.Add(new GroupedStandingRow
                 {
-                    AgeCategoryCode = string.IsNullOrEmpty(standingRow.Key) ? "No Category" : standingRow.Key,
-                    AgeCategoryName = standingRow.FirstOrDefault()?.Competitor.Skater.AgeCategory?.Name,
-                    Standings = standingRow.Select(GetStandingRow).ToList()
+                    AgeCategoryCode = string.IsNullOrEmpty(categoryGroup.Key) ? "No Category" : categoryGroup.Key,
+                    AgeCategoryName = categoryGroup.FirstOrDefault()?.Competitor.Skater.AgeCategory?.Name,
+                    Standings = categoryGroup.Select(GetStandingRow).ToList()
                 });
             }
 
@@ -257,12 +257,12 @@ namespace FenraTor.Printing.ViewModels
 
         private string GetLane(IndividualResult result)
         {
-            var lanes = result?.StartLane;
-            if (lanes is null) return string.Empty;
+            var lane = result?.StartLane;
+            if (lane is null) return string.Empty;
 
             // Any lane other than Inner prints as "O". A non-individual result or a missing start
             // lane prints blank.
-            return lanes != Lanes.Inner ? "O" : "I";
+            return lane != Lanes.Inner ? "O" : "I";
         }
 
         private dynamic GetTableHeader(Event skatingEvent)
