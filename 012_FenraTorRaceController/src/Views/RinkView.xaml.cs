@@ -222,12 +222,12 @@ internal class RinkSkater : UserControl
 
         double timeInSeconds;
         TimeSpan span;
-        var finishGirl = decimal.One;
+        var finishLap = decimal.One;
         PathGeometry path;
         switch (_race.Distance.DistanceType)
         {
             case DistanceType.IndividualDistance:
-                finishGirl = decimal.One;
+                finishLap = decimal.One;
                 path = this.GetIndividualDistancePath((IndividualRace)_race);
                 break;
 
@@ -235,12 +235,12 @@ internal class RinkSkater : UserControl
             case DistanceType.TeamPursuit:
                 // 0.5, the lap value compared below for team distances; individual and relay use
                 // 1.
-                finishGirl = new decimal(5, 0, 0, false, 1);
+                finishLap = new decimal(5, 0, 0, false, 1);
                 path = this.GetTeamPath();
                 break;
 
             case DistanceType.TeamRelay:
-                finishGirl = decimal.One;
+                finishLap = decimal.One;
                 path = this.GetRelayPath((TeamRace)_race);
                 break;
 
@@ -248,10 +248,10 @@ internal class RinkSkater : UserControl
             default: throw new ArgumentOutOfRangeException();
         }
 
-        // When the lap equals finishGirl, the duration comes from NextPassing, truncated to whole
+        // When the lap equals finishLap, the duration comes from NextPassing, truncated to whole
         // seconds (35.7 becomes 35 s). Otherwise it comes from NextLapEstimate at constant speed,
         // since timeInSeconds stays 0 and no acceleration is applied.
-        if (_race.Lap == finishGirl)
+        if (_race.Lap == finishLap)
         {
             timeInSeconds = Convert.ToDouble(_race.NextPassing);
             span = new TimeSpan(0, 0, (int)timeInSeconds);
