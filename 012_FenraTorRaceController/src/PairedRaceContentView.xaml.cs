@@ -21,12 +21,12 @@ public partial class PairedRaceContentView : UserControl, Prism.Regions.IRegionM
       DependencyProperty.Register("TopRowHeightBonus", typeof(double), typeof(PairedRaceContentView), new PropertyMetadata(default(double), OnTopRowHeightBonusChanged));
   static private void OnTopRowHeightBonusChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
   {
-    PairedRaceContentView? _this = (PairedRaceContentView)sender;
+    PairedRaceContentView? view = (PairedRaceContentView)sender;
     // The 250 keeps the top row's MinHeight from the XAML as a floor, so a bonus of 50 gives 300.
-    _this.TopRow.MinHeight = 250 + (double)e.NewValue;
+    view.TopRow.MinHeight = 250 + (double)e.NewValue;
     // The same amount is applied as a bottom margin, so the rink Viewbox scales within the extra
     // height and does not grow to fill it.
-    _this.RinkSizeProxy.Margin = new Thickness(0, 0, 0, (double)e.NewValue);
+    view.RinkSizeProxy.Margin = new Thickness(0, 0, 0, (double)e.NewValue);
   }
   public bool KeepAlive => false;
 }

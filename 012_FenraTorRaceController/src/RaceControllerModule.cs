@@ -17,8 +17,8 @@ namespace FenraTor.RaceController
     {
       // Resolved here rather than in the constructor, so the view manager is only built once every
       // module's types are registered.
-      IRaceViewManager _rvMan = containerProvider.Resolve<IRaceViewManager>();
-      _rvMan.SetupRaceView();
+      IRaceViewManager raceViewManager = containerProvider.Resolve<IRaceViewManager>();
+      raceViewManager.SetupRaceView();
     }
     /// <summary>
     /// The Unity container behind Prism, for the factory registrations in RegisterTypes.
