@@ -464,13 +464,12 @@ namespace FenraTor.Printing.ViewModels
             // Team points are keyed by team name, not by competitor id, so a team whose name
             // differs from its standing gets no points. Only earlier stages of the same World Cup
             // count, as for individuals.
-            var points = context.Set<WorldCupTeamPoint>()
+            return context.Set<WorldCupTeamPoint>()
                 .Where(x => x.Stage.Number < stage.Number && x.Stage.WorldCupId == stage.WorldCupId)
                 .GroupBy(x => x.Standing.TeamName)
                 .Select(x => new { x.Key, Points = x.Sum(p => p.Points) })
                 .ToList()
                 .ToDictionary(x => x.Key, x => x.Points);
-            return points;
         }
 
         private string GetTeamArmbandColor(int memberNumber, IndividualCompetitor competitor)
@@ -506,7 +505,7 @@ namespace FenraTor.Printing.ViewModels
 
         protected virtual Dictionary<string, string> GetTableHeader(bool isChampionship)
         {
-            var dictionary = new Dictionary<string, string>()
+            return new Dictionary<string, string>()
             {
                 { "_pair", ResourceManager.GetString("Print_Draw_Pair") },
                 { "_heat", ResourceManager.GetString("Print_Draw_Heat") },
@@ -522,7 +521,6 @@ namespace FenraTor.Printing.ViewModels
                 { "_startFinish", ResourceManager.GetString("Print_Draw_Start_Finish_Straight") },
                 { "_startCrossing", ResourceManager.GetString("Print_Draw_Start_Crossing_Straight")}
             };
-            return dictionary;
         }
 
         private string GetChampionshipPointsTitle(bool isChampionship)
