@@ -402,14 +402,14 @@ namespace FenraTor.RaceController.Controllers
                 return;
             }
 
-            var sortOut = Distance.SprintPoints().GroupBy(x => x.Lap);
-            foreach (var sp in sortOut)
+            var sprintLaps = Distance.SprintPoints().GroupBy(x => x.Lap);
+            foreach (var sprintLap in sprintLaps)
             {
                 // Per sprint lap, every skater's passing of that lap is gathered and ordered by
                 // passage time to rank them across the field.
                 var raceLaps = Races.Cast<IMassStartRace>()
-                                    .Where(r => r.RaceLaps.Any(rl => rl?.Number == sp.Key))
-                                    .Select(r => r.RaceLaps.FirstOrDefault(x => x.Number == sp.Key))
+                                    .Where(r => r.RaceLaps.Any(rl => rl?.Number == sprintLap.Key))
+                                    .Select(r => r.RaceLaps.FirstOrDefault(x => x.Number == sprintLap.Key))
                                     .Where(x => x is not null)
                                     .OrderBy(x => x.PassageTime)
                                     .ToList();
@@ -424,12 +424,12 @@ namespace FenraTor.RaceController.Controllers
                     {
                         // A rank missing from the sprint table gives 0 points rather than keeping
                         // an older value.
-                        raceLap.Points = sp.FirstOrDefault(x => x.Rank == rank)?.Points ?? 0;
+                        raceLap.Points = sprintLap.FirstOrDefault(x => x.Rank == rank)?.Points ?? 0;
                         rank++;
                     }
                     else
                     {
-                        raceLap.Points = sp.FirstOrDefault(x => x.Rank == rank)?.Points ?? 0;
+                        raceLap.Points = sprintLap.FirstOrDefault(x => x.Rank == rank)?.Points ?? 0;
                     }
 
                     lastTime = raceLap.PassageTime;
