@@ -34,7 +34,7 @@ public class AmbNetwork : TransponderBase, IRunningTimeTimingDevice
 		// All three decoders default to port 5100; Initialize replaces host and port from the
 		// configured address strings.
 		_finish1000Decoder = new AmbDecoder(loggerFactory, new TcpClientPort(loggerFactory, System.Text.Encoding.ASCII) { RemotePort = 5100 }) { LoopName = "Finish 1000m", Location = LoopLocation.F2 };
-		_start10000Decoder = new AmbDecoder(loggerFactory, new TcpClientPort(loggerFactory, System.Text.Encoding.ASCII) { RemotePort = 5100 }) { LoopName = "Crossing Straight", Location = LoopLocation.F3 };
+		_start1000Decoder = new AmbDecoder(loggerFactory, new TcpClientPort(loggerFactory, System.Text.Encoding.ASCII) { RemotePort = 5100 }) { LoopName = "Crossing Straight", Location = LoopLocation.F3 };
 	}
 
 	public override void Dispose()
@@ -44,7 +44,7 @@ public class AmbNetwork : TransponderBase, IRunningTimeTimingDevice
 
 		_finish500Decoder?.Dispose();
 		_finish1000Decoder?.Dispose();
-		_start10000Decoder?.Dispose();
+		_start1000Decoder?.Dispose();
 	}
 
 	public override string Name => ToString();
@@ -63,8 +63,8 @@ public class AmbNetwork : TransponderBase, IRunningTimeTimingDevice
 		_finish500Decoder.StartPulse -= DecoderOnStartPulse;
 		_finish1000Decoder.Passing -= DecoderOnPassing;
 		_finish1000Decoder.StartPulse -= DecoderOnStartPulse;
-		_start10000Decoder.Passing -= DecoderOnPassing;
-		_start10000Decoder.StartPulse -= DecoderOnStartPulse;
+		_start1000Decoder.Passing -= DecoderOnPassing;
+		_start1000Decoder.StartPulse -= DecoderOnStartPulse;
 
 		// Format the decoder addresses
 		try
@@ -98,19 +98,17 @@ public class AmbNetwork : TransponderBase, IRunningTimeTimingDevice
 				_finish1000Decoder.StartPulse += DecoderOnStartPulse;
 			}
 
-			// The backing field name differs from the decoder field name, but both refer to the
-			// crossing-straight decoder.
 			if (!string.IsNullOrWhiteSpace(_start1000DecoderAddress))
 			{
-				if (_start10000Decoder.Port is TcpClientPort start10000Port)
+				if (_start1000Decoder.Port is TcpClientPort start1000Port)
 				{
 					var addressParts = GetSegmentsFromAddress(_start1000DecoderAddress);
-					start10000Port.RemoteAddress = addressParts[0];
-					start10000Port.RemotePort = Int32.Parse(addressParts[1]);
+					start1000Port.RemoteAddress = addressParts[0];
+					start1000Port.RemotePort = Int32.Parse(addressParts[1]);
 				}
-				_start10000Decoder.Initialize();
-				_start10000Decoder.Passing += DecoderOnPassing;
-				_start10000Decoder.StartPulse += DecoderOnStartPulse;
+				_start1000Decoder.Initialize();
+				_start1000Decoder.Passing += DecoderOnPassing;
+				_start1000Decoder.StartPulse += DecoderOnStartPulse;
 			}
 
 			// Status becomes Running only after every configured decoder initialized; an
@@ -292,11 +290,11 @@ public class AmbNetwork : TransponderBase, IRunningTimeTimingDevice
 	}
 	public int Start1000StartInput
 	{
-		get => _start10000Decoder.StartChannel;
+		get => _start1000Decoder.StartChannel;
 		set
 		{
-			if (value == _start10000Decoder.StartChannel) return;
-			_start10000Decoder.StartChannel = value;
+			if (value == _start1000Decoder.StartChannel) return;
+			_start1000Decoder.StartChannel = value;
 			RaisePropertyChanged();
 		}
 	}
@@ -346,28 +344,28 @@ public class AmbNetwork : TransponderBase, IRunningTimeTimingDevice
 	}
 	public decimal Start1000StartOffset
 	{
-		get => _start10000Decoder.StartOffset;
+		get => _start1000Decoder.StartOffset;
 		set
 		{
-			if (value == _start10000Decoder.StartOffset) return;
-			_start10000Decoder.StartOffset = value;
+			if (value == _start1000Decoder.StartOffset) return;
+			_start1000Decoder.StartOffset = value;
 			RaisePropertyChanged();
 		}
 	}
 	public decimal Start1000PassingOffset
 	{
-		get => _start10000Decoder.PassingOffset;
+		get => _start1000Decoder.PassingOffset;
 		set
 		{
-			if (value == _start10000Decoder.PassingOffset) return;
-			_start10000Decoder.PassingOffset = value;
+			if (value == _start1000Decoder.PassingOffset) return;
+			_start1000Decoder.PassingOffset = value;
 			RaisePropertyChanged();
 		}
 	}
 
 	private readonly AmbDecoder _finish500Decoder;
 	private readonly AmbDecoder _finish1000Decoder;
-	private readonly AmbDecoder _start10000Decoder;
+	private readonly AmbDecoder _start1000Decoder;
 	private readonly ILoggerFactory _loggerFactory;
 	private readonly SystemTimeRunningClock _runningClock;
 }
