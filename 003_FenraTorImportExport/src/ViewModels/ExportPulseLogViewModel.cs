@@ -30,12 +30,12 @@ namespace FenraTor.ImportExport.ViewModels
         }
 
         public event Action<ExcelFile> SaveToFile;
-        private readonly IFenraTorContext _appAppContext;
+        private readonly IFenraTorContext _appContext;
         private readonly List<ClockChoice> _clocks;
 
         public ExportPulseLogViewModel(IFenraTorContext appContext)
         {
-            _appAppContext = appContext;
+            _appContext = appContext;
 
             _clocks = new List<ClockChoice>();
             Clocks = new CollectionView(_clocks);
@@ -68,7 +68,7 @@ namespace FenraTor.ImportExport.ViewModels
             _clocks.Clear();
             _clocks.Add(new ClockChoice() { ClockId = null, ClockName = "All Clocks" });
             var competition = Competitions.CurrentItem as Competition;
-            using (var context = _appAppContext.GetDbContext())
+            using (var context = _appContext.GetDbContext())
             {
                 // Only clocks that actually produced pulses in this competition are listed, each
                 // once, by grouping pulses on their clock.
@@ -97,7 +97,7 @@ namespace FenraTor.ImportExport.ViewModels
                 return;
             }
 
-            using (var context = _appAppContext.GetDbContext())
+            using (var context = _appContext.GetDbContext())
             {
                 var clock = Clocks.CurrentItem as ClockChoice;
                 var excel = GeneratePulseLog(context, Competitions.CurrentItem as Competition, clock?.ClockId);
