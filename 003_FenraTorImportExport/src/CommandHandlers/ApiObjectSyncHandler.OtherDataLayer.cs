@@ -1190,8 +1190,8 @@ public partial class ApiObjectSyncHandler : IAppAsyncCommandHandler<SaveApiEvent
                 // empty photo list leaves the existing photos in place.
                 if (!hasPhotos)
                 {
-                    var prts = await dbContext.FinishPhotos.Where(x => x.CompetitionApiId == command.List.CompetitionId).ToListAsync();
-                    dbContext.RemoveRange(prts);
+                    var storedPhotos = await dbContext.FinishPhotos.Where(x => x.CompetitionApiId == command.List.CompetitionId).ToListAsync();
+                    dbContext.RemoveRange(storedPhotos);
                     hasPhotos = true;
                 }
                 // This looks for an earlier photo with the same result and lane name
