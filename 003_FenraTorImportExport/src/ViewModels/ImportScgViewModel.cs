@@ -435,8 +435,8 @@ namespace FenraTor.ImportExport.ViewModels
         {
             using (var dbContext = _appContext.GetDbContext())
             {
-                var obj = (BackgroundWorker)sender;
-                obj.ReportProgress(0, "Importing Skaters...");
+                var worker = (BackgroundWorker)sender;
+                worker.ReportProgress(0, "Importing Skaters...");
 
                 // Forces the wider "active" queries for both skaters and competitors, so that
                 // people in the timing database without times for this event are still imported.
@@ -459,7 +459,7 @@ namespace FenraTor.ImportExport.ViewModels
                 dbContext.Set<Skater>().AddOrUpdate(x => x.ISUID, skaters.ToArray());
                 dbContext.SaveChanges();
 
-                obj.ReportProgress(10, "Importing Personal Best...");
+                worker.ReportProgress(10, "Importing Personal Best...");
 
                 foreach (var record in GetPersonalBest(skaters))
                 {
@@ -495,7 +495,7 @@ namespace FenraTor.ImportExport.ViewModels
                             .FirstOrDefault()?.CompetitionId ?? 0;
                 }
 
-                obj.ReportProgress(30, "Importing Competitors...");
+                worker.ReportProgress(30, "Importing Competitors...");
 
                 var competitors = GetCompetitors(_selectedScgEvent, skaters);
                 // Competitors are matched on bib number within the event, so re-importing updates
@@ -504,7 +504,7 @@ namespace FenraTor.ImportExport.ViewModels
                     .AddOrUpdate(x => new { x.CNR, x.EventId }, competitors.ToArray());
                 dbContext.SaveChanges();
 
-                obj.ReportProgress(40, "Importing Transponders...");
+                worker.ReportProgress(40, "Importing Transponders...");
 
                 var transponders = GetTransponders();
                 // The key is the id and code together, so a code change for the same id adds a new
@@ -512,7 +512,7 @@ namespace FenraTor.ImportExport.ViewModels
                 dbContext.Set<Transponder>().AddOrUpdate(x => new { x.TransponderId, x.Code }, transponders.ToArray());
                 dbContext.SaveChanges();
 
-                obj.ReportProgress(75, "Importing Draws...");
+                worker.ReportProgress(75, "Importing Draws...");
 
                 var draws = GetDraws(_selectedScgEvent, competitions, competitors);
                 var resultContext = dbContext.Set<IndividualResult>();
@@ -531,7 +531,7 @@ namespace FenraTor.ImportExport.ViewModels
                     dbContext.SaveChanges();
                 }
 
-                obj.ReportProgress(90, "Importing Assignments...");
+                worker.ReportProgress(90, "Importing Assignments...");
 
                 // Uses the selected event after Active was forced to true above.
                 var assignments = GetAssignments(SelectedScgEvent, competitions, competitors);
