@@ -129,7 +129,7 @@ namespace FenraTor.ImportExport.CommandHandlers
                             lap = new Lap()
                             {
                                 Number = apiLap.Number,
-                                Result = (Result) result
+                                Result = result
                             };
                             db.Set<Lap>().Add(lap);
                         }

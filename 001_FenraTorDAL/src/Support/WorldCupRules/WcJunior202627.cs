@@ -212,7 +212,7 @@ namespace FenraTor.DAL.Support.WorldCupRules
                 JuniorWorldCup202627Ranking.Calculate(cup,
                                                       cup.TeamStandings,
                                                       x => x.Points.Select(p => new ScoreTeam(p.Stage,
-                                                                                              (Result)p.Result,
+                                                                                              p.Result,
                                                                                               p.Points)));
             }
             else

@@ -261,7 +261,7 @@ namespace FenraTor.Port.Concrete.Protocols.Optical.Fds
             if (input == null) return;
 
             // get time in seconds
-            TimeSpan time = new TimeSpan(h100, 0, 0, (int)day, (int)msec);
+            TimeSpan time = new TimeSpan(h100, 0, 0, (int)day, msec);
 
             var secondsSinceEpoch = time.TotalSeconds;
             //add epoch + nanoseconds
