@@ -29,7 +29,7 @@ public class ClockLap : TimeStampedEntity
     /// otherSpeed; a positive result means earlier. Example: Number 3 vs 2, PassageTime 100 vs 70,
     /// otherSpeed 12.5, so 400/12.5 = 32 expected against 30 taken, giving (30 - 32) * -1 = 2.
     /// </summary>
-    public decimal CalculateDelta(decimal otherNumber, decimal otherPassageTime, decimal otherSpeed, decimal roundDistance = 400m)
+    public decimal CalculateDelta(decimal otherNumber, decimal otherPassageTime, decimal otherSpeed, decimal roundDistance = Distance.FullLapLength)
     {
         var numberDifference = Number - otherNumber;
         var timeDifference = PassageTime - otherPassageTime;

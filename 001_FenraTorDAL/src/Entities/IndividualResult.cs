@@ -58,7 +58,7 @@ public class IndividualResult : Result
     {
         // With a 400 m start distance the start lane holds for lap 0; otherwise a partial first
         // lap shifts the lane by one.
-        var offset = Distance.StartDistance(distance) == 400 ? 0 : 1;
+        var offset = Distance.StartDistance(distance) == Distance.FullLapLength ? 0 : 1;
         // Lanes alternate every lap; for example, with a start lane of 1, lap 3 and offset 1 this
         // gives (3 - 1 + 1) % 2 = 0.
         return (Lanes)((lapNumber - offset + (int)startLane) % 2);

@@ -36,6 +36,6 @@ public static class DeltaReference
             message.Distance,
             message.Intermediate,
             message.Speed,
-            400m);
+            Distance.FullLapLength);
     }
 }
