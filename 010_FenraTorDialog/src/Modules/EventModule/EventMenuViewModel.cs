@@ -21,7 +21,7 @@ public class EventMenuViewModel : ViewModel
 	/// <summary>
 	/// Shared by all instances; GetString reads the current UI culture each time a dialog opens.
 	/// </summary>
-	private static readonly ResourceManager resourceManger = new ResourceManager(typeof(Strings));
+	private static readonly ResourceManager resourceManager = new ResourceManager(typeof(Strings));
 	public DelegateCommand OpenCompetitionsCommand { get; }
 	public DelegateCommand OpenCompetitorsCommand { get; }
 	public DelegateCommand OpenManageChampionshipsCommand { get; }
@@ -63,23 +63,23 @@ public class EventMenuViewModel : ViewModel
 	{
 		// Prism resolves the dialog by its registered name, so this string must match that
 		// registration. The title key is also a menu header key.
-		_dialogService.ShowDialog("ChampionshipStandingView",new DialogParameters{{"title",resourceManger.GetString("ChampionshipStanding_Title")}});
+		_dialogService.ShowDialog("ChampionshipStandingView",new DialogParameters{{"title",resourceManager.GetString("ChampionshipStanding_Title")}});
 	}
 	private void OpenChampionships()
 	{
-		_dialogService.ShowDialog("ChampionshipListView",new DialogParameters{{"title",resourceManger.GetString("ManageChampionship_Title")}});
+		_dialogService.ShowDialog("ChampionshipListView",new DialogParameters{{"title",resourceManager.GetString("ManageChampionship_Title")}});
 	}
 	private void OpenCompetitors()
 	{
-		_dialogService.ShowDialog("CompetitorListView",new DialogParameters{{"title",resourceManger.GetString("Competitors")}});
+		_dialogService.ShowDialog("CompetitorListView",new DialogParameters{{"title",resourceManager.GetString("Competitors")}});
 	}
 	private void OpenTeams()
 	{
-		_dialogService.ShowDialog("TeamCompetitorListView",new DialogParameters{{"title",resourceManger.GetString("TeamCompetitorListView_Title")}});
+		_dialogService.ShowDialog("TeamCompetitorListView",new DialogParameters{{"title",resourceManager.GetString("TeamCompetitorListView_Title")}});
 	}
 	private void OpenCompetitions()
 	{
-		_dialogService.ShowDialog("CompetitionListView",new DialogParameters{{"title",resourceManger.GetString("Competitions")}});
+		_dialogService.ShowDialog("CompetitionListView",new DialogParameters{{"title",resourceManager.GetString("Competitions")}});
 	}
 	private void AppContextOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
 	{
