@@ -340,7 +340,7 @@ namespace FenraTor
         {
             try
             {
-                ((Infrastructure.Services.AppContext)(Container.Resolve<IFenraTorContext>() as FenraTorContext))?.SetSentryContext();
+                (Container.Resolve<IFenraTorContext>() as FenraTorContext)?.SetSentryContext();
             }
             catch (Exception)
             {

@@ -17,7 +17,7 @@ namespace FenraTor.Options.ViewModels.Clocks
         private readonly ObservableCollection<ClockPulse> _clockLog = new ObservableCollection<ClockPulse>();
         public AlgeTestViewModel(IFenraTorContext appContext)
         {
-            if (((ITimingAppContext)appContext).TimingDevice is AlgeTimy algeDevice)
+            if (appContext.TimingDevice is AlgeTimy algeDevice)
             {
                 _alge = algeDevice;
             }

@@ -32,7 +32,7 @@ namespace FenraTor.Dialog.Modules.CompetitionModule
         public void Open(int eventId, int competitionId)
         {
             // 念のためここでも存在チェックして弾く（呼び出し側の取り違え事故の二重防衛）。
-            using (var ctx = ((IDbContextFactory)_app).GetDbContext())
+            using (var ctx = _app.GetDbContext())
             {
                 // The context is disposed before the dialog opens; the dialog gets only the ids,
                 // not entities from this context.

@@ -192,7 +192,7 @@ public abstract class PersonEditViewModel<TEntity> : EntityEditViewModel<TEntity
 	{
 		// The check reads SourceCollection, so it covers every row whatever the view filters. An
 		// empty list passes.
-		var idList = ((ListCollectionView)EditableExternalPersonIds).SourceCollection.Cast<EditableExternalPersonId>();
+		var idList = EditableExternalPersonIds.SourceCollection.Cast<EditableExternalPersonId>();
 		foreach (var id in idList)
 		{
 			if (idList.Count(x => x.Source == id.Source) > 1)
@@ -220,7 +220,7 @@ public abstract class PersonEditViewModel<TEntity> : EntityEditViewModel<TEntity
 			// before base.SaveCommand runs.
 			dbSet.RemoveRange(dbSet.Where(x => x.PersonId == Entity.PersonId));
 		
-			foreach (var externalPersonId in ((ListCollectionView)EditableExternalPersonIds).SourceCollection.Cast<EditableExternalPersonId>())
+			foreach (var externalPersonId in EditableExternalPersonIds.SourceCollection.Cast<EditableExternalPersonId>())
 			{
 				dbSet.Add(new ExternalPersonId
 				          {
