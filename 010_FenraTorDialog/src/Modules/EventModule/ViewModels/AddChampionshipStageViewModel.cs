@@ -28,7 +28,7 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels {
         public AddChampionshipStageViewModel(IDbContext dbContext) {
             this._dbContext = dbContext;
             // Saving needs a chosen competition.
-            this.Save = new DelegateCommand(new System.Action(this.ExecuteSave), (() => (this._selectedCompetition != null)));
+            this.Save = new DelegateCommand(this.ExecuteSave, (() => (this._selectedCompetition != null)));
         }
 
         public DelegateCommand Save { get; }

@@ -50,10 +50,10 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels {
             // The default view follows additions and removals in the collection. Value changes on
             // an existing item still need Refresh.
             this.Championships = CollectionViewSource.GetDefaultView(this._championships);
-            this.AddCommand = new DelegateCommand(new System.Action(this.Add));
+            this.AddCommand = new DelegateCommand(this.Add);
             // Edit and Delete need a selection. The SelectedChampionship setter re-evaluates both.
-            this.EditCommand = new DelegateCommand(new System.Action(this.Edit), (() => (this._selectedChampionship != null)));
-            this.DeleteCommand = new DelegateCommand(new System.Action(this.Delete), (() => (this._selectedChampionship != null)));
+            this.EditCommand = new DelegateCommand(this.Edit, (() => (this._selectedChampionship != null)));
+            this.DeleteCommand = new DelegateCommand(this.Delete, (() => (this._selectedChampionship != null)));
         }
 
         public System.ComponentModel.ICollectionView Championships { get; }

@@ -28,8 +28,8 @@ namespace FenraTor.Dialog.Modules.EventModule.ViewModels {
             this._dialogService = dialogService;
             // Stages is the working list. It is copied into Entity.Stages only in SaveCommand.
             this.Stages = new ObservableCollection<ChampionshipStage>();
-            this.AddStageCommand = new DelegateCommand(new System.Action(this.AddStage));
-            this.RemoveStageCommand = new DelegateCommand(new System.Action(this.RemoveStage), (() => (this._selectedStage != null)));
+            this.AddStageCommand = new DelegateCommand(this.AddStage);
+            this.RemoveStageCommand = new DelegateCommand(this.RemoveStage, (() => (this._selectedStage != null)));
         }
 
         public override void LoadEntity(object id) {
