@@ -216,7 +216,7 @@ namespace FenraTor.Scoreboard
                 _venusOutput = null;
                 // The view model is taken from MainWindow, so it is disposed only when that window
                 // was created and its DataContext implements IDisposable.
-                TryDispose(((System.Windows.FrameworkElement?)MainWindow)?.DataContext as IDisposable, "main view model");
+                TryDispose(MainWindow?.DataContext as IDisposable, "main view model");
                 TryDispose(_appContext, "application context");
             }
             finally
