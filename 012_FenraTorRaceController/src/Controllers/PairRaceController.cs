@@ -43,7 +43,7 @@ namespace FenraTor.RaceController.Controllers
         public override bool AssignStartPulse(RawPulse pulse, bool safeMode = false)
         {
             var res = false;
-            var isTeamPursuit = Competition?.Distance.DistanceId == "ID_100";
+            var isWarmUp = Competition?.Distance.DistanceId == "ID_100";
             Armbands? lastArmband = null;
 
             // Every matching race in this branch takes the pulse with no armband pairing, and it
@@ -84,7 +84,7 @@ namespace FenraTor.RaceController.Controllers
                     default:
                         // Under this flag every eligible race in the heat takes the same pulse,
                         // and the armband pairing is bypassed.
-                        if (isTeamPursuit)
+                        if (isWarmUp)
                         {
                             race.ProcessStartPulse(pulse);
                             lastArmband = race.Armband;
