@@ -13,7 +13,7 @@ namespace FenraTor.RaceController.Models
 {
     public class IndividualRace : BaseRace
     {
-        private readonly decimal _trackLength = 400;
+        private readonly decimal _trackLength = DAL.Entities.Distance.FullLapLength;
 
         public IndividualRace(ClockResultViewModel result, int lapPrecision)
             : base(result, lapPrecision)
