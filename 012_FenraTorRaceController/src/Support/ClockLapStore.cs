@@ -56,7 +56,7 @@ namespace FenraTor.RaceController.Support
             // RestartLap and Offset can be used below; SingleAsync throws if it does not exist.
             if (raceLap.ClockRaceSegmentId != null)
             {
-                lap.ClockRaceSegmentId = (int)raceLap.ClockRaceSegmentId;
+                lap.ClockRaceSegmentId = raceLap.ClockRaceSegmentId;
                 var clockRaceSegment = await dbContext.Set<ClockRaceSegment>().SingleAsync(
                     x => x.ClockRaceSegmentId == raceLap.ClockRaceSegmentId.Value);
                 lap.ClockRaceSegment = clockRaceSegment;

@@ -335,7 +335,7 @@ namespace FenraTor.RaceController.ViewModels
                     // Steps run in half laps from 0.5 up to and including Laps. A distance of 4
                     // laps gives 8 rows: 0.5, 1.0, ..., 4.0.
                     for (var i = Convert.ToDecimal(0.5);
-                         i <= (decimal)_raceController.Distance.Laps;
+                         i <= _raceController.Distance.Laps;
                          i += Convert.ToDecimal(0.5))
                     {
                         var row = dataTable.NewRow();

@@ -177,7 +177,7 @@ public partial class FinishOrderView
         {
             var insert = (IndividualRace)listView.ItemContainerGenerator.ItemFromContainer(listViewItem);
             // Dropping a row onto itself changes nothing.
-            if (((object)insert).Equals(result)) return;
+            if (insert.Equals(result)) return;
             ((FinishOrderViewModel)DataContext).OrderRace(result, insert, (string)listView.Tag);
         }
         else
