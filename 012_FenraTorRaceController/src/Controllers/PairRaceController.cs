@@ -42,7 +42,7 @@ namespace FenraTor.RaceController.Controllers
         /// </summary>
         public override bool AssignStartPulse(RawPulse pulse, bool safeMode = false)
         {
-            var res = false;
+            var reachedRace = false;
             var isWarmUp = Competition?.Distance.DistanceId == "ID_100";
             Armbands? lastArmband = null;
 
@@ -65,7 +65,7 @@ namespace FenraTor.RaceController.Controllers
                     }
                 }
 
-                return res;
+                return reachedRace;
             }
 
             // The ordering by armband matters. The first eligible race fixes the pair, and the
@@ -88,7 +88,7 @@ namespace FenraTor.RaceController.Controllers
                         {
                             race.ProcessStartPulse(pulse);
                             lastArmband = race.Armband;
-                            res = true;
+                            reachedRace = true;
                             continue;
                         }
 
@@ -128,12 +128,12 @@ namespace FenraTor.RaceController.Controllers
                         }
                         // This is set even when the pairing check skipped the race, so a true
                         // result does not prove this race was started.
-                        res = true;
+                        reachedRace = true;
                         break;
                 }
             }
 
-            return res;
+            return reachedRace;
         }
 
         private void LoadCompetition()
@@ -351,10 +351,10 @@ namespace FenraTor.RaceController.Controllers
                     .ToDictionaryAsync(x => x.ResultId);
 
                 foreach (var item in Races)
-                    if (data.TryGetValue(item.ResultId, out var rl))
+                    if (data.TryGetValue(item.ResultId, out var result))
                     {
-                        item.IsManualTime = rl.IsManualTime;
-                        item.Fall = rl.Fall;
+                        item.IsManualTime = result.IsManualTime;
+                        item.Fall = result.Fall;
                     }
             }
 
