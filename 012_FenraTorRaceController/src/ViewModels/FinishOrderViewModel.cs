@@ -224,17 +224,17 @@ public class FinishOrderViewModel : ViewModel, IDisposable
         {
             // This places race 0.1 before raceToReplace. The delta is target minus current, with
             // target = raceToReplace - 0.1.
-            var newRelativeNextPassing = raceToReplace.RelativeNextPassing - race.RelativeNextPassing - 0.1m;
-            race.AdjustNextPassing(newRelativeNextPassing);
+            var adjustment = raceToReplace.RelativeNextPassing - race.RelativeNextPassing - 0.1m;
+            race.AdjustNextPassing(adjustment);
             return;
         }
 
         // With one skater or none in the lane, there is nothing to order against.
-        var lastRace = _races.Cast<IndividualRace>().Where(x => x.Lane == lane).ToArray();
-        if (lastRace.Length <= 1)
+        var laneRaces = _races.Cast<IndividualRace>().Where(x => x.Lane == lane).ToArray();
+        if (laneRaces.Length <= 1)
             return;
 
-        var lastSkater = lastRace.OrderByDescending(x => x.RelativeNextPassing)
+        var lastSkater = laneRaces.OrderByDescending(x => x.RelativeNextPassing)
             .FirstOrDefault(x => x.Lane == lane && x.RelativeNextPassing > race.RelativeNextPassing);
         if (lastSkater == null)
             return;
