@@ -143,16 +143,16 @@ public partial class FinishOrderView
         // A null start list gives a lift of 0 through GetValueOrDefault. When dragging from the
         // outer lane, the inner lane's width is taken off X.
         var resultSpacing = ResultDistanceForwards * listView?.SelectedIndex;
-        var offsetLeftThreshold = resultSpacing.GetValueOrDefault();
-        var adornerWidth = listView.Equals(OuterlaneListView) ? InnerlaneListView.ActualWidth : 0d;
+        var verticalOffset = resultSpacing.GetValueOrDefault();
+        var horizontalOffset = listView.Equals(OuterlaneListView) ? InnerlaneListView.ActualWidth : 0d;
 
         // The adorner moves only while over GridLanes. Anywhere else the cursor shows no drop
         // effect.
         if (_adorner != null && sender.Equals(GridLanes))
         {
             var p = e.GetPosition(this);
-            _adorner.OffsetLeft = p.X - adornerWidth;
-            _adorner.OffsetTop = p.Y - offsetLeftThreshold;
+            _adorner.OffsetLeft = p.X - horizontalOffset;
+            _adorner.OffsetTop = p.Y - verticalOffset;
         }
         else
         {
@@ -189,10 +189,10 @@ public partial class FinishOrderView
     private void SetupAdorner(ListView listView, ListViewItem lvItem)
     {
         // Here we initialize the adorner.
-        var ib = new VisualBrush(lvItem);
+        var brush = new VisualBrush(lvItem);
         // A half-transparent snapshot of the row, placed on GridLanes' layer so it can follow the
         // pointer across both lanes.
-        _adorner = new DragAdorner(lvItem, lvItem.RenderSize, ib) { Opacity = 0.5 };
+        _adorner = new DragAdorner(lvItem, lvItem.RenderSize, brush) { Opacity = 0.5 };
 
         _layer = AdornerLayer.GetAdornerLayer(GridLanes);
         _layer.Add(_adorner);
