@@ -63,13 +63,13 @@ namespace FenraTor.RaceController.ViewModels
             PassingTable = new DataTable();
             PassingTable.ColumnChanged += LapTableOnColumnChanged;
             TableModeCommand = new DelegateCommand<Enum>(ExecuteTableModeCommand);
-            ViewLoaded = new DelegateCommand(ExecuteMethod);
+            ViewLoaded = new DelegateCommand(ExecuteViewLoaded);
         }
 
         /// <summary>
         /// Executes the method.
         /// </summary>
-        private async void ExecuteMethod()
+        private async void ExecuteViewLoaded()
         {
             await InitializePassingTable();
         }
