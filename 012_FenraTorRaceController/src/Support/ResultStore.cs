@@ -375,11 +375,9 @@ namespace FenraTor.RaceController.Support
         {
             using (var context = _appContext.GetDbContext())
             {
-                var resultModified = await context.Set<ClockResult>()
+                return await context.Set<ClockResult>()
                     .Where(x => x.Result.CompetitionId == competitionId)
                     .MaxAsync(x => (DateTime?)x.Modified, cancellationToken);
-
-                return resultModified;
             }
         }
 
@@ -502,12 +500,10 @@ namespace FenraTor.RaceController.Support
         {
             using (var context = _appContext.GetDbContext())
             {
-                var resultModified = await context.Set<ClockLap>()
+                return await context.Set<ClockLap>()
                     .Where(x => x.ClockResult.Result.CompetitionId == competitionId
                                 && x.IsLap)
                     .MaxAsync(x => (DateTime?)x.Modified, cancellationToken);
-
-                return resultModified;
             }
         }
 
