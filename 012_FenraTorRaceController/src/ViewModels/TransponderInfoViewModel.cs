@@ -74,7 +74,7 @@ public class TransponderInfoViewModel : ViewModel, IDisposable
 
         // Events are collected into one-second lists, so the row list, active flags and loop
         // choices change at most once per second rather than per pulse.
-        var tr = (
+        var transponderBatches = (
             from x in Observable.FromEventPattern<TransponderInfo>(
                 h => router.OnTransponderArrived += h,
                 h => router.OnTransponderArrived -= h)
@@ -84,7 +84,7 @@ public class TransponderInfoViewModel : ViewModel, IDisposable
             .SubscribeOn(Scheduler.Default)
             .Buffer(TimeSpan.FromSeconds(1));
 
-        _transponderRx = tr.Subscribe(ProcessTransponder);
+        _transponderRx = transponderBatches.Subscribe(ProcessTransponder);
     }
 
     public ICollectionView InfoCollectionView { get; }
