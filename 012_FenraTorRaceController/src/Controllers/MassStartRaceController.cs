@@ -214,10 +214,10 @@ namespace FenraTor.RaceController.Controllers
             // Live rank counts the skaters who passed this lap (or are further, a finisher past the
             // last lap) with a lower time, plus one; an exact time tie shares the rank.
             race.Rank = Races.Count(x => x.Lap >= race.Lap && x.Time < race.Time) + 1;
-            var olderRace = Races.Cast<IMassStartRace>().AsParallel().Where(x => x.Lap < race.Lap && x.State == RaceStates.Racing);
+            var racesBehind = Races.Cast<IMassStartRace>().AsParallel().Where(x => x.Lap < race.Lap && x.State == RaceStates.Racing);
             // Racing skaters on an earlier lap than this one lose their live rank until their own
             // next passing ranks them again.
-            olderRace.ForAll(x => x.Rank = null);
+            racesBehind.ForAll(x => x.Rank = null);
 
             if (_formatPolicy.CalculateSprintPoints)
             {
@@ -295,9 +295,9 @@ namespace FenraTor.RaceController.Controllers
             StartTime = pulse.RawTime;
             RaceStates = RaceStates.Racing;
 
-            foreach (var raceController in Races)
+            foreach (var race in Races)
             {
-                raceController.ProcessStartPulse(pulse);
+                race.ProcessStartPulse(pulse);
             }
 
             RaisePulseProcessed(pulse, null, null);
@@ -354,9 +354,9 @@ namespace FenraTor.RaceController.Controllers
             StartTime = pulse.RawTime;
             RaceStates = RaceStates.Racing;
 
-            foreach (var raceController in Races)
+            foreach (var race in Races)
             {
-                raceController.ProcessStartPulse(pulse);
+                race.ProcessStartPulse(pulse);
             }
 
             return true;
@@ -390,14 +390,14 @@ namespace FenraTor.RaceController.Controllers
             // points do not linger.
             if (_formatPolicy.CalculateSprintPoints is false)
             {
-                foreach (var raceController in Races.Cast<IMassStartRace>())
+                foreach (var race in Races.Cast<IMassStartRace>())
                 {
-                    foreach (var raceLap in raceController.RaceLaps)
+                    foreach (var raceLap in race.RaceLaps)
                     {
                         raceLap.Points = 0;
                     }
 
-                    raceController.CalculatePoints();
+                    race.CalculatePoints();
                 }
                 return;
             }
@@ -438,9 +438,9 @@ namespace FenraTor.RaceController.Controllers
 
             // Totals are recomputed for every skater after all laps, including skaters with no
             // sprint-lap passings.
-            foreach (var raceController in Races.Cast<IMassStartRace>())
+            foreach (var race in Races.Cast<IMassStartRace>())
             {
-                raceController.CalculatePoints();
+                race.CalculatePoints();
             }
         }
 
