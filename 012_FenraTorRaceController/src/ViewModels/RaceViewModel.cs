@@ -382,9 +382,9 @@ namespace FenraTor.RaceController.ViewModels
         {
             // The list is copied first because removing from the collection while enumerating it
             // would throw.
-            foreach (var result in _raceController.Races.Where(x => x.StartNumber == _raceController.Races.HighestStartNumber).ToList())
+            foreach (var race in _raceController.Races.Where(x => x.StartNumber == _raceController.Races.HighestStartNumber).ToList())
             {
-                _raceController.Races.Remove(result);
+                _raceController.Races.Remove(race);
             }
         }
 
