@@ -140,16 +140,16 @@ public partial class PulseView
         if (pulse.Type == PulseTypes.Start)
         {
             var skatersMenuItem = new MenuItem { Header = resourceManager.GetString("PulseGridContextMenu_AssignStartPulse") };
-            foreach (var count in _viewModel.GetActiveStartNumbers())
+            foreach (var startNumber in _viewModel.GetActiveStartNumbers())
             {
                 var itemHeaderPattern = resourceManager.GetString("PulseGridContextMenu_ToPair") ?? "Pair {0}";
-                var itemHeader = string.Format(itemHeaderPattern, count);
+                var itemHeader = string.Format(itemHeaderPattern, startNumber);
                 if (_viewModel.IsMassStart)
                 {
-                    itemHeader = $"Race {count}";
+                    itemHeader = $"Race {startNumber}";
                 }
 
-                var menuItem = new MenuItem { Header = itemHeader, Tag = new PulseActionContainer { Pulse = pulse, Content = count } };
+                var menuItem = new MenuItem { Header = itemHeader, Tag = new PulseActionContainer { Pulse = pulse, Content = startNumber } };
                 menuItem.Click += AssignStartPulseItemOnClick;
                 skatersMenuItem.Items.Add(menuItem);
             }
