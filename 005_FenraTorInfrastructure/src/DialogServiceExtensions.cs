@@ -1,4 +1,4 @@
-// Gap filled from the callers: message boxes through the dialog service, and the Windows file and folder dialogs.
+// Message boxes through the dialog service, and the Windows file and folder dialogs.
 using System.IO;
 using System.Windows;
 using FenraTor.Infrastructure.Controls.MessageBox;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the "FenraTor" event source that FenraTorEventSourceListener forwards to the log.
+// The "FenraTor" event source that FenraTorEventSourceListener forwards to the log.
 using System.Diagnostics.Tracing;
 
 namespace FenraTor.Infrastructure

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the region names the Shell (007) and the options dialog (014) declare.
+// The region names the Shell (007) and the options dialog (014) declare.
 namespace FenraTor.Infrastructure
 {
     public static class RegionNames

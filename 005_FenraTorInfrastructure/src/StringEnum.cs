@@ -1,4 +1,4 @@
-// Gap filled from the callers: an enum value paired with its translated text, for combo boxes.
+// An enum value paired with its translated text, for combo boxes.
 using System.Resources;
 
 namespace FenraTor.Infrastructure

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the base class of the view models (Prism's BindableBase plus IViewModel).
+// The base class of the view models (Prism's BindableBase plus IViewModel).
 using FenraTor.Infrastructure.Interfaces;
 using Prism.Mvvm;
 

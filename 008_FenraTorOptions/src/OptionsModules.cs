@@ -1,5 +1,5 @@
-// Gap filled from the callers (007 and 011 add these modules to their catalogs): each puts its tab into the
-// options dialog's region (014's OptionsView) and registers the dialogs its views open.
+// The options modules that 007 and 011 add to their catalogs: each puts its tab into the options dialog's
+// region (014's OptionsView) and registers the dialogs its views open.
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;

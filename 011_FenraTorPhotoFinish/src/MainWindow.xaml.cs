@@ -1,4 +1,4 @@
-// Gap filled from the callers (App resolves it as the shell): the photo-finish window.
+// The photo-finish window.
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;

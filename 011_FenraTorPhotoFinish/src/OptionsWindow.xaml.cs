@@ -1,4 +1,4 @@
-// Gap filled from 011's strings (Options menu, General and Clock tabs): the options window.
+// The options window.
 using System.Windows;
 
 namespace FenraTor.PhotoFinish;

@@ -1,4 +1,4 @@
-// Gap filled from the callers (App): the update feed of the photo-finish program, as 007 and 009 have theirs.
+// The update feed of the photo-finish program, as 007 and 009 have theirs.
 using System;
 using FenraTor.Infrastructure.Services.Updates;
 

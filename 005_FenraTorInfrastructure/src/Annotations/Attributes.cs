@@ -1,4 +1,4 @@
-// Gap filled from the callers: the code-analysis attributes callers import from this namespace (they mean
+// The code-analysis attributes callers import from this namespace (they mean
 // what JetBrains.Annotations' attributes of the same names mean; callers don't import that package's namespace).
 namespace FenraTor.Infrastructure.Annotations
 {

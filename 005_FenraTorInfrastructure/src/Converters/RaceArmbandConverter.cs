@@ -1,4 +1,4 @@
-// Gap filled from the callers: the colour of a skater's armband.
+// The colour of a skater's armband.
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media;

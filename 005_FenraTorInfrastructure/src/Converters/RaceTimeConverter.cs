@@ -1,4 +1,4 @@
-// Gap filled from the callers: shows a decimal race time in a DataGrid column and reads an edit back.
+// Shows a decimal race time in a DataGrid column and reads an edit back.
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;

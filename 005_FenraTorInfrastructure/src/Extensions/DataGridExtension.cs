@@ -1,4 +1,4 @@
-// Gap filled from the callers: finds a control inside a DataGrid cell's visual tree.
+// Finds a control inside a DataGrid cell's visual tree.
 using System.Windows;
 using System.Windows.Media;
 

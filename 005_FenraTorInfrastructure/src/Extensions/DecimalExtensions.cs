@@ -1,4 +1,4 @@
-// Gap filled from the callers: how race times, time gaps and points are shown (m:ss.ff, truncated as timing rules do).
+// How race times, time gaps and points are shown (m:ss.ff, truncated as timing rules do).
 using System.Globalization;
 
 namespace FenraTor.Infrastructure.Extensions

@@ -1,4 +1,4 @@
-// Gap filled from the callers: a dictionary read that falls back to a default for a missing key.
+// A dictionary read that falls back to a default for a missing key.
 namespace FenraTor.Infrastructure.Extensions
 {
     public static class DictionaryExtensions

@@ -1,4 +1,4 @@
-// Gap filled from the callers: marker of a view model (ITabViewModel, IView<T>); no member is read through it.
+// Marker of a view model (ITabViewModel, IView<T>); no member is read through it.
 namespace FenraTor.Infrastructure.Interfaces
 {
     public interface IViewModel

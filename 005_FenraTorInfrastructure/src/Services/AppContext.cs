@@ -1,4 +1,4 @@
-// Gap filled from the callers: the settings-holding application context that 009's ScoreboardAppContext and
+// The settings-holding application context that 009's ScoreboardAppContext and
 // (through TimingAppContext) 007's FenraTorContext build on.
 using System.Globalization;
 using System.IO;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the application context with a timing device, base of 007's FenraTorContext.
+// The application context with a timing device, base of 007's FenraTorContext.
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
 using FenraTor.Infrastructure.Interfaces;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: reads (and writes) the database connection string of the programs' config file.
+// Reads (and writes) the database connection string of the programs' config file.
 using System.Data.SqlClient;
 using System.IO;
 using System.Xml.Linq;

@@ -1,5 +1,5 @@
-// Gap filled from the callers (007, 009, 011 open it when the config file holds no usable connection string)
-// and 008's strings: enter, test and save the SQL Server connection string.
+// Enter, test and save the SQL Server connection string (007, 009 and 011 open it when the config file holds
+// no usable connection string).
 using System.Data.SqlClient;
 using System.Resources;
 using Prism.Commands;

@@ -1,4 +1,4 @@
-// Gap filled from the callers and 008's strings: the clock tab of the options dialog - the clocks (DAL Clock
+// The clock tab of the options dialog - the clocks (DAL Clock
 // rows), their devices' settings dialogs, and which one runs as the timing device.
 using System.Collections.ObjectModel;
 using System.Resources;

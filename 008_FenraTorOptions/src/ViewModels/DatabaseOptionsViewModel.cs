@@ -1,5 +1,4 @@
-// Gap filled from the callers (009 builds it as an options tab with its context) and 008's strings: the
-// database tab.
+// The database tab of the options dialog (009 builds it as an options tab with its context).
 using System.Windows;
 using Prism.Commands;
 using FenraTor.Infrastructure.Interfaces;

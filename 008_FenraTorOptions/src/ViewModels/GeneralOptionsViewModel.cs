@@ -1,4 +1,4 @@
-// Gap filled from the callers and 008's strings: the general tab of the options dialog (007's settings in
+// The general tab of the options dialog (007's settings in
 // IFenraTorContext).
 using System.ComponentModel;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Gap filled from the callers (MainWindow, App) and 009's Strings: the control window's view model, switching the
+// The control window's view model, switching the
 // scoreboard's scenes, choosing event, competition and championship, and opening the options dialog.
 using System.ComponentModel;
 using System.Windows;

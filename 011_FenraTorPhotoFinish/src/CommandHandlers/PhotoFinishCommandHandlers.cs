@@ -1,4 +1,4 @@
-// Gap filled from the callers: the handlers of 011's six commands, which no part had. Each works in a context
+// The handlers of 011's six commands. Each works in a context
 // of its own and saves once; the async ones return the id of what they stored (ClearClockLaps: laps removed).
 using System.Data.Entity;
 using FenraTor.DAL.Abstract;

@@ -1,4 +1,4 @@
-// Gap filled from the callers (App, DiffStyleConverter, MainWindowViewModel): 011's application context.
+// 011's application context.
 using FenraTor.Infrastructure.Interfaces;
 
 namespace FenraTor.PhotoFinish.Interfaces;

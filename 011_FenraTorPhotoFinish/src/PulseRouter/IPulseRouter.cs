@@ -1,4 +1,4 @@
-// Gap filled from the callers (BasePulseRouter and the main window): 011's pulse router (012 has its own, other one).
+// 011's pulse router (012 has its own, other one).
 namespace FenraTor.PhotoFinish.PulseRouter;
 
 /// <summary>

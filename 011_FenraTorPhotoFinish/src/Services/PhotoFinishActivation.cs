@@ -1,4 +1,4 @@
-// Gap filled from the callers (SaveFinalEvidenceCommand and its handler): which competition the window works on.
+// Which competition the window works on.
 namespace FenraTor.PhotoFinish.Services;
 
 /// <summary>

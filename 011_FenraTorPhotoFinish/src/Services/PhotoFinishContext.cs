@@ -1,4 +1,4 @@
-// Gap filled from the callers: 011's application context, built like 009's ScoreboardAppContext on 005's contexts.
+// 011's application context, built like 009's ScoreboardAppContext on 005's contexts.
 using FenraTor.DAL.Abstract;
 using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Infrastructure.Services;

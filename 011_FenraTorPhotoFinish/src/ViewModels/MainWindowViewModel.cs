@@ -1,4 +1,4 @@
-// Gap filled from 011's strings, ResultRow, the router and the six commands: the main window's view model.
+// The main window's view model.
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Data.Entity;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the rows part of LapTimeDocumentGenerator. Results of one pair (start number) and
+// The rows part of LapTimeDocumentGenerator. Results of one pair (start number) and
 // quartet (armband / 2) share a row; an even armband is the inner lane (individual) or finish side (team). A
 // mass-start skater has a row of their own on the inner side.
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the result list of one competition, patterned on DrawDocumentGenerator and
+// The result list of one competition, patterned on DrawDocumentGenerator and
 // LapTimeDocumentGenerator. Rows go to the "Results" region, the competition's conditions to "Conditions".
 using System.Data.Entity;
 using FenraTor.DAL.Abstract;

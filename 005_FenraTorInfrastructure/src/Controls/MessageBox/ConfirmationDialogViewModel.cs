@@ -1,4 +1,4 @@
-// Gap filled from the callers: the view model of ConfirmationDialogView, shown through the dialog service.
+// The view model of ConfirmationDialogView, shown through the dialog service.
 using FenraTor.Infrastructure.Resources.I18N;
 using Prism.Commands;
 using Prism.Services.Dialogs;

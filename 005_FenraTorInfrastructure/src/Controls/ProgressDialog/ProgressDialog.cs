@@ -1,4 +1,4 @@
-// Gap filled from the callers: a modal window that runs work on a BackgroundWorker and shows its progress.
+// A modal window that runs work on a BackgroundWorker and shows its progress.
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: access to Strings.resx (the keys the update service, the database-update
+// Access to Strings.resx (the keys the update service, the database-update
 // window and the message boxes read).
 using System.Globalization;
 using System.Resources;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the shared part of the transponder clocks whose views hold a loops grid and
+// The shared part of the transponder clocks whose views hold a loops grid and
 // a "Calculate track" button (X2Server, Ubidium).
 using System.ComponentModel;
 using Prism.Commands;

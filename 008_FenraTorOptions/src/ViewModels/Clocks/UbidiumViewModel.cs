@@ -1,4 +1,4 @@
-// Gap filled from the callers: the view model UbidiumView is built with (PelvaNor Ubidium client).
+// The view model UbidiumView is built with (PelvaNor Ubidium client).
 using Prism.Services.Dialogs;
 using FenraTor.Port.Concrete.Protocols.Transponder;
 using FenraTor.Port.Concrete.Protocols.Transponder.PelvaNor;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the view model VantagePhotoView is built with (KNSB Vantage photo finish over TCP).
+// The view model VantagePhotoView is built with (KNSB Vantage photo finish over TCP).
 using Prism.Services.Dialogs;
 using FenraTor.Port.Concrete.IO;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish.KNSB;

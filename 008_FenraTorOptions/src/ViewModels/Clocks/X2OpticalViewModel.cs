@@ -1,4 +1,4 @@
-// Gap filled from the callers: the view model X2OpticalView is built with (MYLAPS X2 optical inputs).
+// The view model X2OpticalView is built with (MYLAPS X2 optical inputs).
 using System.ComponentModel;
 using Prism.Services.Dialogs;
 using FenraTor.Infrastructure;

@@ -1,4 +1,4 @@
-// Gap filled from the callers: the view model X2ServerView is built with (MYLAPS X2 transponder server).
+// The view model X2ServerView is built with (MYLAPS X2 transponder server).
 using Prism.Services.Dialogs;
 using FenraTor.Port.Concrete.Protocols.Transponder;
 using FenraTor.Port.Concrete.Protocols.Transponder.Mylaps;

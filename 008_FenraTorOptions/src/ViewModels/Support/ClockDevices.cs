@@ -1,4 +1,4 @@
-// Gap filled from the callers: which 006 device, port and settings dialog (Views/Clocks) each ClockChoice
+// Which 006 device, port and settings dialog (Views/Clocks) each ClockChoice
 // stands for, and the device a stored Clock row (its TimingDevice JSON) describes.
 using System.Reflection;
 using FenraTor.Infrastructure.Interfaces;

@@ -1,4 +1,4 @@
-// Gap filled from the callers (ScoreboardViewModel.ShowCountdown, Small.CountdownView): the countdown scene,
+// The countdown scene,
 // counting down each second to the scheduled start of the selected competition.
 using System.Windows.Threading;
 using FenraTor.Infrastructure;

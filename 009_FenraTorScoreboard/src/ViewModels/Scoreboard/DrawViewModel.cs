@@ -1,4 +1,4 @@
-// Gap filled from the callers (ScoreboardViewModel.ShowDraw, the draw views, VenusSceneRenderer): the start list
+// The start list
 // scene, paged by pairs (start numbers) like ResultsViewModel pages its results.
 using System.ComponentModel;
 using System.Data.Entity;
