@@ -90,7 +90,7 @@ namespace FenraTor.ImportExport.ViewModels
             }
             skater.Country = new Country((string)row[@"country"]);
             // Parsed with the current culture, matching how ReadData formats spreadsheet dates.
-            skater.BirthDate = string.IsNullOrWhiteSpace((string)row[@"birthdate"]) ? (DateTime?)null : DateTime.Parse((string)row[@"birthdate"]);
+            skater.BirthDate = string.IsNullOrWhiteSpace(row[@"birthdate"] as string) ? (DateTime?)null : DateTime.Parse((string)row[@"birthdate"]);
 
             var regionValue = TransformToString(row[@"region"]);
             // Region identifiers are stored as COUNTRY_REGION in upper case, for example "nl" and
@@ -102,7 +102,6 @@ namespace FenraTor.ImportExport.ViewModels
             skater.TeamSponsor = TransformToString(row[@"teamsponsor"]);
             skater.City = TransformToString(row[@"city"]);
 
-            // Throws if cnr is empty or not an integer; this column has no case in ValidateValue.
             var cnr = Convert.ToInt32(row[@"cnr"]);
             IndividualCompetitor competitor = null;
             // Competitors are matched by number within the selected event only, so the same number
@@ -121,10 +120,11 @@ namespace FenraTor.ImportExport.ViewModels
         {
             switch (columnName)
             {
+                case @"cnr": return ValidateNumber(columnName, value);
                 case @"firstname": return ValidateString(columnName, 64, value, true);
                 case @"lastname": return ValidateString(columnName, 64, value, true);
                 case @"gender": return ValidateChoices(columnName, value, new[] { "M", "F" }, true);
-                case @"birthdate": return ValidateDateTime(columnName, value, true);
+                case @"birthdate": return ValidateDateTime(columnName, value, false);
                 case @"country": return ValidateCountry(value);
                 case @"region": return ValidateRegion((string)row[@"country"], value);
                 case @"isuid": return ValidateIsuId(value);

@@ -110,4 +110,32 @@ public class SkaterImportTests
 
         Assert.Equal(new[] { "A", "C" }, _db.Set<Skater>().Select(x => x.FirstName).OrderBy(x => x));
     }
+
+    [Fact]
+    public void CompetitorWorkbook_BecomesCompetitorsOfTheEvent_AndAnEmptyNumberIsARowError()
+    {
+        string[] header = ["CNR", "FirstName", "LastName", "Gender", "Birthdate", "Country", "Region", "ISUID", "Club", "TeamSponsor", "City"];
+        var file = new ExcelFile();
+        var sheet = file.Worksheets.Add("Competitors");
+        object[][] rows = [header, ["11", "Jan", "Smit", "M", "1990-01-01", "NED"], ["12", "Piet", "Bos", "M", "", "NOR"]];
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++) sheet.Cells[r, c].Value = rows[r][c];
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        file.Save(path);
+        var context = Fake.Of<IFenraTorContext>(("GetDbContext", _db), ("SelectedEvent", new Event { EventId = 3 }));
+        var table = ImportCompetitorsViewModel.GetDataTable();
+        Assert.True(new ImportMenuViewModel(context, Fake.Of<IDialogService>(), Fake.Of<ITransponderTransferService>()).ReadFile(table, path));
+        File.Delete(path);
+
+        var viewModel = new ImportCompetitorsViewModel(context, Fake.Of<IDialogService>());
+        viewModel.OnDialogOpened(new DialogParameters { { "dataTable", table } });
+        Assert.All(table.Rows.Cast<DataRow>(), row => Assert.Empty((string)row["error"]));
+        table.Rows[1]["cnr"] = "";
+        Assert.NotEmpty((string)table.Rows[1]["error"]);
+        table.Rows[1]["cnr"] = "12";
+        viewModel.AcceptCommand.Execute();
+
+        Assert.Equal(new[] { (3, 11, "Smit"), (3, 12, "Bos") },
+            _db.Set<IndividualCompetitor>().AsEnumerable().Select(x => (x.EventId, x.CNR, x.Skater.LastName)).OrderBy(x => x.CNR));
+    }
 }
