@@ -53,6 +53,8 @@ namespace FenraTor.ImportExport.ViewModels
                 Competitions.CurrentChanged += CompetitionsOnCurrentChanged;
             }
             SaveCommand = new DelegateCommand(Save, () => Clocks.CurrentItem != null && Competitions.CurrentItem != null);
+            // The view made its first competition current before the handler was attached.
+            if (Competitions.CurrentItem != null) CompetitionsOnCurrentChanged(Competitions, EventArgs.Empty);
         }
         
         public CollectionView Clocks { get; }
