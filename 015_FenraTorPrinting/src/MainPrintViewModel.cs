@@ -95,6 +95,8 @@ namespace FenraTor.Printing
 
          // Initially select the 'Live'-documents:
          SelectLive(appContext);
+         // The view made its first competition current before the handler was attached.
+         CompetitionCollectionOnCurrentChanged(CompetitionCollection, EventArgs.Empty);
       }
 
       public string Title => Rm.GetString("View_Printing");
