@@ -14,7 +14,7 @@ public class UbidiumViewModel : LoopsClockViewModel<UbidiumClient>
     {
     }
 
-    public string HostName { get => _hostName; set => SetProperty(ref _hostName, value); }
+    public string HostName { get => _hostName; set => SetProperty(ref _hostName, value, () => SaveCommand.RaiseCanExecuteChanged()); }
 
     protected override List<TransponderLoop> DeviceLoops(UbidiumClient device) => device.Loops;
 
