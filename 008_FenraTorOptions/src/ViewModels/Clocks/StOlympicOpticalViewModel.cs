@@ -20,9 +20,9 @@ public class StOlympicOpticalViewModel : BaseClockViewModel<StOlympicOptical>
 {
     private int _port;
     private string _address;
-    public int Port { get => _port; set => SetProperty( ref _port, value ); }
+    public int Port { get => _port; set => SetProperty( ref _port, value, () => SaveCommand.RaiseCanExecuteChanged() ); }
 
-    public string Address { get => _address; set => SetProperty( ref _address, value ); }
+    public string Address { get => _address; set => SetProperty( ref _address, value, () => SaveCommand.RaiseCanExecuteChanged() ); }
 
     public ListCollectionView Inputs { get; set; }
 
