@@ -96,6 +96,12 @@ namespace FenraTor.Options.ViewModels.Clocks
 
         public virtual void OnDialogClosed()
         {
+            // Closing with the window's X skips Cancel, so the port closed in LoadClockOptions is
+            // reopened here as well.
+            if (TimingDevice.Status == ClockStatus.Running && TimingDevice.Port?.IsOpen == false)
+            {
+                TimingDevice.Port.Open();
+            }
         }
 
         protected abstract void LoadClockOptions(T timingDevice);
