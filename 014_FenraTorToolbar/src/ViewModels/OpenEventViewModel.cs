@@ -91,13 +91,8 @@ namespace FenraTor.Toolbar.ViewModels
             get => _selectedCompetition;
             set
             {
-                // There is no equality guard. Every assignment, including null, resets
-                // LastStartNumber to 1.
+                // Only OK writes the choice back; the context then restarts the start number at 1.
                 _selectedCompetition = value;
-                if (_appContext is IFenraTorContext ac)
-                {
-                    ac.LastStartNumber = 1;
-                }
 
                 RaisePropertyChanged(nameof(SelectCompetition));
             }
