@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using FenraTor.Port.Concrete.IO;
 using FenraTor.Port.Concrete.Protocols.Competition;
@@ -81,6 +82,21 @@ public class DeviceTests
     }
 
     [Fact]
+    public void AlgeTdC_OnSerialPort_ReportsEveryLineOfOneWrite()
+    {
+        using var pty = new Pty();
+        using var clock = new AlgeTdC8001(Log, new SerialPort(Log, pty.Name, 9600));
+        var passings = new BlockingCollection<int>();
+        clock.Passing += (_, e) => passings.Add(e.Cnr);
+        Assert.True(clock.Initialize());
+
+        pty.Write(" 0004 C1  10:01:00.0000 00\r 0005 C2  10:01:00.0100 00\r");
+
+        Assert.Equal(4, Take(passings));
+        Assert.Equal(5, Take(passings));
+    }
+
+    [Fact]
     public async Task LifFile_ReportsRankedRowsWithTimes()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
@@ -151,6 +167,25 @@ public class DeviceTests
         }
     }
 
-    private static string Take(BlockingCollection<string> lines) =>
-        lines.TryTake(out var line, TimeSpan.FromSeconds(5)) ? line : throw new TimeoutException();
+    private static T Take<T>(BlockingCollection<T> items) =>
+        items.TryTake(out var item, TimeSpan.FromSeconds(5)) ? item : throw new TimeoutException();
+
+    /// <summary>
+    /// Pseudo-terminal: the program opens Name as its serial port, and Write sends as the device would.
+    /// </summary>
+    private sealed class Pty : IDisposable
+    {
+        private readonly int _master = posix_openpt(0x102);    // O_RDWR | O_NOCTTY
+        public Pty() => _ = grantpt(_master) | unlockpt(_master);
+        public string Name => Marshal.PtrToStringAnsi(ptsname(_master));
+        public void Write(string data) => write(_master, Encoding.ASCII.GetBytes(data), data.Length);
+        public void Dispose() => close(_master);
+
+        [DllImport("libc")] private static extern int posix_openpt(int flags);
+        [DllImport("libc")] private static extern int grantpt(int fd);
+        [DllImport("libc")] private static extern int unlockpt(int fd);
+        [DllImport("libc")] private static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] private static extern nint write(int fd, byte[] buffer, nint count);
+        [DllImport("libc")] private static extern int close(int fd);
+    }
 }

@@ -231,9 +231,13 @@ public sealed class SerialPort : BasePort
     {
         try
         {
-            // Runs on the serial port's event thread and reads a single line per notification.
-            var data = ReadLine();
-            DataReceived?.Invoke(this, new IODataReceivedEventArgs(data));   // Invoke the event
+            // Runs on the serial port's event thread and raises every line received so far;
+            // ReadLine waits for the rest of an unfinished one.
+            while (IsOpen && _serial.BytesToRead > 0)
+            {
+                var data = ReadLine();
+                DataReceived?.Invoke(this, new IODataReceivedEventArgs(data));   // Invoke the event
+            }
         }
         catch (IOTimeoutException)
         {
