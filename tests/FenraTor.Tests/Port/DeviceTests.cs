@@ -10,6 +10,8 @@ using FenraTor.Port.Concrete.Protocols.Competition.SwissTiming;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx;
 using FenraTor.Port.Concrete.Protocols.Transponder.Amb;
+using FenraTor.Port.Concrete.Protocols.Transponder.PelvaNor;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace FenraTor.Tests.Port;
@@ -58,6 +60,21 @@ public class DeviceTests
         port.Receive("4\tx\ty\r\n\u0001#\t1\t8\t128\tx\ty\r\n");
 
         Assert.Equal([7u, 8u], numbers);
+    }
+
+    // Passings of this device go to the UI thread, which this host lacks: the records below stop
+    // short of it, and what the device logs for each shows how it was framed.
+    [Fact]
+    public void PelvaNor_ReadsEveryMessageOfOneTcpRead()
+    {
+        var port = new FakePort();
+        var log = new LogList();
+        using var importer = new PelvaNorImporter(log, port);
+        importer.Initialize();
+
+        port.Receive("1;ABC124;x\r\n2;ABC125;x\r\n3;ABC126;x\r\n");
+
+        Assert.Equal(3, log.Count(m => m.EndsWith("Not enough fields")));
     }
 
     [Fact]
@@ -169,6 +186,20 @@ public class DeviceTests
 
     private static T Take<T>(BlockingCollection<T> items) =>
         items.TryTake(out var item, TimeSpan.FromSeconds(5)) ? item : throw new TimeoutException();
+
+    /// <summary>
+    /// Logger factory whose loggers keep every message written.
+    /// </summary>
+    private sealed class LogList : List<string>, ILoggerFactory, ILogger
+    {
+        public ILogger CreateLogger(string categoryName) => this;
+        public void AddProvider(ILoggerProvider provider) { }
+        public void Dispose() { }
+        public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception,
+            Func<TState, Exception, string> formatter) => Add(formatter(state, exception));
+    }
 
     /// <summary>
     /// Pseudo-terminal: the program opens Name as its serial port, and Write sends as the device would.

@@ -19,6 +19,7 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.PelvaNor;
 public class PelvaNorImporter : TransponderBase, IRunningTimeTimingDevice
 {
     private readonly SystemTimeRunningClock _runningClock;
+    private string _buffer = "";
     public List<TransponderLoop> Loops = [];
 
     public PelvaNorImporter(ILoggerFactory loggerFactory, IPort port) 
@@ -75,6 +76,7 @@ public class PelvaNorImporter : TransponderBase, IRunningTimeTimingDevice
         if (Status == ClockStatus.Running) return true;
         
         Status = ClockStatus.Initializing;
+        _buffer = "";
         // Detach first so that repeated Initialize calls never subscribe the handler twice.
         Port.DataReceived -= PortOnDataReceived;
         Port.Open();
@@ -106,9 +108,20 @@ public class PelvaNorImporter : TransponderBase, IRunningTimeTimingDevice
     // Data is ignored until Initialize succeeds, and again while disposing.
     if ((Status != ClockStatus.Running && Status != ClockStatus.Error) || !Port.IsOpen) return;
 
+    // A TCP read may hold several messages, each ending in CRLF, and may end inside one, which is
+    // kept and joined to the next read; a serial port raises each message whole, without its CRLF.
+    var messages = (_buffer + e.Data + (Port is Concrete.IO.SerialPort ? "\r\n" : "")).Split("\r\n");
+    _buffer = messages[^1];
+    foreach (var message in messages[..^1])
+    {
+        ProcessMessage(message);
+    }
+    }
+
+    private void ProcessMessage(string data)
+    {
     try
     {
-        string data = e.Data;
         // A message that arrives while the status is Error puts the device back into Running.
         Status = ClockStatus.Running;
         string[] fields = data.Split(';');
