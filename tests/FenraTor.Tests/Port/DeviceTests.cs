@@ -10,6 +10,7 @@ using FenraTor.Port.Concrete.Protocols.Competition.SwissTiming;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx;
 using FenraTor.Port.Concrete.Protocols.Transponder.Amb;
+using FenraTor.Port.Concrete.Protocols.Transponder.FenraTor;
 using FenraTor.Port.Concrete.Protocols.Transponder.PelvaNor;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -62,8 +63,8 @@ public class DeviceTests
         Assert.Equal([7u, 8u], numbers);
     }
 
-    // Passings of this device go to the UI thread, which this host lacks: the records below stop
-    // short of it, and what the device logs for each shows how it was framed.
+    // Passings of the next two devices go to the UI thread, which this host lacks: the records
+    // below stop short of it, and what the device logs for each shows how it was framed.
     [Fact]
     public void PelvaNor_ReadsEveryMessageOfOneTcpRead()
     {
@@ -75,6 +76,20 @@ public class DeviceTests
         port.Receive("1;ABC124;x\r\n2;ABC125;x\r\n3;ABC126;x\r\n");
 
         Assert.Equal(3, log.Count(m => m.EndsWith("Not enough fields")));
+    }
+
+    [Fact]
+    public void FenraTorServer_JoinsALineSplitAcrossReads()
+    {
+        var port = new FakePort();
+        var log = new LogList();
+        using var server = new FenraTorTransponderServer(log, port);
+        server.Initialize();
+
+        port.Receive("T|10:01:10.2");
+        port.Receive("50|AB-00002|1|x|80\n");
+
+        Assert.Contains("Could not decode field", log);
     }
 
     [Fact]

@@ -22,6 +22,7 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.FenraTor
     public class FenraTorTransponderServer : TransponderBase, IRunningTimeTimingDevice
     {
         private readonly SystemTimeRunningClock _runningClock;
+        private string _buffer = "";
 
         /// <summary>
         /// List of loops registered to transponder clock
@@ -92,6 +93,7 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.FenraTor
             }
 
             Status = ClockStatus.Initializing;
+            _buffer = "";
             // The handler is removed before it is added again, so repeated initializations never
             // attach it twice.
             Port.DataReceived -= PortOnDataReceived;
@@ -130,10 +132,12 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.FenraTor
             try
             {
                 Status = ClockStatus.Running;
-                // One chunk may hold several newline-separated lines. Lines without exactly 6 pipe
-                // fields, including empty trailing ones, are skipped.
-                string[] messages = e.Data.Split('\n');
-                foreach (string messageLine in messages)
+                // One chunk may hold several newline-separated lines; text after the last newline
+                // is kept and joined to the next chunk. Lines without exactly 6 pipe fields are
+                // skipped.
+                string[] messages = (_buffer + e.Data).Split('\n');
+                _buffer = messages[^1];
+                foreach (string messageLine in messages[..^1])
                 {
                     string[] messageSplit = messageLine.Split('|');
                     // Example of a passing line: "T|01:02:03.456|transponder|loop|hits|strength".
