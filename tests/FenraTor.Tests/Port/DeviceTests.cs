@@ -7,6 +7,7 @@ using FenraTor.Port.Concrete.IO;
 using FenraTor.Port.Concrete.Protocols.Competition;
 using FenraTor.Port.Concrete.Protocols.Competition.Alge;
 using FenraTor.Port.Concrete.Protocols.Competition.SwissTiming;
+using FenraTor.Port.Concrete.Protocols.Optical.Fds;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx;
 using FenraTor.Port.Concrete.Protocols.Transponder.Amb;
@@ -126,6 +127,24 @@ public class DeviceTests
 
         Assert.Equal(4, Take(passings));
         Assert.Equal(5, Take(passings));
+    }
+
+    [Fact]
+    public void FdsTBox_ChecksEachFrameJoinedOrSplitAcrossChunks()
+    {
+        var port = new FakePort();
+        var log = new LogList();
+        using var box = new FdsTBox(log, port);
+        box.Initialize();
+        // Frames of a command the box does not act on: its times go to the UI thread, which this
+        // host lacks. Only the second frame has a wrong checksum.
+        var frame = Convert.FromHexString("100201008D1003908E");
+
+        port.Receive([.. frame, .. Convert.FromHexString("100201008D10039000")]);
+        port.Receive(frame[..4]);
+        port.Receive(frame[4..]);
+
+        Assert.EndsWith("Invalid checksum received", Assert.Single(log, m => m.Contains("Invalid")));
     }
 
     [Fact]

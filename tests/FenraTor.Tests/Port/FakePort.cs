@@ -32,4 +32,5 @@ internal sealed class FakePort : IPort
     public JObject Serialize() => new(new JProperty("PortType", PortType));
     public void Dispose() => IsOpen = false;
     public void Receive(string data) => DataReceived?.Invoke(this, new IODataReceivedEventArgs(data));
+    public void Receive(byte[] data) => DataReceived?.Invoke(this, new IODataReceivedEventArgs(data));
 }

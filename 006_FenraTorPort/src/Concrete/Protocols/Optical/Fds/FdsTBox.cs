@@ -35,6 +35,7 @@ namespace FenraTor.Port.Concrete.Protocols.Optical.Fds
         }
 
         private readonly RawSerialPort? _serial;
+        private readonly List<byte> _buffer = new List<byte>();
 
         /// <summary>
         /// Seconds from the Unix epoch to 2001-01-01 UTC; device times count from that date and
@@ -84,6 +85,7 @@ namespace FenraTor.Port.Concrete.Protocols.Optical.Fds
         public override bool Initialize()
         {
             Status = ClockStatus.Initializing;
+            _buffer.Clear();
 
             // Detaching first keeps a repeated Initialize from subscribing the handler twice.
             Port.DataReceived -= OnDataReceived;
@@ -183,8 +185,37 @@ namespace FenraTor.Port.Concrete.Protocols.Optical.Fds
             if (!Port.IsOpen) return;
 
             Status = ClockStatus.Running;
-            var data = e.RawData;
+            // A chunk may hold part of a frame or several frames: each frame up to its end marker
+            // and two checksum bytes is handled, and the rest is kept for the next chunk.
+            _buffer.AddRange(e.RawData);
+            for (var end = FindFrameEnd(); end >= 0; end = FindFrameEnd())
+            {
+                var frame = _buffer.GetRange(0, end + 4).ToArray();
+                _buffer.RemoveRange(0, end + 4);
+                HandleFrame(frame);
+            }
+        }
 
+        /// <summary>
+        /// Index of the first 0x10 0x03 end marker after the start marker, stepping over stuffed
+        /// 0x10 0x10 pairs, once its two checksum bytes are in the buffer; -1 until then.
+        /// </summary>
+        private int FindFrameEnd()
+        {
+            for (var i = 2; i + 3 < _buffer.Count; i++)
+            {
+                if (_buffer[i] != 0x10)
+                    continue;
+                if (_buffer[i + 1] == 0x03)
+                    return i;
+                i++;
+            }
+
+            return -1;
+        }
+
+        private void HandleFrame(byte[] data)
+        {
             // Below 4 bytes the end-marker indexes would fall before the start of the buffer.
             if (data.Length < 4)
                 return;
