@@ -36,6 +36,12 @@ public class DeviceTests
         Assert.Null(StTcpMessage.TimeStringToDecimalSeconds(" "));
     }
 
+    [Fact]
+    public void StTcp_ReadsAliveAsHeartbeat()
+    {
+        Assert.Equal(StTcpMessageType.Heartbeat, StTcpMessage.ParseMessage("ALV|0000|0|10:00:40.000|x").Type);
+    }
+
     [Theory]
     [InlineData(12345u, "12345")]
     [InlineData(108863338u, "LP-00042")]

@@ -269,7 +269,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.SwissTiming
                     returnMessage.Type = StTcpMessageType.PhotoFinish;
                     break;
                 case "ALV":
-                    returnMessage.Type = StTcpMessageType.PhotoFinish;
+                    returnMessage.Type = StTcpMessageType.Heartbeat;
                     break;
                 default:
                     return null;
