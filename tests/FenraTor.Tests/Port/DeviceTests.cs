@@ -170,7 +170,7 @@ public class DeviceTests
             Assert.True(reader.Initialize());
             await reader.ReloadData();
 
-            Assert.Equal(new[] { (12, 72.84m, (int?)2, (int?)1), (34, 73.60m, 1, 0) },
+            Assert.Equal(new[] { (12, 72.84m, (int?)2, (int?)5), (34, 73.60m, 1, 5) },
                 passings.Select(p => (p.Cnr, p.Time, p.Lane, p.ScheduleNumber)));
             Assert.All(passings, p => Assert.Null(p.StartNumber));
         }

@@ -206,8 +206,8 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx
 
                 try
                 {
-                    // The first line carries the heat header: field 0 holds the heat number and
-                    // field 2 the round.
+                    // The first line carries the heat header: field 0 holds the schedule number
+                    // (the FinishLynx export writes it there) and field 2 the round.
                     if (i == 0 && line.Count > 3) //Line 0 (HeatTitle)
                     {
                         heat = ParseIntSafe(line[0]);
@@ -222,7 +222,7 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx
                             Cnr = ParseIntSafe(line[1]),
                             Lane = int.TryParse(line[2], out var lane) ? lane : (int?)null,
                             StartPosition = line[4] + " " + line[5],
-                            ScheduleNumber = ParseIntSafe(line[0]) % 2,
+                            ScheduleNumber = heat,
                             Time = ConvertTimeToDecimal(line[6]),
                             RawData = raw //use the raw data for the cnr value. The regular split method is not capable of differentiating closely spaced , and ""
                         });
