@@ -120,7 +120,6 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
                                 var signal = Convert.ToInt32(args[6]);
                                 var chipCode = ConvertToChipCode(transponderId);
 
-                                time += PassingOffset;
                                 OnPassingEvent(transponderId, chipCode, time, hits, signal, s);
                                 break;
                             }

@@ -360,9 +360,8 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Mylaps
                 // is still raised.
                 var chip = eventData.MTA.TransponderContainer.Find(passing.TransponderID)?.Label;
                 var loop = Loops.FirstOrDefault(x => x.Id == passing.LoopID.ToString());
-                // If the loop is not configured, no offset is added and the passing event gets a
-                // null loop.
-                var time = Convert.ToDecimal(passing.UTCTime) / Divider + (loop?.PassingOffset ?? 0);
+                // If the loop is not configured, the passing event gets a null loop.
+                var time = Convert.ToDecimal(passing.UTCTime) / Divider;
                 JObject data = new JObject(new JProperty("TransponderId", passing.TransponderID),
                     new JProperty("Code", chip), new JProperty("LoopId", passing.LoopID),
                     new JProperty("UTCTime", passing.UTCTime), new JProperty("Hits", passing.Hits),
