@@ -14,7 +14,7 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.Scg
 {
     /// <summary>
     /// Polls a results database for photo-finish times of one event and raises Passing for each row
-    /// found.
+    /// new or changed since the previous poll.
     /// </summary>
     public class ScgDbReader : PhotoFinishBase
     {
@@ -113,14 +113,15 @@ namespace FenraTor.Port.Concrete.Protocols.PhotoFinish.Scg
                         }
                     }
                 }
+                // Only rows modified after the newest change of the previous poll are raised.
+                var previousModified = _lastModified;
                 // Rows without a modification date are ignored when finding the newest one.
                 if (photoResults.Any(x => x.ModifiedAt != null))
                 {
                     _lastModified = photoResults.Where(x => x.ModifiedAt != null).Max(x => x.ModifiedAt.Value);
                 }
-                // Every matching row is raised on each poll, not only changed ones. Handlers run
-                // on the timer thread and get an empty raw string.
-                foreach (var photoResult in photoResults) {
+                // Handlers run on the timer thread and get an empty raw string.
+                foreach (var photoResult in photoResults.Where(x => x.ModifiedAt > previousModified)) {
                     Passing?.Invoke(this, new PhotoFinishPassageEventArgs(photoResult.Cnr, photoResult.DecimalTime, "", null, null, photoResult.ScheduleNumber));
                 }
             }
