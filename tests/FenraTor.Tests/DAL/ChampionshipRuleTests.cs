@@ -40,6 +40,21 @@ public class ChampionshipRuleTests
         Assert.Equal(ResultStatus.DidNotFinish, Of(championship, 4).Status);
     }
 
+    [Fact]
+    public void FastestTimeRanksFewerFinishedDistancesLast_ThenTheLowerTotalOfBestTimes()
+    {
+        var championship = Championship(Distance.ID_500, Distance.ID_500, Distance.ID_1000);
+        var context = new MemoryDbContext().With(
+            R(1, 1, ResultStatus.Finished, 38.10m), R(2, 1, ResultStatus.Finished, 37.90m), R(3, 1, ResultStatus.Finished, 75.00m),
+            R(1, 2, ResultStatus.Finished, 37.80m), R(2, 2, ResultStatus.Finished, 38.20m), R(3, 2, ResultStatus.Finished, 75.50m),
+            R(1, 3, ResultStatus.Finished, 37.50m), R(2, 3, ResultStatus.Finished, 37.60m), R(3, 3, ResultStatus.DidNotStart, null));
+
+        new FastestTimeChampionshipRule().Calculate(context, championship);
+
+        Assert.Equal(new decimal?[] { 112.9m, 113.3m, 37.5m }, new[] { 1, 2, 3 }.Select(x => Of(championship, x).TotalPoints));
+        Assert.Equal(new int?[] { 1, 2, 3 }, new[] { 1, 2, 3 }.Select(x => Of(championship, x).Rank));
+    }
+
     [Theory]
     [InlineData(typeof(DefaultChampionshipRule), "38.5")]
     [InlineData(typeof(SingleDistanceChampionshipRule), "38.509")]

@@ -66,9 +66,9 @@ namespace FenraTor.DAL.Support.ChampionshipRules
                     ? ResultStatus.Finished
                     : standing.Points.Where(x => x.Result?.Status != null).Select(x => x.Result?.Status).FirstOrDefault();
 
-                // Counts every point entry, including the zero-point entries for results that did
-                // not finish.
-                standing.LastStage = standing.Points.Count;
+                // Counts the finished distances, so that fewer of them rank after more.
+                standing.LastStage = standing.Points.Where(p => p.Result?.Status == ResultStatus.Finished)
+                    .Select(p => p.Stage.Competition.Distance).Distinct().Count();
             }
         }
 
@@ -77,10 +77,11 @@ namespace FenraTor.DAL.Support.ChampionshipRules
         {
             int rank = 1;
 
-            // Standings with a status come first, then they are ordered by status and then by
-            // ascending total time.
+            // More finished distances come first, then standings with a status, then they are
+            // ordered by status and then by ascending total time.
             var standings = championship.Standings
-                .OrderByDescending(x => x.Status.HasValue)
+                .OrderByDescending(x => x.LastStage)
+                .ThenByDescending(x => x.Status.HasValue)
                 .ThenBy(x => x.Status)
                 .ThenBy(x => x.TotalPoints)
                 .ToList();
