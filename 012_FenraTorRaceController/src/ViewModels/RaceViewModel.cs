@@ -347,7 +347,6 @@ namespace FenraTor.RaceController.ViewModels
 
         /// <summary>
         /// Appends the races of the next start number to the shown ones instead of replacing them.
-        /// Team sprint distances get no races here, unlike GotoStartNumber.
         /// </summary>
         private void AddRace()
         {
@@ -365,6 +364,7 @@ namespace FenraTor.RaceController.ViewModels
                     break;
                 case DistanceType.TeamPursuit:
                 case DistanceType.TeamRelay:
+                case DistanceType.TeamSprint:
                     foreach (var r in results)
                     {
                         races.Add(new TeamRace(r, _appContext.LapTimePrecision));
