@@ -57,9 +57,17 @@ namespace FenraTor.RaceController.Models
             return lap;
         }
 
+        public override void RemoveLap(decimal lap)
+        {
+            base.RemoveLap(lap);
+            RaceLaps.RemoveAll(x => x.Number == lap);
+        }
+
         public override void UpdateLapManual(decimal number, decimal value)
         {
             base.UpdateLapManual(number, value);
+            RaceLaps.RemoveAll(x => x.Number == number);
+            RaceLaps.Add(Laps[number]);
             // A last lap entered by hand finishes the skater as a live one: past the last lap.
             if (number >= TotalLaps)
                 Lap = number + LapStep;

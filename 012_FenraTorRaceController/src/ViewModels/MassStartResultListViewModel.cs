@@ -323,9 +323,10 @@ namespace FenraTor.RaceController.ViewModels
                 await EditMeasurementAsync(async () =>
                 {
                     await _lapStore.DeleteLap(race.ClockResultId, row.Lap);
-                    // The stored lap is deleted first, then the in-memory lap is removed, then the lap
-                    // list is rebuilt so the deleted row disappears.
+                    // The stored lap is deleted first, then the in-memory lap is removed and the points
+                    // recalculated, then the lap list is rebuilt so the deleted row disappears.
                     race.RemoveLap(row.Lap);
+                    _raceController.RecalculateSprintPoints();
                     ChangeLapSelection();
                 });
             }
@@ -439,6 +440,7 @@ namespace FenraTor.RaceController.ViewModels
             {
                 await _lapStore.SaveRaceLap(pulse, raceLap, 0);
                 race.UpdateLapManual(lap, time);
+                _raceController.RecalculateSprintPoints();
             });
         }
 

@@ -93,6 +93,20 @@ public class MassStartControllerTests
     }
 
     [Fact]
+    public async Task A_removed_or_corrected_lap_changes_the_race_laps_and_the_recalculated_sprint_points()
+    {
+        using var controller = new Controller(Fake.Of<IFenraTorContext>(), new MassStartFormatPolicy(10));
+        var races = await Race(controller, 301m);
+        // A loses his final lap; B, corrected to 119.5, wins the lap 4 sprint ahead of A (120).
+        races[0].RemoveLap(10);
+        races[1].UpdateLapManual(4, 119.5m);
+        controller.RecalculateSprintPoints();
+        Assert.DoesNotContain(races[0].RaceLaps, x => x.Number == 10);
+        Assert.Equal(119.5m, races[1].RaceLaps.Single(x => x.Number == 4).PassageTime);
+        Assert.Equal(new[] { 5, 25, 32 }, races.Take(3).Select(x => x.SprintPoints));
+    }
+
+    [Fact]
     public async Task A_skater_one_lap_down_is_lapped_at_his_crossing_and_that_passing_is_stored()
     {
         using var controller = new Controller(Fake.Of<IFenraTorContext>(), new MassStartFormatPolicy(10));
