@@ -117,7 +117,7 @@ namespace FenraTor.RaceController.Support
                 lap.Time = raceLap.LapTime.Value;
             }
 
-            if (pulse.Type == PulseTypes.Passing)
+            if (pulse.Type is PulseTypes.Passing or PulseTypes.ManualPassing)
             {
                 // A passing pulse may arrive after later laps are already stored; the next stored lap
                 // (lowest Number above this one, laps only when this is a lap) has its time

@@ -6,7 +6,7 @@ using FenraTor.DAL.Abstract;
 
 namespace FenraTor.Tests.DAL;
 
-/// <summary>IDbContext over in-memory lists, for rules that query sets; saving does nothing.</summary>
+/// <summary>IDbContext over in-memory lists, for rules that query sets (async too); saving does nothing.</summary>
 internal sealed class MemoryDbContext : IDbContext
 {
     private readonly Dictionary<Type, object> _sets = new();
@@ -50,8 +50,28 @@ internal sealed class MemoryDbContext : IDbContext
         }
         Type IQueryable.ElementType => typeof(T);
         Expression IQueryable.Expression => _query.Expression;
-        IQueryProvider IQueryable.Provider => _query.Provider;
+        IQueryProvider IQueryable.Provider => new AsyncProvider(_query.Provider);
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+
+    /// <summary>Runs the async operators (FirstOrDefaultAsync, SingleAsync ...) as the in-memory ones.</summary>
+    private sealed class AsyncProvider(IQueryProvider inner) : IDbAsyncQueryProvider
+    {
+        public IQueryable CreateQuery(Expression expression) => inner.CreateQuery(expression);
+        public IQueryable<T> CreateQuery<T>(Expression expression) => new AsyncQuery<T>(inner.CreateQuery<T>(expression), this);
+        public object Execute(Expression expression) => inner.Execute(expression);
+        public T Execute<T>(Expression expression) => inner.Execute<T>(expression);
+        public Task<object> ExecuteAsync(Expression expression, CancellationToken token) => Task.FromResult(Execute(expression));
+        public Task<T> ExecuteAsync<T>(Expression expression, CancellationToken token) => Task.FromResult(Execute<T>(expression));
+    }
+
+    private sealed class AsyncQuery<T>(IQueryable<T> inner, IQueryProvider provider) : IOrderedQueryable<T>
+    {
+        public Type ElementType => inner.ElementType;
+        public Expression Expression => inner.Expression;
+        public IQueryProvider Provider => provider;
+        public IEnumerator<T> GetEnumerator() => inner.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => inner.GetEnumerator();
     }
 }

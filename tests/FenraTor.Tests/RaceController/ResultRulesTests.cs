@@ -1,12 +1,16 @@
 using FenraTor.DAL.Abstract;
+using FenraTor.DAL.Entities;
+using FenraTor.Infrastructure.Interfaces;
 using FenraTor.Infrastructure.ResultEditing;
 using FenraTor.RaceController.Controllers.Models;
 using FenraTor.RaceController.Models;
+using FenraTor.RaceController.PulseRouters;
 using FenraTor.RaceController.Services;
 using FenraTor.RaceController.Services.ResultEditing;
 using FenraTor.RaceController.Services.Results;
 using FenraTor.RaceController.Support;
 using FenraTor.RaceController.ViewModels;
+using FenraTor.Tests.DAL;
 
 namespace FenraTor.Tests.RaceController;
 
@@ -57,6 +61,17 @@ public class ResultRulesTests
         };
         var issues = new PassingSequenceValidator().ValidateSourceSequences(input);
         Assert.Equal(new[] { ("NegativeSourceLapTime", 2m), ("PassingTimePrecision", 4m) }, issues.Select(x => (x.Code, x.Key.Value.LapNumber.Value)));
+    }
+
+    [Fact]
+    public async Task A_manual_lap_correction_recomputes_the_lap_time_of_the_next_stored_lap()
+    {
+        var next = new ClockLap { ClockLapId = 2, ClockResultId = 1, Number = 2, PassageTime = 38.214m, Time = 28.01m };
+        var context = new MemoryDbContext().With(new ClockLap { ClockLapId = 1, ClockResultId = 1, Number = 1, PassageTime = 10.2m, Time = 10.2m }, next);
+        var store = new ClockLapStore(Fake.Of<IFenraTorContext>(("GetDbContext", context), ("LapTimePrecision", 2)));
+        await store.SaveLap(new RawPulse { Type = PulseTypes.ManualPassing, RawTime = 10m },
+            new RaceLap { ClockResultId = 1, Number = 1, PassageTime = 10m, IsLap = true });
+        Assert.Equal(28.21m, next.Time);
     }
 
     [Fact]
