@@ -266,10 +266,9 @@ namespace FenraTor.RaceController.Models
             // lap without moving the lap counter.
             if (passageTime < LastPassing && LastPassing - passageTime < 1)
             {
-                var earlierLap = Laps.Values.FirstOrDefault(x => x.Number > Lap && x.IsLap);
-                lapTime = earlierLap != null && earlierLap.PassageTime < passageTime
-                    ? passageTime.DbSafeDecimal(LapPrecision) - earlierLap.PassageTime.DbSafeDecimal(LapPrecision)
-                    : 0;
+                var earlierPassage = Laps.Values.Where(x => x.Number < Lap - 1 && x.IsLap)
+                    .OrderByDescending(x => x.Number).Select(x => x.PassageTime).FirstOrDefault();
+                lapTime = passageTime.DbSafeDecimal(LapPrecision) - earlierPassage.DbSafeDecimal(LapPrecision);
                 raceLap = CreateRaceLap(pulse, passageTime, lapTime, Lap - 1);
                 split = true;
             }

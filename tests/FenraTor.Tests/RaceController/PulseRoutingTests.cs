@@ -88,6 +88,30 @@ public class PulseRoutingTests
     }
 
     [Fact]
+    public async Task A_second_chip_reported_late_with_an_earlier_time_corrects_the_lap_and_its_lap_time()
+    {
+        var race = new IndividualRace(RaceFactory.Result(Distance.ID_500, 70, 7, 3), 2);
+        using var controller = new PairController(Fake.Of<ITimingDevice>(("DeviceType", TimingDeviceType.Transponder)), race);
+        controller.AssignedTransponders.Add(Chip("012L", "AB-00001"));
+        controller.AssignedTransponders.Add(Chip("012R", "AB-00002"));
+        var clock = new FakeTransponderClock();
+        var scheduler = new HistoricalScheduler();
+        var fed = new List<Task>();
+        using var router = new TransponderPulseRouter(clock, controller, null, null, scheduler);
+        router.OnPulse += (_, pulse) => fed.Add(controller.Feed(pulse));
+
+        clock.Start(100m);
+        foreach (var (code, time) in new[] { ("AB-00001", 110.5m), ("AB-00002", 110.3m), ("AB-00001", 138.214m) })
+        {
+            clock.Pass(Finish, code, time);
+            scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+        }
+        await Task.WhenAll(fed);
+
+        Assert.Equal(new[] { (10.3m, 10.3m), (38.214m, 27.91m) }, race.Laps.Values.Select(x => (x.PassageTime, x.LapTime.Value)));
+    }
+
+    [Fact]
     public void A_photo_finish_time_is_the_final_lap_of_the_race()
     {
         var camera = Fake.Of<IPhotoFinishClock>(("DeviceType", TimingDeviceType.PhotoFinish));
