@@ -98,11 +98,7 @@ namespace FenraTor.Scoreboard.ViewModels.Scoreboard
                 .Include(x => x.Stages.Select(y => y.Competition))
                 .First(x => x.ChampionshipId == _appContext.SelectedChampionship.ChampionshipId);
 
-            Competition competition = dbContext.Set<Competition>()
-                .Include(x => x.Event)
-                .First(x => x.CompetitionId == _appContext.SelectedCompetition.CompetitionId);
-
-            IsNational = competition.Event.IsNational;
+            IsNational = _appContext.SelectedEvent?.IsNational ?? false;
             ChampionshipTitle = championship.Name;
 
             // Ranked rows come first, in rank order; unranked rows follow, sorted by status and
