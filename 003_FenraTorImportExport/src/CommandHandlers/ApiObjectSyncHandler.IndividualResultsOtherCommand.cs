@@ -132,10 +132,10 @@ namespace FenraTor.ImportExport.CommandHandlers
 #pragma warning restore CS8602 // Разыменование вероятной пустой ссылки.
 					lap.PassageTime = apiLap.PassageTime;
 					lap.Pulse = pulse;
-					// Lap is matched by number alone, not by result, and FirstAsync throws when no
-					// lap with that number exists.
-					var nLap = await context.Set<Lap>().FirstAsync(x => x.Number == lap.Number);
-					nLap.ClockLap = lap;
+					// The result's own lap with this number takes the clock lap; a result without that
+					// lap is left unlinked.
+					var nLap = await context.Set<Lap>().FirstOrDefaultAsync(x => x.ResultId == result.ResultId && x.Number == lap.Number);
+					if (nLap != null) nLap.ClockLap = lap;
 				}
 			}
 
