@@ -574,11 +574,11 @@ namespace FenraTor.Printing.ViewModels
                 Record bestRecord = null;
                 if (competitor.Skater.Records != null)
                 {
-                    // The skater's newest world record type entry on this distance serves as the
+                    // The skater's newest personal best on this distance serves as the
                     // reference time in a first race.
                     bestRecord = competitor.Skater.Records
                         .OrderByDescending(x => x.Date)
-                        .FirstOrDefault(x => x.Distance.DistanceId == SelectedCompetition.Distance.DistanceId && x.RecordType == RecordTypes.World);
+                        .FirstOrDefault(x => x.Distance.DistanceId == SelectedCompetition.Distance.DistanceId && x.RecordType == RecordTypes.Personal);
                 }
                 var previousTime = "";
                 var points = "";

@@ -68,6 +68,23 @@ public class PrintingTests
         Assert.StartsWith("1", body.Descendants<DocumentFormat.OpenXml.Wordprocessing.TableRow>().ElementAt(1).InnerText);
     }
 
+    [Fact]
+    public void DrawOfAFirstRaceShowsThePersonalBest_NotAWorldRecord()
+    {
+        var context = Context();
+        context.GetDbContext().Set<IndividualCompetitor>().First().Skater.Records =
+        [
+            new IndividualRecord { RecordType = RecordTypes.Personal, Time = 35.55m, Date = new DateTime(2025, 1, 1), Distance = new Distance(Distance.ID_500) },
+            new IndividualRecord { RecordType = RecordTypes.World, Time = 33.61m, Date = new DateTime(2025, 3, 1), Distance = new Distance(Distance.ID_500) }
+        ];
+        using var stream = new MemoryStream();
+        new DrawDocumentGenerator(context, new PrintContext { CompetitionId = 7, Category = Categories.Men }).GenerateDocument().Save(stream, new DocxSaveOptions());
+
+        using var docx = WordprocessingDocument.Open(stream, false);
+        Assert.Contains("35.55", docx.MainDocumentPart!.Document.Body!.InnerText);
+        Assert.DoesNotContain("33.61", docx.MainDocumentPart.Document.Body.InnerText);
+    }
+
     [Theory]
     [InlineData(PrintVersions.Release, "3_Draw_Men_500")]
     [InlineData(PrintVersions.Revision1, "3_Draw_Men_500_rev-1")]
