@@ -343,13 +343,13 @@ namespace FenraTor.Dialog.Modules.DatabaseModule.ViewModels
 
 		private void InitEditRecord(int recordId)
 		{
-            _laps.Clear();
 			using (var d = _appContext.GetDbContext())
 			{
 				// Only individual records are edited here; an id of another record type leaves
-				// Record unchanged.
+				// Record and its laps unchanged.
 				if (d.Set<Record>().Find(recordId) is IndividualRecord record)
 				{
+					_laps.Clear();
 					Record = new EditableIndividualRecord(record, new IndividualRecordData
 					{
 						// The choice lists' own objects, so the pickers show the stored values.
