@@ -158,6 +158,10 @@ namespace FenraTor.ImportExport.ViewModels
 
         private async Task<int> ExecuteDownloadFinishPhoto()
         {
+            // Event and competition are captured before the fetch, so a selection change while the
+            // list is fetched does not save the photos under another competition.
+            var isuId = SelectedEvent.IsuId;
+            var scheduleNumber = SelectedCompetition.ScheduleNumber;
             var competition = SelectedCompetition.CompetitionType();
             List<IApiResult> finishPhotos;
             switch (competition)
@@ -179,7 +183,7 @@ namespace FenraTor.ImportExport.ViewModels
                 default:
                     throw new ArgumentOutOfRangeException();
             }
-            var command = new SaveFinishPhotoListCommand(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber, finishPhotos.ToArray());
+            var command = new SaveFinishPhotoListCommand(isuId, scheduleNumber, finishPhotos.ToArray());
 
             return await _handler.HandleAsync(command);
         }
