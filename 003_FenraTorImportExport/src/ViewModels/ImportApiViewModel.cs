@@ -848,18 +848,22 @@ namespace FenraTor.ImportExport.ViewModels
 
         /// <summary>
         /// Only individual and mass start results are saved; team competitions report 0 records.
+        /// Event and competition are captured before the fetch, so the results are saved under the
+        /// competition they were fetched for.
         /// </summary>
         private async Task<int> ExecuteDownloadResults()
         {
+            var isuId = SelectedEvent.IsuId;
+            var scheduleNumber = SelectedCompetition.ScheduleNumber;
             switch (SelectedCompetition.CompetitionType())
             {
                 case ApiCompetitionType.Individual:
                     var individualResults = await _resultApiClient.ResultListEndPointAsync<ApiIndividualResult>(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber);
-                    var saveIndividual = new SaveApiIndividualResultsCommand(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber, individualResults.ToArray());
+                    var saveIndividual = new SaveApiIndividualResultsCommand(isuId, scheduleNumber, individualResults.ToArray());
                     return await _handler.HandleAsync(saveIndividual);
                 case ApiCompetitionType.MassStart:
                     var massStartResults = await _resultApiClient.ResultListEndPointAsync<ApiMassStartResult>(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber);
-                    var saveMassStart = new SaveApiMassStartResultsCommand(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber, massStartResults.ToArray());
+                    var saveMassStart = new SaveApiMassStartResultsCommand(isuId, scheduleNumber, massStartResults.ToArray());
                     return await _handler.HandleAsync(saveMassStart);
                 case ApiCompetitionType.TeamPursuit:
                 case ApiCompetitionType.TeamSprint:
