@@ -92,7 +92,7 @@ namespace FenraTor.ImportExport.ViewModels
             }, () => SelectedEvent != null && Competitions != null);
             DownloadCompetitionCommand = new DelegateCommand(async () =>
             {
-                await Execute(async () => await ExecuteDownloadCompetition(SelectedCompetition), $"Download Competition {SelectedCompetition.ScheduleNumber}: {SelectedCompetition.Title}");
+                await Execute(async () => await ExecuteDownloadCompetition(SelectedCompetition, SelectedEvent.IsuId), $"Download Competition {SelectedCompetition.ScheduleNumber}: {SelectedCompetition.Title}");
             }, () => SelectedEvent != null && SelectedCompetition != null);
             DownloadRecordsCommand = new DelegateCommand(async () =>
                 await DownloadRecords(),
@@ -275,10 +275,12 @@ namespace FenraTor.ImportExport.ViewModels
 
         private async Task<int> ExecuteDownloadConditions()
         {
+            var isuId = SelectedEvent.IsuId;
+            var scheduleNumber = SelectedCompetition.ScheduleNumber;
             var competition = await _resultApiClient.CompetitionDetailEndPointAsync(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber);
             if (competition != null)
             {
-                var command = new SaveApiConditionsCommand(SelectedEvent.IsuId, SelectedCompetition.ScheduleNumber, competition.Conditions.ToArray());
+                var command = new SaveApiConditionsCommand(isuId, scheduleNumber, competition.Conditions.ToArray());
                 return await _handler.HandleAsync(command);
             }
             return 0;
@@ -286,8 +288,9 @@ namespace FenraTor.ImportExport.ViewModels
 
         private async Task<int> ExecuteDownloadTeams()
         {
+            var isuId = SelectedEvent.IsuId;
             var teams = await _resultApiClient.TeamListEndPointAsync(SelectedEvent.IsuId);
-            var command = new SaveApiTeamListCommand(SelectedEvent.IsuId, teams.ToArray());
+            var command = new SaveApiTeamListCommand(isuId, teams.ToArray());
             return await _handler.HandleAsync(command);
         }
 
@@ -740,19 +743,20 @@ namespace FenraTor.ImportExport.ViewModels
             return count;
         }
 
-        private async Task<int> ExecuteDownloadCompetition(ApiCompetition competition)
+        private async Task<int> ExecuteDownloadCompetition(ApiCompetition competition, string isuId)
         {
-            var command = new SaveApiCompetitionCommand(SelectedEvent.IsuId, competition);
+            var command = new SaveApiCompetitionCommand(isuId, competition);
             return await _handler.HandleAsync(command);
         }
 
         private async Task<int> ExecuteDownloadCompetitionList()
         {
             var count = 0;
+            var isuId = SelectedEvent.IsuId;
             foreach (ApiCompetition competitions in Competitions)
             {
                 AddLogEntry($"[App] Download Competition {competitions.ScheduleNumber}: {competitions.Title}");
-                count += await ExecuteDownloadCompetition(competitions);
+                count += await ExecuteDownloadCompetition(competitions, isuId);
             }
             return count;
         }
@@ -795,13 +799,16 @@ namespace FenraTor.ImportExport.ViewModels
 
         private async Task<int> ExecuteDownloadCompetitors()
         {
+            var isuId = SelectedEvent.IsuId;
             var list = await _resultApiClient.CompetitorSkaterListEndPointAsync(SelectedEvent.IsuId);
-            var command = new SaveApiCompetitorListCommand(SelectedEvent.IsuId, list.ToArray());
+            var command = new SaveApiCompetitorListCommand(isuId, list.ToArray());
             return await _handler.HandleAsync(command);
         }
 
         private async Task<int> ExecuteDownloadStartList()
         {
+            var isuId = SelectedEvent.IsuId;
+            var scheduleNumber = SelectedCompetition.ScheduleNumber;
             switch (SelectedCompetition.CompetitionType())
             {
                 case ApiCompetitionType.Individual:
@@ -812,8 +819,8 @@ namespace FenraTor.ImportExport.ViewModels
                         StartNumber = x.StartNumber
                     });   
                     AddLogEntry("[App] Saving Start List");
-                    return await _handler.HandleAsync(new SaveStartListCommand(SelectedEvent.IsuId,
-                        SelectedCompetition.ScheduleNumber, startListItem.ToArray()));
+                    return await _handler.HandleAsync(new SaveStartListCommand(isuId,
+                        scheduleNumber, startListItem.ToArray()));
                 case ApiCompetitionType.MassStart:
                     // Mass start numbers are assigned 1, 2, 3 in order of cap number then
                     // competitor number, rather than taken from the server.
@@ -826,8 +833,8 @@ namespace FenraTor.ImportExport.ViewModels
                         StartNumber = index + 1,
                     }).ToArray();
                     AddLogEntry("[App] Saving Start List");
-                    return await _handler.HandleAsync(new SaveMsStartListCommand(SelectedEvent.IsuId,
-                        SelectedCompetition.ScheduleNumber, massStart));
+                    return await _handler.HandleAsync(new SaveMsStartListCommand(isuId,
+                        scheduleNumber, massStart));
                 case ApiCompetitionType.TeamPursuit:
                 case ApiCompetitionType.TeamSprint:
                 case ApiCompetitionType.TeamRelay:
@@ -838,8 +845,8 @@ namespace FenraTor.ImportExport.ViewModels
                         StartNumber = x.StartNumber
                     });   
                     AddLogEntry("[App] Saving Start List");
-                    return await _handler.HandleAsync(new SaveTeamStartListCommand(SelectedEvent.IsuId,
-                        SelectedCompetition.ScheduleNumber, teamStartlistItem.ToArray()));
+                    return await _handler.HandleAsync(new SaveTeamStartListCommand(isuId,
+                        scheduleNumber, teamStartlistItem.ToArray()));
                 // Competition types not handled above save nothing and report 0.
                 default:
                     return 0;
@@ -878,10 +885,11 @@ namespace FenraTor.ImportExport.ViewModels
         /// </summary>
         private async Task<int> ExecuteDownloadEvent()
         {
+            var selectedEvent = SelectedEvent;
             var track = await _resultApiClient.TrackDetailEndPointAsync(SelectedEvent.Track);
             var saveTrackCmd = new SaveApiTrackCommand(track);
             var resultTrack = await _handler.HandleAsync(saveTrackCmd);
-            var saveCmd = new SaveApiEventCommand(SelectedEvent);
+            var saveCmd = new SaveApiEventCommand(selectedEvent);
             var resultEvent = await _handler.HandleAsync(saveCmd);
             return resultTrack + resultEvent;
         }
