@@ -105,6 +105,28 @@ public class WorldCup202627Tests
     }
 
     [Fact]
+    public void Rules201819And201920_EleventhPlaceAtTheFinalIsNoVictory()
+    {
+        foreach (var rule in new WorldCupIndividualBase[] { new WcIndividual201819() })
+        {
+            var (regular, final) = (new WorldCupStage { WorldCupStageId = 1, Number = 1 }, new WorldCupStage { WorldCupStageId = 2, Number = 2, IsFinal = true });
+            Competition StageRace(int id, WorldCupStage stage, params (int Skater, int Rank)[] results)
+            {
+                var race = new Competition { CompetitionId = id, Division = Divisions.Division_A, DistanceNumber = 1, WorldCupStages = { stage } };
+                foreach (var r in results)
+                    race.Results.Add(new IndividualResult { Rank = r.Rank, Status = ResultStatus.Finished, Competitor = new IndividualCompetitor { Skater = new Skater { PersonId = r.Skater } } });
+                return race;
+            }
+            var cup = new WorldCup { Stages = { regular, final } };
+            // Skater 1 wins a regular stage (60) and is 11th at the final (60); skater 2 wins the final (120).
+            rule.Calculate(new MemoryDbContext().With(StageRace(1, regular, (1, 1), (2, 41)), StageRace(2, final, (2, 1), (1, 11))), cup);
+
+            // One victory each, so the higher single score puts skater 2 first.
+            Assert.Equal(new int?[] { 2, 1 }, new[] { 1, 2 }.Select(x => Of(cup, x).Rank));
+        }
+    }
+
+    [Fact]
     public void JuniorRule202324_MassStartNonFinisherWithMoreLapsRanksAhead()
     {
         var stage = new WorldCupStage { WorldCupStageId = 1, Number = 1 };

@@ -131,10 +131,11 @@ namespace FenraTor.DAL.Support.WorldCupRules
 
         private bool CanSolveTieOnVictories(WorldCupIndividualStanding tieStanding, WorldCupIndividualStanding otherStanding)
         {
-            // Only Division A first places (60 or 120) count as wins. Every Division B table tops
-            // out at 43 or less, so a Division B score can never match them.
-            int numberOfTieStandingWins = tieStanding.Points.Count(x => x.Points == TableA1[1] || x.Points == TableA2[1]);
-            int numberOfOtherStandingWins = otherStanding.Points.Count(x => x.Points == TableA1[1] || x.Points == TableA2[1]);
+            // Only Division A first places count as wins: 60 at a regular stage, 120 at the final,
+            // where 60 is 11th place. Every Division B table tops out at 43 or less, so a Division
+            // B score can never match them.
+            int numberOfTieStandingWins = tieStanding.Points.Count(x => x.Points == (x.Stage.IsFinal ? TableA2[1] : TableA1[1]));
+            int numberOfOtherStandingWins = otherStanding.Points.Count(x => x.Points == (x.Stage.IsFinal ? TableA2[1] : TableA1[1]));
             if (numberOfTieStandingWins > numberOfOtherStandingWins)
             {
                 PromoteTie(tieStanding, otherStanding);
