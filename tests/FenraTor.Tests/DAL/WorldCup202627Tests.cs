@@ -107,7 +107,7 @@ public class WorldCup202627Tests
     [Fact]
     public void Rules201819And201920_EleventhPlaceAtTheFinalIsNoVictory()
     {
-        foreach (var rule in new WorldCupIndividualBase[] { new WcIndividual201819() })
+        foreach (var rule in new WorldCupIndividualBase[] { new WcIndividual201819(), new WcIndividual201920() })
         {
             var (regular, final) = (new WorldCupStage { WorldCupStageId = 1, Number = 1 }, new WorldCupStage { WorldCupStageId = 2, Number = 2, IsFinal = true });
             Competition StageRace(int id, WorldCupStage stage, params (int Skater, int Rank)[] results)

@@ -69,15 +69,14 @@ namespace FenraTor.DAL.Support.WorldCupRules
         }
 
         /// <summary>
-        /// A victory is any entry worth the first-place value of TableA1 or TableA2, so 60 or 120.
-        /// Division B wins are worth less and are never counted.
+        /// A victory is an entry worth the first-place value of its stage's table: TableA1's 60, or
+        /// TableA2's 120 at a final. Division B wins are worth less and are never counted.
         /// </summary>
         protected virtual bool CanSolveTieOnVictories(WorldCupIndividualStanding tieStanding, WorldCupIndividualStanding otherStanding)
         {
-            // A non-winning entry that happens to equal 60 or 120 would also be counted as a
-            // victory.
-            var tieVictories = tieStanding.Points.Count(x => x.Points == TableA1[1] || x.Points == TableA2[1]);
-            var otherVictories = otherStanding.Points.Count(x => x.Points == TableA1[1] || x.Points == TableA2[1]);
+            // The stage decides the value, so 11th at a final, also worth 60, is no victory.
+            var tieVictories = tieStanding.Points.Count(x => x.Points == (x.Stage.IsFinal ? TableA2[1] : TableA1[1]));
+            var otherVictories = otherStanding.Points.Count(x => x.Points == (x.Stage.IsFinal ? TableA2[1] : TableA1[1]));
 
             if (tieVictories > otherVictories)
             {
