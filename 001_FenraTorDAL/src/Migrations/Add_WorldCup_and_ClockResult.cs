@@ -61,6 +61,15 @@ namespace FenraTor.DAL.Migrations
             AddColumn("dbo.ClockLap", "IsLap", c => c.Boolean(false));
             AddColumn("dbo.ClockLap", "Created", c => c.DateTime(false));
             AddColumn("dbo.ClockLap", "Modified", c => c.DateTime(false));
+            // Existing laps would keep ClockResultId 0, which the foreign key below refuses: each
+            // old clock and result pair becomes a clock result that its laps point at. A lap with
+            // no result has no clock result to belong to and is removed.
+            Sql(@"INSERT INTO dbo.ClockResult (ClockId, ResultId, Created, Modified)
+                  SELECT DISTINCT ClockId, ResultId, GETDATE(), GETDATE() FROM dbo.ClockLap WHERE ResultId IS NOT NULL");
+            Sql(@"UPDATE l SET l.ClockResultId = cr.ClockResultId
+                  FROM dbo.ClockLap l
+                  INNER JOIN dbo.ClockResult cr ON cr.ClockId = l.ClockId AND cr.ResultId = l.ResultId");
+            Sql("DELETE FROM dbo.ClockLap WHERE ResultId IS NULL");
 
             // Nullable, so existing laps stay valid. This column replaces Lap.PulseId, which is
             // dropped at the end.
@@ -83,8 +92,8 @@ namespace FenraTor.DAL.Migrations
             // this way too would form a cycle that SQL Server refuses.
             AddForeignKey("dbo.Result", "ClockResultId", "dbo.ClockResult", "ClockResultId");
             AddForeignKey("dbo.Record", "TrackId", "dbo.Track", "TrackId");
-            // The old link columns go last, once nothing references them. Their values are not
-            // copied into ClockResultId or ClockLapId here.
+            // The old link columns go last, once nothing references them. ClockLap's were copied
+            // into ClockResultId above; Lap.PulseId is not copied into ClockLapId.
             DropColumn("dbo.ClockLap", "ClockId");
             DropColumn("dbo.ClockLap", "ResultId");
             DropColumn("dbo.Lap", "PulseId");
