@@ -48,6 +48,10 @@ namespace FenraTor.DAL.Migrations
             AddColumn("dbo.Championship", "Rule", c => c.String(nullable: false, maxLength: 100));
             AddColumn("dbo.Championship", "Created", c => c.DateTime(nullable: false));
             AddColumn("dbo.Championship", "Modified", c => c.DateTime(nullable: false));
+            // Old points belong to no stage and the stage table starts empty, so they would keep
+            // StageId 0, which the foreign key below refuses. The championship rule rebuilds points
+            // from the results once stages are set, so the old ones are removed.
+            Sql("DELETE FROM dbo.Point");
             AddColumn("dbo.Point", "StageId", c => c.Int(nullable: false));
             // Precision 8 and scale 2 give at most 999999.99.
             AddColumn("dbo.Standing", "PointsBehind", c => c.Decimal(nullable: false, precision: 8, scale: 2));
