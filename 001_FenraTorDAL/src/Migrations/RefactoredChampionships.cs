@@ -57,6 +57,10 @@ namespace FenraTor.DAL.Migrations
             AddColumn("dbo.Standing", "PointsBehind", c => c.Decimal(nullable: false, precision: 8, scale: 2));
             AddColumn("dbo.Standing", "LastStage", c => c.Int(nullable: false));
             AddColumn("dbo.Standing", "Status", c => c.Int());
+            // Old standings name a skater or team, not a competitor, so they would keep
+            // CompetitorId 0, which the foreign key below refuses. The rule rebuilds them with
+            // the points, so they go too; their points were removed above.
+            Sql("DELETE FROM dbo.Standing");
             AddColumn("dbo.Standing", "CompetitorId", c => c.Int(nullable: false));
             AddColumn("dbo.Standing", "Created", c => c.DateTime(nullable: false));
             AddColumn("dbo.Standing", "Modified", c => c.DateTime(nullable: false));
