@@ -102,6 +102,7 @@ namespace FenraTor.RaceController.Models
                         Sequence = round.Sequence,
                         EliminationLap = round.EliminationLap,
                         Participants = round.EliminatedResultIds
+                            .Where(participants.ContainsKey)
                             .Select(id => participants[id])
                             .ToArray()
                     })

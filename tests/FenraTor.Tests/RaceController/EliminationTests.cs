@@ -1,5 +1,6 @@
 using FenraTor.DAL.Abstract;
 using FenraTor.DAL.Entities;
+using FenraTor.RaceController.Controllers.Models;
 using FenraTor.RaceController.Models;
 using FenraTor.RaceController.Services;
 
@@ -59,6 +60,20 @@ public class EliminationTests
         Assert.Equal(2, projection.UnresolvedRoundSequence);
         Assert.Equal(new[] { 3 }, projection.MissingResultIds);
         Assert.Null(projection.Participants.Single(x => x.ResultId == 1).Status);
+    }
+
+    [Fact]
+    public void Display_leaves_out_a_round_eliminated_skater_that_has_no_canonical_result()
+    {
+        var projection = new EliminationProjection
+        {
+            Participants = new[] { new ProjectedEliminationParticipant { ResultId = 1 },
+                                   new ProjectedEliminationParticipant { ResultId = 2, Status = ResultStatus.Eliminated } },
+            CompletedRounds = new[] { new ProjectedEliminationRound { Sequence = 1, EliminationLap = 2, EliminatedResultIds = new[] { 2 } } },
+        };
+        var display = EliminationPresentationMapper.Map(projection, new[] { new ResultViewModel { ResultId = 1 } }, Input().Rounds);
+        Assert.Empty(display.AutomaticRounds.Single().Participants);
+        Assert.Equal(new[] { 1 }, display.CurrentOrder.Select(x => x.ResultId));
     }
 
     [Fact]
