@@ -415,14 +415,18 @@ public class ResultsController : BindableBase, IResultsController, IDisposable
                     if (IsMassStart)
                     {
                         // Mass-start positions change the order of the whole field, so the list is
-                        // rebuilt rather than patched.
-                        Results.Clear();
-                        foreach (Result
-                                 result in _resultStore.GetResults(
-                                     Competition.CompetitionId,
-                                     Competition.Distance.DistanceType))
+                        // rebuilt rather than patched, under the lock the bindings read it with; the read
+                        // from the database stays outside it.
+                        List<Result> results = _resultStore.GetResults(
+                            Competition.CompetitionId,
+                            Competition.Distance.DistanceType);
+                        lock (_resultLock)
                         {
-                            Results.Add(_mapper.Map<ResultViewModel>(result));
+                            Results.Clear();
+                            foreach (Result result in results)
+                            {
+                                Results.Add(_mapper.Map<ResultViewModel>(result));
+                            }
                         }
                     }
 
