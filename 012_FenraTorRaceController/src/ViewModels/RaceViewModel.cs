@@ -375,6 +375,10 @@ namespace FenraTor.RaceController.ViewModels
                 default:
                     throw new ArgumentOutOfRangeException();
             }
+            foreach (var race in races)
+            {
+                race.Finished += RaceOnFinished;
+            }
             _raceController.Races.AddRange(races);
         }
 
