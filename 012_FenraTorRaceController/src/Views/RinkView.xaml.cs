@@ -78,6 +78,20 @@ public partial class RinkView : UserControl
             _skaters.Clear();
         }
 
+        // Old dots go first, so a moved or replaced race gets a dot again from the new items below.
+        if (e.OldItems != null)
+        {
+            foreach (IRace race in e.OldItems)
+            {
+                var skater = _skaters.FirstOrDefault(x => x.CNR == race.CNR);
+                if (skater != null)
+                {
+                    _skaters.Remove(skater);
+                    RinkCanvas.Children.Remove(skater);
+                }
+            }
+        }
+
         if (e.NewItems != null)
         {
             foreach (IRace race in e.NewItems)
@@ -90,19 +104,6 @@ public partial class RinkView : UserControl
                     skater = new RinkSkater(this, race);
                     _skaters.Add(skater);
                     RinkCanvas.Children.Add(skater);
-                }
-            }
-        }
-
-        if (e.OldItems != null)
-        {
-            foreach (IRace race in e.OldItems)
-            {
-                var skater = _skaters.FirstOrDefault(x => x.CNR == race.CNR);
-                if (skater != null)
-                {
-                    _skaters.Remove(skater);
-                    RinkCanvas.Children.Remove(skater);
                 }
             }
         }
