@@ -106,9 +106,7 @@ namespace FenraTor.DAL
             catch (EntityCommandExecutionException e)
             {
                 _logger.LogError(e, "Error saving database changes");
-                // A command execution failure is logged and reported as zero rows saved. Callers
-                // cannot tell this apart from a save that had nothing to write.
-                return 0;
+                throw;
             }
         }
 
@@ -122,7 +120,7 @@ namespace FenraTor.DAL
             catch (EntityCommandExecutionException e)
             {
                 _logger.LogError(e, "Error saving database changes asynchronously");
-                return 0;
+                throw;
             }
         }
 
