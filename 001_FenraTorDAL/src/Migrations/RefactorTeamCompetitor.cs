@@ -61,8 +61,10 @@ namespace FenraTor.DAL.Migrations
             // last.
             Sql(@"DROP INDEX [UIX_Event(CNR_Discriminator_EventId)] ON [dbo].[Competitor]");
 
-            AddColumn("dbo.Record", "TeamId", c => c.Int(nullable: false));
-            AddColumn("dbo.Competitor", "TeamId", c => c.Int(nullable: false));
+            // The recreated Team table is empty, so existing rows get no team and TeamId comes back
+            // nullable.
+            AddColumn("dbo.Record", "TeamId", c => c.Int());
+            AddColumn("dbo.Competitor", "TeamId", c => c.Int());
             DropColumn("dbo.Record", "Category");
             DropColumn("dbo.Record", "Country");
             DropColumn("dbo.Record", "CategoryDbValue");
