@@ -352,8 +352,10 @@ public class ResultsController : BindableBase, IResultsController, IDisposable
             }
 
             // Skip the tick only when no recalculation is pending, the clock timestamp has not
-            // advanced, and a snapshot already exists.
-            if (_recalculationCompleted == _recalculationRequested)
+            // advanced, and a snapshot already exists. The request count is taken once here, so a
+            // request raised during the pass stays pending for the next tick.
+            long requested = Interlocked.Read(ref _recalculationRequested);
+            if (_recalculationCompleted == requested)
             {
                 if (_lastClockResult != null
                     && lastClockResult <= _lastClockResult
@@ -430,8 +432,9 @@ public class ResultsController : BindableBase, IResultsController, IDisposable
                         }
                     }
 
-                    // Marks the request as done only after the results were applied.
-                    _recalculationCompleted = _recalculationRequested;
+                    // Marks the request taken at the start of the pass as done, only after the
+                    // results were applied.
+                    _recalculationCompleted = requested;
                     _snapshotInitialized = true;
                 }) == false)
             {
