@@ -398,6 +398,7 @@ namespace FenraTor.RaceController.ViewModels
             PreviousCommand.RaiseCanExecuteChanged();
             AddRaceCommand.RaiseCanExecuteChanged();
             RemoveRaceCommand.RaiseCanExecuteChanged();
+            ResetRacesCommand.RaiseCanExecuteChanged();
             // Persists the highest shown start number so the screen reopens there.
             _appContext.LastStartNumber = _raceController.Races.HighestStartNumber;
         }
