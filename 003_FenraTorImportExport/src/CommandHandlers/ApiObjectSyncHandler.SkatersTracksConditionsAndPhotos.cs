@@ -640,18 +640,23 @@ namespace FenraTor.ImportExport.CommandHandlers
                     dbResult.Rank = apiResult.Rank;
                 }
 
-                // A new Total summary is added on every call, even if one already exists for this
-                // competitor.
-                var newSummary = new CompetitorSummary
+                // The competitor's Total summary is updated if one exists, so a repeated sync adds
+                // no second one.
+                var summaryCompetitor = context.Set<IndividualCompetitor>().FirstOrDefault(x => x.ISUCard == apiResult.IsuCard);
+                var newSummary = competition.Summaries.FirstOrDefault(x => x.Type == SummaryTypes.Total && x.Competitor == summaryCompetitor);
+                if (newSummary is null)
                 {
-                    Competition = competition,
-                    Competitor = context.Set<IndividualCompetitor>().FirstOrDefault(x => x.ISUCard == apiResult.IsuCard),
-                    Lap = apiResult.LapsComplete,
-                    Time = apiResult.TotalTime,
-                    Type = SummaryTypes.Total
-                };
+                    newSummary = new CompetitorSummary
+                    {
+                        Competition = competition,
+                        Competitor = summaryCompetitor,
+                        Type = SummaryTypes.Total
+                    };
+                    competition.Summaries.Add(newSummary);
+                }
 
-                competition.Summaries.Add(newSummary);
+                newSummary.Lap = apiResult.LapsComplete;
+                newSummary.Time = apiResult.TotalTime;
                 competition.Results.Add(dbResult);
             }
 
