@@ -463,11 +463,11 @@ public partial class ApiObjectSyncHandler : IAppAsyncCommandHandler<SaveApiEvent
                     _ => (int)RecordTypes.Individual,
                 };
                 // When the first record's Discipline is "Junior" (case-insensitive), the category
-                // becomes Youth & Junior. Otherwise it is 0. A missing first record also gives 0.
-                var categories = apiRecord.Records.AverageOfRecords.FirstOrDefault()?.Discipline.Equals("Junior", StringComparison.OrdinalIgnoreCase) ?? false ? Categories.Youth & Categories.Junior : 0;
+                // becomes Youth | Junior. Otherwise it is 0. A missing first record also gives 0.
+                var categories = apiRecord.Records.AverageOfRecords.FirstOrDefault()?.Discipline.Equals("Junior", StringComparison.OrdinalIgnoreCase) ?? false ? Categories.Youth | Categories.Junior : 0;
                 // The distance id is built from the distance and a "juv" suffix for the junior
                 // category. For example, 500 becomes "500m" or "500mjuv".
-                var distance = dbContext.Distances.FirstOrDefault(x => x.DistanceId == $"{apiRecord.Records.Distance}m{(categories == (Categories.Youth & Categories.Junior) ? "juv" : "")}");
+                var distance = dbContext.Distances.FirstOrDefault(x => x.DistanceId == $"{apiRecord.Records.Distance}m{(categories == (Categories.Youth | Categories.Junior) ? "juv" : "")}");
                 // Only the first member is used to find the skater. Records with an unknown skater
                 // or distance are skipped silently.
                 var skater = dbContext.Competitors.OfType<Skater>().FirstOrDefault(x => x.ApiId == apiRecord.Members.FirstOrDefault()!.Id);
@@ -556,8 +556,8 @@ public partial class ApiObjectSyncHandler : IAppAsyncCommandHandler<SaveApiEvent
                 var recordType = (int)RecordTypes.TeamPursuit;
                 // Here the category comes from Records.Category rather than from the discipline,
                 // and it is mapped to the same values as for individual records.
-                var categories = apiRecord.Records.Category.Equals("Junior", StringComparison.OrdinalIgnoreCase) ? Categories.Youth & Categories.Junior : 0;
-                var distance = dbContext.Distances.FirstOrDefault(x => x.DistanceId == $"{apiRecord.Records.Distance}m{(categories == (Categories.Youth & Categories.Junior) ? "juv" : "")}");
+                var categories = apiRecord.Records.Category.Equals("Junior", StringComparison.OrdinalIgnoreCase) ? Categories.Youth | Categories.Junior : 0;
+                var distance = dbContext.Distances.FirstOrDefault(x => x.DistanceId == $"{apiRecord.Records.Distance}m{(categories == (Categories.Youth | Categories.Junior) ? "juv" : "")}");
                 if (distance != null)
                 {
                     bool CountryCodeCompare(string a, string b)
