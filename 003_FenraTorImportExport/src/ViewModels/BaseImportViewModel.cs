@@ -25,8 +25,11 @@ namespace FenraTor.ImportExport.ViewModels
       {
          foreach (DataRow row in DataTable.Rows.Cast<DataRow>())
          {
-            row.ClearErrors();
+            ValidateRow(row);
          }
+
+         ValidateUniqueness();
+         AcceptCommand.RaiseCanExecuteChanged();
       }
 
       protected virtual void ExecuteSave()

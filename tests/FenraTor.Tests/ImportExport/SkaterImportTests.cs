@@ -112,6 +112,17 @@ public class SkaterImportTests
     }
 
     [Fact]
+    public void TestCommand_KeepsARowsFieldError()
+    {
+        var (viewModel, table) = Import(["SSNED21503200501", "A", "B", "X", "", "NED", "", "", "", "", ""]);
+
+        viewModel.TestCommand.Execute();
+
+        Assert.NotEmpty((string)table.Rows[0]["error"]);
+        Assert.False(viewModel.AcceptCommand.CanExecute());
+    }
+
+    [Fact]
     public void CompetitorWorkbook_BecomesCompetitorsOfTheEvent_AndAnEmptyNumberIsARowError()
     {
         string[] header = ["CNR", "FirstName", "LastName", "Gender", "Birthdate", "Country", "Region", "ISUID", "Club", "TeamSponsor", "City"];
