@@ -82,6 +82,7 @@ namespace FenraTor.ImportExport.ViewModels
                     // created in this constructor.
                     OpenVitesseImportEventCommand?.RaiseCanExecuteChanged();
                     OpenVitesseImportStartListCommand?.RaiseCanExecuteChanged();
+                    CompetitorImportCommand?.RaiseCanExecuteChanged();
                 }
                 if (args.PropertyName == nameof(_appContext.ApiKey) || args.PropertyName == nameof(_appContext.ApiServerHost))
                 {
@@ -98,7 +99,7 @@ namespace FenraTor.ImportExport.ViewModels
             OpenApiImportCommand = new DelegateCommand(ExecuteApiImport, () => !string.IsNullOrWhiteSpace(_appContext.ApiKey) && !string.IsNullOrWhiteSpace(_appContext.ApiServerHost));
             OpenVitesseImportEventCommand = new DelegateCommand(ExecuteVitesseImportEvent, () => _appContext.SelectedEvent != null);
             OpenVitesseImportStartListCommand = new DelegateCommand(ExecuteVitesseImportStartList, () => _appContext.SelectedEvent != null);
-            CompetitorImportCommand = new DelegateCommand(ExecuteCompetitorImport);
+            CompetitorImportCommand = new DelegateCommand(ExecuteCompetitorImport, () => _appContext.SelectedEvent != null);
             AgeCategoryImportCommand = new DelegateCommand(ExecuteAgeCategoryImport);
             SkaterImportCommand = new DelegateCommand(ExecuteSkatersImport);
             ScgImportCommand = new DelegateCommand(ExecuteScgImport);

@@ -123,6 +123,17 @@ public class SkaterImportTests
     }
 
     [Fact]
+    public void CompetitorImport_IsOfferedOnlyWithASelectedEvent()
+    {
+        var context = Fake.Of<IFenraTorContext>();
+        var menu = new ImportMenuViewModel(context, Fake.Of<IDialogService>(), Fake.Of<ITransponderTransferService>());
+        Assert.False(menu.CompetitorImportCommand.CanExecute());
+
+        context.SelectedEvent = new Event { EventId = 3 };
+        Assert.True(menu.CompetitorImportCommand.CanExecute());
+    }
+
+    [Fact]
     public void CompetitorWorkbook_BecomesCompetitorsOfTheEvent_AndAnEmptyNumberIsARowError()
     {
         string[] header = ["CNR", "FirstName", "LastName", "Gender", "Birthdate", "Country", "Region", "ISUID", "Club", "TeamSponsor", "City"];
