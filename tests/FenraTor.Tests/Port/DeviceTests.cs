@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using FenraTor.Port.Concrete.IO;
@@ -97,6 +98,17 @@ public class DeviceTests
         port.Receive("50|AB-00002|1|x|80\n");
 
         Assert.Contains("Could not decode field", log);
+    }
+
+    [Fact]
+    public void Ubidium_DisposesWhileItsLoopsWait()
+    {
+        var client = new UbidiumClient(Log, null) { IpAddress = "127.0.0.1:1" };
+        // The read loops as Initialize starts them; with no stream yet they wait out a delay.
+        typeof(UbidiumClient).GetMethod("StartTasks", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(client, null);
+        Thread.Sleep(300);
+
+        client.Dispose();
     }
 
     [Fact]

@@ -278,8 +278,20 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
             }
 
             // Stream ended (server closed connection) - attempt to reconnect
-            await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
-            await ReconnectStreamsAsync().ConfigureAwait(false);
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
+                await ReconnectStreamsAsync().ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (_cancelTokenSrc.IsCancellationRequested)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                Status = ClockStatus.Error;
+                Logger.LogError(ex, $"{this}: Error reconnecting streams: {ex.Message}");
+            }
         }
 
         Logger.LogInformation($"{this}: Status update loop stopped");
@@ -336,8 +348,20 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
             }
 
             // Stream ended (server closed connection) - attempt to reconnect
-            await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
-            await ReconnectStreamsAsync().ConfigureAwait(false);
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
+                await ReconnectStreamsAsync().ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (_cancelTokenSrc.IsCancellationRequested)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                Status = ClockStatus.Error;
+                Logger.LogError(ex, $"{this}: Error reconnecting streams: {ex.Message}");
+            }
         }
 
         Logger.LogInformation($"{this}: Passing loop stopped");
