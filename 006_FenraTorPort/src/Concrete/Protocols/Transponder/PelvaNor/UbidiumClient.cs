@@ -21,6 +21,7 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
 {
     private readonly object _threadLock = new();
     private readonly CancellationTokenSource _cancelTokenSrc = new();
+    private readonly SemaphoreSlim _reconnectLock = new(1, 1);
     private readonly SystemTimeRunningClock _runningClock;
     private ClockStatus _status;
     private GrpcChannel _channel;
@@ -240,6 +241,7 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
 
         while (!_cancelTokenSrc.Token.IsCancellationRequested)
         {
+            var readStream = _statusStream;
             try
             {
                 if (_statusStream == null)
@@ -277,11 +279,14 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
                 Logger.LogError(ex, $"{this}: Error reading status: {ex.Message}");
             }
 
-            // Stream ended (server closed connection) - attempt to reconnect
+            // Stream ended (server closed connection) - attempt to reconnect, unless the other loop
+            // has renewed the streams already after the same disconnect
             try
             {
                 await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
-                await ReconnectStreamsAsync().ConfigureAwait(false);
+                await _reconnectLock.WaitAsync(_cancelTokenSrc.Token).ConfigureAwait(false);
+                try { if (readStream == _statusStream) await ReconnectStreamsAsync().ConfigureAwait(false); }
+                finally { _reconnectLock.Release(); }
             }
             catch (OperationCanceledException) when (_cancelTokenSrc.IsCancellationRequested)
             {
@@ -303,6 +308,7 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
 
         while (!_cancelTokenSrc.Token.IsCancellationRequested)
         {
+            var readStream = _passingStream;
             try
             {
                 if (_passingStream == null)
@@ -347,11 +353,14 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
                 Logger.LogError(ex, $"{this}: Error reading passings: {ex.Message}");
             }
 
-            // Stream ended (server closed connection) - attempt to reconnect
+            // Stream ended (server closed connection) - attempt to reconnect, unless the other loop
+            // has renewed the streams already after the same disconnect
             try
             {
                 await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
-                await ReconnectStreamsAsync().ConfigureAwait(false);
+                await _reconnectLock.WaitAsync(_cancelTokenSrc.Token).ConfigureAwait(false);
+                try { if (readStream == _passingStream) await ReconnectStreamsAsync().ConfigureAwait(false); }
+                finally { _reconnectLock.Release(); }
             }
             catch (OperationCanceledException) when (_cancelTokenSrc.IsCancellationRequested)
             {
