@@ -11,6 +11,7 @@ using FenraTor.Port.Concrete.Protocols.Competition.SwissTiming;
 using FenraTor.Port.Concrete.Protocols.Optical.Fds;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx;
+using FenraTor.Port.Concrete.Protocols.Transponder;
 using FenraTor.Port.Concrete.Protocols.Transponder.Amb;
 using FenraTor.Port.Concrete.Protocols.Transponder.FenraTor;
 using FenraTor.Port.Concrete.Protocols.Transponder.PelvaNor;
@@ -109,6 +110,19 @@ public class DeviceTests
         Thread.Sleep(300);
 
         client.Dispose();
+    }
+
+    [Fact]
+    public void Ubidium_CopyKeepsSettingsAndDisposesAlone()
+    {
+        var client = new UbidiumClient(Log, null) { IpAddress = "127.0.0.1:1" };
+        client.Loops.Add(new TransponderLoop { Id = "1", Name = "Finish", PassingOffset = 0.1m });
+        var copy = client.DeepCopy();
+
+        copy.Dispose();
+        client.Dispose();
+
+        Assert.Equal(client.Serialize().ToString(), copy.Serialize().ToString());
     }
 
     [Fact]

@@ -23,6 +23,7 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
     private readonly CancellationTokenSource _cancelTokenSrc = new();
     private readonly SemaphoreSlim _reconnectLock = new(1, 1);
     private readonly SystemTimeRunningClock _runningClock;
+    private readonly ILoggerFactory _loggerFactory;
     private ClockStatus _status;
     private GrpcChannel _channel;
     private WinHttpHandler _handler;
@@ -37,6 +38,7 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
 
     public UbidiumClient(ILoggerFactory loggerFactory, IPort port) : base(loggerFactory.CreateLogger<UbidiumClient>(), port)
     {
+        _loggerFactory = loggerFactory;
         _runningClock = new SystemTimeRunningClock(100, ClockMode.DayTimeClock);
         _runningClock.RunningTimeUpdate += RunningClockOnRunningTimeUpdate;
     }
@@ -460,14 +462,14 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
 
     public override ITimingDevice DeepCopy()
     {
-        // Shallow copy of object
-        var copy = (UbidiumClient)MemberwiseClone();
+        // A new client with the same settings, so the copy shares no token source, channel, streams or clock
+        var copy = new UbidiumClient(_loggerFactory, Port) { IpAddress = IpAddress, ClockId = ClockId, Priority = Priority };
 
         // Reset the state-related fields
         copy.Status = ClockStatus.Created;
 
         // Deep copy the collection
-        var loops = copy.Loops.Select(loop => new TransponderLoop
+        var loops = Loops.Select(loop => new TransponderLoop
         {
             Id = loop.Id,
             Name = loop.Name,
