@@ -1,6 +1,7 @@
 using System.Text;
 using FenraTor.Port.Concrete.IO;
 using FenraTor.Port.Concrete.Protocols.Competition.Lynx;
+using FenraTor.Port.Concrete.Protocols.Competition.Seiko;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx;
 using FenraTor.Port.Concrete.Protocols.Transponder;
 using FenraTor.Port.Concrete.Protocols.Transponder.FenraTor;
@@ -49,6 +50,15 @@ public class SettingsTests
         using var lifCopy = LifFileReader.Deserialize(lif.Serialize(), Log);
 
         Assert.Equal((0.25m, -0.1m), (streamCopy.Offset, lifCopy.Offset));
+    }
+
+    [Fact]
+    public void DeepCopy_HasItsOwnPortAndSettings()
+    {
+        using var seiko = new SeikoDisplayBus(Log, new SerialPort(Log, "COM3", 9600)) { Priority = 5 };
+        using var seikoCopy = seiko.DeepCopy();
+        Assert.NotSame(seiko.Port, seikoCopy.Port);
+        Assert.Equal((5, "COM3"), (seikoCopy.Priority, ((SerialPort)seikoCopy.Port).PortName));
     }
 
     [Fact]

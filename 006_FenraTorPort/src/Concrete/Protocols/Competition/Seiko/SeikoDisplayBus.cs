@@ -19,6 +19,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Seiko
     /// </summary>
     public class SeikoDisplayBus : CompetitionClockBase
     {
+        private readonly ILoggerFactory _loggerFactory;
         private readonly SystemTimeRunningClock _runningClock;
         private readonly Dictionary<SeikoSkater, SeikoRaceData> _stateData;
         private readonly object _lock = new ();
@@ -37,6 +38,7 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Seiko
             if (port is not SerialPort p)
                 throw new NotImplementedException("SeikoDisplayBus only works on Serial Port");
 
+            _loggerFactory = loggerFactory;
             p.NewLine = "\u0003";
             // All four skaters must be present. StateData is only indexed, never added to, so a
             // missing key would throw KeyNotFoundException.
@@ -329,9 +331,11 @@ namespace FenraTor.Port.Concrete.Protocols.Competition.Seiko
         /// <inheritdoc cref="ITimingDevice.DeepCopy"/>
         public override ITimingDevice DeepCopy()
         {
-            // MemberwiseClone is shallow, so the copy shares the port, running clock, state
-            // dictionary and lock with this instance.
-            return (SeikoDisplayBus)MemberwiseClone();
+            // Copies go through settings JSON, so the copy gets its own port, running clock and
+            // state; only the priority is carried over.
+            var copy = Deserialize(Serialize(), _loggerFactory);
+            copy.Priority = Priority;
+            return copy;
         }
 
         /// <summary>
