@@ -4,6 +4,7 @@ using FenraTor.Port.Concrete.Protocols.Competition.Lynx;
 using FenraTor.Port.Concrete.Protocols.Competition.Seiko;
 using FenraTor.Port.Concrete.Protocols.PhotoFinish.FinishLynx;
 using FenraTor.Port.Concrete.Protocols.Transponder;
+using FenraTor.Port.Concrete.Protocols.Transponder.Amb;
 using FenraTor.Port.Concrete.Protocols.Transponder.FenraTor;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -59,6 +60,12 @@ public class SettingsTests
         using var seikoCopy = seiko.DeepCopy();
         Assert.NotSame(seiko.Port, seikoCopy.Port);
         Assert.Equal((5, "COM3"), (seikoCopy.Priority, ((SerialPort)seikoCopy.Port).PortName));
+
+        using var amb = new AmbDecoder(Log, new TcpClientPort(Log, 3097, "127.0.0.1")) { StartOffset = 0.1m };
+        using var ambCopy = (AmbDecoder)amb.DeepCopy();
+        ambCopy.StartOffset = 0.5m;
+        Assert.NotSame(amb.Port, ambCopy.Port);
+        Assert.Equal(0.1m, amb.StartOffset);
     }
 
     [Fact]

@@ -23,9 +23,11 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
         private decimal _noise;
         private string _buffer = "";
         private readonly TransponderLoop _loop;
+        private readonly ILoggerFactory _loggerFactory;
 
         public AmbDecoder(ILoggerFactory loggerFactory, IPort port) : base(loggerFactory.CreateLogger<AmbDecoder>(), port)
         {
+            _loggerFactory = loggerFactory;
             _loop = new TransponderLoop
             {
                 StartChannel = "9992",
@@ -403,9 +405,10 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.Amb
 
         public override ITimingDevice DeepCopy()
         {
-            // The copy shares _loop and Port with the original, so changing offsets or the channel
-            // on either object changes both.
-            var copy = (AmbDecoder)MemberwiseClone();
+            // Copies go through settings JSON, so the copy gets its own loop and port and changing
+            // offsets or the channel on it leaves the original unchanged.
+            var copy = Deserialize(Serialize(), _loggerFactory);
+            copy.Priority = Priority;
             copy.Status = ClockStatus.Created;
             return copy;
         }
