@@ -66,6 +66,11 @@ public class SettingsTests
         ambCopy.StartOffset = 0.5m;
         Assert.NotSame(amb.Port, ambCopy.Port);
         Assert.Equal(0.1m, amb.StartOffset);
+
+        using var server = new FenraTorTransponderServer(Log, new TcpServerPort(Log, 5052)) { Loops = [new TransponderLoop { Id = "1" }] };
+        using var serverCopy = (FenraTorTransponderServer)server.DeepCopy();
+        Assert.NotSame(server.Port, serverCopy.Port);
+        Assert.Equal("1", Assert.Single(serverCopy.Loops).Id);
     }
 
     [Fact]

@@ -21,6 +21,7 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.FenraTor
     /// </summary>
     public class FenraTorTransponderServer : TransponderBase, IRunningTimeTimingDevice
     {
+        private readonly ILoggerFactory _loggerFactory;
         private readonly SystemTimeRunningClock _runningClock;
         private string _buffer = "";
 
@@ -32,6 +33,7 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.FenraTor
         public FenraTorTransponderServer(ILoggerFactory loggerFactory, IPort port) : base(
             loggerFactory.CreateLogger<FenraTorTransponderServer>(), port)
         {
+            _loggerFactory = loggerFactory;
             // Stopwatch mode, with 100 passed as the update setting. Ticks are forwarded only
             // while the device is Running.
             _runningClock = new SystemTimeRunningClock(100, ClockMode.StopWatch);
@@ -259,8 +261,10 @@ namespace FenraTor.Port.Concrete.Protocols.Transponder.FenraTor
 
         public override ITimingDevice DeepCopy()
         {
-            // The copy shares _runningClock with the original; only Loops is copied in depth.
-            FenraTorTransponderServer copiedClock = (FenraTorTransponderServer) MemberwiseClone();
+            // The copy is built from the settings JSON, so it has its own port, running clock and
+            // subscribers.
+            FenraTorTransponderServer copiedClock = Deserialize(Serialize(), _loggerFactory);
+            copiedClock.Priority = Priority;
             copiedClock.Status = ClockStatus.Created;
 
             // Deep copy of loops
