@@ -281,27 +281,38 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
                 Logger.LogError(ex, $"{this}: Error reading status: {ex.Message}");
             }
 
-            // Stream ended (server closed connection) - attempt to reconnect, unless the other loop
-            // has renewed the streams already after the same disconnect
-            try
-            {
-                await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
-                await _reconnectLock.WaitAsync(_cancelTokenSrc.Token).ConfigureAwait(false);
-                try { if (readStream == _statusStream) await ReconnectStreamsAsync().ConfigureAwait(false); }
-                finally { _reconnectLock.Release(); }
-            }
-            catch (OperationCanceledException) when (_cancelTokenSrc.IsCancellationRequested)
-            {
-                break;
-            }
-            catch (Exception ex)
-            {
-                Status = ClockStatus.Error;
-                Logger.LogError(ex, $"{this}: Error reconnecting streams: {ex.Message}");
-            }
+            // Stream ended (server closed connection) - attempt to reconnect
+            if (!await WaitAndReconnectAsync(() => readStream == _statusStream).ConfigureAwait(false)) break;
         }
 
         Logger.LogInformation($"{this}: Status update loop stopped");
+    }
+
+    /// <summary>
+    /// Waits a second, then reconnects unless the other loop has renewed the streams already after
+    /// the same disconnect. A failed reconnect is logged and retried by the next pass; returns false
+    /// only when the client is stopping.
+    /// </summary>
+    private async Task<bool> WaitAndReconnectAsync(Func<bool> streamUnchanged)
+    {
+        try
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
+            await _reconnectLock.WaitAsync(_cancelTokenSrc.Token).ConfigureAwait(false);
+            try { if (streamUnchanged()) await ReconnectStreamsAsync().ConfigureAwait(false); }
+            finally { _reconnectLock.Release(); }
+        }
+        catch (OperationCanceledException) when (_cancelTokenSrc.IsCancellationRequested)
+        {
+            return false;
+        }
+        catch (Exception ex)
+        {
+            Status = ClockStatus.Error;
+            Logger.LogError(ex, $"{this}: Error reconnecting streams: {ex.Message}");
+        }
+
+        return true;
     }
 
     private async Task ReadPassingsLoopAsync()
@@ -355,24 +366,8 @@ public class UbidiumClient : TransponderBase, IRunningTimeTimingDevice
                 Logger.LogError(ex, $"{this}: Error reading passings: {ex.Message}");
             }
 
-            // Stream ended (server closed connection) - attempt to reconnect, unless the other loop
-            // has renewed the streams already after the same disconnect
-            try
-            {
-                await Task.Delay(TimeSpan.FromSeconds(1), _cancelTokenSrc.Token).ConfigureAwait(false);
-                await _reconnectLock.WaitAsync(_cancelTokenSrc.Token).ConfigureAwait(false);
-                try { if (readStream == _passingStream) await ReconnectStreamsAsync().ConfigureAwait(false); }
-                finally { _reconnectLock.Release(); }
-            }
-            catch (OperationCanceledException) when (_cancelTokenSrc.IsCancellationRequested)
-            {
-                break;
-            }
-            catch (Exception ex)
-            {
-                Status = ClockStatus.Error;
-                Logger.LogError(ex, $"{this}: Error reconnecting streams: {ex.Message}");
-            }
+            // Stream ended (server closed connection) - attempt to reconnect
+            if (!await WaitAndReconnectAsync(() => readStream == _passingStream).ConfigureAwait(false)) break;
         }
 
         Logger.LogInformation($"{this}: Passing loop stopped");
